@@ -1,0 +1,405 @@
+using Galvato.Core;
+using Galvato.Shared;
+using LibVLCSharp.Shared;
+using LibVLCSharp.WPF;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
+using System.Net.Http;
+using System.Runtime;
+using System.Runtime.Versioning;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Threading;
+using DiagnosticProcess = System.Diagnostics.Process;
+using Button = System.Windows.Controls.Button;
+using WpfKey = System.Windows.Input.Key;
+using MediaBrush = System.Windows.Media.Brush;
+using Point = System.Windows.Point;
+
+namespace Galvato.App;
+
+public partial class MainWindow : IComponentConnector, IStyleConnector
+{
+    AudioMode audioMode;
+    bool experimentalVolumeBoost;
+    string audioDetails;
+    BackgroundRecorderClient backgroundRecorder;
+    string backgroundRecordingHint;
+    BrowserIndex displayedBrowserIndex;
+    string displayedBrowserPlaylistId;
+    readonly CancellationTokenSource browserIndexCancellation;
+    readonly List<CachedBrowserIndex> browserIndexes;
+    CatchupRequest catchupRequest;
+    DateTimeOffset catchupAnchor;
+    long? catchupInitialSeek;
+    bool catchupFailed;
+    bool allCategoriesExpanded;
+    bool favoriteCategoriesExpanded;
+    bool anyCategoriesExpanded;
+    readonly HashSet<string> allCategoryExceptions;
+    readonly HashSet<string> favoriteCategoryExceptions;
+    int categoryTransitionRequest;
+    string transitioningCategory;
+    bool restoringSelection;
+    readonly DispatcherTimer cinemaHoverTimer;
+    bool cinemaActive;
+    bool cinemaSidebarLayout;
+    bool cinemaSidebarShown;
+    bool cinemaHeaderShown;
+    bool cinemaFooterShown;
+    bool cinemaMenuOpen;
+    bool cinemaKeyboardNavigation;
+    int cinemaTransition;
+    int cinemaSidebarTransition;
+    readonly TranslateTransform cinemaSidebarTransform;
+    CinemaControlsOverlay cinemaControlsOverlay;
+    int cinemaControlsIndex;
+    bool networkAvailable;
+    bool powerSuspended;
+    CancellationTokenSource connectivityCancellation;
+    Task connectivityRecovery;
+    Dictionary<string, string> countryFilters;
+    const string SharedLiveCountryFilter = "*/Live";
+    bool shareCountryFilter;
+    Dictionary<string, Channel[]> countryChannels;
+    CountryEntry[] allCountries;
+    string selectedCountry;
+    bool countriesVisible;
+    bool updatingCountries;
+    readonly List<CountryIndex> countryIndexes;
+    int countryEntriesVersion;
+    ArtworkShellTheme detailTheme;
+    readonly Dictionary<string, (DateTime, Task<DiscoveryMatchIndex>)> downloadLanguageIndexes;
+    readonly Dictionary<string, EpgLoad> sessionEpgLoads;
+    readonly Dictionary<string, Coverage> epgCoverage;
+    (OnDemandPlayback, int, OnDemandEpisode, OnDemandEpisode) episodeNavigation;
+    readonly HashSet<string> loadingEpisodeLists;
+    bool changingEpisode;
+    readonly SemaphoreSlim mediaStyleChanges;
+    readonly DispatcherTimer experienceTimer;
+    long? sleepDeadline;
+    bool sleepAfterMedia;
+    int trackGeneration;
+    int trackSelectionRevision;
+    bool selectingTracks;
+    long lastTrackCheck;
+    int checkingTrackGeneration;
+    long trackCheckStarted;
+    Channel[] favoriteIndicatorSource;
+    IReadOnlyDictionary<string, string> favoriteIndicatorGroups;
+    HashSet<string> favoriteIndicatorSet;
+    bool favoriteIndicatorMode;
+    HashSet<string> favoriteCategoryNames;
+    readonly DispatcherTimer overlayTimer;
+    bool cinema;
+    bool controlsHiding;
+    Point? previousPointer;
+    readonly CancellationTokenSource guideLoadingLifetime;
+    readonly Dictionary<string, (Channel[], string, Task<EpgIndex>)> guideEpgLoads;
+    string previousGuideCountry;
+    string previousGuidePlaylist;
+    Channel[] previousGuideChannels;
+    GuideView guidePane;
+    ContextMenu liveTvMenu;
+    WatchHistory history;
+    readonly Dictionary<string, (string, EpgIndex)> historyEpg;
+    int? recordedHistoryGeneration;
+    bool historyVisible;
+    DateOnly? historyPrunedDate;
+    MediaLanguage[] mediaLanguages;
+    Task<MediaLanguage[]> mediaLanguageScan;
+    readonly List<PlaylistEntry> libraries;
+    readonly DispatcherTimer epgTimer;
+    readonly DispatcherTimer epgRefreshTimer;
+    string activeId;
+    bool migratedLegacy;
+    EpgIndex epg;
+    string loadedEpgProfile;
+    string loadedEpgUrl;
+    CancellationTokenSource epgCancellation;
+    int epgRequest;
+    string playingProfileId;
+    readonly SemaphoreSlim playlistChanges;
+    CancellationTokenSource playlistSwitchCancellation;
+    int playlistSwitchRequest;
+    int playlistViewVersion;
+    bool preparingPlaylist;
+    ContextMenu playlistMenu;
+    int playlistMenuRequest;
+    LivePauseDelay livePauseDelay;
+    bool returningLive;
+    CancellationTokenSource logoPreloadCancellation;
+    Task logoPreloading;
+    readonly Dictionary<string, MediaBookmark> mediaBookmarks;
+    readonly Dictionary<string, TrackPreference> trackPreferences;
+    MediaExperience experience;
+    int endedGeneration;
+    CancellationTokenSource nextEpisodeCancellation;
+    double miniRight;
+    double miniBottom;
+    internal MultiViewSurface multiView;
+    bool changingMultiView;
+    readonly Dictionary<MultiViewTile, MultiViewRecordingSession> multiViewRecordings;
+    readonly HashSet<MultiViewRecordingSession> preparingMultiViewRecordings;
+    readonly Dictionary<string, PlaylistEntry> openingRecordingConnections;
+    Window multiViewFullscreenWindow;
+    bool multiViewWasFullscreen;
+    readonly NativeFullscreen multiViewFloatingFullscreen;
+    MultiViewBrowseState multiViewPreviousBrowse;
+    readonly SemaphoreSlim multiViewSourceChanges;
+    int multiViewSourceRequest;
+    int navigationRequest;
+    PrivateJsonStore<OnDemandPreferences> vodStore;
+    readonly Dictionary<string, OnDemandProgress> vodProgress;
+    readonly Dictionary<string, OnDemandProgress> provisionalCompletions;
+    Task vodReady;
+    Task vodSaving;
+    OnDemandPlayback currentOnDemand;
+    bool vodPlayerWide;
+    bool miniPlayer;
+    bool vodLoadFailed;
+    long? resumePosition;
+    long lastProgressSave;
+    readonly DispatcherTimer seekNoticeTimer;
+    long seekNoticeOffset;
+    long seekNoticeAt;
+    const double HeaderIconReserve = 8d;
+    readonly Dictionary<(Button, bool), (double, string, double)> headerButtonWidths;
+    DispatcherTimer libraryPreloadTimer;
+    PlayerOrigin playerOrigin;
+    int rateSelectionRevision;
+    const double LargeOverlayScale = 1.25;
+    bool overlayFlagBound;
+    FrameworkElement[] overlayTitleObstacles;
+    DownloadsView downloadPane;
+    RecordingsView recordingPane;
+    SettingsView settingsPane;
+    readonly DispatcherTimer pauseInformationTimer;
+    readonly SemaphoreSlim playbackSessionChanges;
+    PlaybackSession parkedPlayback;
+    bool activePlaybackIsVod;
+    bool restoringSessionVolume;
+    int playbackSessionRequest;
+    bool? requestedPlaybackIsVod;
+    long parkedProgressSavedAt;
+    readonly DispatcherTimer playlistRefreshTimer;
+    CancellationTokenSource automaticRefreshCancellation;
+    readonly Dictionary<string, DateTimeOffset> playlistRefreshAttempts;
+    readonly Dictionary<PlaylistSource, Task<XtreamAccountInfo>> playlistAccounts;
+    readonly CancellationTokenSource playlistAccountLifetime;
+    XtreamReader footerAccountReader;
+    bool footerAllowed;
+    FloatingPlayerWindow floatingPlayer;
+    FloatingPlayerPlacement floatingPlacement;
+    bool movingVideo;
+    ProgrammeSchedule programmeSchedule;
+    ProgrammePlanStore programmeStore;
+    Task programmesReady;
+    Task programmesSaving;
+    readonly SemaphoreSlim programmeGate;
+    bool programmesLoadFailed;
+    TimeProvider programmeClock;
+    readonly Dictionary<string, RecordingCapture> recordings;
+    Channel[] programmeSearchChannels;
+    EpgIndex programmeSearchEpg;
+    IReadOnlyDictionary<string, string> programmeSearchMappings;
+    CancellationTokenSource programmeSearchCancellation;
+    Task<CurrentProgrammeSearchIndex> programmeSearchIndex;
+    bool programmeInfoCollapsed;
+    ProgrammeOverview programmeOverview;
+    bool bundleChannels;
+    bool automaticQuality;
+    ChannelQuality preferredQuality;
+    Dictionary<string, string> countryAliases;
+    int wheelRemainder;
+    readonly DispatcherTimer volumeNoticeTimer;
+    bool togglingRecording;
+    bool stopPendingRecording;
+    RecordingPower manualRecordingPower;
+    readonly Dictionary<string, long> recordingStartedTicks;
+    LiveRecordingBuffer.BufferedRecording pendingRecording;
+    readonly Dictionary<string, Task> recordingExports;
+    readonly SemaphoreSlim recordingExportGate;
+    readonly PlaybackRecovery recovery;
+    readonly PlaybackDiagnostics diagnostics;
+    long? loggedFirstFrame;
+    string sourceProblem;
+    Task diagnosticWrite;
+    Task reconnecting;
+    CancellationTokenSource reconnectCancellation;
+    bool reconnectExhausted;
+    bool hidePlaylistSeparators;
+    double sidebarWidth;
+    bool sidebarResizing;
+    bool sidebarHidden;
+    int sleepChoiceMinutes;
+    DateTimeOffset? sleepProgrammeEnd;
+    ContextMenu sleepMenu;
+    TimeShiftSession timeShift;
+    CancellationTokenSource startingTimeShift;
+    Task timeShiftStartup;
+    readonly AppUpdater updater;
+    readonly DispatcherTimer updateTimer;
+    bool checkingUpdate;
+    bool openingUpdateDialog;
+    string announcedUpdate;
+    AppUpdateOffer previewUpdate;
+    readonly DispatcherTimer playbackFeedbackTimer;
+    VLCState feedbackState;
+    ContextMenu videoMenu;
+    int controlsAnimation;
+    bool videoKeyboardNavigation;
+    VideoOverflow videoOverflow;
+    ViewPreferences viewPreferences;
+    PrivateJsonStore<ViewPreferences> viewStore;
+    Task viewReady;
+    Task viewSaving;
+    CancellationTokenSource viewRestoration;
+    bool viewPreferencesReadable;
+    readonly LibraryStore store;
+    readonly Task backupRecovery;
+    readonly Task<LibraryState> libraryReady;
+    readonly EpgService epgService;
+    readonly DispatcherTimer playbackTimer;
+    readonly DispatcherTimer saveTimer;
+    Playlist playlist;
+    HashSet<string> favorites;
+    PlaybackController playback;
+    CancellationTokenSource importCancellation;
+    CancellationTokenSource searchCancellation;
+    Task saving;
+    Task engineReady;
+    Channel playing;
+    bool favoritesOnly;
+    bool restoring;
+    bool closing;
+    bool closed;
+    bool fullscreen;
+    bool lightTheme;
+    bool libraryLoadFailed;
+    int cacheMs;
+    readonly NativeFullscreen nativeFullscreen;
+    double previousAudibleVolume;
+    DateTime connectingSince;
+    bool expectingPlayback;
+    int transportOperations;
+    bool switching;
+    int switchGeneration;
+    CancellationTokenSource channelStartCancellation;
+    bool? pendingPause;
+    bool closingPlayer;
+
+    public AppearancePreferences Appearance { get; private set; } = new(null, null);
+    /// <summary>
+    /// Applying the theme again with the current light or dark choice makes new appearance values
+    /// show at once.
+    /// </summary>
+    public void SetAppearance(AppearancePreferences value) { Appearance = value; SetTheme(lightTheme); }
+    void ShowPlaybackStatus(bool visible)
+    {
+        // The change is animated only when the reveal is loaded and the fullscreen title is
+        // visible; otherwise it switches without animation.
+        PlaybackStatusReveal.SetExpanded(visible, PlaybackStatusReveal.IsLoaded && FullscreenTitle.IsVisible);
+    }
+    void VolumeEntry_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    {
+        if (sender is not TextBox entry) return;
+        if (e.Key is WpfKey.Enter)
+        {
+            CommitVolumeEntry(entry);
+            // The key is marked handled so Enter does not also reach other key handlers.
+            e.Handled = true;
+        }
+        else if (e.Key is WpfKey.Escape)
+        {
+            // Escape drops the typed text and restores the current level without changing the
+            // volume.
+            entry.Text = Volume.Value.ToString("0", CultureInfo.CurrentCulture);
+            e.Handled = true;
+        }
+    }
+    void VolumeEntry_LostFocus(object sender, KeyboardFocusChangedEventArgs e)
+    {
+        // Leaving the box commits the same way Enter does, so a typed value is not lost when focus
+        // moves away.
+        if (sender is TextBox entry) CommitVolumeEntry(entry);
+    }
+    void CommitVolumeEntry(TextBox entry)
+    {
+        // A trailing percent sign and surrounding spaces are stripped before parsing, so "85 %"
+        // and " 85" both give 85. The current culture is used because the box also displays in it.
+        // Out-of-range input is clamped, e.g. 900 becomes the slider maximum and -5 becomes 0.
+        if (int.TryParse(entry.Text.Trim().TrimEnd('%').Trim(), NumberStyles.Integer, CultureInfo.CurrentCulture, out var requested))
+            Volume.Value = Math.Clamp(requested, 0, Volume.Maximum);
+        // The box is always rewritten from the slider, so text that does not parse, or a clamped
+        // entry, shows the real level afterwards.
+        entry.Text = Volume.Value.ToString("0", CultureInfo.CurrentCulture);
+    }
+    public bool ExperimentalVolumeBoost => experimentalVolumeBoost;
+    void RestoreVolumeLimit(bool enabled)
+    {
+        experimentalVolumeBoost = enabled;
+        // With the boost off the slider tops out at 200; the boost raises it to 600.
+        var limit = enabled ? 600 : 200;
+        // The value is lowered before the maximum shrinks, so the slider never holds a level above
+        // its range; e.g. 350 with the boost off becomes 200.
+        Volume.Value = Math.Min(Volume.Value, limit);
+        // The remembered pre-mute level is kept between 1 and the limit so unmuting is never
+        // silent and never exceeds the new maximum; e.g. a remembered 450 becomes 200 when the
+        // boost is switched off.
+        previousAudibleVolume = Math.Clamp(previousAudibleVolume, 1, limit);
+        // Setting the maximum last keeps the order above: when the limit grows, the value and the
+        // remembered level are already within it.
+        Volume.Maximum = limit;
+    }
+    public void SetExperimentalVolumeBoost(bool enabled)
+    {
+        // Restoring and setting share one path. Only this public setter queues a save, so
+        // restoring the limit from stored settings does not write them back again.
+        RestoreVolumeLimit(enabled);
+        QueueSave();
+    }
+    public AudioMode SelectedAudioMode => audioMode;
+    /// <summary>
+    /// The German fallback text goes through Loc.T like the engine's own label, so both are
+    /// localized the same way.
+    /// </summary>
+    public string AudioSourceLabel => Loc.T(playback?.Snapshot.Audio?.Label ?? "Kein Audiostream erkannt");
+    public string AudioOutputLabel => Loc.T(playback?.AudioOutputLabel ?? "Audioausgabe nicht gestartet");
+    public event Action? AudioDetailsChanged;
+    public void SetAudioDevice(string id)
+    {
+        // The device choice is persisted through the normal delayed save, like the other audio
+        // settings.
+        AudioOutputSelection.Select(id);
+        QueueSave();
+    }
+    public void SetAudioMode(AudioMode mode)
+    {
+        // A value outside the defined enum members, such as an out-of-range cast, falls back to
+        // Stereo, so the engines and the saved settings only ever get a known mode.
+        audioMode = Enum.IsDefined(mode) ? mode : AudioMode.Stereo;
+        // Either engine may be absent, so each call is skipped when its target is null.
+        playback?.SetAudioMode(audioMode);
+        // A parked session keeps its own engine, so it gets the mode too; otherwise resuming it
+        // would play in the old mode.
+        parkedPlayback?.Engine.SetAudioMode(audioMode);
+        QueueSave();
+    }
+    void UpdateAudioDetails()
+    {
+        // The two labels are only joined to detect a change; the combined string is never shown.
+        var value = AudioSourceLabel + AudioOutputLabel;
+        // Listeners are only notified when either label actually changed, so repeated calls with
+        // the same state raise no event.
+        if (value == audioDetails) return;
+        audioDetails = value;
+        AudioDetailsChanged?.Invoke();
+    }
+    public string BackgroundRecordingHint => backgroundRecordingHint;
+}
