@@ -58,7 +58,7 @@ public static class CatchupNavigation
         // Stop is at most two hours after start and never later than now, because Playable rejects
         // programmes that end in the future.
         var stop = start.AddHours(2) < now ? start.AddHours(2) : now;
-        var programme = new EpgProgramme(channel.EpgId ?? "", start, stop, "Archiv");
+        var programme = new EpgProgramme(channel.EpgId ?? "", start, stop, "Archiv", null);
         return new CatchupRequest(
             channel, channel.Catchup.Playable(channel, programme, now), start, stop, target);
     }

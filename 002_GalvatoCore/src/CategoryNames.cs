@@ -30,7 +30,7 @@ public static class CategoryNames
         // An alias equal to the provider name or its display name is removed, so only real renames
         // are stored.
         if (name == null || name == category || name ==
-            ChannelCountries.Display(category).Name.TrimStart('|', ' '))
+            ChannelCountries.Display(category).Display.TrimStart('|', ' '))
             result.Remove(category);
         else result[category] = name;
         return result;

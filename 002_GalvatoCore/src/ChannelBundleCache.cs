@@ -138,7 +138,7 @@ public sealed class ChannelBundleCache(string directory)
                 }
                 payload = buffer.ToArray();
             }
-            var protectedPayload = ProtectedPayload.Protect(payload, reusable: true);
+            var protectedPayload = ProtectedPayload.Protect(payload, compress: true);
             Directory.CreateDirectory(directory);
             File.WriteAllBytes(temporary, protectedPayload);
             File.Move(temporary, path, overwrite: true);

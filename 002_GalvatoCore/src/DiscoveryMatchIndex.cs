@@ -1,5 +1,4 @@
 using System.Globalization;
-using Galvato.Config;
 
 namespace Galvato.Core;
 
@@ -208,7 +207,7 @@ public sealed partial class DiscoveryMatchIndex
         // The year and quality suffix is stripped only when the name ends in a bracket, e.g. "Film
         // (2020) [4K]" normalizes like "Film".
         if(withoutYear.Length>0&&withoutYear[^1] is ')' or ']')withoutYear=YearSuffix().Replace(withoutYear,"");
-        return Normalize(withoutYear);
+        return TitleMetadataReader.Normalize(withoutYear);
     }
     private sealed class TitleIdentities
     {

@@ -35,7 +35,7 @@ public static partial class OnDemandCountries
         {
             return ("GB", "| " + QualityPrefix().Replace(stripped[english.Length..].TrimStart(EnglishSeparators), ""));
         }
-        var hit = ChannelCountries.Display(stripped, category);
+        (string Code, string Poster) hit = ChannelCountries.Display(stripped, category);
         // Only applies when a category is given and the leading word is a plain 2 to 24 letter
         // word, which may be an ordinary word rather than a code.
         if (category != null && hit.Code.Length > 0 && WeakPrefix().IsMatch(stripped))

@@ -9,8 +9,11 @@ public sealed class PlaybackRecovery
     private long lastProgress, stableSince, attemptStarted; private long lastFrames = -1;
     private bool hadFrames;
     private bool exhausted;
+    private bool networkAvailable = true, suspended;
     private float lastInitialBuffering = 100;
     public int Attempts { get; private set; }
+    /// <summary>While the network is down or the PC suspended, no stall is counted.</summary>
+    public bool IsBlocked => !networkAvailable || suspended;
     public long? FirstFrameMs { get; private set; }
     public void Begin(long now) { Attempts = 0; FirstFrameMs = null; exhausted = false; Restart(now); }
     /// <summary>
@@ -20,6 +23,7 @@ public sealed class PlaybackRecovery
     public RecoveryAction Observe(long now, long frames, bool paused, bool terminal, bool finiteEnded, float initialBuffering = 100)
     {
         if (exhausted || finiteEnded) return RecoveryAction.None;
+        if (IsBlocked) { stableSince = lastProgress = now; return RecoveryAction.None; }
         // Pausing restarts both the stall timer and the stability window, so time spent paused
         // never triggers a reconnect.
         if (paused) { stableSince = lastProgress = now; return RecoveryAction.None; }
@@ -45,5 +49,16 @@ public sealed class PlaybackRecovery
         // After three reconnects this reports Exhausted once and then stays silent until Begin.
         if (Attempts >= 3) { exhausted = true; return RecoveryAction.Exhausted; }
         Attempts++; Restart(now); return RecoveryAction.Reconnect;
+    }
+
+    /// <summary>Unblocking restarts the timers, so offline or suspended time never counts as a stall.</summary>
+    public void SetNetworkAvailable(bool available, long now) { var was = IsBlocked; networkAvailable = available; if (was && !IsBlocked) Restart(now); }
+    public void SetSuspended(bool value, long now) { var was = IsBlocked; suspended = value; if (was && !IsBlocked) Restart(now); }
+    /// <summary>An immediate reconnect, counted like one the watchdog decides; none while blocked or after three.</summary>
+    public bool TryReconnect(long now)
+    {
+        if (IsBlocked) return false;
+        if (Attempts >= 3) { exhausted = true; return false; }
+        Attempts++; Restart(now); return true;
     }
 }

@@ -100,7 +100,7 @@ public static partial class PlaylistReader
         if (line.Length > 0) Apply(line.ToString());
         if (channels.Count == 0) throw new InvalidDataException("Keine gültigen Sender gefunden. Bitte Playlist oder Zugang prüfen.");
         progress?.Report(new(bytes, total, channels.Count));
-        return new(channels.ToArray(), sourceName, skipped, epgUrl: epgUrl);
+        return new(channels.ToArray(), sourceName, skipped, EpgUrl: epgUrl);
 
         void Apply(string value)
         {

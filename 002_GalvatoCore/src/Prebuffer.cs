@@ -45,6 +45,7 @@ public sealed class TransportStreamOrigin
 
 public sealed class TransportStreamPrebuffer
 {
+    public const int PacketBytes = 188;
     private readonly LinkedList<Segment> segments = new();
     private readonly Dictionary<int, byte> videoTypes = new();
     private readonly Dictionary<int, uint> prefixes = new();

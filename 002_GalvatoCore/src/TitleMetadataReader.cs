@@ -138,7 +138,7 @@ public sealed class TitleMetadataReader
         // Without an IMDb id a lookup needs a usable name (2 to 160 characters) and a four-digit
         // year; anything else returns the title unchanged and caches nothing.
         if (imdb is null && (name.Length is < 2 or > 160 || year is null || year.Length != 4 || !year.All(char.IsAsciiDigit))) return (title, null, null);
-        var type = title.Kind == OnDemandKind.Movies ? "movie" : "series";
+        var type = title.Kind == OnDemandKind.Movie ? "movie" : "series";
         // Name-based keys include the normalised cast and director, so two different titles with
         // the same name and year get separate cache entries.
         var key = type + "/" + (imdb ?? name + "/" + year + "/" + Normalize(title.Cast ?? "") + "/" + Normalize(title.Director ?? ""));
@@ -330,13 +330,13 @@ public sealed class TitleMetadataReader
             Director = Fill(title.Director, value.Director),
             Genre = Fill(title.Genre, value.Genres),
             Plot = DescriptionLanguage.Choose(title.Plot, value.GermanDescription, value.Description),
-            Year = Fill(title.Year, value.Year)
+            Year = Fill(title.Year, value.Year),
+            // Values already present on the title win over catalogue values, except the rating,
+            // where the catalogue IMDb rating replaces the existing one.
+            DurationSeconds = title.DurationSeconds > 0 ? title.DurationSeconds : value.Duration,
+            Rating = value.Rating ?? title.Rating,
+            IsImdbRating = value.Rating is not null || title.IsImdbRating
         };
-        // Values already present on the title win over catalogue values, except the rating, where
-        // the catalogue IMDb rating replaces the existing one.
-        updated.DurationSeconds = title.DurationSeconds > 0 ? title.DurationSeconds : value.Duration;
-        updated.Rating = value.Rating ?? title.Rating;
-        updated.IsImdbRating = value.Rating is not null || title.IsImdbRating;
         return updated;
     }
 
@@ -367,7 +367,7 @@ public sealed class TitleMetadataReader
     /// Decomposes accents and keeps only letters and digits, upper-cased: "Amélie" and "AMELIE"
     /// compare equal.
     /// </summary>
-    static string Normalize(string value) => new(value.Normalize(NormalizationForm.FormD).Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
+    internal static string Normalize(string value) => new(value.Normalize(NormalizationForm.FormD).Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
     public static string? ImdbId(string? value)
     {
         // Input that is already a valid id is returned untouched, without trimming.

@@ -87,7 +87,7 @@ public sealed class OnDemandCatalogLoad
 
             var display = OnDemandCountries.Display(titles[i].Name, titles[i].Category);
             // Titles whose country already matches, or that have no country, are left as they are.
-            if (display.Country.Length == 0 || titles[i].SourceCountry == display.Country)
+            if (display.Code.Length == 0 || titles[i].SourceCountry == display.Code)
             {
                 continue;
             }
@@ -95,7 +95,7 @@ public sealed class OnDemandCatalogLoad
             // The array is cloned only on the first change, so an unchanged catalog is returned as
             // the same instance.
             changed ??= (OnDemandTitle[])titles.Clone();
-            changed[i] = titles[i] with { SourceCountry = display.Country };
+            changed[i] = titles[i] with { SourceCountry = display.Code };
         }
 
         return changed is null ? catalog : catalog with { Titles = changed };
