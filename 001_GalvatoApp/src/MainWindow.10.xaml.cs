@@ -16,7 +16,7 @@ namespace Galvato.App;
 
 public partial class MainWindow
 {
-    private Task BeginRecordingExport(ScheduledProgramme item, RecordingCapture capture, ProgrammeState result = ProgrammeState.Recorded, string? failure = null)
+    private Task BeginRecordingExport(ScheduledProgramme item, RecordingCapture capture, ProgrammeState result = ProgrammeState.Completed, string? failure = null)
     {
         if (!recordings.Remove(item.Id))
             return recordingExports.GetValueOrDefault(item.Id) ?? Task.CompletedTask;

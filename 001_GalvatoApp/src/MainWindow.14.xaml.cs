@@ -29,19 +29,6 @@ public partial class MainWindow
         ? null
         : libraries.FirstOrDefault(entry => entry.Id == activeId);
 
-    /// <summary>
-    /// A selected separator does not count; the first visible channel that is not a separator is
-    /// used instead.
-    /// </summary>
-    Channel? FavoriteChannel => ChannelList.SelectedItem is Channel channel && !IsSeparator(channel)
-        ? channel
-        : VisibleChannels.Select(item => item.Channel)
-            .FirstOrDefault(channel => !IsSeparator(channel));
-
-    PlaylistEntry? FavoritePlaylist => activeId is null
-        ? null
-        : libraries.FirstOrDefault(entry => entry.Id == activeId);
-
     async void Favorite_Click(object sender, RoutedEventArgs e)
     {
         if (FavoriteChannel is not { } channel

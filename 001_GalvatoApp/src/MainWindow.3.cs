@@ -123,8 +123,6 @@ public partial class MainWindow : Window
         return mediaLanguages = MediaLanguages.FromCountries(codes);
     }
     public string EpgDetails { get; private set; } = "EPG nicht eingerichtet";
-    public PlaylistEntry? ActiveEntry =>
-        libraries.FirstOrDefault(x => x.Id == activeId);
 
     public IReadOnlyList<PlaylistEntry> Playlists => libraries;
     public EpgIndex? Epg => epg;

@@ -20,7 +20,6 @@ using System.Windows.Threading;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Collections.Concurrent;
-using System.Threading.Channels;
 using NAudio.CoreAudioApi;
 using Brush = System.Windows.Media.Brush;
 using Colors = System.Windows.Media.Colors;

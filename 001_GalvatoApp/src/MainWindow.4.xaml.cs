@@ -7,7 +7,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.IO;
-using System.Threading.Channels;
 using Galvato.Core;
 using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;

@@ -152,7 +152,7 @@ public partial class MainWindow : Window
                 Path.GetExtension(item.FilePath).TrimStart('.'))));
     }
 
-    private async Task ReconnectPlaybackAsync()
+    private async Task ReconnectPlaybackCoreAsync()
     {
         var controller = playback;
         if (controller is null) return;

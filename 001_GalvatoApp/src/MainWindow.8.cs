@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Security.Principal;

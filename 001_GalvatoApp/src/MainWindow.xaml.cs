@@ -1,5 +1,4 @@
 using Galvato.Core;
-using Galvato.Shared;
 using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;
 using System.Diagnostics;
@@ -230,7 +229,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
     long? loggedFirstFrame;
     string sourceProblem;
     Task diagnosticWrite;
-    Task reconnecting;
+    Task reconnecting = Task.CompletedTask;
     CancellationTokenSource reconnectCancellation;
     bool reconnectExhausted;
     bool hidePlaylistSeparators;

@@ -122,24 +122,5 @@ namespace Galvato.App
                 Box.ItemsSource = null;
             }
         }
-
-        private sealed partial record TitleKeyIndex(OnDemandTitle[] Source, Dictionary<string, int> First, int[] Next)
-        {
-            /// <summary>
-            /// Walks the chain for one key: First gives the head position in Source and Next links
-            /// each position to the following one with the same key, ending at a negative value. An
-            /// unknown key yields nothing.
-            /// </summary>
-            public IEnumerable<int> Indexes(string key)
-            {
-                if (!First.TryGetValue(key, out var index))
-                    yield break;
-                while (index >= 0)
-                {
-                    yield return index;
-                    index = Next[index];
-                }
-            }
-        }
     }
 }

@@ -209,7 +209,7 @@ public sealed partial class PlaybackController : IAsyncDisposable
         this.waitForVolumeAcknowledgement = !headless || systemAudio;
         // The Direct3D library is loaded once per process and its handle is never freed.
         _ = Direct3DLifetime.Value;
-        Core.Initialize();
+        LibVLCSharp.Shared.Core.Initialize();
         var options = new List<string>
         {
             "--no-video-title-show",

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Concurrent;
 
 namespace Galvato.App;
