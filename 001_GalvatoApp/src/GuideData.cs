@@ -71,3 +71,28 @@ internal sealed class GuideDataCache
         foreach (var id in playlists.Keys.Where(id => !retained.Contains(id)).ToArray()) playlists.Remove(id);
     }
 }
+
+/// <summary>
+/// The inputs of one guide build. Builds from the same source (the same channel array, EPG and
+/// mappings) are kept; among them the one with the same filter is reused.
+/// </summary>
+internal sealed record GuideBuildKey(
+    string PlaylistId,
+    Channel[] Channels,
+    EpgIndex? Epg,
+    IReadOnlyDictionary<string, string>? Mappings,
+    string? Countries,
+    IReadOnlyCollection<string>? Favorites,
+    bool Bundle,
+    GuideCategoryScope? Scope,
+    int AliasVersion)
+{
+    public bool SameSource(GuideBuildKey other)
+        => ReferenceEquals(Channels, other.Channels) && ReferenceEquals(Epg, other.Epg) && ReferenceEquals(Mappings, other.Mappings)
+            && Bundle == other.Bundle && AliasVersion == other.AliasVersion;
+
+    public bool Matches(GuideBuildKey other)
+        => SameSource(other) && Countries == other.Countries
+            && (Favorites is null ? other.Favorites is null : other.Favorites is not null && Favorites.ToHashSet(StringComparer.Ordinal).SetEquals(other.Favorites))
+            && (Scope is null ? other.Scope is null : other.Scope is not null && Scope.PlaylistId == other.Scope.PlaylistId && Scope.Name == other.Scope.Name && Scope.Urls.SetEquals(other.Scope.Urls));
+}

@@ -16,6 +16,21 @@ public sealed record PlaybackSnapshot(
 	string? SourceProblem = null,
 	float InitialBuffering = 100);
 
+/// <summary>Picture of the playing stream as VLC reports it.</summary>
+public sealed record VideoInformation(uint Width, uint Height, string Codec, double FrameRate, double PixelAspectRatio, bool Rotated)
+{
+	/// <summary>For example "1920 × 1080 · H264 · 50 fps".</summary>
+	public string Label => $"{Width} × {Height} · {Codec}" + (FrameRate > 0 ? $" · {FrameRate:0.##} fps" : "");
+}
+
+/// <summary>The selected audio track as VLC reports it.</summary>
+public sealed record AudioInformation(uint Channels, uint Rate, string Codec, uint Bitrate)
+{
+	/// <summary>For example "AAC · Stereo · 48 kHz · 128 kbit/s".</summary>
+	public string Label => Codec + " · " + Channels switch { 1 => "Mono", 2 => "Stereo", var count => $"{count} Kanäle" }
+		+ $" · {Rate / 1000.0:0.#} kHz" + (Bitrate > 0 ? $" · {Bitrate / 1000} kbit/s" : "");
+}
+
 /// <summary>Audio and subtitle variants exposed by VLC.</summary>
 public sealed record MediaTrackChoice(int Id, string Name, string? Language = null);
 
