@@ -176,7 +176,7 @@ public sealed class ChannelListBox : ListBox
     /// Depth-first walk of the visual tree that stops at each ListBoxItem; only realized containers
     /// are found, so virtualized rows are skipped.
     /// </summary>
-    static IEnumerable<ListBoxItem> CategoryContainers(DependencyObject parent)
+    internal static IEnumerable<ListBoxItem> CategoryContainers(DependencyObject parent)
     {
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
         {
