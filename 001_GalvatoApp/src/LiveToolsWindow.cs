@@ -183,7 +183,7 @@ public partial class LiveToolsWindow : Window
     async void Play_Click(object sender, RoutedEventArgs e)
     {
         if (Plans.SelectedItem is ScheduledProgramme item)
-            await Run(() => host.PlayRecordedAsync(item));
+            await Run(() => host.PlayRecordingAsync(item));
     }
 
     async void Cancel_Click(object sender, RoutedEventArgs e)

@@ -320,7 +320,7 @@ public partial class MainWindow : Window
             await playbackSessionChanges.WaitAsync(cancellation.Token); acquired = true;
             if (closing || closingPlayer || request != playbackSessionRequest) return;
             if (channel != null && !await EnsurePlaybackCapacityAsync(channel, onDemand)) return;
-            if (channel != null) await ActivatePlaybackSessionAsync(onDemand != null);
+            if (channel != null) await SelectPlaybackSessionAsync(onDemand != null);
             if (onDemand != null) await MuteBackgroundTvAsync();
             await PlayChannelCoreAsync(channel, onDemand, request, cancellation.Token, keepCurrentView);
         }

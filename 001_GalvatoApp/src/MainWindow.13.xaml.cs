@@ -300,7 +300,7 @@ public partial class MainWindow : Window
 			// to the library.
 			if (returnToLibrary && parkedPlayback is { IsVod: false })
 			{
-				await ActivatePlaybackSessionAsync(false);
+				await SelectPlaybackSessionAsync(false);
 				UpdateMiniPlayer();
 			}
 		}

@@ -58,7 +58,7 @@ public partial class MainWindow
         MenuItem(
             MenuIcons.Kind.Play,
             "Abspielen",
-            () => LoadChannelAsync(0),
+            () => PlayChannelAsync(selected[0]),
             selected.Length == 1);
 
         // Shows "unpin" only if every selected channel is already pinned. A mixed selection offers
@@ -81,7 +81,7 @@ public partial class MainWindow
             selected.SelectMany(ChannelBundles.Expand).Any(c => favorites.Contains(c.Url)));
 
         menu.Items.Add(new Separator { Style = (Style)FindResource("ChannelMenuSeparator") });
-        MenuItem(MenuIcons.Kind.GroupAssign, "Eigener Favoritengruppe zuordnen …", AssignFavoriteGroupFromMenuAsync);
+        MenuItem(MenuIcons.Kind.GroupAssign, "Eigener Favoritengruppe zuordnen …", () => ChooseFavoriteGroupAsync(selected));
         MenuItem(MenuIcons.Kind.Restore, "Ursprüngliche Gruppe verwenden",
             () => AssignFavoriteGroupAsync(selected, null),
             selected.SelectMany(ChannelBundles.Expand).Any(c => !string.IsNullOrWhiteSpace(c.FavoriteGroup)));

@@ -140,28 +140,25 @@ public partial class MainWindow
         }
         if (actions.HasFlag(VideoOverflow.Episodes))
         {
-            AddMenuItem(menu, "Vorherige Folge", () => LoadOnDemandEpisode(PreviousEpisode!), false);
+            AddPlayerAction(menu, "Vorherige Folge", () => _ = PlayAdjacentEpisodeAsync(false), false);
             ((MenuItem)menu.Items[^1]).IsEnabled = PreviousEpisode is not null;
-            AddMenuItem(menu, "Nächste Folge", () => LoadOnDemandEpisode(NextEpisode!), false);
+            AddPlayerAction(menu, "Nächste Folge", () => _ = PlayAdjacentEpisodeAsync(true), false);
             ((MenuItem)menu.Items[^1]).IsEnabled = NextEpisode is not null;
         }
-        if (actions.HasFlag(VideoOverflow.Rate)) AddMenuItem(menu, "Geschwindigkeit", () => SelectOnDemandRate(), true);
-        if (actions.HasFlag(VideoOverflow.Tracks)) AddMenuItem(menu, "Ton und Untertitel", () => ShowTracks(), true);
+        if (actions.HasFlag(VideoOverflow.Rate)) AddPlayerAction(menu, "Geschwindigkeit", () => VodControls.BuildRateMenuFor(MoreVideoButton).IsOpen = true, true);
+        if (actions.HasFlag(VideoOverflow.Tracks)) AddPlayerAction(menu, "Ton und Untertitel", () => _ = VodControls.OpenTracksAsync(MoreVideoButton), true);
         if (actions.HasFlag(VideoOverflow.Sleep))
         {
-            AddMenuItem(menu, SleepTimerActive ? Loc.F("{0}: {1}", Loc.T("Einschlaf-Timer"), SleepStatus)
-                : Loc.T("Einschlaf-Timer"), () => OpenSleepTimer(), true);
+            AddPlayerAction(menu, SleepTimerActive ? Loc.F("{0}: {1}", Loc.T("Einschlaf-Timer"), SleepStatus)
+                : Loc.T("Einschlaf-Timer"), () => BuildSleepMenu(MoreVideoButton).IsOpen = true, true);
             ((MenuItem)menu.Items[^1]).HeaderTemplate = (DataTemplate)FindResource("WrappingMenuHeader");
         }
         var bottomActions = VideoOverflow.Stop | VideoOverflow.Cinema | VideoOverflow.Popout;
         if (menu.HasItems && (actions & bottomActions) != 0) menu.Items.Add(new Separator { Style = (Style)FindResource("ChannelMenuSeparator") });
         if (actions.HasFlag(VideoOverflow.Stop))
-            AddMenuItem(menu, VodControls.IsOnDemand ? "Player schließen" : "Stopp", () => { statusOverride = null;
-                try { mediaPlayer.Stop(); PlayerMedia?.Dispose(); PlayerMedia = null; idleTimer.Stop(); overlaySuppressed = true; Video.Visibility = System.Windows.Visibility.Collapsed;
-                    SetCinema(false); Status.Text = Loc.T("Bereit"); HideVodLoading(); ReturnToVodLibrary(); }
-                catch (Exception ex) { ReportError(ex); } }, false);
-        if (actions.HasFlag(VideoOverflow.Cinema)) AddMenuItem(menu, cinema ? "Kinomodus verlassen" : "Kinomodus", () => CinemaButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, CinemaButton)), false);
-        if (actions.HasFlag(VideoOverflow.Popout)) AddMenuItem(menu, "Pop-out öffnen", () => PopoutButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, PopoutButton)), false);
+            AddPlayerAction(menu, VodControls.IsOnDemand ? "Player schließen" : "Stopp", () => Stop_Click(StopButton, new RoutedEventArgs()), false);
+        if (actions.HasFlag(VideoOverflow.Cinema)) AddPlayerAction(menu, cinema ? "Kinomodus verlassen" : "Kinomodus", () => CinemaButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, CinemaButton)), false);
+        if (actions.HasFlag(VideoOverflow.Popout)) AddPlayerAction(menu, "Pop-out öffnen", () => PopoutButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, PopoutButton)), false);
         return menu;
     }
     void HideVideoPresentation()
@@ -274,7 +271,7 @@ public partial class MainWindow
             {
                 if (saved.Media is { } media) VodLibrary.Hub.PrepareView(media);
                 request = ++navigationRequest;
-                await OpenMediaCenterAsync().WaitAsync(token);
+                await ShowVodLibrariesAsync().WaitAsync(token);
                 if (request != navigationRequest) return;
                 if (saved.Media is { } restore)
                     await VodLibrary.Hub.RestoreViewportAsync(restore, token);

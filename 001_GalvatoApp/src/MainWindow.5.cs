@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         // torn down.
         if (closing) { experienceTimer.Stop(); return; }
         ObserveParkedPlayback();
-        CheckProgrammesAsync();
+        BackgroundBookingLoopAsync();
         UpdateRecordingControls();
         // A failed time-shift falls back to the live stream rather than leaving a dead picture.
         if (timeShift?.Error is not null) ReturnToLiveAsync();

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         libraryPreloadTimer.Start();
     }
 
-    async void MediaCenter_Click(object sender, RoutedEventArgs e) => await NavigateAsync(MoviesNav, _ => OpenMediaCenterAsync(), false);
+    async void MediaCenter_Click(object sender, RoutedEventArgs e) => await NavigateAsync(MoviesNav, _ => ShowVodLibrariesAsync(), false);
 
     async void MovieLibrary_Click(object sender, RoutedEventArgs e) => await OpenOnDemandAsync(OnDemandKind.Vod);
 
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         playerOrigin = PlayerOrigin.Library;
         if (origin == PlayerOrigin.Recordings) { LiveTools_Click(this, new RoutedEventArgs()); return Task.CompletedTask; }
         if (origin == PlayerOrigin.Downloads) { Downloads_Click(this, new RoutedEventArgs()); return Task.CompletedTask; }
-        return OpenMediaCenterAsync();
+        return ShowVodLibrariesAsync();
     }
 
     public async Task PlayOnDemandAsync(

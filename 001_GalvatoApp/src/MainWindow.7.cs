@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         await VodLibrary.LoadHubAsync();
     }
 
-    private async Task PlayRecordingAsync(ScheduledProgramme item)
+    internal async Task PlayRecordingAsync(ScheduledProgramme item)
     {
         // Prefers the current plan entry so a file path set after the item was captured is used.
         item = ProgrammePlans.FirstOrDefault(p => p.Id == item.Id) ?? item;

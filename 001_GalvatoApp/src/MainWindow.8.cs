@@ -31,7 +31,7 @@ public partial class MainWindow : Window
 
     // ── Track selection (library VOD, live, recordings) ──────────────────
 
-    private async Task SelectTrackAsync(int id, bool subtitle)
+    internal async Task SelectTrackAsync(int id, bool subtitle)
     {
         if (playback == null) return;
         // The switch generation, the revision and the title are all captured here and checked

@@ -84,7 +84,7 @@ public partial class MainWindow : Window
                 : "Aufnahme geplant · Simple TV muss zur geplanten Zeit laufen.");
         // The settings save keeps the background recorder in step with the new plan.
         if (BackgroundRecordingRuntime.Enabled) await SaveAsync();
-        await CheckProgrammesAsync();
+        await BackgroundBookingLoopAsync();
     }
 
     public async Task CancelProgrammeAsync(string id)

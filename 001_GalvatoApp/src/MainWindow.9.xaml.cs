@@ -280,7 +280,7 @@ public partial class MainWindow
         catch { RecordingSettings = previous; throw; }
         // Schedules are rechecked because new padding moves the start and stop times of planned
         // recordings.
-        await CheckProgrammesAsync();
+        await BackgroundBookingLoopAsync();
     }
     async Task<RecordingCapture> StartRecordingCaptureAsync(Channel channel, ScheduledProgramme item,
         LiveRecordingBuffer.BufferedRecording? buffered = null)

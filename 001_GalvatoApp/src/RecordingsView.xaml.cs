@@ -449,7 +449,7 @@ public partial class RecordingsView : UserControl
     }
     private async void Record_Click(object sender, RoutedEventArgs e) { if (Host is not null) await Run(Host.ToggleRecordingAsync); }
     private async void Timeshift_Click(object sender, RoutedEventArgs e) { if (Host is not null) await Run(() => Host.TimeShiftActive ? Host.ReturnToLiveAsync() : Host.StartTimeShiftAsync()); }
-    private async void Play_Click(object sender, RoutedEventArgs e) { if (Host is not null && sender is FrameworkElement { DataContext: RecordingRow row }) await Run(() => Host.PlayRecordedAsync(row.Item)); }
+    private async void Play_Click(object sender, RoutedEventArgs e) { if (Host is not null && sender is FrameworkElement { DataContext: RecordingRow row }) await Run(() => Host.PlayRecordingAsync(row.Item)); }
     private async void Stop_Click(object sender, RoutedEventArgs e) { if (Host is not null && sender is FrameworkElement { DataContext: RecordingRow row }) await Run(() => Host.CancelProgrammeAsync(row.Item.Id)); }
     private void Settings_Click(object sender, RoutedEventArgs e) => Host?.OpenSettings("Aufnahmen");
     private async void Folder_Click(object sender, RoutedEventArgs e) { if (Host is not null) await Run(() => { Directory.CreateDirectory(Host.RecordDirectory); OpenFolder(Host.RecordDirectory); return Task.CompletedTask; }); }
