@@ -174,7 +174,7 @@ public partial class MainWindow
     private string ExhaustedStatus => sourceProblem is null ? Loc.T("Drei Wiederverbindungsversuche fehlgeschlagen · Erneut abspielen oder Sender wechseln")
         : Notice(sourceProblem, "Drei Versuche fehlgeschlagen", "Erneut abspielen oder Sender wechseln");
     private static string Notice(params string[] parts) => string.Join(" · ", parts.Select(Loc.T));
-    private void RecordPlaybackMetric(string metric, long value)
+    private void RecordPlaybackMetric(string metric, long value = 1)
     {
         var directory = Environment.GetEnvironmentVariable("GALVATO_DATA_DIR") ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvato IPTV");
@@ -391,8 +391,8 @@ public partial class MainWindow
             Add(Loc.F("Nach {0} Minuten", minutes.ToString(Loc.Culture)), sleepDeadline is not null && sleepChoiceMinutes == minutes, () => SetSleepTimer(minutes));
         items.Add(new Separator { Style = (Style)FindResource("ChannelMenuSeparator") });
         var programme = currentOnDemand is null ? SleepProgramme() : null;
-        if (currentOnDemand is not null) Add(currentOnDemand.Episode is null ? "Am Ende dieses Films" : "Am Ende dieser Folge", sleepAfterMedia, () => SetSleepTimer(null));
-        else if (programme is not null) Add(Loc.F("Am Ende dieser Sendung · {0}", programme.Stop.ToLocalTime().ToString("HH:mm", Loc.Culture)), sleepProgrammeEnd == programme.Stop, () => SetSleepTimer(null, null, programme.Stop));
+        if (currentOnDemand is not null) Add(currentOnDemand.Episode is null ? "Am Ende dieses Films" : "Am Ende dieser Folge", sleepAfterMedia, () => SetSleepTimer(0, true));
+        else if (programme is not null) Add(Loc.F("Am Ende dieser Sendung · {0}", programme.Stop.ToLocalTime().ToString("HH:mm", Loc.Culture)), sleepProgrammeEnd == programme.Stop, () => SetSleepUntil(programme.Stop));
         else items.Add(new MenuItem { Style = (Style)FindResource("PlayerActionMenuItem"), Header = UiText.O("Sendungsende nicht bekannt"), IsEnabled = false });
         return menu;
     }

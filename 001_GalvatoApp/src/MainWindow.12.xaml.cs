@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         }
         InitializeSidebarTabs();
         InitializeCatchup();
-        Root.SizeChanged += (_, _) => MoveMiniPlayer();
+        Root.SizeChanged += OnWindowSizeChanged;
         // The version shows two parts when the build number is 0 and three otherwise, for example
         // 1.4 or 1.4.2.
         Version? version = GetType().Assembly.GetName().Version; Title = "Simple TV | v" + version?.ToString(version.Build == 0 ? 2 : 3) + (DevelopmentBuild.Active ? " | " + DevelopmentBuild.Label : "");
@@ -103,36 +103,18 @@ public partial class MainWindow : Window
         InitializeCinema();
         InitializeExperience();
         InitializeProgrammeActions();
-        updateTimer.Tick += async (_, _) => await CheckUpdatesAsync(manual: false);
-        SourceInitialized += (_, _) =>
-        {
-            NativeTheme.Apply(this);
-            NativeFullscreen.DisableTransitions(new WindowInteropHelper(this).Handle);
-        };
+        updateTimer.Tick += OnUpdateTimerTick;
+        SourceInitialized += OnSourceInitialized;
         playbackTimer.Tick += Playback_Tick;
-        overlayTimer.Tick += (_, _) => HideFullscreenControls();
-        volumeNoticeTimer.Tick += (_, _) =>
-        {
-            volumeNoticeTimer.Stop();
-            OverlayNoticeTransition.Hide(VolumeNotice, UpdateOverlayHeading);
-        };
-        epgTimer.Tick += async (_, _) =>
-        {
-            ExpireHistory();
-            ChannelPresentation.Refresh();
-            UpdateProgrammeSummary();
-            await RefreshProgrammeSearchAsync(force: false);
-        };
+        overlayTimer.Tick += OnFullscreenControlsTimerTick;
+        volumeNoticeTimer.Tick += OnVolumeNoticeTimerTick;
+        epgTimer.Tick += OnProgrammeTimerTick;
         epgTimer.Start();
-        // A periodic guide refresh is skipped while a guide load or an import is running, or while
-        // the window is closing.
-        epgRefreshTimer.Tick += async (_, _) => { if (epgCancellation == null && importCancellation == null && !closing) await LoadEpgAsync(updateStatus: true); };
+        epgRefreshTimer.Tick += OnEpgRefreshTimerTick;
         epgRefreshTimer.Start();
-        playlistRefreshTimer.Tick += async (_, _) => await RefreshDuePlaylistsAsync();
+        playlistRefreshTimer.Tick += OnPlaylistRefreshTimerTick;
         playlistRefreshTimer.Start();
-        // The timer stops before saving so the save happens once for each time the timer is
-        // restarted.
-        saveTimer.Tick += async (_, _) => { saveTimer.Stop(); await SaveAsync(); };
+        saveTimer.Tick += OnSaveTimerTick;
         Loaded += InitializeAsync;
         Loaded += PreviewUpdate_Loaded;
     }
@@ -320,7 +302,7 @@ public partial class MainWindow : Window
             await playbackSessionChanges.WaitAsync(cancellation.Token); acquired = true;
             if (closing || closingPlayer || request != playbackSessionRequest) return;
             if (channel != null && !await EnsurePlaybackCapacityAsync(channel, onDemand)) return;
-            if (channel != null) await SelectPlaybackSessionAsync(onDemand != null);
+            if (channel != null) await SwitchMediaStyleAsync(onDemand != null);
             if (onDemand != null) await MuteBackgroundTvAsync();
             await PlayChannelCoreAsync(channel, onDemand, request, cancellation.Token, keepCurrentView);
         }

@@ -300,7 +300,7 @@ public partial class MainWindow : Window
 			// to the library.
 			if (returnToLibrary && parkedPlayback is { IsVod: false })
 			{
-				await SelectPlaybackSessionAsync(false);
+				await SwitchMediaStyleAsync(false);
 				UpdateMiniPlayer();
 			}
 		}
@@ -446,7 +446,7 @@ public partial class MainWindow : Window
 		{
 			favoritesOnly = false;
 			ShowChannels();
-			await FilterAsync(animateEntries: false);
+			await FilterAsync();
 		}
 		finally { SidebarAnimation.Reveal(transition); }
 	}
@@ -458,7 +458,7 @@ public partial class MainWindow : Window
 		{
 			favoritesOnly = true;
 			ShowChannels();
-			await FilterAsync(animateEntries: false);
+			await FilterAsync();
 		}
 		finally { SidebarAnimation.Reveal(transition); }
 	}

@@ -153,7 +153,7 @@ public partial class MainWindow
         };
         playlistViewVersion++;
         QueueSave();
-        await FilterAsync(renderOnly: false, historyMode: false);
+        await FilterAsync();
     }
 
     public async Task SetCategoryPinnedAsync(string name, bool pinned)
@@ -202,7 +202,7 @@ public partial class MainWindow
         };
         playlistViewVersion++;
         QueueSave();
-        await FilterAsync(renderOnly: false, historyMode: false);
+        await FilterAsync();
     }
 
     private async Task EditPinnedCategoriesAsync(string? selected)
@@ -232,7 +232,7 @@ public partial class MainWindow
         // Only the favourites-only view changes its rows, so other views just refresh their
         // indicators.
         if (favoritesOnly)
-            await FilterAsync(renderOnly: false, historyMode: false);
+            await FilterAsync();
         Status!.Text = Loc.T(marked ? $"{urls.Length:N0} Sender als Favoriten markiert" : $"{urls.Length:N0} Sender aus Favoriten entfernt");
     }
 
@@ -259,7 +259,7 @@ public partial class MainWindow
         QueueSave();
         RefreshFavoriteIndicators(true);
         if (favoritesOnly)
-            await FilterAsync(renderOnly: false, historyMode: false);
+            await FilterAsync();
         Status!.Text = Loc.T(name is null
             ? $"{urls.Length:N0} Sender verwenden ihre ursprüngliche Gruppe"
             : $"{urls.Length:N0} Sender der Favoritengruppe zugeordnet");

@@ -88,7 +88,7 @@ public partial class MainWindow : Window
     {
         if (closing) return;
         UpdateTabs(); UpdateFavorite(); UpdateProgrammeSummary(); RefreshHeader();
-        await FilterAsync(reset: false, selectFirst: false);
+        await FilterAsync();
         // Closing may begin during the filter, so it is checked again before the remaining
         // refresh.
         if (closing) return;
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
         if (loadedEpgProfile != entry?.Id || loadedEpgUrl != sourceKey || effectiveSources.Length == 0)
             { epg = null; loadedEpgProfile = loadedEpgUrl = null; }
         ChannelPresentation.Set(epg, entry?.EpgMappings);
-        await RefreshProgrammeSearchAsync(refresh: true);
+        await RefreshProgrammeSearchAsync(force: true);
         if (request != epgRequest || entry?.Id != activeId || closing) return;
         UpdateProgrammeSummary();
         if (entry is null || effectiveSources.Length == 0)
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
             // History to show the same details after switching back to another playlist.
             historyEpg[entry.Id] = (sourceKey, result);
             ChannelPresentation.Set(epg, ActiveEntry?.EpgMappings);
-            await RefreshProgrammeSearchAsync(refresh: true);
+            await RefreshProgrammeSearchAsync(force: true);
             if (request != epgRequest || cancellation.IsCancellationRequested || activeId != entry.Id || closing) return;
             StartLogoPreloading();
             // Keep this off the UI thread. A preparation failure must not be reported as
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
         ChannelPresentation.Set(epg, mappings);
         // Keep the sealed projection's manual mapping in agreement with the compiled
         // snapshot without reparsing XML. Until it completes, exact matching remains correct.
-        _ = RefreshProgrammeSearchAsync(refresh: true);
+        _ = RefreshProgrammeSearchAsync(force: true);
         UpdateProgrammeSummary();
         QueueSave();
     }

@@ -501,36 +501,9 @@ namespace Galvato.App
     }
 private void InitializeExperience()
     {
-        experienceTimer.Tick += (_, _) =>
-        {
-            if (closing)
-                return;
-            SleepTimerButton.Content = SleepStatus;
-            recordingsPane.Render();
-            downloadPane.Render();
-            if (CurrentPage is VodSeriesPage vodSeries)
-                vodSeries.Render();
-            if (Volume.Value < 100)
-                ResetIdleAfter(IdleControlsTimeout);
-        };
+        experienceTimer.Tick += OnExperienceTimerTick;
         experienceTimer.Start();
-        StateChanged += async (_, _) =>
-        {
-            if (closing)
-                return;
-            SizeOne140WindowedButton.IsEnabled = !(FullScreen && WindowState == WindowState.Normal &&
-                Math.Abs(Width - MainWindow1XWidth) < 0.5 && Math.Abs(Height - MainWindowHeight) < 0.5);
-            SizeFullscreenMaximizedButton.IsEnabled = !(FullScreen && WindowState == WindowState.Maximized);
-            SizeWindowedButton.IsEnabled = WindowState != WindowState.Normal || !FullScreen;
-            RestoreButton.IsEnabled = WindowState == WindowState.Maximized && FullScreen;
-            UpdateWindowSizeActions(saveSettings: !closing);
-            ShowControls();
-            RefreshWideControlsLayout();
-            // Yielding at background priority lets layout settle for the new window state before
-            // the playback panel is measured.
-            await Dispatcher.Yield(DispatcherPriority.Background);
-            UpdatePlaybackPanelLayout();
-        };
+        StateChanged += OnWindowStateChanged;
     }
     }
 }

@@ -262,7 +262,7 @@ public partial class MainWindow
             int request;
             if (saved.Page == "guide" && saved.Guide is { } guide)
             {
-                OpenGuide();
+                OpenGuide(null);
                 request = navigationRequest;
                 await guidePane.RestoreViewAsync(guide, token);
                 if (request != navigationRequest) return;

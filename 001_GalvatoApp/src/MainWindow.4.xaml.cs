@@ -523,7 +523,7 @@ public partial class MainWindow
             if (leavingMiniPlayer) UpdateMiniPlayer();
             MarkNavigation(LiveTvMenuButton);
             return Task.CompletedTask;
-        }, retainVideo: false);
+        });
     }
 
     /// <summary>Resolves the EPG station a history entry plays, and the EPG to

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         return await store.LoadAsync();
     }
 
-    private void OnWindowSizeChanged(object sender, SizeChangedEventArgs e) => MoveMiniPlayer();
+    private void OnWindowSizeChanged(object sender, SizeChangedEventArgs e) => MoveMiniPlayer(default);
 
     private async void OnUpdateTimerTick(object sender, EventArgs e) => await CheckUpdatesAsync(false);
 

@@ -140,7 +140,7 @@ public partial class MainWindow
             libraryLoadFailed = false;
             QueueSave();
             // The EPG loads without being awaited so the import reports success at once.
-            _ = LoadEpgAsync();
+            _ = LoadEpgAsync(false);
             return true;
         }
         catch (OperationCanceledException) { if (!closing) SetImportStatus("Import abgebrochen · Bisherige Liste unverändert"); }

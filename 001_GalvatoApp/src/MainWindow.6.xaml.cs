@@ -84,16 +84,14 @@ public partial class MainWindow : Window
 
     async void LiveTv_Click(object sender, RoutedEventArgs e) => await NavigateAsync(
         LiveTvNav,
-        request => SelectNavigatedPlaybackSessionAsync(showPlayerWhenOnDemandLoads: false, request),
-        allowRestoredPlayback: true);
+        request => SelectNavigatedPlaybackSessionAsync(vod: false, request));
 
     async void PlayerView_Click(object sender, RoutedEventArgs e) => await NavigateAsync(
         PlayerNav,
-        request => SelectNavigatedPlaybackSessionAsync(showPlayerWhenOnDemandLoads: true, request),
-        allowRestoredPlayback: true);
+        request => SelectNavigatedPlaybackSessionAsync(vod: true, request));
 
     async void MiniExpand_Click(object sender, RoutedEventArgs e)
-        => await SelectPlaybackSessionAsync(showPlayerWhenOnDemandLoads: currentOnDemand is not null);
+        => await SelectPlaybackSessionAsync(vod: currentOnDemand is not null);
 
     void ShowPlayerView(bool dedicated = true)
     {

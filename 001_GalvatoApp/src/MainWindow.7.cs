@@ -109,7 +109,7 @@ public partial class MainWindow : Window
         }
         else if (!closing)
         {
-            LoadEpgAsync(); if (migratedLegacy && ActiveEntry?.Playlist.Source is not null) await RefreshActivePlaylistAsync();
+            LoadEpgAsync(false); if (migratedLegacy && ActiveEntry?.Playlist.Source is not null) await RefreshActivePlaylistAsync();
         }
     }
 

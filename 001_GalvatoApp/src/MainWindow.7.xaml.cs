@@ -181,7 +181,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            await SelectPlaybackSessionAsync(vod);
+            await SwitchMediaStyleAsync(vod);
             // Activation awaits, so the user may have navigated elsewhere meanwhile. The session
             // stays activated but is not shown over the newer view.
             if (navigation is { } current && current != navigationRequest)

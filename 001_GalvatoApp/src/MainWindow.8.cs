@@ -122,7 +122,7 @@ public partial class MainWindow : Window
         // A category in the exception set shows the opposite of categoriesExpanded, so a click
         // adds the name to the set or takes it out.
         if (!categoryExceptions.Add(category.Name)) categoryExceptions.Remove(category.Name);
-        await FilterAsync(revealCategory: true);
+        await FilterAsync(preserveTransition: true);
         // A newer toggle or closing the window takes over. Any held snapshot is left to that newer
         // request.
         if (request != categoryTransitionRequest || closing) return;

@@ -37,7 +37,7 @@ partial class MainWindow
             else countryFilters[activeId + "/Live"] = selectedCountry;
         }
         QueueSave();
-        try { await SaveOnDemandPreferencesAsync(force: true); }
+        try { await SaveOnDemandPreferencesAsync(userChange: true); }
         catch { Status.Text = Loc.T("Länderfilter konnte nicht gespeichert werden."); }
     }
     internal async Task SaveCountryFilterAsync(string? playlistId, string section, string? selection)
@@ -47,7 +47,7 @@ partial class MainWindow
         string key = CountryFilterKey(playlistId, section);
         if (selection is null) countryFilters.Remove(key);
         else countryFilters[key] = selection;
-        try { await SaveOnDemandPreferencesAsync(force: false); }
+        try { await SaveOnDemandPreferencesAsync(userChange: false); }
         catch { Status.Text = Loc.T("Länderfilter konnte nicht gespeichert werden."); }
     }
     private void UpdateCountryFilterLabel()
@@ -122,7 +122,7 @@ partial class MainWindow
         // Saving starts before filtering so both run together; it is awaited last so that save
         // errors are not lost.
         var saving = SaveCountryFilterAsync(activeId, "Live", selectedCountry);
-        await FilterAsync(favorites: false, animate: false);
+        await FilterAsync();
         await saving;
     }
     private CountryIndex GetCountryIndex(Channel[] channels)
