@@ -499,8 +499,8 @@ public partial class MainWindow
         if (loadedEpgProfile == entry.Id && loadedEpgUrl == sourceKey && epg is not null)
             return epg;
         return historyEpg.TryGetValue(entry.Id, out var cached)
-            && cached.Key == sourceKey
-                ? cached.Index
+            && cached.Sources == sourceKey
+                ? cached.Epg
                 : null;
     }
 

@@ -26,7 +26,6 @@ using Colors = System.Windows.Media.Colors;
 using Pen = System.Windows.Media.Pen;
 using Point = System.Windows.Point;
 using Galvato.Core;
-using Galvato.Pages;
 
 namespace Galvato.App
 {
@@ -169,17 +168,9 @@ namespace Galvato.App
     }
         internal void RefreshArtworkTheme() => (detailTheme ??= new ArtworkShellTheme(this)).Apply(
             downloadPane?.DetailImage ?? VodLibrary?.DetailImage);
-        internal async Task<string?> DownloadLanguagesAsync(string playlistId, OnDemandTitle title)
-        {
-            var details = SavedDownloadDetails(playlistId, title);
-            if (details.Seasons.Length != 0)
-                return await ChooseDownloadLanguagesAsync(details, episode: null);
-            bool offline = downloadService.IsOffline;
-            ShowLibraries();
-            Navigate(new VodBrowserPage(PlaylistSource(playlistId)!, this, offline));
-            await ((VodBrowserPage)CurrentPage!).OpenTitleAsync(title);
-            return ((VodSeriesPage)CurrentPage!).SelectedLanguages;
-        }
+        /// <summary>The languages a download offers, as the download hub or the catalogue knows them.</summary>
+        internal Task<string> DownloadLanguagesAsync(string playlistId, OnDemandTitle title)
+            => DownloadLanguageSummaryAsync(playlistId, title);
         internal OnDemandDetails SavedDownloadDetails(string playlistId, OnDemandTitle title)
         {
             var bookmark = GetMediaLibrary(playlistId).Bookmark(title);

@@ -67,7 +67,7 @@ public partial class MainWindow
         if (VodControls.IsOnDemand) available1 |= VideoOverflow.Rate;
         if (floatingPlayer == null) available1 |= VideoOverflow.Popout;
         if (floatingPlayer == null && !VodControls.IsOnDemand) available1 |= VideoOverflow.Cinema;
-        var visible = available1 & ~VideoOverflow.Countries;
+        var visible = available1;
         foreach (var action in new[] { VideoOverflow.Cinema, VideoOverflow.Sleep, VideoOverflow.Stop,
             VideoOverflow.Rate, VideoOverflow.Volume, VideoOverflow.Popout, VideoOverflow.Tracks,
             VideoOverflow.Episodes })

@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         // ThemedContextMenu's fade-out visual reaper on the UI thread.
         if (liveTvMenu != null)
             liveTvMenu.IsOpen = false;
-        foreach (FrameworkElement pane in new[]
+        foreach (FrameworkElement? pane in new FrameworkElement?[]
         {
             VodLibrary, downloadPane, recordingPane, settingsPane, guidePane
         })

@@ -73,10 +73,10 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
     readonly List<CountryIndex> countryIndexes;
     int countryEntriesVersion;
     ArtworkShellTheme detailTheme;
-    readonly Dictionary<string, (DateTime, Task<DiscoveryMatchIndex>)> downloadLanguageIndexes;
+    readonly Dictionary<string, (DateTime Timestamp, Task<DiscoveryMatchIndex> Task)> downloadLanguageIndexes;
     readonly Dictionary<string, EpgLoad> sessionEpgLoads;
     readonly Dictionary<string, Coverage> epgCoverage;
-    (OnDemandPlayback, int, OnDemandEpisode, OnDemandEpisode) episodeNavigation;
+    (OnDemandPlayback? Media, int Revision, OnDemandEpisode? Previous, OnDemandEpisode? Next) episodeNavigation;
     readonly HashSet<string> loadingEpisodeLists;
     bool changingEpisode;
     readonly SemaphoreSlim mediaStyleChanges;
@@ -99,14 +99,14 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
     bool controlsHiding;
     Point? previousPointer;
     readonly CancellationTokenSource guideLoadingLifetime;
-    readonly Dictionary<string, (Channel[], string, Task<EpgIndex>)> guideEpgLoads;
+    readonly Dictionary<string, (Channel[] Channels, string Sources, Task<EpgIndex?> Task)> guideEpgLoads;
     string previousGuideCountry;
     string previousGuidePlaylist;
     Channel[] previousGuideChannels;
     GuideView guidePane;
     ContextMenu liveTvMenu;
     WatchHistory history;
-    readonly Dictionary<string, (string, EpgIndex)> historyEpg;
+    readonly Dictionary<string, (string Sources, EpgIndex Epg)> historyEpg;
     int? recordedHistoryGeneration;
     bool historyVisible;
     DateOnly? historyPrunedDate;
@@ -168,7 +168,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
     long seekNoticeOffset;
     long seekNoticeAt;
     const double HeaderIconReserve = 8d;
-    readonly Dictionary<(Button, bool), (double, string, double)> headerButtonWidths;
+    readonly Dictionary<(Button, bool), (double Width, string Label, double Dpi)> headerButtonWidths;
     DispatcherTimer libraryPreloadTimer;
     PlayerOrigin playerOrigin;
     int rateSelectionRevision;
