@@ -407,16 +407,16 @@ public partial class MainWindow
                 {
                     try
                     {
-                        var recording = await StartRecordingCaptureAsync(channel, item, buffered);
+                        var capture = await StartRecordingCaptureAsync(channel, item, buffered);
                         // The capture now owns the buffer; clearing the local stops the outer
                         // finally from abandoning a buffer that is in use.
                         buffered = null;
-                        recordings[item.Id] = recording;
-                        item = item with { FilePath = recording.OutputPath };
+                        recordings[item.Id] = capture;
+                        item = item with { FilePath = capture.OutputPath };
                         programmeSchedule.Update(item);
                         // A stop requested during startup, or the window closing, is honoured here
                         // by exporting at once as Completed.
-                        if (stopPendingRecording || closing) BeginRecordingExport(item, recording, ProgrammeState.Completed, null);
+                        if (stopPendingRecording || closing) BeginRecordingExport(item, capture, ProgrammeState.Completed, null);
                         else Status.Text = Loc.T("Aufnahme gestartet · " + channel.Name);
                         await SaveProgrammesAsync();
                     }
