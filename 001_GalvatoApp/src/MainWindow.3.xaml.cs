@@ -466,7 +466,7 @@ namespace Galvato.App
                 if (playback is not null)
                     await playback.DisposeAsync();
                 var replacement = await Task.Run(
-                    () => new PlaybackController(headless, artwork: false, useHardware: false, appearance: appearance));
+                    () => new PlaybackController(headless, subtitles: appearance));
                 // If the window closed while the controller was built off the UI thread, the new
                 // controller is disposed instead of installed.
                 if (closing)

@@ -148,7 +148,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
     readonly Dictionary<string, PlaylistEntry> openingRecordingConnections;
     Window multiViewFullscreenWindow;
     bool multiViewWasFullscreen;
-    readonly NativeFullscreen multiViewFloatingFullscreen;
+    readonly NativeFullscreen multiViewFloatingFullscreen = new();
     MultiViewBrowseState multiViewPreviousBrowse;
     readonly SemaphoreSlim multiViewSourceChanges;
     int multiViewSourceRequest;
@@ -282,7 +282,7 @@ public partial class MainWindow : IComponentConnector, IStyleConnector
     bool lightTheme;
     bool libraryLoadFailed;
     int cacheMs;
-    readonly NativeFullscreen nativeFullscreen;
+    readonly NativeFullscreen nativeFullscreen = new();
     double previousAudibleVolume;
     DateTime connectingSince;
     bool expectingPlayback;

@@ -52,6 +52,94 @@ public sealed class MultiViewTile : Border
     public event Action<MultiViewTile>? AudioRequested, RemoveRequested, RecordRequested, RestartRequested, FullscreenRequested;
 
     internal bool Transitioning { get; private set; }
+    public string PlaylistId => Source.Id;
+
+    /// <summary>
+    /// A tile of the multi-view. A video view handed over from the single player keeps its player;
+    /// otherwise a new view shows the engine's player. The overlay over the video carries the
+    /// state text, the volume notice and the controls, which hide three seconds after the last
+    /// activity.
+    /// </summary>
+    public MultiViewTile(PlaylistEntry source, Channel channel, PlaybackController engine, int volume, BlackVideoView? video = null, int maximumVolume = 200)
+    {
+        Source = source;
+        Channel = channel;
+        Engine = engine;
+        Volume = volume;
+        Background = Brushes.Black;
+        SetResourceReference(BorderBrushProperty, "Outline");
+        BorderThickness = new(1);
+        CornerRadius = new(10);
+        ClipToBounds = true;
+        Video = video ?? new BlackVideoView { MediaPlayer = engine.Headless ? null : engine.Player };
+        Video.Background = Brushes.Black;
+        Video.Visibility = Visibility.Visible;
+        Video.CornerRadius = 9.5;
+        Overlay = new VideoGestureSurface { Background = Brushes.Transparent, Focusable = true, FocusVisualStyle = null };
+        Video.Content = Overlay;
+        videoBody = new Grid();
+        videoBody.Children.Add(Video);
+        Child = videoBody;
+
+        message = new TextBlock { Foreground = Brushes.White, FontSize = 13, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new(12), IsHitTestVisible = false };
+        Overlay.Children.Add(message);
+
+        // Controls: flag, name and remove button along the top; transport, volume and menus along
+        // the bottom, each on a dark band so they stay readable over bright video.
+        controls = new Grid { Visibility = Visibility.Collapsed };
+        controls.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        controls.RowDefinitions.Add(new());
+        controls.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        var band = new SolidColorBrush(Color.FromArgb(160, 0, 0, 0));
+        var top = new DockPanel { Background = band, LastChildFill = true };
+        var remove = Icon("Close", "Stream entfernen", OnRemove);
+        DockPanel.SetDock(remove, Dock.Right);
+        top.Children.Add(remove);
+        flag = new CountryFlagImage { Height = 14, Margin = new(10, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
+        top.Children.Add(flag);
+        name = new TextBlock { Foreground = Brushes.White, FontSize = 13, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 6, 0) };
+        top.Children.Add(name);
+        controls.Children.Add(top);
+        var bottom = new DockPanel { Background = band, LastChildFill = false };
+        Grid.SetRow(bottom, 2);
+        pause = Icon("Pause", "Pause", OnTogglePlayback);
+        stop = Icon("Stop", "Stream stoppen", OnStop);
+        record = Icon("Record", "Stream aufnehmen", OnRecord);
+        speaker = Icon("Mute", "Diesen Stream hören", OnAudio);
+        this.volume = new VolumeSlider { Minimum = 0, Maximum = maximumVolume, Value = volume, Width = 90, VerticalAlignment = VerticalAlignment.Center };
+        this.volume.SetResourceReference(StyleProperty, "WhiteVolumeSlider");
+        AutomationProperties.SetName(this.volume, Loc.T("Lautstärke dieses Streams"));
+        this.volume.ValueChanged += OnVolumeChanged;
+        tracks = Icon("Tracks", "Tonspuren und Untertitel", OpenTracks);
+        more = Icon("More", "Weitere Aktionen", OpenActions);
+        fullscreen = Icon("Fullscreen", "Stream im Vollbild", OnFullscreen);
+        foreach (var left in new UIElement[] { pause, stop, record, speaker, this.volume, CreateVolumeEntry() })
+            bottom.Children.Add(left);
+        foreach (var right in new UIElement[] { fullscreen, more, tracks })
+        {
+            DockPanel.SetDock(right, Dock.Right);
+            bottom.Children.Add(right);
+        }
+        controls.Children.Add(bottom);
+        Overlay.Children.Add(controls);
+
+        volumeNoticeText = new TextBlock { Foreground = Brushes.White, FontWeight = FontWeights.SemiBold };
+        volumeNotice = new Border { Background = new SolidColorBrush(Color.FromArgb(190, 0, 0, 0)), CornerRadius = new(6), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+        volumeNoticeTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+        InitializeVolumeNotice();
+        hide = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+        hide.Tick += OnHideTick;
+
+        Overlay.MouseMove += OnPointerMoved;
+        Overlay.MouseLeave += OnPointerLeft;
+        Overlay.MouseWheel += OnVolumeWheel;
+        Overlay.NativePointerMoved += OnActivity;
+        Overlay.GotKeyboardFocus += OnFocusEntered;
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+        ChangeChannel(source, channel);
+        Refresh();
+    }
 
     internal static Button Icon(string kind, string label, Action action)
     {

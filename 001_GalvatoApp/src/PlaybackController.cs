@@ -818,6 +818,17 @@ public sealed partial class PlaybackController : IAsyncDisposable
 
     private float initialBuffering = 100;
 
+    /// <summary>
+    /// Publishes a Paused or Playing event of the current stream at once, without waiting for the
+    /// next snapshot; like ReadSnapshot it never replaces a snapshot written since reading.
+    /// </summary>
+    private void PublishTransportState(VLCState state)
+    {
+        var previous = Snapshot;
+        if (Volatile.Read(in this.activeGeneration) == Volatile.Read(in this.generation))
+            Interlocked.CompareExchange(ref this.snapshot, previous with { State = state }, previous);
+    }
+
     private VolumeRequest desiredVolume = new(80, false);
     private int observedVolume = -1, appliedVolume = -1;
     private void ReadSnapshot()

@@ -81,6 +81,14 @@ public sealed partial class TimeShiftSession : IAsyncDisposable
             if (Directory.EnumerateFiles(directory, "*.ts").Sum(path => new FileInfo(path).Length) > maximumBytes + 128 * 1048576) { error = "Timeshift gestoppt: Puffergrenze erreicht"; return; } }
         catch (IOException) { } await Task.Delay(500, cancellation.Token); } }
     catch (OperationCanceledException) { } catch { error = "Timeshift-Puffer konnte nicht aktualisiert werden"; } }
+    /// <summary>
+    /// Answers the player on the loopback address: index.m3u8 is the published playlist, and only
+    /// plain segment names are served from the session directory, so no request reaches another
+    /// file. A segment deleted meanwhile is answered with 404.
+    /// </summary>
+    private async Task ServeAsync()
+    { while (!cancellation.IsCancellationRequested) { try { HttpListenerContext context = await listener.GetContextAsync(); using HttpListenerResponse response = context.Response; string name = Path.GetFileName(context.Request.Url?.AbsolutePath ?? ""); response.Headers["Cache-Control"] = "no-store"; try { if (name == "index.m3u8") { byte[] playlist = Encoding.UTF8.GetBytes(Volatile.Read(ref manifest)); response.ContentType = "application/vnd.apple.mpegurl"; response.ContentLength64 = playlist.Length; await response.OutputStream.WriteAsync(playlist, cancellation.Token); } else if (Regex.IsMatch(name, @"^segment-[0-9]+\.ts$")) { using FileStream segment = new(Path.Combine(directory, name), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete); response.ContentType = "video/MP2T"; response.ContentLength64 = segment.Length; await segment.CopyToAsync(response.OutputStream, cancellation.Token); } else response.StatusCode = 404; } catch (FileNotFoundException) { response.StatusCode = 404; } }
+        catch (Exception exception) when (exception is OperationCanceledException or IOException or HttpListenerException or ObjectDisposedException or InvalidOperationException) { } } }
     /// <summary>Releases the local HTTP socket, rolling receiver, process, and cache directory.</summary>
     public async ValueTask DisposeAsync()
     { cancellation.Cancel(); listener.Close(); try { await Task.WhenAll(serving, updating); } finally { try { await capture.DisposeAsync(); } finally { ownership.Dispose(); string absolute = Path.GetFullPath(directory), parent = Path.GetDirectoryName(directory)!, name = Path.GetFileName(absolute); if (Path.GetDirectoryName(absolute) != parent || !Guid.TryParseExact(name, "N", out _)) throw new IOException("Ungültiger Timeshift-Pfad."); try { Directory.Delete(directory, true); } catch (IOException) { } } } }

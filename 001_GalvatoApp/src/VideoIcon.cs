@@ -28,7 +28,8 @@ public sealed class VideoIcon : FrameworkElement
         ["Play"] = Geometry.Parse("M7,4 L20,12 L7,20 Z"),
         ["Pause"] = Geometry.Parse("M6,4 L10,4 L10,20 L6,20 Z M14,4 L18,4 L18,20 L14,20 Z"),
         ["Stop"] = Geometry.Parse("M6,6 L18,6 L18,18 L6,18 Z"),
-        ["Record"] = Geometry.Parse("M12,5 A7,7 0 1 1 11.99,5 Z")
+        ["Record"] = Geometry.Parse("M12,5 A7,7 0 1 1 11.99,5 Z"),
+        ["More"] = Geometry.Parse("M4,12 A2,2 0 1 1 8,12 A2,2 0 1 1 4,12 Z M10,12 A2,2 0 1 1 14,12 A2,2 0 1 1 10,12 Z M16,12 A2,2 0 1 1 20,12 A2,2 0 1 1 16,12 Z")
     };
 
     private static readonly Dictionary<string, Geometry> Stroked = new(StringComparer.OrdinalIgnoreCase)
