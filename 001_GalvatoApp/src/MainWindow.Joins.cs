@@ -122,4 +122,15 @@ public partial class MainWindow
     void EnsureDownloadPanePrepared() => _ = DownloadPane;
     void EnsureRecordingPanePrepared() => _ = RecordingPane;
     void EnsureLiveTvMenuPrepared() => ChoiceMenu.Style(new ContextMenu());
+
+    /// <summary>Opens every category of the tab on show, or closes every one when any is open.</summary>
+    async void ToggleCategories_Click(object sender, RoutedEventArgs e)
+    {
+        CancelCategoryTransition();
+        categoriesExpanded = !anyCategoriesExpanded;
+        categoryExceptions.Clear();
+        await FilterAsync();
+    }
+
+    async void CatchupLive_Click(object sender, RoutedEventArgs e) => await SeekCatchupAsync(DateTimeOffset.UtcNow);
 }
