@@ -57,7 +57,7 @@ public sealed class ChannelBundleCache(string directory)
         byte[] fingerprint, CancellationToken token)
     {
         // Stored indices are checked against the current list; an out-of-range index throws
-        // InvalidDataException, which the catch below does not take, so it reaches the caller.
+        // InvalidDataException, which the catch below turns into a cache miss.
         Channel At(int index) =>
             (uint)index < (uint)channels.Length
                 ? channels[index] : throw new InvalidDataException("Ungültiger Sendercache.");
@@ -96,7 +96,7 @@ public sealed class ChannelBundleCache(string directory)
             return reader.BaseStream.Position == reader.BaseStream.Length ? result : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-            or CryptographicException or ArgumentException) { return null; }
+            or CryptographicException or ArgumentException or InvalidDataException) { return null; }
         finally { if (payload != null) CryptographicOperations.ZeroMemory(payload); }
     }
 

@@ -107,9 +107,8 @@ public sealed partial class EpgService(string directory)
         {
             try
             {
-                // A successful source reports index i in the resolved list, while a failed one is
-                // looked up in the caller's list, so these two positions can differ.
-                return (await LoadAsync(sources[i], refresh, progress, token, downloads).ConfigureAwait(false), new EpgSourceStatus(i, true, true, null, null));
+                // Loaded and failed sources are both looked up in the caller's list.
+                return (await LoadAsync(sources[i], refresh, progress, token, downloads).ConfigureAwait(false), new EpgSourceStatus(Array.IndexOf(configured, sources[i]), true, true, null, null));
             }
             catch (OperationCanceledException)
             {
