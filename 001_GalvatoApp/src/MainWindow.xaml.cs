@@ -22,7 +22,7 @@ using Point = System.Windows.Point;
 
 namespace Galvato.App;
 
-public partial class MainWindow : IComponentConnector, IStyleConnector
+public partial class MainWindow : IComponentConnector
 {
     AudioMode audioMode;
     bool experimentalVolumeBoost;
