@@ -494,7 +494,6 @@ private void InitializeExperience()
     {
         experienceTimer.Tick += OnExperienceTimerTick;
         experienceTimer.Start();
-        StateChanged += OnWindowStateChanged;
     }
     }
 }
