@@ -15,7 +15,7 @@ public static class ChannelPresentation
     /// The EPG and mappings are both assigned before either event fires, so handlers always see a
     /// matching pair.
     /// </summary>
-    public static void Set(EpgIndex epg, IReadOnlyDictionary<string, string> mappings)
+    public static void Set(EpgIndex? epg, IReadOnlyDictionary<string, string>? mappings = null)
     {
         Epg = epg;
         Mappings = mappings;

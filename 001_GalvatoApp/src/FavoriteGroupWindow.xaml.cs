@@ -18,8 +18,8 @@ public partial class FavoriteGroupWindow : Window
         InitializeComponent();
         SourceInitialized += (_, _) => NativeTheme.Apply(this, ((SolidColorBrush)Background).Color.R < 128);
         // Group names differing only in case are shown once, sorted without regard to case.
-        Groups.ItemsSource = [.. groups.Distinct(StringComparer.CurrentCultureIgnoreCase)
-            .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)];
+        Groups.ItemsSource = groups.Distinct(StringComparer.CurrentCultureIgnoreCase)
+            .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase).ToArray();
         Summary.Text = Loc.T($"{count:N0} ausgewählte Sender");
         Loaded += (_, _) => NameInput.Focus();
     }

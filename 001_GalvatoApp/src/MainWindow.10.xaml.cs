@@ -237,9 +237,9 @@ public partial class MainWindow
     }
     private void InitializeSidebarTabs()
     {
-        foreach (var (button, icon, key) in new[] { (FavoritesButton, "favorites", "Favoriten"), (CountriesButton, "countries", "Länder"), (HistoryButton, "history", "Verlauf") })
+        foreach (var (button, icon, key) in new[] { (FavoritesButton, MenuIcons.Kind.Favorite, "Favoriten"), (CountriesButton, MenuIcons.Kind.Live, "Länder"), (HistoryButton, MenuIcons.Kind.Restore, "Verlauf") })
         {
-            var content = (StackPanel)NavigationIcons.Label(icon, Loc.T(key));
+            var content = MenuIcons.Label(icon, Loc.T(key));
             ((FrameworkElement)content.Children[0]).Margin = new Thickness(0, 0, 6, 0);
             button.Content = content;
             AutomationProperties.SetName(button, Loc.T(key));

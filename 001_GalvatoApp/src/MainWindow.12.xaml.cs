@@ -231,8 +231,12 @@ public partial class MainWindow : Window
                 : await PrepareProgrammeSearch(prepared.Channels, programmeEpg, programmeMappings).WaitAsync(cancellation.Token);
             var (filtered, rows) = await Task.Run(() =>
             {
-                var found = ChannelLibrary.Apply(prepared, new(query, hideSeparators, expanded, exceptions, bundle, CurrentProgrammes: programmeIndex), cancellation.Token);
-                return (found, ChannelBrowser.BuildRows(found, expanded, exceptions, favoriteNames: selectedFavorites, favoriteGroups: customGroups, includeFavoriteRowsInCategories: false, categorize: false, countries: false, categoryNames: categoryNames, pinnedCategories: pinnedCategories, pinnedChannels: pinnedChannels, currentProgrammes: programmeIndex, allChannels: prepared.Channels, cancellationToken: cancellation.Token));
+                // The prepared channels are already without separators, bundled and limited to the
+                // favourites; a channel also matches by the programme it is airing now.
+                var found = ChannelSearch.Filter(prepared.Channels, query, null, null, cancellation.Token,
+                    extraMatch: programmeIndex?.MatchAt(DateTimeOffset.Now, cancellation.Token));
+                return (found, ChannelCategories.Build(found, expanded, exceptions, cancellation.Token,
+                    customGroups is null ? null : c => FavoriteGroups.Name(c, customGroups), pinnedCategories, pinnedChannels));
             }, cancellation.Token);
             // A newer search or a window close discards this result rather than overwriting the
             // list.

@@ -42,7 +42,7 @@ public partial class MainWindow
         MenuItem MenuItem(MenuIcons.Kind icon, string header, Func<Task> action, bool enabled = true)
         {
             var item = new MenuItem { Header = UiText.O(header), IsEnabled = enabled };
-            MenuIcons.Set(item, icon);
+            MenuIcons.Attach(item, icon);
             item.Style = (Style)FindResource("ChannelMenuItem");
             item.Click += async (_, _) =>
             {

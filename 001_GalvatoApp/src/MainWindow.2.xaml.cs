@@ -275,8 +275,10 @@ public partial class MainWindow : Window
             return existing;
         index.Pins = pins.ToArray();
         index.ChannelPins = channelPins;
-        return index.CollapsedRows = Task.Run(() => CollapsedBrowserRows.Build(index.Buckets,
-            f => favorites ? FavoriteGroups.Name(f, groups) : ChannelGroupLabels.Clean(f.Group), pinned ?? [], channelPins,
-            browserIndexCancellation.Token), browserIndexCancellation.Token);
+        // Every category starts collapsed; favourites are grouped by their favourite group, other
+        // channels by their playlist group, the name categories are keyed by everywhere.
+        return index.CollapsedRows = Task.Run(() => ChannelCategories.Build(index.Channels, false, new HashSet<string>(),
+            browserIndexCancellation.Token, favorites ? f => FavoriteGroups.Name(f, groups) : null, pinned ?? [], channelPins),
+            browserIndexCancellation.Token);
     }
 }

@@ -172,10 +172,7 @@ public partial class MainWindow : Window
         CancelLogoPreloading();
         if (closing || !IsLoaded || playlist == null) return;
         var channels = playlist.Channels;
-        var visits = history.Snapshot()
-            .Where(entry => entry.ContentType != ContentType.VOD && entry.ContentType != ContentType.SERIES
-                && entry.LogoUrl?.StartsWith("http") == true)
-            .ToArray();
+        var visits = history.Snapshot();
         var preferred = favorites.ToHashSet(StringComparer.Ordinal);
         var countries = CountrySelection.Codes(selectedCountry);
         var index = loadedEpgProfile == activeId ? epg : null;
@@ -192,7 +189,9 @@ public partial class MainWindow : Window
             // failure or cancellation is ignored because it was already superseded.
             try { if (previous != null) await previous; }
             catch { }
-            await new LivePreload(channels, visits, preferred).RunAsync(countries, index, Set, mappings, token);
+            // The EPG logo of a channel is the one of the station it matches.
+            await LogoPreloader.RunAsync(LogoPreloader.Prioritize(channels, visits, preferred, countries, token),
+                channel => index?.Match(channel, mappings)?.LogoUrl, token);
         });
     }
 

@@ -176,7 +176,7 @@ partial class MainWindow
     }
     private void ApplyCountries_Click(object sender, RoutedEventArgs e)
     {
-        int transition = BeginSidebarTransition(favoritesOnly ? EntryDirection.Right : EntryDirection.Left);
+        int transition = BeginSidebarTransition(favoritesOnly ? 1 : 0);
         ShowChannels();
         SidebarAnimation.Reveal(transition);
     }

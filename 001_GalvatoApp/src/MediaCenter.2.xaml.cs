@@ -291,7 +291,6 @@ public partial class MediaCenter
         var identity = entry.Id;
         var version = catalogVersion;
         var rebuild = ++rebuildVersion;
-        var personal = host.GetMediaLibrary(identity);
         var alias = ChannelCountries.AliasVersion;
         var catalogs = loads.Select(load => load.State.Catalog).ToArray();
         // The rebuild is skipped when the same catalog instances and the same alias version are
@@ -304,23 +303,15 @@ public partial class MediaCenter
             // Rechecked after waiting for the gate, because a newer load or rebuild may have
             // started in the meantime.
             if (closed || version != catalogVersion || rebuild != rebuildVersion) return;
-            var prepared = await Task.Run(async () =>
+            var prepared = await Task.Run(() =>
             {
-                OnDemandTitle[] next = [];
-                DiscoveryMatchIndex index = DiscoveryMatchIndex.Empty;
-                foreach (var catalog in catalogs)
-                {
-                    if (catalog == null) continue;
-                    var (part, score) = OnDemandCatalogCatalogReader.FindMatches(
-                        personal, (catalog.Source, catalog.Kind), catalog.Titles);
-                    index = index.With((catalog.Source, catalog.Kind), score);
-                    next = OnDemandCatalogCatalogReader.Merge(next, part);
-                    // Yields between catalogs so that a long merge does not hold one thread-pool
-                    // thread throughout.
-                    await Task.Yield();
-                }
-                return (next, index, Genres: OnDemandCatalogCatalogReader.Genres(next),
-                    CountryCounts: OnDemandCatalogCatalog.CountryCounts(next));
+                // All loaded catalogs form one title list; the match index, the genre facets and
+                // the titles per country and kind are built over it.
+                OnDemandTitle[] next = [.. catalogs.Where(catalog => catalog != null).SelectMany(catalog => catalog!.Titles)];
+                var index = new DiscoveryMatchIndex(next);
+                return (next, index, Genres: MediaGenres.Available(next),
+                    CountryCounts: next.Where(t => t.CountryCode.Length > 0).GroupBy(t => t.Kind)
+                        .ToDictionary(g => g.Key, g => g.CountBy(t => t.CountryCode).ToDictionary()));
             });
             // Checked again after the background work, because the entry may have changed while it
             // ran; stale results are discarded.

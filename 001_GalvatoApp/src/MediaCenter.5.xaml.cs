@@ -32,7 +32,7 @@ public partial class MediaCenter : UserControl
         var kind = selectedKind;
         string? selectedGenre = genre;
         string? selectedCountry = country;
-        OnDemandOrder order = personalOrder;
+        string order = personalOrder;
         bool newest = recent;
         int rating = ratingOrder;
         // The years are copied into a new set so later edits to the selection do not affect this
@@ -62,7 +62,7 @@ public partial class MediaCenter : UserControl
                 if (currentPage == "board" && personal != null)
                 {
                     var candidates = all;
-                    var watchNext = await Task.Run(() => Discoveries.WatchNext(candidates, personal), token);
+                    var watchNext = await Task.Run(() => personal.Select(candidates, MediaShelf.Continue, MediaSort.Provider), token);
                     if (watchNext.Length > 0)
                         shelves.Add(new HubShelf("Fortsetzen", OnDemandKind.Video, false, watchNext, true));
                 }

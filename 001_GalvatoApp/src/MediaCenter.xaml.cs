@@ -68,7 +68,7 @@ public partial class MediaCenter : UserControl {
             var inner = new Grid();
             inner.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star), MinWidth = 190, MaxWidth = 420 });
             inner.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-            var text = new TextBlock { Text = Loc.T(label), Foreground = Theme.Text, FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 18, 0) };
+            var text = new TextBlock { Text = Loc.T(label), Foreground = (Brush)FindResource("Text"), FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 18, 0) };
             var choiceList = choices.Select(c => new MediaChoice<T>(Loc.T(c.Name), c.Value)).ToList();
             var combo = new ComboBox { MinWidth = 150, Height = 34, DisplayMemberPath = nameof(MediaChoice<T>.Name), Padding = new(9, 0, 9, 0), ItemsSource = choiceList };
             // If the stored value matches no choice, the combo starts with nothing selected.

@@ -107,10 +107,10 @@ public sealed record RecordingPreview(BitmapSource? Image, double Seconds, long 
         finally { Gate.Release(); }
     }
 
-    static async Task<string> RunAsync(string name, string[] arguments, CancellationToken token)
+    internal static async Task<string> RunAsync(string name, string[] arguments, CancellationToken token, TimeSpan? limit = null)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
-        timeout.CancelAfter(TimeSpan.FromSeconds(20));
+        timeout.CancelAfter(limit ?? TimeSpan.FromSeconds(20));
         var psi = new ProcessStartInfo(System.IO.Path.Combine(AppContext.BaseDirectory, "tools", name + ".exe")) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in arguments) psi.ArgumentList.Add(argument);
         using var process = Process.Start(psi) ?? throw new IOException("Vorschau konnte nicht erstellt werden.");
@@ -120,7 +120,7 @@ public sealed record RecordingPreview(BitmapSource? Image, double Seconds, long 
             catch (InvalidOperationException) { }
             catch (System.ComponentModel.Win32Exception) { }
             // Both pipes are drained concurrently with the wait; if the tool fills an unread pipe
-            // buffer it blocks and the wait only ends at the 20-second timeout.
+            // buffer it blocks and the wait only ends at the timeout.
             var output = process.StandardOutput.ReadToEndAsync(timeout.Token);
             var error = process.StandardError.ReadToEndAsync(timeout.Token);
             await process.WaitForExitAsync(timeout.Token);

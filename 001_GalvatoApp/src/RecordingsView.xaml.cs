@@ -209,7 +209,7 @@ public partial class RecordingsView : UserControl
                 if (known.TryGetValue(id, out RecordingRow? row) && row.Item.FilePath == path && row.Missing != missing)
                 {
                     row.Missing = missing;
-                    row.Preview = row.CoverImage = null;
+                    row.Preview = null; row.CoverImage = null;
                     row.Notify();
                     refresh = true;
                 }
@@ -435,7 +435,7 @@ public partial class RecordingsView : UserControl
         {
             // Clearing Missing shows every row again until the next reconciliation marks vanished
             // files once more.
-            row.Preview = row.CoverImage = null;
+            row.Preview = null; row.CoverImage = null;
             row.Missing = false;
         }
         Refresh();

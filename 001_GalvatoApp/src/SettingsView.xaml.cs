@@ -50,7 +50,18 @@ public partial class SettingsView : UserControl
         {
             Button button = new()
             {
-                Content = NavigationIcons.Label(page.Name[4..].ToLowerInvariant(), Loc.T((string)page.Tag)),
+                Content = MenuIcons.Label(page.Name[4..] switch
+                {
+                    "Channels" or "Audio" => MenuIcons.Kind.Live,
+                    "Playback" => MenuIcons.Kind.Play,
+                    "Overlay" => MenuIcons.Kind.Guide,
+                    "Library" or "MultiView" => MenuIcons.Kind.AllMedia,
+                    "Recordings" => MenuIcons.Kind.Record,
+                    "History" => MenuIcons.Kind.Restore,
+                    "Backup" => MenuIcons.Kind.Download,
+                    "Appearance" => MenuIcons.Kind.Rename,
+                    _ => MenuIcons.Kind.Settings
+                }, Loc.T((string)page.Tag)),
                 CommandParameter = page,
                 Tag = page == current,
                 Style = (Style)FindResource("NavButton")

@@ -119,3 +119,55 @@ public sealed class StreamQualityCache
         finally { changes.Release(); }
     }
 }
+
+/// <summary>
+/// The shared quality cache and the measurement of a stream's picture size. The probe plays the
+/// stream in a headless VLC player, since the credentialed URL must not reach an outside program.
+/// </summary>
+public static class StreamQualityService
+{
+    public static StreamQualityCache Cache { get; } = new(Path.Combine(
+        Environment.GetEnvironmentVariable("GALVATO_DATA_DIR") ?? Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvato IPTV"),
+        "stream-quality.dat"));
+
+    /// <summary>Null when no picture size arrives within 15 seconds.</summary>
+    public static Task<MeasuredStreamQuality?> ProbeAsync(Galvato.Core.Channel variant, CancellationToken token) => Task.Run(async () =>
+    {
+        LibVLCSharp.Shared.Core.Initialize();
+        using var engine = new LibVLCSharp.Shared.LibVLC("--no-video-title-show", "--no-osd", "--vout=dummy", "--aout=dummy");
+        using var player = new LibVLCSharp.Shared.MediaPlayer(engine) { Mute = true };
+        using var media = new LibVLCSharp.Shared.Media(engine, new Uri(variant.Url));
+        media.AddOption(":network-caching=1500");
+        if (!string.IsNullOrWhiteSpace(variant.UserAgent)) media.AddOption(":http-user-agent=" + variant.UserAgent);
+        if (!string.IsNullOrWhiteSpace(variant.Referrer)) media.AddOption(":http-referrer=" + variant.Referrer);
+        if (!player.Play(media)) return null;
+        try
+        {
+            for (var attempt = 0; attempt < 60; attempt++)
+            {
+                await Task.Delay(250, token);
+                if (player.State is LibVLCSharp.Shared.VLCState.Error or LibVLCSharp.Shared.VLCState.Ended) return null;
+                // The decoded picture size comes first, as for the player; the track's announced
+                // size is the fallback.
+                var video = media.Tracks.FirstOrDefault(track => track.TrackType == LibVLCSharp.Shared.TrackType.Video);
+                uint width = 0, height = 0;
+                if (!player.Size(0, ref width, ref height) || width == 0 || height == 0)
+                    (width, height) = (video.Data.Video.Width, video.Data.Video.Height);
+                if (video.TrackType != LibVLCSharp.Shared.TrackType.Video || width == 0 || height == 0) continue;
+                var frameRate = video.Data.Video.FrameRateDen > 0 ? (double)video.Data.Video.FrameRateNum / video.Data.Video.FrameRateDen : 0;
+                var measured = new MeasuredStreamQuality((int)width, (int)height, frameRate, DateTimeOffset.UtcNow);
+                return measured.Valid ? measured : null;
+            }
+            return null;
+        }
+        finally { player.Stop(); }
+    }, token);
+
+    /// <summary>Remembers the size of the stream that is playing; repeats are coalesced by the cache.</summary>
+    public static void Observe(string? playlistId, Galvato.Core.Channel? channel, VideoInformation video)
+    {
+        if (playlistId is null || channel is null) return;
+        _ = Cache.RememberAsync(playlistId, channel, new((int)video.Width, (int)video.Height, video.FrameRate, DateTimeOffset.UtcNow));
+    }
+}
