@@ -20,7 +20,7 @@ public sealed class AppUpdater
     {
         // MaximumDeltasBeforeFallback of -1 is passed unchanged to Velopack and decides when delta
         // packages give way to the full release.
-        this.manager = manager ?? new UpdateManager(new GiteaSource(ReleaseRepository), new UpdateOptions { MaximumDeltasBeforeFallback = -1 });
+        this.manager = manager ?? new UpdateManager(new GiteaSource(ReleaseRepository, null, false), new UpdateOptions { MaximumDeltasBeforeFallback = -1 });
         this.notes = notes ?? new UpdateReleaseNotes(null);
         // The default installer waits for the process to exit and then applies the pending
         // release; it only runs after a download has finished.

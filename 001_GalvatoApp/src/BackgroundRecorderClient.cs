@@ -42,8 +42,8 @@ public sealed class BackgroundRecorderClient
             {
                 await settings.SaveAsync(configuration); lastConfiguration = json;
             }
-            var relevant = plans.Where(p => !p.Manual && p.Action == ProgrammeAction.Record &&
-                (p.State is ProgrammeState.Scheduled or ProgrammeState.Recording or ProgrammeState.MissingMedia)).ToArray();
+            var relevant = plans.Where(p => !p.Manual && p.Action == ProgrammeAction.Recording &&
+                (p.State is ProgrammeState.Scheduled or ProgrammeState.Active or ProgrammeState.Finalizing)).ToArray();
             // The plan key includes the early-start minutes because they shift the wake time even
             // when no programme changed; for example, moving it from 2 to 5 minutes must
             // reschedule the wake task.
@@ -103,7 +103,7 @@ public sealed class BackgroundRecorderClient
         var plans = await new ProgrammePlanStore(directory).LoadAsync(token) ?? [];
         // Only recordings already claimed by a worker block the update; scheduled ones are held
         // back by the pause marker instead.
-        if (plans.Any(p => p.ExecutionOwner != null && p.State is ProgrammeState.Recording or ProgrammeState.MissingMedia))
+        if (plans.Any(p => p.ExecutionOwner != null && p.State is ProgrammeState.Active or ProgrammeState.Finalizing))
             throw new InvalidOperationException("Update erst nach Abschluss der laufenden Hintergrundaufnahme installieren.");
         var marker = Path.Combine(directory, "recorder-pause-until.txt");
         // The pause lasts two minutes in UTC ticks with invariant digits, so IsPaused can parse it

@@ -41,8 +41,8 @@ public sealed class BackgroundRecordingWorker(string directory)
             // Runs once per process. Plans still owned by some earlier worker cannot be running
             // any more, so Starting and Recording become Failed and Finishing only loses its
             // owner. The existing file is kept in every case.
-            await plans.UpdateAsync(items => items.Select(p => p.ExecutionOwner != null && (p.State is ProgrammeState.Starting or ProgrammeState.Recording or ProgrammeState.Finishing)
-                ? p with { State = p.State == ProgrammeState.Finishing ? ProgrammeState.Finishing : ProgrammeState.Failed, ExecutionOwner = null, Error = "Hintergrundaufnahme wurde unterbrochen. Vorhandene Datei bleibt erhalten." } : p).ToArray(), token);
+            await plans.UpdateAsync(items => items.Select(p => p.ExecutionOwner != null && (p.State is ProgrammeState.Active or ProgrammeState.Finalizing)
+                ? p with { State = p.State == ProgrammeState.Finalizing ? ProgrammeState.Finalizing : ProgrammeState.Failed, ExecutionOwner = null, Error = "Hintergrundaufnahme wurde unterbrochen. Vorhandene Datei bleibt erhalten." } : p).ToArray(), token);
             var idle = 0;
             while (!token.IsCancellationRequested)
             {
@@ -54,12 +54,12 @@ public sealed class BackgroundRecordingWorker(string directory)
                 foreach (var pair in running.ToArray())
                 {
                     var p = items.FirstOrDefault(p => p.Id == pair.Key);
-                    if (p is null || BackgroundRecorderClient.IsDisabled(directory) || p.State == ProgrammeState.Finishing || now >= p.Programme.Stop + configuration.Recording.StopLate || pair.Value.Ended)
+                    if (p is null || BackgroundRecorderClient.IsDisabled(directory) || p.State == ProgrammeState.Finalizing || now >= p.Programme.Stop + configuration.Recording.StopLate || pair.Value.Ended)
                     {
                         // Finishing in the background lets the poll loop keep claiming other
                         // plans. Disabling or a user finish ends in Finishing, and a normal stop
                         // ends in Completed.
-                        if (p is not null) exports[pair.Key] = FinishAsync(p, pair.Value, p.State == ProgrammeState.Finishing || BackgroundRecorderClient.IsDisabled(directory) ? ProgrammeState.Finishing : ProgrammeState.Completed);
+                        if (p is not null) exports[pair.Key] = FinishAsync(p, pair.Value, p.State == ProgrammeState.Finalizing || BackgroundRecorderClient.IsDisabled(directory) ? ProgrammeState.Finalizing : ProgrammeState.Completed);
                         else await pair.Value.DisposeAsync();
                         running.Remove(pair.Key);
                     }
@@ -73,15 +73,15 @@ public sealed class BackgroundRecordingWorker(string directory)
                     // A UI-started recording without an owner dies with its UI process. It checks
                     // the process id and start ticks stored on the plan, or the configured UI
                     // process when the plan stores none.
-                    var result = current.Select(p => p.Action == ProgrammeAction.Record
+                    var result = current.Select(p => p.Action == ProgrammeAction.Recording
                         && p.ExecutionOwner is null
-                        && (p.State == ProgrammeState.Starting || p.State == ProgrammeState.Recording)
+                        && p.State == ProgrammeState.Active
                         && !(p.UiProcessId is int pid && p.UiProcessStartedUtcTicks is long startedUtcTicks ? UiAlive(pid, startedUtcTicks) : uiAlive)
                         ? p with { State = ProgrammeState.Failed, Error = "Aufnahme unterbrochen, weil Simple TV beendet wurde" } : p)
                         .ToDictionary(p => p.Id);
-                    var active = result.Values.Count(p => p.State == ProgrammeState.Starting);
+                    var active = result.Values.Count(p => p.State == ProgrammeState.Active);
                     foreach (var item in current
-                        .Where(p => !BackgroundRecorderClient.IsPaused(directory) && !p.Manual && p.Action == ProgrammeAction.Record && p.State == ProgrammeState.Pending)
+                        .Where(p => !BackgroundRecorderClient.IsPaused(directory) && !p.Manual && p.Action == ProgrammeAction.Recording && p.State == ProgrammeState.Scheduled)
                         .OrderBy(p => p.Programme.Start))
                     {
                         if (item.Programme.Start - configuration.Recording.StartEarly > now) continue;
@@ -93,13 +93,13 @@ public sealed class BackgroundRecordingWorker(string directory)
                         // Counts only starts this worker has reserved and not yet recorded against
                         // the same source identity. Together with the connections the UI reports,
                         // this must stay below the source's connection limit.
-                        var planned = result.Values.Count(p => p.State == ProgrammeState.Starting && p.ExecutionOwner == owner && library.FirstOrDefault(l => l.Id == p.PlaylistId) is { } source && MultiViewSources.Identity(source) == identity);
+                        var planned = result.Values.Count(p => p.State == ProgrammeState.Active && p.ExecutionOwner == owner && library.FirstOrDefault(l => l.Id == p.PlaylistId) is { } source && MultiViewSources.Identity(source) == identity);
                         // At most two recordings may be starting at once. If no slot is free, the
                         // programme stays Pending until its scheduled start and only then fails,
                         // so a connection freed during the early-start margin can still be used.
                         if (active >= 2 || used + planned >= configuration.Connections.Limit(playlist))
                         { if (now >= item.Programme.Start) result[item.Id] = item with { State = ProgrammeState.Failed, Error = "Keine freie Aufnahmeverbindung verfügbar." }; continue; }
-                        var reserved = item with { State = ProgrammeState.Starting, ExecutionOwner = owner, StartedAtUtc = now, Error = null };
+                        var reserved = item with { State = ProgrammeState.Active, ExecutionOwner = owner, StartedAtUtc = now, Error = null };
                         claimed.Add(reserved); result[item.Id] = reserved; active++;
                     }
                     return result.Values.ToArray();
@@ -142,15 +142,15 @@ public sealed class BackgroundRecordingWorker(string directory)
                         // Rolls back only plans this worker still owns. A pause returns the plan
                         // to Pending so it can be claimed again later, and a finish request just
                         // drops ownership.
-                        await plans.UpdateAsync(items => items.Select(p => p.Id != current.Id || p.ExecutionOwner != owner ? p : p.State == ProgrammeState.Finishing ? p with { ExecutionOwner = null }
-                            : p.State == ProgrammeState.Starting ? BackgroundRecorderClient.IsPaused(directory) ? p with { State = ProgrammeState.Pending, ExecutionOwner = null, StartedAtUtc = null } : p with { State = ProgrammeState.Failed, ExecutionOwner = null, Error = "Hintergrundaufnahme konnte nicht gestartet werden. Quelle und Aufnahmeordner prüfen." } : p).ToArray(), token);
+                        await plans.UpdateAsync(items => items.Select(p => p.Id != current.Id || p.ExecutionOwner != owner ? p : p.State == ProgrammeState.Finalizing ? p with { ExecutionOwner = null }
+                            : p.State == ProgrammeState.Active ? BackgroundRecorderClient.IsPaused(directory) ? p with { State = ProgrammeState.Scheduled, ExecutionOwner = null, StartedAtUtc = null } : p with { State = ProgrammeState.Failed, ExecutionOwner = null, Error = "Hintergrundaufnahme konnte nicht gestartet werden. Quelle und Aufnahmeordner prüfen." } : p).ToArray(), token);
                     }
                 }
                 // The power handle is held only while a capture or export is active.
                 if (running.Count == 0 && exports.Count == 0) { power?.Dispose(); power = null; }
                 items = await plans.LoadAsync(token) ?? [];
-                var pending = items.Any(p => !p.Manual && p.Action == ProgrammeAction.Record && p.State is ProgrammeState.Pending or ProgrammeState.Starting or ProgrammeState.Recording);
-                var wake = BackgroundRecorderClient.NextWake(items.Where(p => !p.Manual && p.Action == ProgrammeAction.Record), configuration.Recording);
+                var pending = items.Any(p => !p.Manual && p.Action == ProgrammeAction.Recording && p.State is ProgrammeState.Scheduled or ProgrammeState.Active);
+                var wake = BackgroundRecorderClient.NextWake(items.Where(p => !p.Manual && p.Action == ProgrammeAction.Recording), configuration.Recording);
                 // The wake task is only rewritten when the next wake time or the pending flag
                 // changes. On failure the key is left unchanged, so the update is retried on the
                 // next poll.
@@ -200,9 +200,9 @@ public sealed class BackgroundRecordingWorker(string directory)
         await plans.UpdateAsync(current => current.Select(p =>
         {
             if (p.Id != id || p.ExecutionOwner != owner) return p;
-            if (p.State == ProgrammeState.Finishing) return p with { ExecutionOwner = null };
-            if (p.State != ProgrammeState.Starting) return p;
-            if (BackgroundRecorderClient.IsPaused(directory)) return p with { State = ProgrammeState.Pending, ExecutionOwner = null, StartedAtUtc = null };
+            if (p.State == ProgrammeState.Finalizing) return p with { ExecutionOwner = null };
+            if (p.State != ProgrammeState.Active) return p;
+            if (BackgroundRecorderClient.IsPaused(directory)) return p with { State = ProgrammeState.Scheduled, ExecutionOwner = null, StartedAtUtc = null };
             item = p;
             return p;
         }).ToArray(), token);
@@ -214,11 +214,11 @@ public sealed class BackgroundRecordingWorker(string directory)
         // The plan is set to Recording with a stop time before the slow dispose and export. The
         // final state is written only after the capture has been disposed.
         capture.Stop();
-        if (state != ProgrammeState.Finishing && failure is null)
+        if (state != ProgrammeState.Finalizing && failure is null)
             failure = capture.Error ?? (item.Programme.Stop > DateTimeOffset.UtcNow.AddSeconds(5) ? "Quelle vor dem geplanten Aufnahmeende beendet" : null);
         await plans.UpdateAsync(current => current.Select(p => p.Id != item.Id ? p : p with
         {
-            State = ProgrammeState.Recording,
+            State = ProgrammeState.Active,
             StoppedAtUtc = capture.StoppedAt ?? DateTimeOffset.UtcNow
         }).ToArray());
         // Captures are disposed one at a time, so only one export runs at any moment.
@@ -228,7 +228,7 @@ public sealed class BackgroundRecordingWorker(string directory)
         if (failure is null) failure = capture.Error ?? (capture.Bytes == 0 ? "Quelle lieferte keine Aufnahmedaten" : null);
         await plans.UpdateAsync(current => current.Select(p => p.Id != item.Id ? p : p with
         {
-            State = failure is null ? p.State == ProgrammeState.Finishing ? ProgrammeState.Finishing : state : ProgrammeState.Failed,
+            State = failure is null ? p.State == ProgrammeState.Finalizing ? ProgrammeState.Finalizing : state : ProgrammeState.Failed,
             ExecutionOwner = null,
             FilePath = capture.OutputPath,
             Error = failure

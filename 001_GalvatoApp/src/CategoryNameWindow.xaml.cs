@@ -16,7 +16,7 @@ public partial class CategoryNameWindow : Window
         UiLocalizer.SetIgnore(OriginalName, true);
         // With no custom name, the input starts from the display form of the original, with
         // leading bars and spaces trimmed.
-        NameInput.Text = custom ?? ChannelCountries.Display(original).DisplayName.TrimStart('|', ' ');
+        NameInput.Text = custom ?? ChannelCountries.Display(original).Display.TrimStart('|', ' ');
         // Picks the native theme from the dialog surface's red channel, taken as dark below 128.
         SourceInitialized += (_, _) => NativeTheme.Apply(this, ((System.Windows.Media.SolidColorBrush)DialogSurface.Background).Color.R < 128);
         Loaded += (_, _) => { NameInput.Focus(); NameInput.SelectAll(); };

@@ -92,7 +92,7 @@ public partial class ChannelRow : UserControl
         loading?.Cancel();
         presented = channel;
         var country = ChannelCountries.Display(channel.Name, channel.Group);
-        CountryFlag.Source = CountryFlags.Get(country.Country);
+        CountryFlag.Source = CountryFlags.Get(country.Code);
         CountryFlag.Visibility = CountryFlag.Source is null ? Visibility.Collapsed : Visibility.Visible;
         BundleBadge.Visibility = channel.Variants is { Length: > 1 } ? Visibility.Visible : Visibility.Collapsed;
         // Example: 3 variants gives "3 Kanäle". The text is set even when the badge is hidden.
@@ -107,7 +107,7 @@ public partial class ChannelRow : UserControl
                 {
                     ChannelQuality.SD => " (480p / 576p)",
                     ChannelQuality.HD => " (720p)",
-                    ChannelQuality.FullHD => " (1080p)",
+                    ChannelQuality.FHD => " (1080p)",
                     ChannelQuality.UHD => " (2160p)",
                     ChannelQuality.EightK => " (4320p)",
                     _ => ""

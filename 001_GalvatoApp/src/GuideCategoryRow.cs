@@ -23,7 +23,7 @@ public sealed record GuideCategoryRow(string Name, int Count, bool Expanded, str
         // A country parsed from the name wins; InferredCountry is used only when that code is
         // empty.
         get
-            => ChannelCountries.Display(Name, null).code is { Length: > 0 } code ? code : InferredCountry;
+            => ChannelCountries.Display(Name, null).Code is { Length: > 0 } code ? code : InferredCountry;
     }
 
     /// <summary>

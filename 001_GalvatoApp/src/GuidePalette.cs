@@ -49,7 +49,7 @@ internal static class GuidePalette
 
     public static Brush Brand(Channel channel, BitmapSource? logo = null)
     {
-        var name = ChannelBundles.BaseName(ChannelCountries.Display(channel.Name, channel.Group).Name).ToUpperInvariant();
+        var name = ChannelBundles.BaseName(ChannelCountries.Display(channel.Name, channel.Group).Display).ToUpperInvariant();
         var hex = name switch
         {
             "ZDF" => "#FA7D0F",

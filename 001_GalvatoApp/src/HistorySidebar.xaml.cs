@@ -189,10 +189,10 @@ public partial class HistorySidebar
 				{
 					cancellation.Token.ThrowIfCancellationRequested();
 					var translated = ChannelCountries.Display(entry.Channel.Name, entry.Channel.Group);
-					var code = translated.Name.Length > 0 ? translated.Name : ChannelCountries.GetCode(entry.Channel);
+					var code = translated.Code.Length > 0 ? translated.Code : ChannelCountries.GetCode(entry.Channel);
 					// When no translated name exists but a country code does, the group text gets
 					// a leading marker.
-					var displayed = translated.Name.Length == 0 && code.Length > 0 ? "| " + translated.Group : translated.Group;
+					var displayed = translated.Code.Length == 0 && code.Length > 0 ? "| " + translated.Display : translated.Display;
 					rows.Add(new HistoryChannelRow(entry, displayed, code, entry.PlaylistName + " · " + entry.Channel.Group) { Host = host });
 				}
 			}

@@ -39,7 +39,7 @@ sealed class LiveTransportStream(HttpClient client, HttpResponseMessage response
         string? failure = null;
         try
         {
-            var uri = new Uri(channel.StreamUrl);
+            var uri = new Uri(channel.Url);
             client = AppHttpClients.CreateRedirecting(TimeSpan.FromSeconds(patienceSeconds), MaximumRedirects);
 
             // The same patience bounds both the client and this linked token, so headers and the
@@ -157,10 +157,10 @@ public partial class LiveToolsWindow : Window
         RecordButton.IsEnabled = !busy && (host.CanRecordPlayback || host.ManualRecording is not null) && host.ManualRecording?.State is not ProgrammeState.Completed;
         RecordButton.Content = UiText.O(host.ManualRecording is null ? "Live-TV aufnehmen" : "Aufnahme stoppen");
         PlayRecording.IsEnabled = !busy && Plans.SelectedItem is ScheduledProgramme { FilePath: not null } item
-            && item.State is not (ProgrammeState.Recording or ProgrammeState.Completed);
-        CancelPlan.Content = UiText.O(Plans.SelectedItem is ScheduledProgramme { Manual: true, State: ProgrammeState.Recording } ? "Aufnahme stoppen" : "Plan / Aufnahme abbrechen");
+            && item.State is not (ProgrammeState.Active or ProgrammeState.Completed);
+        CancelPlan.Content = UiText.O(Plans.SelectedItem is ScheduledProgramme { Manual: true, State: ProgrammeState.Active } ? "Aufnahme stoppen" : "Plan / Aufnahme abbrechen");
         CancelPlan.IsEnabled = !busy && Plans.SelectedItem is
-            ScheduledProgramme { State: ProgrammeState.Planned or ProgrammeState.Recording };
+            ScheduledProgramme { State: ProgrammeState.Scheduled or ProgrammeState.Active };
     }
 
     /// <summary>

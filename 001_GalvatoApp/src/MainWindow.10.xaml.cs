@@ -33,7 +33,7 @@ public partial class MainWindow
         item = item.Manual
             ? item with { Programme = item.Programme with { Stop = capture.StoppedAt ?? DateTimeOffset.UtcNow } }
             : item with { StoppedAtUtc = capture.StoppedAt ?? DateTimeOffset.UtcNow };
-        programmeSchedule.Update(item with { State = ProgrammeState.Exporting });
+        programmeSchedule.Update(item with { State = ProgrammeState.Finalizing });
         var export = ExportRecordingAsync(item, capture, result, failure);
         recordingExports[item.Id] = export;
         ProgrammesChanged?.Invoke();

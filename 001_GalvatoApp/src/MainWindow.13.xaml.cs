@@ -83,7 +83,7 @@ public partial class MainWindow : Window
 		expectingPlayback = true;
 		connectingSince = DateTime.UtcNow;
 		var display = onDemand is null ? ChannelCountries.Display(channel.Name, channel.Group) : OnDemandCountries.Display(channel.Name, channel.Group);
-		NowPlaying.Text = Loc.T(display.Title.TrimStart('|', ' '));
+		NowPlaying.Text = Loc.T(display.Item2.TrimStart('|', ' '));
 		NowPlayingFlag.Source = CountryFlags.Get(display.Code);
 		NowPlayingFlag.Visibility = NowPlayingFlag.Source is null ? Visibility.Collapsed : Visibility.Visible;
 		StreamInfo.Text = Loc.T("Stream-Informationen werden ermittelt …");

@@ -217,7 +217,7 @@ public partial class MainWindow
             var now = programmeClock.GetUtcNow();
             var stopGrace = RecordingSettings.StopLate;
             var releasedCaptures = new List<RecordingCapture>();
-            foreach (var capture in programmeSchedule.Snapshot().Where(p => p.State == ProgrammeState.Recording))
+            foreach (var capture in programmeSchedule.Snapshot().Where(p => p.State == ProgrammeState.Active))
             {
                 if (!recordings.TryGetValue(capture.Id, out var active)) continue;
                 // A running capture continues while it is manual, or still before its stop plus
@@ -228,7 +228,7 @@ public partial class MainWindow
                 var error = active.Error ??
                     (!capture.Manual && capture.Programme.Stop > now.AddSeconds(5)
                         ? "Quelle vor dem geplanten Aufnahmeende beendet" : null);
-                BeginRecordingExport(capture, active, ProgrammeState.Done, error);
+                BeginRecordingExport(capture, active, ProgrammeState.Completed, error);
                 releasedCaptures.Add(active);
             }
 
@@ -255,7 +255,7 @@ public partial class MainWindow
                 if (item.Programme.Start > now && RecordingStartHeld(item))
                 {
                     // The listing window moved beyond the configured early start.
-                    programmeSchedule.Update(item with { State = ProgrammeState.Planned, StartedAtUtc = null });
+                    programmeSchedule.Update(item with { State = ProgrammeState.Scheduled, StartedAtUtc = null });
                     continue;
                 }
                 // When both slots are taken, recordings that are only in their stop padding are
@@ -268,7 +268,7 @@ public partial class MainWindow
                     {
                         programmeSchedule.Update(item with
                         {
-                            State = ProgrammeState.Skipped, Error = "Maximal zwei gleichzeitige Aufnahmen"
+                            State = ProgrammeState.Failed, Error = "Maximal zwei gleichzeitige Aufnahmen"
                         });
                         continue;
                     }
@@ -281,7 +281,7 @@ public partial class MainWindow
                         await StartRecordingCaptureAsync(channel, item, null);
                     var path = captureResult.OutputPath;
                     // The capture is stored only after it starts successfully. A failed start
-                    // marks the booking Skipped instead.
+                    // marks the booking Failed instead.
                     recordings[item.Id] = captureResult;
                     programmeSchedule.Update(item with { FilePath = path });
                 }
@@ -289,7 +289,7 @@ public partial class MainWindow
                 {
                     programmeSchedule.Update(item with
                     {
-                        State = ProgrammeState.Skipped, Error = "Aufnahme konnte nicht gestartet werden"
+                        State = ProgrammeState.Failed, Error = "Aufnahme konnte nicht gestartet werden"
                     });
                 }
             }

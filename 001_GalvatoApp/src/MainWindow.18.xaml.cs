@@ -200,8 +200,8 @@ public partial class MainWindow : Window
         };
         if (watched.HasValue)
             foreach (var (itemKey, position) in vodProgress.ToArray()
-                .Where(p => MediaLibrary.TryParseKey(p.Key, out string? kind, out _) &&
-                    kind == MediaLibrary.Key(MediaLibrary.KindKey(title.Kind))))
+                .Where(p => p.Value.PlaylistId == playlistId && MediaLibrary.Key(title) ==
+                    $"{p.Value.Kind}/{p.Value.TitleId ?? (p.Value.Kind == OnDemandKind.Movie ? p.Value.MediaId.Split('/').Last() : "")}"))
                 vodProgress[itemKey] = position with
                 {
                     Completed = watched.Value,

@@ -84,7 +84,7 @@ public partial class MainWindow
         MenuItem(MenuIcons.Kind.GroupAssign, "Eigener Favoritengruppe zuordnen …", AssignFavoriteGroupFromMenuAsync);
         MenuItem(MenuIcons.Kind.Restore, "Ursprüngliche Gruppe verwenden",
             () => AssignFavoriteGroupAsync(selected, null),
-            selected.SelectMany(ChannelBundles.Expand).Any(c => !string.IsNullOrWhiteSpace(c.FavoriteGroup)));
+            selected.SelectMany(ChannelBundles.Expand).Any(c => ActiveEntry?.FavoriteGroups?.ContainsKey(c.Url) == true));
 
         menu.Items.Add(new Separator { Style = (Style)FindResource("ChannelMenuSeparator") });
         MenuItem(MenuIcons.Kind.Remove, "Auswahl aufheben", () => { ChannelList.SelectedItems.Clear(); return Task.CompletedTask; });
@@ -162,7 +162,7 @@ public partial class MainWindow
             return;
         // Pinning a category with no channels is ignored. Unpinning is always allowed, so stale
         // pins can still be removed.
-        if (pinned && GetCategoryChannels(new ChannelCategory(name, 0)).Length == 0)
+        if (pinned && GetCategoryChannels(new ChannelCategory(name, 0, false)).Length == 0)
             return;
         var names = ChannelCategories.NormalizePins(entry.PinnedCategories)
             .Where(existing => existing != name)
@@ -195,7 +195,7 @@ public partial class MainWindow
         // Indicators are prepared for the union of old and new pins, so both newly pinned and
         // newly unpinned categories get their state.
         foreach (var category in (entry.PinnedCategories ?? []).Concat(normalized).Distinct(StringComparer.Ordinal))
-            PinIndicator.Prepare(this, new ChannelCategory(category, 0), normalized.Contains(category, StringComparer.Ordinal));
+            PinIndicator.Prepare(this, new ChannelCategory(category, 0, false), normalized.Contains(category, StringComparer.Ordinal));
         libraries[libraries.IndexOf(entry)] = entry with
         {
             PinnedCategories = normalized

@@ -85,16 +85,17 @@ public partial class MainWindow : Window
         CaptureOnDemandPosition();
         CaptureParkedOnDemandPosition();
         var state = CurrentLibraryState();
-        var playlistMedia = libraries.Select(l => new PlaylistPreference(l.Id, l.Order, l.ShowCountries, l.SettingsModified)).ToArray();
+        // Only channels with user state are kept, by name, group and EPG id, so the list carries no stream addresses.
+        var playlistMedia = libraries.Select(l => new PlaylistPreference(l.Id, l.Name, [.. l.Playlist.Channels
+            .Select(c => new ChannelPreference(c.Name, c.Group, c.EpgId, l.Favorites.Contains(c.Url), l.FavoriteGroups?.GetValueOrDefault(c.Url), [.. (l.PinnedChannels ?? []).Where(p => p.Urls.Contains(c.Url)).Select(p => p.Category)]))
+            .Where(p => p.Favorite || p.FavoriteGroup is not null || p.TopCategories is { Length: > 0 })], l.PinnedCategories, l.CategoryNames)).ToArray();
         var bookmarks = mediaBookmarks.Values.ToArray();
         var progress = vodProgress.Values.ToArray();
-        // Without sources, playlists, favorites, history and every play URL are stripped so the
-        // backup carries no stream addresses.
+        // Without sources, playlists, favorites and history are stripped so the backup carries no
+        // stream addresses; bookmarks and progress hold none.
         if (!includeSources)
         {
             state = state with { Playlists = [], Playlist = null, Favorites = [], History = [] };
-            bookmarks = bookmarks.Select(b => b with { PlayUrl = null }).ToArray();
-            progress = progress.Select(p => p with { PlayUrl = null }).ToArray();
         }
         var media = new OnDemandPreferences(DownloadDirectory, progress, floatingPlayer?.Placement ?? floatingPlacement,
             bookmarks, Experience, [.. trackPreferences.Values], RecordingSettings, new(countryFilters));
@@ -141,7 +142,7 @@ public partial class MainWindow : Window
                 with { CoverWidth = Math.Clamp(media.Experience?.CoverWidth ?? 185, 150, 300) };
             floatingPlacement = media.FloatingPlayer;
             RecordingSettings = NormalizeRecordingPreferences(media.Recording);
-            MultiViewSettings = state.MultiView ?? new(MultiViewSourceMode.SameCredentials);
+            MultiViewSettings = state.MultiView ?? new(MultiViewSourceMode.Current);
             programmeInfoCollapsed = state.ProgrammeInfoCollapsed;
             history = new WatchHistory(state.History);
             hidePlaylistSeparators = state.HidePlaylistSeparators;
@@ -188,7 +189,7 @@ public partial class MainWindow : Window
                 epg = null;
                 loadedEpgUrl = loadedEpgProfile = null;
                 ChannelPresentation.Set(null, null);
-                await ApplyPlaylistAsync(new([], "Keine Playlist"));
+                await ApplyPlaylistAsync(new([], "Keine Playlist", 0));
                 playlist = null;
                 EpgStatus.Text = EpgDetails = Loc.T("EPG nicht eingerichtet");
             }

@@ -114,7 +114,7 @@ public partial class MainWindow : Window
             var codes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var source in sources) foreach (var kind in Enum.GetValues<OnDemandKind>())
                 {
-                    try { var catalog = await new PrivateJsonStore<OnDemandCatalog>(Path.Combine(directory, OnDemandCatalogCache.Key(source, kind) + ".dat"), CoreJsonContext.Default.OnDemandCatalog).LoadAsync().ConfigureAwait(false); foreach (var title in catalog?.Titles ?? []) if (title.CountryCode.Length > 0) codes.Add(title.CountryCode); }
+                    try { var catalog = await new PrivateJsonStore<OnDemandCatalog>(Path.Combine(directory, OnDemandCatalogCache.Key(source, kind) + ".dat"), typeInfo: CoreJsonContext.Default.OnDemandCatalog).LoadAsync().ConfigureAwait(false); foreach (var title in catalog?.Titles ?? []) if (title.CountryCode.Length > 0) codes.Add(title.CountryCode); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or JsonException) { }
                 }
             return codes.ToArray();
@@ -389,8 +389,8 @@ public partial class MainWindow : Window
             // neither is told apart from a failed download.
             if (request != epgRequest || cancellation.IsCancellationRequested || activeId != entry.Id) return;
             var failed = loadedEpg.Sources.Count(s => s.Error is not null);
-            EpgStatus.Text = Loc.T($"EPG: {coverage.programs:N0} / {coverage.variants:N0} Sender mit Programm" + (failed > 0 ? $" · {failed} Quellen mit Abruffehler" : ""));
-            EpgDetails = $"{coverage.mappings:N0} Zuordnungen · {coverage.programs:N0} / {coverage.variants:N0} Sender mit Programm\n" + string.Join("\n", loadedEpg.Sources.Select(s => $"{(s.Error is null ? "✓" : "✗")} {s.Source}: {s.Stations:N0} Sender, {s.Programs:N0} Sendungen{(s.Error is null ? "" : " · " + (s.FromCache ? "Vorheriger Cache verwendet" : "Noch kein Cache") + " · " + s.Error)}"));
+            EpgStatus.Text = Loc.T($"EPG: {coverage.Programmed:N0} / {coverage.Total:N0} Sender mit Programm" + (failed > 0 ? $" · {failed} Quellen mit Abruffehler" : ""));
+            EpgDetails = $"{coverage.Matches:N0} Zuordnungen · {coverage.Programmed:N0} / {coverage.Total:N0} Sender mit Programm\n" + string.Join("\n", loadedEpg.Sources.Select(s => $"{(s.Error is null ? "✓" : "✗")} {s.Source}: {s.Stations:N0} Sender, {s.Programs:N0} Sendungen{(s.Error is null ? "" : " · " + (s.Cached ? "Vorheriger Cache verwendet" : "Noch kein Cache") + " · " + s.Error)}"));
             report?.Invoke(EpgDetails); UpdateProgrammeSummary();
             PrewarmGuide(entry);
         }

@@ -173,8 +173,7 @@ public partial class MainWindow : Window
         if (closing || !IsLoaded || playlist == null) return;
         var channels = playlist.Channels;
         var visits = history.Snapshot()
-            .Where(entry => entry.ContentType != ContentType.VOD && entry.ContentType != ContentType.SERIES
-                && entry.LogoUrl?.StartsWith("http") == true)
+            .Where(entry => entry.Channel.LogoUrl?.StartsWith("http") == true)
             .ToArray();
         var preferred = favorites.ToHashSet(StringComparer.Ordinal);
         var countries = CountrySelection.Codes(selectedCountry);
@@ -242,7 +241,7 @@ public partial class MainWindow : Window
         await vodReady;
         string key = playlistId + "/" + MediaLibrary.Key(value.Title);
         MediaBookmark? current = mediaBookmarks.GetValueOrDefault(key);
-        var episodes = value.Title.Kind == OnDemandKind.SERIES
+        var episodes = value.Title.Kind == OnDemandKind.Series
             ? value.Seasons.SelectMany(s => s.Episodes).ToArray() : null;
         // An unchanged title and episode list skips the revision bump and the save.
         if (current?.Title == value.Title && (current.Episodes ?? []).SequenceEqual(episodes ?? [])) return;
@@ -273,7 +272,7 @@ public partial class MainWindow : Window
         // A series-level watched flag is first expanded into per-episode records. Line 246 then
         // clears the series flag, so per-episode state alone decides from here on.
         PreserveSeriesWatchState(playlistId, title);
-        string id = $"{OnDemandKind.SERIES}/{episode.Id}", key = playlistId + "/" + id;
+        string id = $"{OnDemandKind.Series}/{episode.Id}", key = playlistId + "/" + id;
         var current = vodProgress.GetValueOrDefault(playlistId + "/" + id);
         vodProgress[key] = new OnDemandProgress(playlistId, id, title.Kind, episode.Name, 0,
             episode.DurationSeconds * 1000L, DateTimeOffset.UtcNow, title.Id, watched, episode, current?.PlayCount ?? 0, watched ? current?.WatchedSinceUtc : null);
@@ -293,12 +292,12 @@ public partial class MainWindow : Window
     }
     private void PreserveSeriesWatchState(string playlistId, OnDemandTitle title)
     {
-        if (title.Kind != OnDemandKind.SERIES
+        if (title.Kind != OnDemandKind.Series
             || !mediaBookmarks.TryGetValue(playlistId + "/" + MediaLibrary.Key(title), out var bookmark)
             || bookmark?.Watched != true || bookmark.Episodes is not { } episodes) return;
         foreach (var episode in episodes)
         {
-            string id = $"{OnDemandKind.SERIES}/{episode.Id}", key = playlistId + "/" + id;
+            string id = $"{OnDemandKind.Series}/{episode.Id}", key = playlistId + "/" + id;
             vodProgress[key] = vodProgress.TryGetValue(key, out var progress)
                 ? progress with { Completed = true, PositionMs = 0 }
                 : new OnDemandProgress(playlistId, id, title.Kind, episode.Name, 0,
@@ -400,7 +399,7 @@ public partial class MainWindow : Window
     internal IEnumerable<PlaylistEntry> RecordingConnections => RecordingConnectionsAt(null);
     private IEnumerable<PlaylistEntry> RecordingConnectionsAt(DateTimeOffset? programmeStart)
         => programmeSchedule.Snapshot()
-            .Where(p => p.ExecutionOwner != null && p.State == ProgrammeState.Recording
+            .Where(p => p.ExecutionOwner != null && p.State == ProgrammeState.Active
                 || recordings.TryGetValue(p.Id, out var c) && c.UsesProviderConnection)
             .Where(p => !programmeStart.HasValue || p.Manual || p.Programme.Stop > programmeStart)
             .Select(p => libraries.FirstOrDefault(e => e.Id == p.PlaylistId)).OfType<PlaylistEntry>()

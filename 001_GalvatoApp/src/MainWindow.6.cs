@@ -83,7 +83,7 @@ public partial class MainWindow
             }
             else
             {
-                await ApplyPlaylistAsync(new Playlist(Array.Empty<Channel>(), "Keine Playlist"));
+                await ApplyPlaylistAsync(new Playlist(Array.Empty<Channel>(), "Keine Playlist", 0));
                 playlist = null;
                 EpgDetails = EpgStatus.Text = Loc.T("EPG nicht eingerichtet");
             }
@@ -110,7 +110,8 @@ public partial class MainWindow
         SetImportStatus("Playlist wird im Hintergrund geladen …");
         try
         {
-            var progress = new Progress<ImportProgress>(p => { ProgressBar.IsIndeterminate = p.Indeterminate; ProgressBar.Value = p.Percent; SetImportStatus($"{p.Message} · {p.Elapsed:m\\:ss}"); });
+            var started = DateTime.UtcNow;
+            var progress = new Progress<ImportProgress>(p => { ProgressBar.IsIndeterminate = p.Total is not > 0; ProgressBar.Value = p.Total is > 0 ? p.Bytes * 100d / p.Total.Value : 0; SetImportStatus($"{p.Channels:N0} Sender gelesen · {DateTime.UtcNow - started:m\\:ss}"); });
             var imported = await Task.Run(() => read(progress, cancellation.Token), cancellation.Token);
             // Checked again after the read, because a read that ignores the token can still
             // complete after the user cancelled.
@@ -175,7 +176,7 @@ public partial class MainWindow
                 {
                     try
                     {
-                        var catalogue = await new PrivateJsonStore<OnDemandCatalog>(path, jsonContext: CoreJsonContext.Default.OnDemandCatalog).LoadAsync();
+                        var catalogue = await new PrivateJsonStore<OnDemandCatalog>(path, typeInfo: CoreJsonContext.Default.OnDemandCatalog).LoadAsync();
                         return catalogue is null ? null : new DiscoveryMatchIndex(catalogue.Titles);
                     }
                     catch { return null; }

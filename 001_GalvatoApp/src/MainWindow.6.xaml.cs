@@ -53,7 +53,7 @@ public partial class MainWindow : Window
 
     async void MediaCenter_Click(object sender, RoutedEventArgs e) => await NavigateAsync(MoviesNav, _ => OpenMediaCenterAsync(), false);
 
-    async void MovieLibrary_Click(object sender, RoutedEventArgs e) => await OpenOnDemandAsync(OnDemandKind.Vod);
+    async void MovieLibrary_Click(object sender, RoutedEventArgs e) => await OpenOnDemandAsync(OnDemandKind.Movie);
 
     async void SeriesLibrary_Click(object sender, RoutedEventArgs e) => await OpenOnDemandAsync(OnDemandKind.Series);
 

@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             libraries.AddRange(state.GetPlaylists(handshakeEpg));
             WarmPlaylistAccounts();
             // A missing or stale active id falls back to the first list.
-            var activeEntry = libraries.FirstOrDefault(item => item.Id == state.ActivePlaylistId) ?? libraries.FirstOrDefault();
+            var activeEntry = libraries.FirstOrDefault(item => item.Id == state.ActiveId) ?? libraries.FirstOrDefault();
             if (activeEntry is not null)
             {
                 activeId = activeEntry.Id; favorites = new(activeEntry.Favorites, StringComparer.Ordinal);
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         var file = Environment.GetCommandLineArgs().Skip(1).FirstOrDefault(File.Exists);
         if (file is not null)
         {
-            if (!closing) await ImportAsync((_, _) => Task.FromResult(Playlist.Read(file)), null, null, null, true, true);
+            if (!closing) await ImportAsync((p, t) => PlaylistReader.FromFileAsync(file, p, t), null, null, null, true, true);
         }
         else if (!closing)
         {

@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         programmeSchedule.Add(playlistId, channel, programme, action, DateTimeOffset.UtcNow);
         await SaveProgrammesAsync();
         ProgrammesChanged?.Invoke();
-        Status.Text = Loc.T(action == ProgrammeAction.Remind
+        Status.Text = Loc.T(action == ProgrammeAction.Reminder
             ? "Erinnerung gespeichert · Simple TV muss zur geplanten Zeit laufen."
             : BackgroundRecordingRuntime.Enabled
                 ? "Aufnahme geplant · Hintergrundaufnahme aktiviert."
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
     {
         await programmesReady;
         if (programmeSchedule.Snapshot().FirstOrDefault(p => p.Id == id) is not
-            { State: ProgrammeState.Scheduled or ProgrammeState.Running } item) return;
+            { State: ProgrammeState.Scheduled or ProgrammeState.Active } item) return;
         // Multi-view tiles and sessions own their own recordings; stopping them there finishes the
         // plan, so no state change happens here.
         if (multiView?.StopRecording(id) == true) return;
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             // Cancelling a manual recording keeps what was captured; a scheduled one is marked
             // failed.
             BeginRecordingExport(item, capture,
-                item.Manual ? ProgrammeState.Recorded : ProgrammeState.Failed, null);
+                item.Manual ? ProgrammeState.Completed : ProgrammeState.Failed, null);
             return;
         }
         await programmeGate.WaitAsync();
@@ -111,13 +111,13 @@ public partial class MainWindow : Window
             // Re-read under the gate: the state may have changed while waiting, for example a
             // recording started or finished.
             item = programmeSchedule.Snapshot().FirstOrDefault(p => p.Id == id);
-            if (item is not { State: ProgrammeState.Scheduled or ProgrammeState.Running }) return;
+            if (item is not { State: ProgrammeState.Scheduled or ProgrammeState.Active }) return;
             // A capture may have started between the first check and taking the gate, so it is
             // stopped through export here too.
             if (recordings.TryGetValue(id, out capture))
             {
                 BeginRecordingExport(item, capture,
-                    item.Manual ? ProgrammeState.Recorded : ProgrammeState.Failed, null);
+                    item.Manual ? ProgrammeState.Completed : ProgrammeState.Failed, null);
                 return;
             }
             // A plan without a running capture is simply marked failed, which is also how
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
         var playlist = libraries.FirstOrDefault(p => p.Id == item.PlaylistId);
         var released = new List<RecordingCapture>();
         foreach (var running in programmeSchedule.Snapshot()
-            .Where(p => p.State == ProgrammeState.Running && p.Id != item.Id)
+            .Where(p => p.State == ProgrammeState.Active && p.Id != item.Id)
             .OrderBy(p => p.Programme.Start))
         {
             if (!RecordingStartBlocked(item)) break;
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
                 && Galvato.Core.MultiViewSources.Identity(owner) == Galvato.Core.MultiViewSources.Identity(playlist)
                 || recordings.Count >= 2)
             {
-                BeginRecordingExport(running, capture, ProgrammeState.Recorded, null);
+                BeginRecordingExport(running, capture, ProgrammeState.Completed, null);
                 released.Add(capture);
             }
         }
@@ -277,9 +277,9 @@ public partial class MainWindow : Window
         {
             if (BackgroundRecordingRuntime.Enabled) await RefreshBackgroundRecorderAsync();
             foreach (var item in programmeSchedule.Snapshot().Where(
-                p => p.State == ProgrammeState.Running))
+                p => p.State == ProgrammeState.Active))
                 if (recordings.TryGetValue(item.Id, out var localCapture))
-                    BeginRecordingExport(item, localCapture, ProgrammeState.Recorded,
+                    BeginRecordingExport(item, localCapture, ProgrammeState.Completed,
                         item.Manual ? null
                             : "Aufnahme unterbrochen, weil Simple TV beendet wurde");
         }
@@ -320,8 +320,8 @@ public partial class MainWindow : Window
             // Only finished recordings can be deleted: anything still owned, a reminder, or still
             // scheduled, running or finalizing is refused.
             var active = item.ExecutionOwner is not null
-                || item.Action != ProgrammeAction.Record
-                || item.State is ProgrammeState.Scheduled or ProgrammeState.Running or ProgrammeState.Finalizing;
+                || item.Action != ProgrammeAction.Recording
+                || item.State is ProgrammeState.Scheduled or ProgrammeState.Active or ProgrammeState.Finalizing;
             if (active || recordings.ContainsKey(id) || recordingExports.ContainsKey(id))
                 throw new InvalidDataException("Die Aufnahme ist noch nicht abgeschlossen.");
             if (currentOnDemand?.Title.Id == "recording-" + id)

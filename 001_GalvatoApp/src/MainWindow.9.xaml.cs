@@ -37,7 +37,7 @@ public partial class MainWindow
             var item = ProgrammePlans.FirstOrDefault(p => p.Id == id) ?? throw new InvalidDataException("Aufnahme nicht gefunden.");
             // Renaming is refused while the item is still scheduled, running or exporting, or
             // while another owner executes it, because the file may still be written.
-            if (item.ExecutionOwner is not null || item.State is ProgrammeState.Scheduled or ProgrammeState.Recording or ProgrammeState.Exporting)
+            if (item.ExecutionOwner is not null || item.State is ProgrammeState.Scheduled or ProgrammeState.Active or ProgrammeState.Finalizing)
                 throw new InvalidDataException("Die Aufnahme ist noch nicht abgeschlossen.");
             if (item.FilePath is null || !File.Exists(item.FilePath)) throw new InvalidDataException("Aufnahmedatei nicht gefunden.");
             // The file cannot be moved while it is playing on demand; the player holds it by path.
@@ -239,7 +239,7 @@ public partial class MainWindow
         return choice.ShowDialog() == true ? choice.SelectedChannel : null;
     }
     public RecordingPreferences RecordingSettings { get; private set; } = new(null, "{sender}_{datum}_{uhrzeit}", 2, 2);
-    public ScheduledProgramme? ManualRecording => programmeSchedule.Snapshot().FirstOrDefault(p => p.Manual && p.State == ProgrammeState.Recording);
+    public ScheduledProgramme? ManualRecording => programmeSchedule.Snapshot().FirstOrDefault(p => p.Manual && p.State == ProgrammeState.Active);
     static RecordingPreferences NormalizeRecordingPreferences(RecordingPreferences? value)
     {
         value ??= new(null, "{sender}_{datum}_{uhrzeit}", 2, 2);
@@ -387,7 +387,7 @@ public partial class MainWindow
                     : "Der synchronisierte Aufnahmepuffer ist noch nicht verfügbar. Kurz warten oder den Sender erneut öffnen.");
                 // At most two live recordings may run at once; the count is taken under
                 // programmeGate so two concurrent starts cannot both pass it.
-                if (programmeSchedule.Snapshot().Count(p => p.State == ProgrammeState.Recording) >= 2)
+                if (programmeSchedule.Snapshot().Count(p => p.State == ProgrammeState.Active) >= 2)
                     throw new InvalidDataException("Es laufen bereits zwei Aufnahmen. Zuerst eine Aufnahme beenden.");
                 var started = clickedAt;
                 // The guide is matched only when the recorded channel belongs to the active
@@ -399,7 +399,7 @@ public partial class MainWindow
                 // Example: started 20:15 UTC runs until 20:15 UTC the next day unless stopped
                 // first.
                 var programme = new EpgProgramme(channel.EpgId ?? "", started, started.AddDays(1), title, null);
-                var item = OwnManualRecording(programmeSchedule.Add(playlistId, channel, programme, ProgrammeAction.Record, started));
+                var item = OwnManualRecording(programmeSchedule.Add(playlistId, channel, programme, ProgrammeAction.Recording, started));
                 recordingStartedTicks[item.Id] = clickedTick;
                 programmeSchedule.Update(item);
                 UpdateRecordingControls();
@@ -428,7 +428,7 @@ public partial class MainWindow
                             BeginRecordingExport(item, capture, ProgrammeState.Completed, "Aufnahmestatus konnte nicht gespeichert werden.");
                         else programmeSchedule.Update(item with
                         {
-                            State = ProgrammeState.Error,
+                            State = ProgrammeState.Failed,
                             Error = "Aufnahme konnte nicht gestartet werden. Speicherordner und Quelle prüfen."
                         });
                         await SaveProgrammesAsync();
@@ -456,7 +456,7 @@ public partial class MainWindow
         return item with
         {
             Manual = true,
-            State = ProgrammeState.Recording,
+            State = ProgrammeState.Active,
             UiProcessId = process.Id,
             UiProcessStartedUtcTicks = process.StartTime.ToUniversalTime().Ticks
         };

@@ -30,8 +30,8 @@ public sealed class DownloadRow(MediaDownload item) : INotifyPropertyChanged
 			// row refresh at once.
 			PropertyChanged?.Invoke(this, new(null));
 		}
-		public bool CanPlay => Item.State is DownloadState.Finished;
-		public bool CanChange => Item.State is not DownloadState.Finished;
+		public bool CanPlay => Item.State is DownloadState.Completed;
+		public bool CanChange => Item.State is not DownloadState.Completed;
 		public string ActionLabel => Item.State is DownloadState.Queued or DownloadState.Downloading ? Loc.T("Pausieren") : Loc.T("Fortsetzen");
 		public event PropertyChangedEventHandler? PropertyChanged;
 		public void Update(MediaDownload value) {

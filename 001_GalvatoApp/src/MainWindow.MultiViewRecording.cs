@@ -47,7 +47,7 @@ public partial class MainWindow
                 var programme = new EpgProgramme(tile.Channel.EpgId ?? "", now, now.AddDays(1),
                     tile.Channel.Name, null);
                 var item = OwnManualRecording(programmeSchedule.Add(tile.Source.Id, tile.Channel,
-                    programme, ProgrammeAction.Record, now));
+                    programme, ProgrammeAction.Recording, now));
                 session.Id = item.Id;
                 programmeSchedule.Update(item);
                 try
@@ -62,7 +62,7 @@ public partial class MainWindow
                     // of being attached to the tile.
                     if (session.Stopped || closing)
                     {
-                        BeginRecordingExport(item, capture, ProgrammeState.Finished);
+                        BeginRecordingExport(item, capture, ProgrammeState.Completed);
                     }
                     else if (multiViewRecordings.GetValueOrDefault(tile) == session)
                     {
@@ -79,7 +79,7 @@ public partial class MainWindow
                     // Once a capture exists, the file is exported rather than dropped, even when
                     // saving the schedule failed.
                     if (recordings.TryGetValue(item.Id, out var capture))
-                        BeginRecordingExport(item, capture, ProgrammeState.Finished,
+                        BeginRecordingExport(item, capture, ProgrammeState.Completed,
                             "Aufnahmestatus konnte nicht gespeichert werden.");
                     else
                     {
@@ -133,7 +133,7 @@ public partial class MainWindow
         if (id is not null && programmeSchedule.Snapshot().FirstOrDefault(p => p.Id == id) is { } item
             && recordings.TryGetValue(id, out var capture))
         {
-            BeginRecordingExport(item, capture, ProgrammeState.Finished);
+            BeginRecordingExport(item, capture, ProgrammeState.Completed);
         }
     }
 
@@ -151,7 +151,7 @@ public partial class MainWindow
         if (programmeSchedule.Snapshot().FirstOrDefault(p => p.Id == id) is { } item
             && recordings.TryGetValue(id, out var capture))
         {
-            BeginRecordingExport(item, capture, ProgrammeState.Finished);
+            BeginRecordingExport(item, capture, ProgrammeState.Completed);
         }
     }
 

@@ -50,7 +50,7 @@ public partial class MainWindow
             var programme = new EpgProgramme("", startedAt, startedAt.AddDays(1),
                 string.Join(" · ", capture.Names), null);
             var item = OwnManualRecording(programmeSchedule.Add("multiview", channel, programme,
-                ProgrammeAction.Record, startedAt));
+                ProgrammeAction.Recording, startedAt));
             programmeSchedule.Update(item with { FilePath = capture.Destination });
             // The callback gets the id before saving, so a failed save can still be finished and
             // exported by id.
@@ -78,12 +78,12 @@ public partial class MainWindow
         if (recordingExports.ContainsKey(id)) return;
         capture.Stop();
         var item = programmeSchedule.Snapshot().First(p => p.Id == id);
-        // Only Live or Paused entries move to Saving. Others are left as they are, although the
+        // Only Active entries move to Finalizing. Others are left as they are, although the
         // capture has already been stopped.
-        if (item.State is not ProgrammeState.Live and not ProgrammeState.Paused) return;
+        if (item.State is not ProgrammeState.Active) return;
         programmeSchedule.Update(item with
         {
-            State = ProgrammeState.Saving,
+            State = ProgrammeState.Finalizing,
             Programme = item.Programme with
             {
                 Stop = capture.StoppedAt ?? DateTimeOffset.UtcNow,
@@ -106,7 +106,7 @@ public partial class MainWindow
             finally { recordingExportGate.Release(); }
             programmeSchedule.Update(item with
             {
-                State = ProgrammeState.Finished,
+                State = ProgrammeState.Completed,
                 FilePath = capture.Destination,
                 Programme = item.Programme with
                 {

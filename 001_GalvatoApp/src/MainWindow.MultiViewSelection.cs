@@ -30,12 +30,12 @@ public partial class MainWindow
         try
         {
             var current = multiView.Tiles.FirstOrDefault()?.Source;
-            // In Own mode, the first other library that passes connection validation against the
+            // In Other mode, the first other library that passes connection validation against the
             // running tiles is chosen. If none does, the current list is filtered instead.
             var target = MultiViewSettings.SourceMode switch
             {
                 MultiViewSourceMode.Current => current,
-                MultiViewSourceMode.Own => libraries.FirstOrDefault(p => current is not null &&
+                MultiViewSourceMode.Other => libraries.FirstOrDefault(p => current is not null &&
                     MultiViewSources.Identity(p) != MultiViewSources.Identity(current) &&
                     ValidateMultiViewConnection(p, multiView.Tiles.Where(t => !t.Stopped).Select(t => t.Source)) is null),
                 _ => ActiveEntry,

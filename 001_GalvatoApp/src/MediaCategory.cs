@@ -7,7 +7,7 @@ namespace Galvato.App;
 public sealed record MediaCategory(string? Name, int Count)
 {
     /// <summary>The pill label — translated display name with the count.</summary>
-    public string Label => Loc.T(Name is null ? $"Alle ({Count:N0})" : $"{OnDemandCountries.Display(Name).Native} ({Count:N0})");
+    public string Label => Loc.T(Name is null ? $"Alle ({Count:N0})" : $"{OnDemandCountries.Name(OnDemandCountries.Display(Name).Code)} ({Count:N0})");
 
     /// <summary>The country's flag, or none for the "all" entry.</summary>
     public ImageSource? Flag => Name is null ? null : CountryFlags.Get(OnDemandCountries.Display(Name).Code);

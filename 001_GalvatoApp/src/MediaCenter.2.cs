@@ -103,7 +103,7 @@ public partial class MediaCenter : UserControl
                 "Am häufigsten" => titles.OrderByDescending(personal.PlayCount).ThenByDescending(t => personal.Latest(t)?.UpdatedAtUtc),
                 _ => titles.OrderByDescending(t => personal.Latest(t)?.UpdatedAtUtc).ThenBy(t => t.PosterTitle, StringComparer.CurrentCultureIgnoreCase)
             };
-            return personal.Select(titles);
+            return personal.Select(titles, MediaShelf.All, MediaSort.Provider);
         }
         /// <summary>
         /// Resume rows get 49 extra units when any title in the list has a resume episode, so all

@@ -25,7 +25,7 @@ public partial class MediaCenter
     string page = "board";
     string submittedQuery = "";
     string personalOrder = "Zuletzt angesehen";
-    OnDemandKind? selectedKind = OnDemandKind.Film;
+    OnDemandKind? selectedKind = OnDemandKind.Movie;
     int recentLimit = DiscoveryPageSize;
     int indexedAliases = -1;
     readonly SortedSet<int> years = [];
@@ -219,7 +219,7 @@ public partial class MediaCenter
                 }
 
                 loads = Enum.GetValues<OnDemandKind>()
-                    .Select(kind => new OnDemandCatalogLoad(kind, () => source, d => DiscoveryReader.RawKind(kind, d)))
+                    .Select(kind => catalogCache.Get(source, kind, Owner!.Reader, force))
                     .ToArray();
                 foreach (var load in loads) load.Changed += CatalogChanged;
                 State.Text = Loc.T("Mediathek wird geladen …");
@@ -233,7 +233,7 @@ public partial class MediaCenter
                 // The saved home snapshot is shown while catalogs load, but a forced refresh skips
                 // it because it would be outdated.
                 if (!force) await ShowSavedHomeAsync(cancellation.Token);
-                await Task.WhenAll(loads.Select(load => LoadAsync(load, force, token: cancellation.Token)));
+                await Task.WhenAll(loads.Select(load => load.Ready)).WaitAsync(cancellation.Token);
                 cancellation.Token.ThrowIfCancellationRequested();
                 await RebuildAsync();
                 await feeds;
@@ -307,19 +307,17 @@ public partial class MediaCenter
             var prepared = await Task.Run(async () =>
             {
                 OnDemandTitle[] next = [];
-                DiscoveryMatchIndex index = DiscoveryMatchIndex.Empty;
-                foreach (var catalog in catalogs)
+                foreach (var (catalog, kind) in catalogs.Zip(Enum.GetValues<OnDemandKind>()))
                 {
                     if (catalog == null) continue;
-                    var (part, score) = OnDemandCatalogCatalogReader.FindMatches(
-                        personal, (catalog.Source, catalog.Kind), catalog.Titles);
-                    index = index.With((catalog.Source, catalog.Kind), score);
+                    var (part, _) = OnDemandCatalogCatalogReader.FindMatches(
+                        personal, (current.Playlist.Source!, kind), catalog.Titles);
                     next = OnDemandCatalogCatalogReader.Merge(next, part);
                     // Yields between catalogs so that a long merge does not hold one thread-pool
                     // thread throughout.
                     await Task.Yield();
                 }
-                return (next, index, Genres: OnDemandCatalogCatalogReader.Genres(next),
+                return (next, index: new DiscoveryMatchIndex(next), Genres: OnDemandCatalogCatalogReader.Genres(next),
                     CountryCounts: OnDemandCatalogCatalog.CountryCounts(next));
             });
             // Checked again after the background work, because the entry may have changed while it
@@ -428,9 +426,9 @@ public partial class MediaCenter
         await OpenAsync();
         // A rating fill that is already running is left alone, because preload would replace it.
         if (closed || matchIndex is not { } index || ratingFill != null) return;
-        var ranked = rankings.GetValueOrDefault((OnDemandKind.Film, false)) ?? [];
+        var ranked = rankings.GetValueOrDefault((OnDemandKind.Movie, false)) ?? [];
         var selected = country;
-        var titles = await Task.Run(() => index.Filter(ranked, selected));
+        var titles = await Task.Run(() => index.Match(ranked, selected));
         if (!closed && ratingFill == null) StartRatingFill(titles, "preload");
     }
 

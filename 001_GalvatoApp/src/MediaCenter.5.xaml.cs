@@ -64,7 +64,7 @@ public partial class MediaCenter : UserControl
                     var candidates = all;
                     var watchNext = await Task.Run(() => Discoveries.WatchNext(candidates, personal), token);
                     if (watchNext.Length > 0)
-                        shelves.Add(new HubShelf("Fortsetzen", OnDemandKind.Video, false, watchNext, true));
+                        shelves.Add(new HubShelf("Fortsetzen", OnDemandKind.Movie, false, watchNext, true));
                 }
                 var tasks = (currentPage == "search" ? [false] : new[] { false, true })
                     .SelectMany(recentRow => ShelvesFor(recentRow, currentPage, selectedCountry, selectedGenre, personal, token))

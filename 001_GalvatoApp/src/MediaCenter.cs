@@ -181,7 +181,7 @@ public partial class MediaCenter : UserControl
             var ratings = Ratings!;
             // The lookup runs off the UI thread; everything after the await runs back on the
             // dispatcher, so the image updates below touch controls on their own thread.
-            await Task.Run(() => ratings.FillAsync(batch));
+            await Task.Run(() => ratings.FillAsync(batch, null, default));
             if (closed) return;
             foreach (var item in batch)
             {

@@ -155,7 +155,7 @@ public partial class MediaCenter : UserControl {
         var identity = entry.Id;
         var version = catalogVersion;
         MediaHomeSnapshot? saved;
-        try { saved = await HomeCache.ReadAsync(identity, OnDemandCatalogCache.Key(source), country, Loc.Language, DateTimeOffset.UtcNow, token); }
+        try { saved = await HomeCache.ReadAsync(identity, OnDemandCatalogCache.Key(source, OnDemandKind.Movie), country, Loc.Language, DateTimeOffset.UtcNow, token); }
         catch (OperationCanceledException) { throw; } catch { return; }
         // Everything is checked again after the await, because the user may have switched profile,
         // catalogue or page, or closed the view, while the cache was being read.
@@ -163,7 +163,7 @@ public partial class MediaCenter : UserControl {
         MediaLibrary personal = host.GetMediaLibrary(identity);
         // Saved titles are filtered through the personal library. Rows left empty by this are
         // dropped.
-        var rows = saved.Rows.Select(row => new HubShelf(row.Name, row.Kind, row.Recent, personal.Select(row.Titles, row.Continue ? MediaShelf.Continue : MediaShelf.None), row.Continue)).Where(row => row.Titles.Length > 0).ToList();
+        var rows = saved.Rows.Select(row => new HubShelf(row.Name, row.Kind, row.Recent, personal.Select(row.Titles, row.Continue ? MediaShelf.Continue : MediaShelf.All, MediaSort.Provider), row.Continue)).Where(row => row.Titles.Length > 0).ToList();
         if (rows.Count == 0) return;
         showingHomeSnapshot = true; LoadingIndicator.Visibility = Visibility.Collapsed; UpdatePosterMetrics(); UpdateShelves(rows, "board");
         State.Text = Loc.T("Gespeicherte Übersicht · Inhalte werden aktualisiert …");
@@ -172,7 +172,7 @@ public partial class MediaCenter : UserControl {
         // Only a complete overview is cached. Nothing is saved while any load is running or has
         // failed.
         if (Host is null || entry?.Playlist.Source is not { } source || loading is not null || loads.Any(load => load.State.Loading || load.State.Error is not null)) return;
-        var snapshot = new MediaHomeSnapshot(entry.Id, OnDemandCatalogCache.Key(source), country, Loc.Language, DateTimeOffset.UtcNow, rows.Select(row => new MediaHomeRow(row.Name, row.Kind, row.Recent, row.Continue, row.Titles)).ToArray());
+        var snapshot = new MediaHomeSnapshot(entry.Id, OnDemandCatalogCache.Key(source, OnDemandKind.Movie), country, Loc.Language, DateTimeOffset.UtcNow, rows.Select(row => new MediaHomeRow(row.Name, row.Kind, row.Recent, row.Continue, row.Titles)).ToArray());
         var cache = HomeCache; var previous = homeSaving;
         // Each save waits for the previous one, so writes to the cache file never overlap and
         // happen in call order. Failures are swallowed, except out-of-memory.

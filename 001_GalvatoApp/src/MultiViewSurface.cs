@@ -46,7 +46,7 @@ public sealed class MultiViewSurface : Grid
     /// Panel space is reserved only in the floating layout when panels are enabled, with two tiles,
     /// and outside the stacked layout.
     /// </summary>
-    private bool FloatingInformationVisible => floatingLayout && floatingInformation && tiles.Count == 2 && arrangement != MultiViewArrangement.Stacked;
+    private bool FloatingInformationVisible => floatingLayout && floatingInformation && tiles.Count == 2 && arrangement != MultiViewArrangement.Rows;
 
     internal void SetFloatingLayout(bool value)
     {
@@ -361,7 +361,7 @@ public sealed class MultiViewSurface : Grid
     {
         ContextMenu menu = new() { PlacementTarget = layout, Placement = System.Windows.Controls.Primitives.PlacementMode.Top, MaxHeight = 320 };
         MultiViewTile.StyleMenu(menu);
-        foreach ((MultiViewArrangement value, string text) in new[] { (MultiViewArrangement.Rows, "Raster"), (MultiViewArrangement.SideBySide, "Nebeneinander"), (MultiViewArrangement.Stacked, "Untereinander"), (MultiViewArrangement.Featured, "Ein großes Bild") })
+        foreach ((MultiViewArrangement value, string text) in new[] { (MultiViewArrangement.Grid, "Raster"), (MultiViewArrangement.Columns, "Nebeneinander"), (MultiViewArrangement.Rows, "Untereinander"), (MultiViewArrangement.Focus, "Ein großes Bild") })
         {
             MenuItem item = new() { Header = UiText.O(text), IsCheckable = true, IsChecked = arrangement == value };
             item.Click += (_, _) => { arrangement = value; PreferredSizeChanged?.Invoke(); ArrangeTiles(true); };
@@ -615,7 +615,7 @@ public sealed class MultiViewSurface : Grid
     {
         // Panels are shown only for exactly two tiles outside the stacked layout, and never during
         // an animation, where the tile positions are still moving.
-        bool visible = !ended && !miniLayout && FullscreenTile == null && tiles.Count == 2 && arrangement != MultiViewArrangement.Stacked && transitions.Length == 0 && (!floatingLayout || floatingInformation);
+        bool visible = !ended && !miniLayout && FullscreenTile == null && tiles.Count == 2 && arrangement != MultiViewArrangement.Rows && transitions.Length == 0 && (!floatingLayout || floatingInformation);
         foreach (MultiViewTile tile in tiles)
         {
             // Panels sit 12 pixels below each tile, are at most 184 high, and appear only when at

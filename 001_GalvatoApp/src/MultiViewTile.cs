@@ -104,7 +104,7 @@ public sealed class MultiViewTile : Border
         var display = ChannelCountries.Display(channel.Name, channel.Group);
         name.Text = Loc.T(display.Display.TrimStart('|', ' '));
         name.ToolTip = UiText.O($"{source.Name} · {channel.Name}");
-        flag.Source = CountryFlags.Get(display.Country);
+        flag.Source = CountryFlags.Get(display.Code);
         flag.Visibility = flag.Source is null ? Visibility.Collapsed : Visibility.Visible;
         message.Text = Loc.T("Stream wird geladen …");
     }

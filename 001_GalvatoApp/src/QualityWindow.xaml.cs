@@ -16,10 +16,10 @@ public partial class QualityWindow : Window
         // Name and flag come from different inputs: the name uses the bundle base name, the flag
         // the full channel name; "Stream 1" is the first variant.
         Variants.ItemsSource = channels.Select((c, i) => new Option(c,
-            ChannelCountries.Display(ChannelBundles.BaseName(c.Name), c.Group).name,
+            ChannelCountries.Display(ChannelBundles.BaseName(c.Name), c.Group).Display,
             ChannelBundles.QualityLabel(c.Name),
             $"Stream {i + 1:N0}",
-            CountryFlags.Get(ChannelCountries.Display(c.Name, c.Group).countryCode))).ToList();
+            CountryFlags.Get(ChannelCountries.Display(c.Name, c.Group).Code))).ToList();
         Variants.SelectedIndex = 0;
     }
 

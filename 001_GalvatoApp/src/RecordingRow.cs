@@ -33,14 +33,14 @@ public sealed class RecordingRow : System.ComponentModel.INotifyPropertyChanged
         // A title that merely repeats the station name is not shown; without a
         // title the state is shown only when no separate card status is visible.
         !string.Equals(Station, Galvato.Core.ChannelCountries.Display(
-           Title, Item.Channel.Group).Name.TrimStart(' ', '|'),
+           Title, Item.Channel.Group).Display.TrimStart(' ', '|'),
             StringComparison.CurrentCultureIgnoreCase) && !string.IsNullOrWhiteSpace(Title) ? Title :
         !ShowCardStatus ? State : "";
     public string CardDate =>
         WatchHistory.InBerlin(Item.StartedAtUtc ?? Item.Programme.Start)
             .ToString("dd.MM.yyyy · HH:mm");
     public string RecordedAt => CardDate;
-    public string DateLabel => Loc.T(Item.Action == ProgrammeAction.Remember ? "Termin" :
+    public string DateLabel => Loc.T(Item.Action == ProgrammeAction.Reminder ? "Termin" :
         HasFile ? "Aufgenommen" : "Geplant für");
     public TimeSpan Duration
     {
@@ -48,7 +48,7 @@ public sealed class RecordingRow : System.ComponentModel.INotifyPropertyChanged
         {
             // Preview starts at 0 so the Math.Max below clamps a negative span, such as a stop
             // time before the start, to zero.
-            double preview = 0, actual = (((Item.State == ProgrammeState.Recording
+            double preview = 0, actual = (((Item.State == ProgrammeState.Active
                 ? DateTimeOffset.UtcNow : Item.StoppedAtUtc ?? Item.Programme.Stop)
                 - (Item.StartedAtUtc ?? Item.Programme.Start)).TotalSeconds);
             // A probed preview length wins over the scheduled or measured span; while recording,
@@ -61,7 +61,7 @@ public sealed class RecordingRow : System.ComponentModel.INotifyPropertyChanged
     {
         get
         {
-            if (Item.Action == ProgrammeAction.Remember) return Loc.T("Erinnerung");
+            if (Item.Action == ProgrammeAction.Reminder) return Loc.T("Erinnerung");
             // Under one minute shows tenths of a second, e.g. 42.5 seconds reads "42.5 Sek." in
             // the current culture.
             if (Duration.TotalSeconds < 60) return Loc.F("{0} Sek.", Duration.TotalSeconds.ToString("N1", Loc.Culture));
@@ -81,9 +81,9 @@ public sealed class RecordingRow : System.ComponentModel.INotifyPropertyChanged
     public string Format => Item.FilePath is { } f ? System.IO.Path.GetExtension(f).TrimStart('.').ToUpperInvariant() +
         (Preview?.Codec is { Length: > 0 } c ? " · " + c.ToUpperInvariant() : "") : "—";
     public string FileName => Item.FilePath is { } f ? System.IO.Path.GetFileName(f) : "";
-    public string Station => Galvato.Core.ChannelCountries.Display(Item.Channel.Name, Item.Channel.Group).Name.TrimStart(' ', '|');
+    public string Station => Galvato.Core.ChannelCountries.Display(Item.Channel.Name, Item.Channel.Group).Display.TrimStart(' ', '|');
     public ImageSource Flag => CountryFlags.Get(Galvato.Core.ChannelCountries.Display(Item.Channel.Name, Item.Channel.Group).Code);
-    public string Placeholder => Loc.T(Item.Action == ProgrammeAction.Remember ? "Erinnerung" :
+    public string Placeholder => Loc.T(Item.Action == ProgrammeAction.Reminder ? "Erinnerung" :
         Item.State == ProgrammeState.Scheduled ? "Geplante Aufnahme" : "Keine Vorschau");
     public ImageSource? Thumbnail => Preview?.Image;
     public bool HasFile => Item.FilePath is not null && !Missing;
@@ -92,38 +92,38 @@ public sealed class RecordingRow : System.ComponentModel.INotifyPropertyChanged
     /// scheduled, recording and finalizing.
     /// </summary>
     public bool CanPlay => Item.ExecutionOwner is null && HasFile && Item.State is not
-        (ProgrammeState.Scheduled or ProgrammeState.Recording or ProgrammeState.Finalizing);
+        (ProgrammeState.Scheduled or ProgrammeState.Active or ProgrammeState.Finalizing);
     public bool CanRename => CanPlay;
     /// <summary>
     /// Only recordings can be deleted, and not while an owner holds them or they are still active;
     /// the file itself need not exist.
     /// </summary>
-    public bool CanDelete => Item.ExecutionOwner is null && Item.Action == ProgrammeAction.Record && Item.State is not
-        (ProgrammeState.Scheduled or ProgrammeState.Recording or ProgrammeState.Finalizing);
+    public bool CanDelete => Item.ExecutionOwner is null && Item.Action == ProgrammeAction.Recording && Item.State is not
+        (ProgrammeState.Scheduled or ProgrammeState.Active or ProgrammeState.Finalizing);
     /// <summary>
     /// Stopping is offered only before or during a run, so a finalizing item cannot be stopped.
     /// </summary>
-    public bool CanStop => Item.State is ProgrammeState.Scheduled or ProgrammeState.Recording;
+    public bool CanStop => Item.State is ProgrammeState.Scheduled or ProgrammeState.Active;
     public string StopLabel => Loc.T(Item.State != ProgrammeState.Scheduled ? "Aufnahme stoppen" :
-        Item.Action == ProgrammeAction.Remember ? "Erinnerung abbrechen" : "Aufnahme abbrechen");
+        Item.Action == ProgrammeAction.Reminder ? "Erinnerung abbrechen" : "Aufnahme abbrechen");
     /// <summary>
     /// A path whose file is missing counts as failed even when the stored state says completed.
     /// </summary>
     public bool IsFailed => Item.State == ProgrammeState.Failed || (Missing && Item.FilePath is not null);
     public bool IsCanceled => Item.State == ProgrammeState.Canceled;
     public bool NeedsAttention => IsFailed || IsCanceled;
-    public bool ShowCardStatus => NeedsAttention || Item.Action == ProgrammeAction.Remember ||
-        Item.State is ProgrammeState.Scheduled or ProgrammeState.Recording or ProgrammeState.Finalizing;
+    public bool ShowCardStatus => NeedsAttention || Item.Action == ProgrammeAction.Reminder ||
+        Item.State is ProgrammeState.Scheduled or ProgrammeState.Active or ProgrammeState.Finalizing;
     public bool IsCompleted => !(Missing && Item.FilePath is not null) &&
-        (Item.State == ProgrammeState.Completed && Item.Action != ProgrammeAction.Remember);
+        (Item.State == ProgrammeState.Completed && Item.Action != ProgrammeAction.Reminder);
     /// <summary>
     /// Order matters: a missing file outranks every state, and finalizing outranks reminder and
     /// failure texts.
     /// </summary>
     public string State => Loc.T(Missing && Item.FilePath is not null ? "Datei fehlt" :
         Item.State == ProgrammeState.Finalizing ? "Wird im Hintergrund gespeichert" :
-        Item.Action == ProgrammeAction.Remember && Item.State == ProgrammeState.Completed ? "Erinnerung erfolgt" :
-        Item.Action == ProgrammeAction.Remember && Item.State == ProgrammeState.Canceled ? "Erinnerung abgebrochen" :
+        Item.Action == ProgrammeAction.Reminder && Item.State == ProgrammeState.Completed ? "Erinnerung erfolgt" :
+        Item.Action == ProgrammeAction.Reminder && Item.State == ProgrammeState.Canceled ? "Erinnerung abgebrochen" :
         Item.State == ProgrammeState.Failed ? "Fehlgeschlagen" : Item.StateLabel);
     /// <summary>
     /// Missing is tested without checking the path, so this message appears whenever the flag is
@@ -132,7 +132,7 @@ public sealed class RecordingRow : System.ComponentModel.INotifyPropertyChanged
     public string Error => Loc.T(Missing ? "Die Datei wurde verschoben oder gelöscht." : Item.Error ?? "");
     public string Details =>
         $"{Galvato.Core.WatchHistory.InBerlin(Item.Programme.Start):dd.MM.yyyy · HH:mm} · " +
-        $"{(Item.Action == ProgrammeAction.Remember ? "Erinnerung" : ((Func<string>)(() => { TimeSpan t = Preview?.Seconds > 0 ? TimeSpan.FromSeconds(Preview.Seconds) : ((Item.State == ProgrammeState.Recording ? DateTimeOffset.UtcNow : Item.StoppedAtUtc ?? Item.Programme.Stop) - (Item.StartedAtUtc ?? Item.Programme.Start)); if (t < TimeSpan.Zero) t = TimeSpan.Zero; return $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}"; }))())}" +
+        $"{(Item.Action == ProgrammeAction.Reminder ? "Erinnerung" : ((Func<string>)(() => { TimeSpan t = Preview?.Seconds > 0 ? TimeSpan.FromSeconds(Preview.Seconds) : ((Item.State == ProgrammeState.Active ? DateTimeOffset.UtcNow : Item.StoppedAtUtc ?? Item.Programme.Stop) - (Item.StartedAtUtc ?? Item.Programme.Start)); if (t < TimeSpan.Zero) t = TimeSpan.Zero; return $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}"; }))())}" +
         (Preview is { Bytes: > 0 } p ? p.Bytes >= 1073741824 ? $" · {p.Bytes/1073741824.0:N1} GB" : $" · {p.Bytes/1048576.0:N1} MB" : "");
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     public void Update(ScheduledProgramme value, bool preservePreview = false)

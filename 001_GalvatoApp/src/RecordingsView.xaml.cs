@@ -91,7 +91,7 @@ public partial class RecordingsView : UserControl
         timer.Tick += (_, _) =>
         {
             UpdateControls();
-            foreach (RecordingRow row in rows.Where(r => r.Item.State == ProgrammeState.Recording))
+            foreach (RecordingRow row in rows.Where(r => r.Item.State == ProgrammeState.Active))
                 row.Notify();
             // Reconciliation runs every fifth tick, which is about every five seconds.
             if (++scanTick % 5 == 0) _ = ReconcileFilesAsync();
@@ -105,7 +105,7 @@ public partial class RecordingsView : UserControl
     }
 
     private static bool RequiresAttention(ScheduledProgramme item) =>
-        item.State is ProgrammeState.Failed or ProgrammeState.Aborted;
+        item.State is ProgrammeState.Failed or ProgrammeState.Canceled;
 
     public void Refresh()
     {
@@ -138,14 +138,14 @@ public partial class RecordingsView : UserControl
         // exactly the current plans.
         foreach (string id in known.Keys.Except(recordings.Select(i => i.Id)).ToArray()) known.Remove(id);
         // Rows whose recorder file vanished are hidden unless the programme is still planned or running.
-        recordings = recordings.Where(p => !known[p.Id].Missing || p.State is ProgrammeState.Planned or ProgrammeState.Recording or ProgrammeState.Recovering).ToArray();
+        recordings = recordings.Where(p => !known[p.Id].Missing || p.State is ProgrammeState.Scheduled or ProgrammeState.Active or ProgrammeState.Finalizing).ToArray();
         string query = Search.Text.Trim();
         ScheduledProgramme[] shown = recordings
             .Where(p => filter switch
             {
-                "done" => p is { State: ProgrammeState.Completed, Action: ProgrammeAction.Record },
-                "active" => p.State is ProgrammeState.Recording or ProgrammeState.Recovering,
-                "planned" => p.State == ProgrammeState.Planned,
+                "done" => p is { State: ProgrammeState.Completed, Action: ProgrammeAction.Recording },
+                "active" => p.State is ProgrammeState.Active or ProgrammeState.Finalizing,
+                "planned" => p.State == ProgrammeState.Scheduled,
                 "failed" => RequiresAttention(p),
                 _ => true,
             })
@@ -164,9 +164,9 @@ public partial class RecordingsView : UserControl
         }
         finally { refreshing = false; }
         UpdateFocus();
-        Summary.Text = Loc.T($"{recordings.Count(p => p.Action == ProgrammeAction.Record):N0} Aufnahmen · " +
-            $"{recordings.Count(p => p.State is ProgrammeState.Recording or ProgrammeState.Recovering):N0} laufend · " +
-            $"{recordings.Count(p => p.State == ProgrammeState.Planned):N0} geplant");
+        Summary.Text = Loc.T($"{recordings.Count(p => p.Action == ProgrammeAction.Recording):N0} Aufnahmen · " +
+            $"{recordings.Count(p => p.State is ProgrammeState.Active or ProgrammeState.Finalizing):N0} laufend · " +
+            $"{recordings.Count(p => p.State == ProgrammeState.Scheduled):N0} geplant");
         Empty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         EmptyTitle.Text = Loc.T(recordings.Length == 0 ? "Noch keine Aufnahmen" : "Keine passenden Aufnahmen");
         EmptyDescription.Text = Loc.T(recordings.Length == 0 ? "Starte eine Aufnahme im Player oder plane eine Sendung über das EPG." : "Passe die Suche oder den gewählten Filter an.");
@@ -199,7 +199,7 @@ public partial class RecordingsView : UserControl
         scanning = true;
         // Planned, recording and recovering plans are skipped because their files may not exist
         // yet or may still be growing.
-        ScheduledProgramme[] snapshot = [.. Host.ProgrammePlans.Where(p => p.FilePath is not null && p.State is not ProgrammeState.Planned and not ProgrammeState.Recording and not ProgrammeState.Recovering)];
+        ScheduledProgramme[] snapshot = [.. Host.ProgrammePlans.Where(p => p.FilePath is not null && p.State is not ProgrammeState.Scheduled and not ProgrammeState.Active and not ProgrammeState.Finalizing)];
         try
         {
             (string id, string path, bool missing)[] checks = await Task.Run(() =>

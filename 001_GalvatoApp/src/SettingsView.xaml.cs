@@ -881,9 +881,9 @@ public partial class SettingsView : UserControl
         WrapPanel modes = new();
         foreach ((MultiViewSourceMode mode, string label) in new[]
         {
-            (MultiViewSourceMode.Ask, "Jedes Mal wählen"),
-            (MultiViewSourceMode.CurrentPlaylist, "Aktuelle Playlist"),
-            (MultiViewSourceMode.DifferentPlaylist, "Andere Playlist")
+            (MultiViewSourceMode.Choose, "Jedes Mal wählen"),
+            (MultiViewSourceMode.Current, "Aktuelle Playlist"),
+            (MultiViewSourceMode.Other, "Andere Playlist")
         })
         {
             RadioButton option = new() { Content = UiText.O(label), GroupName = "MultiViewSource", IsChecked = host.MultiViewSettings.SourceMode == mode };

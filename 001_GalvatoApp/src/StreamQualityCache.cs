@@ -18,15 +18,15 @@ public sealed record MeasuredStreamQuality(int Width, int Height,
         FramesPerSecond >= 0;
     /// <summary>
     /// The shorter side decides the quality so portrait streams are classed correctly, e.g.
-    /// 1080×1920 gives Hd1080.
+    /// 1080×1920 gives FHD.
     /// </summary>
     public Galvato.Core.ChannelQuality Quality => (Math.Min(Width, Height)) switch
     {
-        >= 4320 => Galvato.Core.ChannelQuality.Uhd8k,
-        >= 2160 => Galvato.Core.ChannelQuality.Uhd4k,
-        >= 1080 => Galvato.Core.ChannelQuality.Hd1080,
-        >= 720 => Galvato.Core.ChannelQuality.Hd,
-        _ => Galvato.Core.ChannelQuality.Sd
+        >= 4320 => Galvato.Core.ChannelQuality.EightK,
+        >= 2160 => Galvato.Core.ChannelQuality.UHD,
+        >= 1080 => Galvato.Core.ChannelQuality.FHD,
+        >= 720 => Galvato.Core.ChannelQuality.HD,
+        _ => Galvato.Core.ChannelQuality.SD
     };
     public string Label => Core.Loc.F("{0} · {1:N0} × {2:N0}",
         Core.Loc.T(Galvato.Core.ChannelBundles.QualityName(Quality)), Width, Height);
@@ -41,7 +41,7 @@ public sealed class StreamQualityCache
 
     public StreamQualityCache(string path)
     {
-        store = new(path, encrypted: true);
+        store = new(path);
         ready = LoadAsync();
     }
 

@@ -67,7 +67,7 @@ public static class EpgSources
 }
 
 /// <summary>Load outcome of one configured source (Position = index in the configured array).</summary>
-public sealed record EpgSourceStatus(int Position, bool Available, bool Cached, DateTimeOffset? UpdatedUtc, string? Error);
+public sealed record EpgSourceStatus(int Position, bool Available, bool Cached, DateTimeOffset? UpdatedUtc, string? Error, string Source, int Stations, int Programs);
 
 public sealed record EpgLoadResult(EpgIndex Index, EpgSourceStatus[] Sources);
 
@@ -109,7 +109,8 @@ public sealed partial class EpgService(string directory)
             {
                 // A successful source reports index i in the resolved list, while a failed one is
                 // looked up in the caller's list, so these two positions can differ.
-                return (await LoadAsync(sources[i], refresh, progress, token, downloads).ConfigureAwait(false), new EpgSourceStatus(i, true, true, null, null));
+                EpgIndex index = await LoadAsync(sources[i], refresh, progress, token, downloads).ConfigureAwait(false);
+                return (index, new EpgSourceStatus(i, true, true, null, null, sources[i], index.Data.Stations.Length, index.Data.Programmes.Length));
             }
             catch (OperationCanceledException)
             {
@@ -125,7 +126,7 @@ public sealed partial class EpgService(string directory)
                 // Cached and UpdatedUtc tell the caller an older cache file exists for this failed
                 // source, even though nothing from it was loaded.
                 DateTimeOffset? w = File.Exists(CachePath(sources[i])) ? File.GetLastWriteTimeUtc(CachePath(sources[i])) : null;
-                return (default(EpgIndex), new EpgSourceStatus(p, false, w != null, w, exception.Message));
+                return (default(EpgIndex), new EpgSourceStatus(p, false, w != null, w, exception.Message, sources[i], 0, 0));
             }
         }));
 
