@@ -211,10 +211,10 @@ public partial class MainWindow : Window
         bool expanded = categoriesExpanded;
         HashSet<string> exceptions = new(categoryExceptions, StringComparer.Ordinal);
         bool bundle = bundleChannels;
-        Dictionary<string, string[]?>? customGroups = favoritesOnly ? ActiveEntry?.FavoriteGroups : null;
+        Dictionary<string, string>? customGroups = favoritesOnly ? ActiveEntry?.FavoriteGroups : null;
         Dictionary<string, string>? categoryNames = ActiveEntry?.CategoryNames;
-        Dictionary<string, bool>? pinnedCategories = ActiveEntry?.PinnedCategories;
-        Dictionary<string, bool>? pinnedChannels = ActiveEntry?.PinnedChannels;
+        string[]? pinnedCategories = ActiveEntry?.PinnedCategories;
+        CategoryChannelPin[]? pinnedChannels = ActiveEntry?.PinnedChannels;
         HashSet<string>? selectedFavorites = favoritesOnly ? new(favorites, StringComparer.Ordinal) : null;
         try
         {
