@@ -103,7 +103,7 @@ public partial class MediaCenter : UserControl
                 "Am häufigsten" => titles.OrderByDescending(personal.PlayCount).ThenByDescending(t => personal.Latest(t)?.UpdatedAtUtc),
                 _ => titles.OrderByDescending(t => personal.Latest(t)?.UpdatedAtUtc).ThenBy(t => t.PosterTitle, StringComparer.CurrentCultureIgnoreCase)
             };
-            return personal.Select(titles);
+            return personal.Select(titles, MediaShelf.All, MediaSort.Provider);
         }
         /// <summary>
         /// Resume rows get 49 extra units when any title in the list has a resume episode, so all
@@ -137,7 +137,7 @@ public partial class MediaCenter : UserControl
             CloseMediaMenu();
             // The old scroll offset and row height are captured before the metrics are recomputed,
             // since the rebuild replaces both.
-            ScrollViewer? catalog = keepPosition && list.Box.ItemsSource != null ? FindCatalogScroll(list.Box) : null;
+            ScrollViewer? catalog = keepPosition && list.Box.ItemsSource != null ? SidebarScrollbarTransition.FindScrollViewer(list.Box) : null;
             // Guards against division by a zero column count when the list has never been built.
             int oldColumns = Math.Max(1, list.Built.Columns);
             double oldHeight = list.RowHeight;
@@ -316,4 +316,81 @@ public partial class MediaCenter : UserControl
             await save;
         }
         void Order_Click(object sender, RoutedEventArgs e) => OrderMenu((Button)sender).IsOpen = true;
+        /// <summary>
+        /// The personal page orders and narrows the own titles; every other page picks one of the
+        /// discover orders, where the two rating orders exclude the newest-first list.
+        /// </summary>
+        ContextMenu OrderMenu(Button button)
+        {
+            if (page == "personal")
+                return Menu(button, new[] { "Zuletzt angesehen", "Am häufigsten", "A–Z", "Z–A", "Weiterschauen", "Merkliste", "Angesehen", "Ungesehen" }
+                    .Select(order => (order, personalOrder == order, (Action)(async () => { personalOrder = order; await RefilterAsync(); }))));
+            return Menu(button, DiscoverOrders.Select((order, index) => (order, DiscoverOrder == order, (Action)(async () =>
+            {
+                recent = index == 1;
+                ratingOrder = index == 2 ? 1 : index == 3 ? -1 : 0;
+                await RefilterAsync();
+            }))));
+        }
+        string DiscoverOrder => DiscoverOrders[recent ? 1 : ratingOrder > 0 ? 2 : ratingOrder < 0 ? 3 : 0];
+        static TextBlock CountryLabel(string? country)
+        {
+            HashSet<string> codes = CountrySelection.Codes(country);
+            return ChoiceLabel(codes.Count == 0 ? "Alle Länder" : codes.Count == 1 ? OnDemandCountries.Name(codes.First()) : Loc.F("{0} Länder", codes.Count));
+        }
+        static bool MotionEnabled => SystemParameters.ClientAreaAnimation;
+        async Task RefilterAsync()
+        {
+            UpdateChoices();
+            ClosePreview();
+            await FilterAsync();
+        }
+        async void Nav_Click(object sender, RoutedEventArgs e) =>
+            await NavigateAsync(sender == DiscoverNav ? "discover" : sender == PersonalNav ? "personal" : sender == SettingsNav ? "settings" : "board");
+        async void Query_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter) return;
+            e.Handled = true;
+            submittedQuery = Query.Text.Trim();
+            // Discover searches within its own list; elsewhere a query opens the search page and an
+            // empty one returns to the board.
+            string target = page == "discover" ? page : submittedQuery.Length > 0 ? "search" : "board";
+            if (target != page) await NavigateAsync(target);
+            else { ClosePreview(); await FilterAsync(); }
+        }
+        void Genre_Click(object sender, RoutedEventArgs e) =>
+            Menu(GenreFilter, GenreChoices(selectedKind, page == "personal" ? null : country).Prepend(null)
+                .Select(value => (value == null ? "Alle Genres" : MediaGenres.Label(value), genre == value, (Action)(async () => { genre = value; await RefilterAsync(); })))).IsOpen = true;
+        void Year_Click(object sender, RoutedEventArgs e)
+        {
+            // Picking a year adds it to the selection or removes it again; "Alle Jahre" clears it.
+            int[] choices = (page == "personal" ? personalAll : all).Select(DiscoveryMatchIndex.ReleaseYear).OfType<int>()
+                .Where(year => year is >= 1800 and <= 2200).Distinct().OrderDescending().ToArray();
+            Menu(YearFilter, choices.Select(year => (year.ToString(CultureInfo.InvariantCulture), years.Contains(year), (Action)(async () =>
+            {
+                if (!years.Remove(year)) years.Add(year);
+                await RefilterAsync();
+            }))).Prepend(("Alle Jahre", years.Count == 0, async () => { years.Clear(); await RefilterAsync(); }))).IsOpen = true;
+        }
+        void Country_Click(object sender, RoutedEventArgs e)
+        {
+            string[] codes = page == "personal" ? matchingCountries : CountryCodes.OrderBy(OnDemandCountries.Name, StringComparer.CurrentCultureIgnoreCase).ToArray();
+            Menu(CountryFilter, codes.Prepend(null).Select(code => (code == null ? "Alle Länder" : OnDemandCountries.Name(code), country == code, (Action)(async () =>
+            {
+                country = code;
+                // Only the pages outside the personal one keep the country for the next visit.
+                Task save = page == "personal" ? Task.CompletedTask : Host?.SaveCountryFilterAsync(entry?.Id, "Mediathek", code) ?? Task.CompletedTask;
+                await RefilterAsync();
+                await save;
+            })))).IsOpen = true;
+        }
+        void Playlist_Click(object sender, RoutedEventArgs e)
+        {
+            if (Host is not { } host) return;
+            Menu(Playlist, host.Playlists.Where(item => item.Playlist.Source is { Kind: "xtream" }).Select(item => (item.Name, item.Id == entry?.Id, (Action)(async () =>
+            {
+                await host.SwitchPlaylistAsync(item.Id);
+                await OpenAsync();
+            })))).IsOpen = true;
+        }
 }

@@ -13,7 +13,7 @@ namespace Galvato.App;
 
 public partial class MediaCenter
 {
-    readonly Dictionary<(string, PlaylistSource), CatalogSession> catalogSessions = [];
+    readonly Dictionary<(string PlaylistId, PlaylistSource Source), CatalogSession> catalogSessions = [];
     private string ratingFillKey = "";
     string stateBase = "";
     string resultCount = "";
@@ -25,7 +25,7 @@ public partial class MediaCenter
     string page = "board";
     string submittedQuery = "";
     string personalOrder = "Zuletzt angesehen";
-    OnDemandKind? selectedKind = OnDemandKind.Film;
+    OnDemandKind? selectedKind = OnDemandKind.Movie;
     int recentLimit = DiscoveryPageSize;
     int indexedAliases = -1;
     readonly SortedSet<int> years = [];
@@ -219,7 +219,7 @@ public partial class MediaCenter
                 }
 
                 loads = Enum.GetValues<OnDemandKind>()
-                    .Select(kind => new OnDemandCatalogLoad(kind, () => source, d => DiscoveryReader.RawKind(kind, d)))
+                    .Select(kind => catalogCache.Get(source, kind, Owner.Reader, force))
                     .ToArray();
                 foreach (var load in loads) load.Changed += CatalogChanged;
                 State.Text = Loc.T("Mediathek wird geladen …");
@@ -233,7 +233,7 @@ public partial class MediaCenter
                 // The saved home snapshot is shown while catalogs load, but a forced refresh skips
                 // it because it would be outdated.
                 if (!force) await ShowSavedHomeAsync(cancellation.Token);
-                await Task.WhenAll(loads.Select(load => LoadAsync(load, force, token: cancellation.Token)));
+                await Task.WhenAll(loads.Select(load => load.Available)).WaitAsync(cancellation.Token);
                 cancellation.Token.ThrowIfCancellationRequested();
                 await RebuildAsync();
                 await feeds;
@@ -291,7 +291,6 @@ public partial class MediaCenter
         var identity = entry.Id;
         var version = catalogVersion;
         var rebuild = ++rebuildVersion;
-        var personal = host.GetMediaLibrary(identity);
         var alias = ChannelCountries.AliasVersion;
         var catalogs = loads.Select(load => load.State.Catalog).ToArray();
         // The rebuild is skipped when the same catalog instances and the same alias version are
@@ -307,20 +306,17 @@ public partial class MediaCenter
             var prepared = await Task.Run(async () =>
             {
                 OnDemandTitle[] next = [];
-                DiscoveryMatchIndex index = DiscoveryMatchIndex.Empty;
                 foreach (var catalog in catalogs)
                 {
                     if (catalog == null) continue;
-                    var (part, score) = OnDemandCatalogCatalogReader.FindMatches(
-                        personal, (catalog.Source, catalog.Kind), catalog.Titles);
-                    index = index.With((catalog.Source, catalog.Kind), score);
-                    next = OnDemandCatalogCatalogReader.Merge(next, part);
+                    next = [.. next, .. catalog.Titles];
                     // Yields between catalogs so that a long merge does not hold one thread-pool
                     // thread throughout.
                     await Task.Yield();
                 }
-                return (next, index, Genres: OnDemandCatalogCatalogReader.Genres(next),
-                    CountryCounts: OnDemandCatalogCatalog.CountryCounts(next));
+                return (next, index: new DiscoveryMatchIndex(next), Genres: MediaGenres.Available(next),
+                    CountryCounts: next.GroupBy(t => t.Kind).ToDictionary(kind => kind.Key, kind => kind.Where(t => t.CountryCode.Length > 0)
+                        .GroupBy(t => t.CountryCode).ToDictionary(code => code.Key, code => code.Count())));
             });
             // Checked again after the background work, because the entry may have changed while it
             // ran; stale results are discarded.
@@ -428,9 +424,9 @@ public partial class MediaCenter
         await OpenAsync();
         // A rating fill that is already running is left alone, because preload would replace it.
         if (closed || matchIndex is not { } index || ratingFill != null) return;
-        var ranked = rankings.GetValueOrDefault((OnDemandKind.Film, false)) ?? [];
+        var ranked = rankings.GetValueOrDefault((OnDemandKind.Movie, false)) ?? [];
         var selected = country;
-        var titles = await Task.Run(() => index.Filter(ranked, selected));
+        var titles = await Task.Run(() => index.Match(ranked, selected));
         if (!closed && ratingFill == null) StartRatingFill(titles, "preload");
     }
 

@@ -47,7 +47,7 @@ namespace Galvato.App
 
         // Keeps the IMDb rating of the selected title when the live lookup
         // has none for the same title.
-        private OnDemandDetails Refreshed(OnDemandDetails details, OnDemandTitle selected)
+        internal OnDemandDetails Refreshed(OnDemandDetails details, OnDemandTitle selected)
         {
             var title = Ratings.Apply(details.Title);
             // Only a missing IMDb rating is filled in, and only when the lookup carries no IMDb id
@@ -91,7 +91,7 @@ namespace Galvato.App
         private sealed class CardList
         {
             public OnDemandTitle[] Shown;
-            public (int, double, bool, string) Built;
+            public (int Columns, double, bool, string) Built;
             public double RowHeight;
             public (string, string, bool)? Result;
             public OnDemandTitle[] Pool;

@@ -8,6 +8,115 @@ public partial class MediaCenter : UserControl
 {
     // ---- Mediathek ---------------------------------------------------------------------
 
+    /// <summary>Titles per board or search shelf.</summary>
+    private const int ShelfLength = 60;
+
+    private Task FilterAsync() => RefreshCatalogAsync();
+
+    /// <summary>Opens the discover page on one kind, loading the playlist's catalogs first.</summary>
+    internal async Task OpenKindAsync(OnDemandKind kind, bool refresh)
+    {
+        selectedKind = kind;
+        genre = null;
+        await OpenAsync(refresh);
+        await NavigateAsync("discover");
+    }
+
+    /// <summary>Stops every load and waits until the catalog cache has saved.</summary>
+    internal async Task CloseAsync()
+    {
+        closed = true;
+        loading?.Cancel();
+        filtering?.Cancel();
+        ratingFill?.Cancel();
+        CancelPreview();
+        catalogTimer.Stop();
+        missingTimer?.Stop();
+        await homeSaving;
+        if (catalogCache is not null) await catalogCache.DisposeAsync();
+    }
+
+    private Task EnsureTitlesAsync(OnDemandKind kind, bool newest, string? selectedCountry, string? selectedGenre, int count, CancellationToken token) =>
+        ExtendRankingAsync(selectedCountry, selectedGenre, kind, newest, count, token);
+
+    /// <summary>
+    /// A genre narrows the ranking, so a further page may be needed before matching; search
+    /// results are not the ranking and stay as they are.
+    /// </summary>
+    private Task EnsureRankingsAsync(OnDemandTitle[] titles, OnDemandKind kind, string? selectedGenre, bool newest, CancellationToken token) =>
+        selectedGenre is null || titles != rankings.GetValueOrDefault((kind, newest))
+            ? Task.CompletedTask
+            : EnsureTitlesAsync(kind, newest, null, selectedGenre, DiscoveryPageSize, token);
+
+    /// <summary>
+    /// The ranked titles (or the search results) that the playlist offers, in ranking order,
+    /// narrowed to the kind and genre.
+    /// </summary>
+    private OnDemandTitle[] MatchingTitles(OnDemandTitle[] titles, DiscoveryPage? found, DiscoveryMatchIndex? index, OnDemandKind? kind, string? selectedCountry, string? selectedGenre, string? query = null)
+    {
+        if (index is null && found is null) return [];
+        var matched = found is null ? index!.Match(titles, selectedCountry) : MergeSearch(index!, found, kind.GetValueOrDefault(), query ?? submittedQuery, selectedCountry!);
+        return matched.Where(t => (kind == null || t.Kind == kind) && MediaGenres.Matches(t, selectedGenre)).ToArray();
+    }
+
+    /// <summary>Keeps the ranking order, with titles that have a poster ahead of those without.</summary>
+    private static OnDemandTitle[] RankedTitles(OnDemandTitle[] matched, OnDemandKind? kind, bool newest) =>
+        [.. matched.Where(t => !string.IsNullOrWhiteSpace(t.Cover)), .. matched.Where(t => string.IsNullOrWhiteSpace(t.Cover))];
+
+    private IEnumerable<string> GenreChoices(OnDemandKind? kind, string? selectedCountry)
+    {
+        var codes = CountrySelection.Codes(selectedCountry);
+        return MediaGenres.Available(all.Where(t => (kind == null || t.Kind == kind) && (codes.Count == 0 || codes.Contains(t.CountryCode))));
+    }
+
+    private Task<bool> IsSupersededAsync(CancellationTokenSource source) =>
+        Task.FromResult(filtering != source || source.IsCancellationRequested);
+
+    private static bool MatchesFilters(OnDemandTitle title, ISet<string> codes, OnDemandKind? kind, string? selectedGenre, IReadOnlySet<int> selectedYears) =>
+        (kind == null || title.Kind == kind)
+        && (codes.Count == 0 || codes.Contains(title.CountryCode))
+        && MediaGenres.Matches(title, selectedGenre)
+        && DiscoveryMatchIndex.InYears(title, selectedYears);
+
+    private static OnDemandTitle[] FilterYears(OnDemandTitle[] titles, IReadOnlySet<int> selectedYears) =>
+        selectedYears.Count == 0 ? titles : titles.Where(t => DiscoveryMatchIndex.InYears(t, selectedYears)).ToArray();
+
+    private static OnDemandTitle[] OrderByRating(OnDemandTitle[] titles, int rating) => DiscoveryMatchIndex.ByRating(titles, rating > 0);
+
+    /// <summary>Carries the personal watch state (progress, watched, watchlist) into the shown titles.</summary>
+    private static OnDemandTitle[] WithoutHidden(OnDemandTitle[] visible, MediaLibrary? personal) =>
+        personal?.Select(visible, MediaShelf.All, MediaSort.Provider) ?? visible;
+
+    /// <summary>How many titles of the ranking the playlist offers for the country and genre.</summary>
+    private int LoadedCount(OnDemandTitle[]? ranked, string? selectedCountry, string? selectedGenre) =>
+        matchIndex is { } index ? CountMatches(index, ranked ?? [], selectedCountry, selectedGenre) : 0;
+
+    /// <summary>
+    /// One shelf per kind: on the board the popular or the newest ranked titles the playlist
+    /// offers, on the search page the matches of the submitted query.
+    /// </summary>
+    private IEnumerable<Task<HubShelf>> ShelvesFor(bool recentRow, string target, string? selectedCountry, string? selectedGenre, MediaLibrary? personal, CancellationToken token)
+    {
+        var index = matchIndex;
+        string query = submittedQuery;
+        return Enum.GetValues<OnDemandKind>().Select(async kind =>
+        {
+            DiscoveryPage? found = target == "search" ? await SearchPublicAsync(kind, query, token) : null;
+            var ranked = rankings.GetValueOrDefault((kind, recentRow)) ?? [];
+            var titles = await Task.Run(() => MatchingTitles(ranked, found, index, kind, selectedCountry, selectedGenre, query).Take(ShelfLength).ToArray(), token);
+            string name = target == "search"
+                ? kind == OnDemandKind.Movie ? "Filme" : "Serien"
+                : kind == OnDemandKind.Movie ? recentRow ? "Neue Filme" : "Beliebte Filme" : recentRow ? "Neue Serien" : "Beliebte Serien";
+            return new HubShelf(Loc.T(name), kind, recentRow, WithoutHidden(titles, personal));
+        });
+    }
+
+    private void UpdateMoreVisibility() =>
+        More.Visibility = page == "discover" && hasMore ? Visibility.Visible : Visibility.Collapsed;
+
+    private void UpdateMoreLabel() =>
+        MoreLabel.Text = Loc.T(refreshing ? "Titel werden geladen …" : "Weitere Titel laden");
+
     /// <summary>
     /// Reloads the titles of the current page. A failed or superseded request leaves the
     /// previous view in place.
@@ -32,7 +141,7 @@ public partial class MediaCenter : UserControl
         var kind = selectedKind;
         string? selectedGenre = genre;
         string? selectedCountry = country;
-        OnDemandOrder order = personalOrder;
+        string order = personalOrder;
         bool newest = recent;
         int rating = ratingOrder;
         // The years are copied into a new set so later edits to the selection do not affect this
@@ -62,9 +171,9 @@ public partial class MediaCenter : UserControl
                 if (currentPage == "board" && personal != null)
                 {
                     var candidates = all;
-                    var watchNext = await Task.Run(() => Discoveries.WatchNext(candidates, personal), token);
+                    var watchNext = await Task.Run(() => personal.Select(candidates, MediaShelf.Continue, MediaSort.Provider), token);
                     if (watchNext.Length > 0)
-                        shelves.Add(new HubShelf("Fortsetzen", OnDemandKind.Video, false, watchNext, true));
+                        shelves.Add(new HubShelf("Fortsetzen", OnDemandKind.Movie, false, watchNext, true));
                 }
                 var tasks = (currentPage == "search" ? [false] : new[] { false, true })
                     .SelectMany(recentRow => ShelvesFor(recentRow, currentPage, selectedCountry, selectedGenre, personal, token))
@@ -105,7 +214,7 @@ public partial class MediaCenter : UserControl
                 OnDemandTitle[] values;
                 if (currentPage == "personal")
                 {
-                    var owned = await Task.Run(() => PersonalTitles(personal, order), token);
+                    var owned = await Task.Run(() => PersonalTitles(personal!, null, order), token);
                     // The personal library is fully local, so there is never a further page to
                     // load.
                     hasMore = false;

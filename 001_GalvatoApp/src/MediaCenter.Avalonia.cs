@@ -40,7 +40,7 @@ public partial class MediaCenter : UserControl
         // until the preload finishes, rather than flashing a broken image.
         PreviewLogo.Url = ArtworkCache.GetCached(logo, false, true) != null ? logo : null;
         PreloadPreviewLogoAsync(logo, cancellation.Token);
-        ShowPreviewDetails(cached ?? new OnDemandDetails(title, Array.Empty<OnDemandSeason>()), false, title);
+        Present(cached ?? new OnDemandDetails(title, Array.Empty<OnDemandSeason>()), title);
         previewComplete = cached != null;
         PreviewAvailability.Text = Loc.T(AvailableLanguages(title));
         OpenPreviewPanel();
@@ -65,7 +65,7 @@ public partial class MediaCenter : UserControl
             if (entry?.Id != id)
                 return;
             PreloadPreviewLogoAsync(loaded.Title.Logo, cancellation.Token);
-            ShowPreviewDetails(loaded, false, title);
+            Present(loaded, title);
             previewComplete = true;
             PreviewState.Text = "";
 
@@ -74,7 +74,7 @@ public partial class MediaCenter : UserControl
             if (entry?.Id != id)
                 return;
             PreloadPreviewLogoAsync(enriched.Title.Logo, cancellation.Token);
-            ShowPreviewDetails(enriched, true, title);
+            Present(enriched, title, true);
             PreviewAvailability.Text = Loc.T(AvailableLanguages(enriched.Title));
             // This is awaited before the actions update, so they reflect the remembered details.
             if (Host != null)
@@ -92,7 +92,7 @@ public partial class MediaCenter : UserControl
             {
                 var current = selectedDetails;
                 if (current != null)
-                    ShowPreviewDetails(current, true, title);
+                    Present(current, title, true);
                 PreviewState.Text = Loc.T("Zusätzliche Details sind derzeit nicht verfügbar.");
             }
         }
@@ -122,7 +122,7 @@ public partial class MediaCenter : UserControl
 
         try
         {
-            var scroll = FindCatalogScroll(Cards);
+            var scroll = SidebarScrollbarTransition.FindScrollViewer(Cards);
             // The offset is captured before reloading so the list can return there after the cards
             // are rebuilt.
             var offset = scroll?.VerticalOffset ?? 0d;

@@ -62,4 +62,8 @@ public partial class MediaCenter : UserControl
         catch { }
         finally { rankingGate.Release(); }
     }
+
+    /// <summary>How many ranked titles the playlist offers in the country and genre.</summary>
+    private static int CountMatches(DiscoveryMatchIndex index, OnDemandTitle[] ranked, string? selectedCountry, string? selectedGenre) =>
+        index.Match(ranked, selectedCountry).Count(t => MediaGenres.Matches(t, selectedGenre));
 }

@@ -181,7 +181,7 @@ public partial class MediaCenter : UserControl
             var ratings = Ratings!;
             // The lookup runs off the UI thread; everything after the await runs back on the
             // dispatcher, so the image updates below touch controls on their own thread.
-            await Task.Run(() => ratings.FillAsync(batch));
+            await Task.Run(() => ratings.FillAsync(batch, null, CancellationToken.None));
             if (closed) return;
             foreach (var item in batch)
             {
@@ -258,7 +258,7 @@ public partial class MediaCenter : UserControl
             && selected.Kind == title.Kind && selected.Id == title.Id)
             return PreviewReady;
 
-        return PreviewReady = LoadPreviewAsync(title);
+        return PreviewReady = ShowPreviewAsync(title);
     }
 
     private void ResumePreview()
@@ -307,6 +307,75 @@ public partial class MediaCenter : UserControl
         Preview.DataContext = null;
     }
 
+    /// <summary>
+    /// Widens the preview column from where it stands to 27 % of the width (320 to 400) while the
+    /// panel fades in; an open panel only stays open.
+    /// </summary>
+    private void OpenPreviewPanel()
+    {
+        if (Preview.Visibility == Visibility.Visible && Preview.IsHitTestVisible && columnMotion is null) return;
+        var version = ++previewAnimation;
+        StopColumnMotion();
+        Preview.BeginAnimation(OpacityProperty, null);
+        Preview.IsHitTestVisible = true;
+        Preview.Visibility = Visibility.Visible;
+        if (MotionEnabled) Preview.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, PanelMotion));
+        AnimateColumn(Math.Clamp(ActualWidth * .27, 320, 400), PanelMotion, version, DockPreview);
+    }
+
+    /// <summary>
+    /// Narrows the column to nothing while the panel fades out, then closes it for good unless a
+    /// newer preview opened meanwhile.
+    /// </summary>
+    private void ClosePreviewPanel()
+    {
+        var version = ++previewAnimation;
+        StopColumnMotion();
+        CancelPreview();
+        Preview.IsHitTestVisible = false;
+        if (MotionEnabled) Preview.BeginAnimation(OpacityProperty, new DoubleAnimation(0, PanelClose));
+        AnimateColumn(0, PanelClose, version, ClosePreview);
+    }
+
+    private void AnimateColumn(double target, TimeSpan duration, int version, Action finished)
+    {
+        if (!MotionEnabled)
+        {
+            PreviewColumn.Width = new(target);
+            finished();
+            return;
+        }
+        var start = PreviewColumn.ActualWidth;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        // The width follows the frames with a cubic ease-out; a newer open or close stops it.
+        columnMotion = (_, _) =>
+        {
+            var progress = Math.Min(1, clock.Elapsed / duration);
+            PreviewColumn.Width = new(start + (target - start) * (1 - Math.Pow(1 - progress, 3)));
+            if (progress < 1) return;
+            StopColumnMotion();
+            if (version == previewAnimation) finished();
+        };
+        CompositionTarget.Rendering += columnMotion;
+    }
+
+    private void StopColumnMotion()
+    {
+        if (columnMotion is null) return;
+        CompositionTarget.Rendering -= columnMotion;
+        columnMotion = null;
+    }
+
+    /// <summary>
+    /// The cards reflow while the column moves, so the poster that opened the preview is brought
+    /// back into view once the panel stands.
+    /// </summary>
+    private void DockPreview()
+    {
+        motionAnchor?.BringIntoView();
+        motionAnchor = null;
+    }
+
     private void ClosePreview_Click(object sender, RoutedEventArgs e)
     {
         if (Preview.Visibility != Visibility.Visible || !Preview.IsHitTestVisible) return;
@@ -340,7 +409,7 @@ public partial class MediaCenter : UserControl
         // country codes are skipped and duplicates merged.
         var names = titles.Select(t => t.CountryCode).Where(c => c.Length > 0).Distinct()
             .OrderBy(c => c == preferred ? 0 : c is "GB" or "US" ? 1 : 2)
-            .ThenBy(AvailabilityName, StringComparer.CurrentCultureIgnoreCase).Select(AvailabilityName).ToArray();
+            .ThenBy(OnDemandCountries.Name, StringComparer.CurrentCultureIgnoreCase).Select(OnDemandCountries.Name).ToArray();
         return names.Length == 0
             ? "Verfügbare Sprachen: vom Anbieter nicht gekennzeichnet"
             : "Verfügbare Sprachen: " + string.Join(", ", names);

@@ -60,15 +60,15 @@ public partial class MediaCenter : UserControl {
             var check = new CheckBox { Content = Loc.T(label), IsChecked = value, FontSize = 13, Margin = new(0, 8, 0, 0), VerticalContentAlignment = VerticalAlignment.Center };
             // Toggles are saved first and then applied with a reload. Combo choices are only
             // saved.
-            check.Checked += async (_, _) => { await host.SetMediaExperienceAsync(update(host.Experience, true)); _ = ApplyAndReloadAsync(); };
-            check.Unchecked += async (_, _) => { await host.SetMediaExperienceAsync(update(host.Experience, false)); _ = ApplyAndReloadAsync(); };
+            check.Checked += async (_, _) => { await host.SetExperienceAsync(update(host.Experience, true)); _ = ApplyAndReloadAsync(); };
+            check.Unchecked += async (_, _) => { await host.SetExperienceAsync(update(host.Experience, false)); _ = ApplyAndReloadAsync(); };
             SettingsContent.Children.Add(check);
         }
         void C<T>(string label, T value, IEnumerable<(string Name, T Value)> choices, Func<MediaExperience, T, MediaExperience> update) {
             var inner = new Grid();
             inner.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star), MinWidth = 190, MaxWidth = 420 });
             inner.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-            var text = new TextBlock { Text = Loc.T(label), Foreground = Theme.Text, FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 18, 0) };
+            var text = new TextBlock { Text = Loc.T(label), Foreground = (Brush)FindResource("Text"), FontSize = 13, VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 18, 0) };
             var choiceList = choices.Select(c => new MediaChoice<T>(Loc.T(c.Name), c.Value)).ToList();
             var combo = new ComboBox { MinWidth = 150, Height = 34, DisplayMemberPath = nameof(MediaChoice<T>.Name), Padding = new(9, 0, 9, 0), ItemsSource = choiceList };
             // If the stored value matches no choice, the combo starts with nothing selected.
@@ -79,7 +79,7 @@ public partial class MediaCenter : UserControl {
             var item = new Border { Child = inner, Padding = new(0, 6, 0, 6) };
             combo.SelectionChanged += async (_, _) => {
                 if (combo.SelectedItem is not MediaChoice<T> choice) return;
-                await host.SetMediaExperienceAsync(update(host.Experience, choice.Value));
+                await host.SetExperienceAsync(update(host.Experience, choice.Value));
                 // value tracks the last applied choice. Picking it again clears the notice, and
                 // any other choice shows it.
                 if (EqualityComparer<T>.Default.Equals(choice.Value, value)) status.Text = "";
@@ -90,6 +90,12 @@ public partial class MediaCenter : UserControl {
     }
 
     sealed record MediaChoice<T>(string Name, T Value);
+
+    /// <summary>Überschrift eines Einstellungsabschnitts; top kommt zum üblichen Abstand hinzu.</summary>
+    static TextBlock Section(string text, double top) => new() { Text = Loc.T(text), FontSize = 22, FontWeight = FontWeights.SemiBold, Margin = new(0, 28 + top, 0, 22) };
+
+    /// <summary>Wendet die gespeicherten Einstellungen auf die Poster an und lädt die aktuelle Seite neu.</summary>
+    Task ApplyAndReloadAsync() { UpdatePosterMetrics(); return FilterAsync(); }
 
     /// <summary>Der für den aktiven Ansichtsmodus gebundene Regalrahmen.</summary>
     ScrollViewer ShelfBoard => page == "search" ? SearchBoard : Board;
@@ -155,7 +161,7 @@ public partial class MediaCenter : UserControl {
         var identity = entry.Id;
         var version = catalogVersion;
         MediaHomeSnapshot? saved;
-        try { saved = await HomeCache.ReadAsync(identity, OnDemandCatalogCache.Key(source), country, Loc.Language, DateTimeOffset.UtcNow, token); }
+        try { saved = await HomeCache.ReadAsync(identity, OnDemandCatalogCache.Key(source, OnDemandKind.Movie), country, Loc.Language, DateTimeOffset.UtcNow, token); }
         catch (OperationCanceledException) { throw; } catch { return; }
         // Everything is checked again after the await, because the user may have switched profile,
         // catalogue or page, or closed the view, while the cache was being read.
@@ -163,7 +169,7 @@ public partial class MediaCenter : UserControl {
         MediaLibrary personal = host.GetMediaLibrary(identity);
         // Saved titles are filtered through the personal library. Rows left empty by this are
         // dropped.
-        var rows = saved.Rows.Select(row => new HubShelf(row.Name, row.Kind, row.Recent, personal.Select(row.Titles, row.Continue ? MediaShelf.Continue : MediaShelf.None), row.Continue)).Where(row => row.Titles.Length > 0).ToList();
+        var rows = saved.Rows.Select(row => new HubShelf(row.Name, row.Kind, row.Recent, personal.Select(row.Titles, row.Continue ? MediaShelf.Continue : MediaShelf.All, MediaSort.Provider), row.Continue)).Where(row => row.Titles.Length > 0).ToList();
         if (rows.Count == 0) return;
         showingHomeSnapshot = true; LoadingIndicator.Visibility = Visibility.Collapsed; UpdatePosterMetrics(); UpdateShelves(rows, "board");
         State.Text = Loc.T("Gespeicherte Übersicht · Inhalte werden aktualisiert …");
@@ -172,7 +178,7 @@ public partial class MediaCenter : UserControl {
         // Only a complete overview is cached. Nothing is saved while any load is running or has
         // failed.
         if (Host is null || entry?.Playlist.Source is not { } source || loading is not null || loads.Any(load => load.State.Loading || load.State.Error is not null)) return;
-        var snapshot = new MediaHomeSnapshot(entry.Id, OnDemandCatalogCache.Key(source), country, Loc.Language, DateTimeOffset.UtcNow, rows.Select(row => new MediaHomeRow(row.Name, row.Kind, row.Recent, row.Continue, row.Titles)).ToArray());
+        var snapshot = new MediaHomeSnapshot(entry.Id, OnDemandCatalogCache.Key(source, OnDemandKind.Movie), country, Loc.Language, DateTimeOffset.UtcNow, rows.Select(row => new MediaHomeRow(row.Name, row.Kind, row.Recent, row.Continue, row.Titles)).ToArray());
         var cache = HomeCache; var previous = homeSaving;
         // Each save waits for the previous one, so writes to the cache file never overlap and
         // happen in call order. Failures are swallowed, except out-of-memory.
