@@ -426,7 +426,7 @@ public partial class MediaCenter
         if (closed || matchIndex is not { } index || ratingFill != null) return;
         var ranked = rankings.GetValueOrDefault((OnDemandKind.Movie, false)) ?? [];
         var selected = country;
-        var titles = await Task.Run(() => index.Match(ranked, selected));
+        var titles = await Task.Run(() => index.Browse(OnDemandKind.Movie, ranked, selected));
         if (!closed && ratingFill == null) StartRatingFill(titles, "preload");
     }
 

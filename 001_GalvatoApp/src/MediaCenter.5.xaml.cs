@@ -59,9 +59,13 @@ public partial class MediaCenter : UserControl
         return matched.Where(t => (kind == null || t.Kind == kind) && MediaGenres.Matches(t, selectedGenre)).ToArray();
     }
 
-    /// <summary>Keeps the ranking order, with titles that have a poster ahead of those without.</summary>
-    private static OnDemandTitle[] RankedTitles(OnDemandTitle[] matched, OnDemandKind? kind, bool newest) =>
-        [.. matched.Where(t => !string.IsNullOrWhiteSpace(t.Cover)), .. matched.Where(t => string.IsNullOrWhiteSpace(t.Cover))];
+    /// <summary>
+    /// The whole catalog of the kind behind the ranked matches, so discover offers every title of
+    /// the playlist even when no ranking could be loaded.
+    /// </summary>
+    private static OnDemandTitle[] RankedTitles(OnDemandTitle[] matched, DiscoveryMatchIndex? index, OnDemandKind? kind, string? selectedCountry, string? selectedGenre) =>
+        index is null || kind is not { } selected ? matched
+            : index.Browse(selected, matched, selectedCountry).Where(t => MediaGenres.Matches(t, selectedGenre)).ToArray();
 
     private IEnumerable<string> GenreChoices(OnDemandKind? kind, string? selectedCountry)
     {
@@ -244,7 +248,7 @@ public partial class MediaCenter : UserControl
                     if (!newest && query.Length == 0)
                     {
                         var matched = values;
-                        values = await Task.Run(() => RankedTitles(matched, kind, newest), token);
+                        values = await Task.Run(() => RankedTitles(matched, index, kind, selectedCountry, selectedGenre), token);
                         choices.UnionWith(await Task.Run(() => GenreChoices(kind, selectedCountry), token));
                     }
                     // Paging is offered only for browsing without a query, while the source for
