@@ -13,7 +13,7 @@ namespace Galvato.App;
 
 public partial class MediaCenter
 {
-    readonly Dictionary<(string, PlaylistSource), CatalogSession> catalogSessions = [];
+    readonly Dictionary<(string PlaylistId, PlaylistSource Source), CatalogSession> catalogSessions = [];
     private string ratingFillKey = "";
     string stateBase = "";
     string resultCount = "";
@@ -233,7 +233,7 @@ public partial class MediaCenter
                 // The saved home snapshot is shown while catalogs load, but a forced refresh skips
                 // it because it would be outdated.
                 if (!force) await ShowSavedHomeAsync(cancellation.Token);
-                await Task.WhenAll(loads.Select(load => load.Ready)).WaitAsync(cancellation.Token);
+                await Task.WhenAll(loads.Select(load => load.Available)).WaitAsync(cancellation.Token);
                 cancellation.Token.ThrowIfCancellationRequested();
                 await RebuildAsync();
                 await feeds;
@@ -303,15 +303,20 @@ public partial class MediaCenter
             // Rechecked after waiting for the gate, because a newer load or rebuild may have
             // started in the meantime.
             if (closed || version != catalogVersion || rebuild != rebuildVersion) return;
-            var prepared = await Task.Run(() =>
+            var prepared = await Task.Run(async () =>
             {
-                // All loaded catalogs form one title list; the match index, the genre facets and
-                // the titles per country and kind are built over it.
-                OnDemandTitle[] next = [.. catalogs.Where(catalog => catalog != null).SelectMany(catalog => catalog!.Titles)];
-                var index = new DiscoveryMatchIndex(next);
-                return (next, index, Genres: MediaGenres.Available(next),
-                    CountryCounts: next.Where(t => t.CountryCode.Length > 0).GroupBy(t => t.Kind)
-                        .ToDictionary(g => g.Key, g => g.CountBy(t => t.CountryCode).ToDictionary()));
+                OnDemandTitle[] next = [];
+                foreach (var catalog in catalogs)
+                {
+                    if (catalog == null) continue;
+                    next = [.. next, .. catalog.Titles];
+                    // Yields between catalogs so that a long merge does not hold one thread-pool
+                    // thread throughout.
+                    await Task.Yield();
+                }
+                return (next, index: new DiscoveryMatchIndex(next), Genres: MediaGenres.Available(next),
+                    CountryCounts: next.GroupBy(t => t.Kind).ToDictionary(kind => kind.Key, kind => kind.Where(t => t.CountryCode.Length > 0)
+                        .GroupBy(t => t.CountryCode).ToDictionary(code => code.Key, code => code.Count())));
             });
             // Checked again after the background work, because the entry may have changed while it
             // ran; stale results are discarded.

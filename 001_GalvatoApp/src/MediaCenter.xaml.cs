@@ -60,8 +60,8 @@ public partial class MediaCenter : UserControl {
             var check = new CheckBox { Content = Loc.T(label), IsChecked = value, FontSize = 13, Margin = new(0, 8, 0, 0), VerticalContentAlignment = VerticalAlignment.Center };
             // Toggles are saved first and then applied with a reload. Combo choices are only
             // saved.
-            check.Checked += async (_, _) => { await host.SetMediaExperienceAsync(update(host.Experience, true)); _ = ApplyAndReloadAsync(); };
-            check.Unchecked += async (_, _) => { await host.SetMediaExperienceAsync(update(host.Experience, false)); _ = ApplyAndReloadAsync(); };
+            check.Checked += async (_, _) => { await host.SetExperienceAsync(update(host.Experience, true)); _ = ApplyAndReloadAsync(); };
+            check.Unchecked += async (_, _) => { await host.SetExperienceAsync(update(host.Experience, false)); _ = ApplyAndReloadAsync(); };
             SettingsContent.Children.Add(check);
         }
         void C<T>(string label, T value, IEnumerable<(string Name, T Value)> choices, Func<MediaExperience, T, MediaExperience> update) {
@@ -79,7 +79,7 @@ public partial class MediaCenter : UserControl {
             var item = new Border { Child = inner, Padding = new(0, 6, 0, 6) };
             combo.SelectionChanged += async (_, _) => {
                 if (combo.SelectedItem is not MediaChoice<T> choice) return;
-                await host.SetMediaExperienceAsync(update(host.Experience, choice.Value));
+                await host.SetExperienceAsync(update(host.Experience, choice.Value));
                 // value tracks the last applied choice. Picking it again clears the notice, and
                 // any other choice shows it.
                 if (EqualityComparer<T>.Default.Equals(choice.Value, value)) status.Text = "";
@@ -90,6 +90,12 @@ public partial class MediaCenter : UserControl {
     }
 
     sealed record MediaChoice<T>(string Name, T Value);
+
+    /// <summary>Überschrift eines Einstellungsabschnitts; top kommt zum üblichen Abstand hinzu.</summary>
+    static TextBlock Section(string text, double top) => new() { Text = Loc.T(text), FontSize = 22, FontWeight = FontWeights.SemiBold, Margin = new(0, 28 + top, 0, 22) };
+
+    /// <summary>Wendet die gespeicherten Einstellungen auf die Poster an und lädt die aktuelle Seite neu.</summary>
+    Task ApplyAndReloadAsync() { UpdatePosterMetrics(); return FilterAsync(); }
 
     /// <summary>Der für den aktiven Ansichtsmodus gebundene Regalrahmen.</summary>
     ScrollViewer ShelfBoard => page == "search" ? SearchBoard : Board;
