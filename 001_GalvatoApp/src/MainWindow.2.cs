@@ -85,6 +85,9 @@ public partial class MainWindow
         MenuItem(MenuIcons.Kind.Restore, "Ursprüngliche Gruppe verwenden",
             () => AssignFavoriteGroupAsync(selected, null),
             selected.SelectMany(ChannelBundles.Expand).Any(c => !string.IsNullOrWhiteSpace(c.FavoriteGroup)));
+        MenuItem(MenuIcons.Kind.Guide, "EPG-Sender zuordnen …",
+            () => { new EpgWindow(this, selected[0]) { Owner = this }.ShowDialog(); return Task.CompletedTask; },
+            selected.Length == 1);
 
         menu.Items.Add(new Separator { Style = (Style)FindResource("ChannelMenuSeparator") });
         MenuItem(MenuIcons.Kind.Remove, "Auswahl aufheben", () => { ChannelList.SelectedItems.Clear(); return Task.CompletedTask; });
