@@ -26,6 +26,8 @@ public partial class GuideView : UserControl, IDisposable
     private string? playlistId;
     private PlaylistEntry? entry;
     private GuideData? data;
+    private GuideChannel? shownRow;
+    private EpgProgramme? shownProgramme;
     private CancellationTokenSource? loading;
     private bool favoritesOnly, allDays, suspended, disposed;
     /// <summary>Set while controls are filled from code, so their change handlers do not act.</summary>
@@ -37,6 +39,7 @@ public partial class GuideView : UserControl, IDisposable
     {
         this.host = host;
         InitializeComponent();
+        UiLocalizer.SetIgnore(Heading, true);
         UiLocalizer.SetIgnore(PlaylistName, true);
         Ruler.Margin = new Thickness(0, 0, SystemParameters.VerticalScrollBarWidth, 0);
         updating = true;
@@ -130,7 +133,7 @@ public partial class GuideView : UserControl, IDisposable
         loading = cancellation;
         var token = cancellation.Token;
         entry = host.Playlists.FirstOrDefault(playlist => playlist.Id == playlistId) ?? host.ActiveEntry;
-        Heading.Text = Loc.T(scope?.Name ?? "TV-Programm");
+        Heading.Text = scope?.Name ?? Loc.T("TV-Programm");
         PlaylistName.Text = entry?.Name ?? "";
         try
         {
@@ -254,6 +257,9 @@ public partial class GuideView : UserControl, IDisposable
             return;
         }
         var programme = Context.Selected;
+        // A message about an earlier selection is cleared once another one is shown.
+        if (row != shownRow || programme != shownProgramme) DetailsStatus.Text = "";
+        (shownRow, shownProgramme) = (row, programme);
         var channel = row.DisplayName.TrimStart('|', ' ');
         Details.Visibility = Visibility.Visible;
         DetailsTitle.Text = Loc.T(programme?.Title ?? channel);
