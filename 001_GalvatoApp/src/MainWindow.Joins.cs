@@ -133,4 +133,39 @@ public partial class MainWindow
     }
 
     async void CatchupLive_Click(object sender, RoutedEventArgs e) => await SeekCatchupAsync(DateTimeOffset.UtcNow);
+
+    /// <summary>The channels of one category row in the tab on show.</summary>
+    Channel[] GetCategoryChannels(ChannelCategory category)
+        => [.. (playlist?.Channels ?? []).Where(channel => (!favoritesOnly || favorites.Contains(channel.Url)) && ChannelPinCategory(channel) == category.Name)];
+
+    /// <summary>The context menu of a category row: guide, pins, name and favourites of its channels.</summary>
+    void PopulateCategoryMenu(ContextMenu menu, Channel[] selected, ChannelCategory category)
+    {
+        if (activeId is not { } id || ActiveEntry is not { } entry) return;
+        var itemStyle = (Style)FindResource("ChannelMenuItem");
+        var pinned = entry.PinnedCategories?.Contains(category.Name, StringComparer.Ordinal) == true;
+        AddChannelMenuItem(menu, itemStyle, id, menu.Items, MenuIcons.Kind.Guide, "Im TV-Programm anzeigen", () => OpenCategoryGuide(id, category, selected), selected.Length > 0);
+        AddChannelMenuSeparator(menu);
+        AddChannelMenuItem(menu, itemStyle, id, menu.Items, pinned ? MenuIcons.Kind.Unpin : MenuIcons.Kind.Pin,
+            pinned ? "Kategorie nicht mehr oben anpinnen" : "Kategorie oben anpinnen", () => SetCategoryPinnedAsync(category.Name, !pinned));
+        AddChannelMenuItem(menu, itemStyle, id, menu.Items, MenuIcons.Kind.Reorder, "Angepinnte Kategorien ordnen …",
+            () => EditPinnedCategoriesAsync(category.Name), entry.PinnedCategories is { Length: > 0 });
+        AddChannelMenuItem(menu, itemStyle, id, menu.Items, MenuIcons.Kind.Rename, "Umbenennen …", () => RenameCategoryAsync(id, category));
+        AddChannelMenuSeparator(menu);
+        AddChannelMenuItem(menu, itemStyle, id, menu.Items, MenuIcons.Kind.Favorite, "Alle als Favoriten markieren",
+            () => SetChannelFavoritesAsync(selected, true), selected.Any(channel => !favorites.Contains(channel.Url)));
+        AddChannelMenuItem(menu, itemStyle, id, menu.Items, MenuIcons.Kind.FavoriteRemove, "Alle aus Favoriten entfernen",
+            () => SetChannelFavoritesAsync(selected, false), selected.Any(channel => favorites.Contains(channel.Url)));
+    }
+
+    /// <summary>Fills the channel list's menu for the row under the pointer: a category, or the selected channels.</summary>
+    void ChannelList_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+    {
+        var row = e.OriginalSource is DependencyObject source ? ItemsControl.ContainerFromElement(ChannelList, source) as ListBoxItem : null;
+        if (row?.DataContext is ChannelCategory category)
+            PopulateChannelMenu(ChannelList.ContextMenu, GetCategoryChannels(category), category);
+        else if (SelectedChannels is { Length: > 0 } selected)
+            PopulateChannelMenu(ChannelList.ContextMenu, selected);
+        else e.Handled = true;
+    }
 }
