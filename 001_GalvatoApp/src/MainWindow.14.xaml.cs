@@ -251,20 +251,20 @@ public partial class MainWindow
             }
             && e.Key is Key.Enter or Key.Space or Key.Down)
             return;
-        if (e.Key == Key.Enter
+        if (e.Key == Key.Escape
             && Keyboard.FocusedElement is TextBox { Tag: "VolumeInput" })
         {
             return;
         }
-        // Enter or F11 first leaves a multi-view tile's fullscreen before any other meaning
+        // Escape or F11 first leaves a multi-view tile's fullscreen before any other meaning
         // applies.
-        if (e.Key is Key.Enter or Key.F11
+        if (e.Key is Key.Escape or Key.F11
             && ExitMultiViewTileFullscreen())
         {
             e.Handled = true;
             return;
         }
-        if (e.Key == Key.Enter && SelectingMultiViewStream)
+        if (e.Key == Key.Escape && SelectingMultiViewStream)
         {
             CancelMultiViewSelection_Click(sender, e);
             e.Handled = true;
@@ -286,7 +286,7 @@ public partial class MainWindow
             e.Handled = true;
             return;
         }
-        if (e.Key == Key.F11 || (e.Key == Key.Enter && fullscreen))
+        if (e.Key == Key.F11 || (e.Key == Key.Escape && fullscreen))
         {
             ToggleFullscreen();
             e.Handled = true;

@@ -42,7 +42,11 @@ public sealed class VideoIcon : FrameworkElement
         ["Speaker"] = Geometry.Parse("M3,9 L7,9 L12,5 L12,19 L7,15 L3,15 Z M16,8 C18,10 18,14 16,16 M19,5 C23,9 23,15 19,19"),
         ["Mute"] = Geometry.Parse("M3,9 L7,9 L12,5 L12,19 L7,15 L3,15 Z M16,9 L22,15 M22,9 L16,15"),
         ["Episodes"] = Geometry.Parse("M4,6 L20,6 M4,12 L20,12 M4,18 L14,18"),
-        ["Tracks"] = Geometry.Parse("M3,5 L21,5 L21,17 L9,17 L5,21 L5,17 L3,17 Z M7,11 L11,11 M13,11 L17,11")
+        ["Tracks"] = Geometry.Parse("M3,5 L21,5 L21,17 L9,17 L5,21 L5,17 L3,17 Z M7,11 L11,11 M13,11 L17,11"),
+        ["Grid"] = Geometry.Parse("M4,4 L11,4 L11,11 L4,11 Z M13,4 L20,4 L20,11 L13,11 Z M4,13 L11,13 L11,20 L4,20 Z M13,13 L20,13 L20,20 L13,20 Z"),
+        ["MultiView"] = Geometry.Parse("M4,4 L11,4 L11,11 L4,11 Z M13,4 L20,4 L20,11 L13,11 Z M4,13 L11,13 L11,20 L4,20 Z M16.5,13 L16.5,20 M13,16.5 L20,16.5"),
+        ["Cinema"] = Geometry.Parse("M2,7 L22,7 L22,17 L2,17 Z M6,7 L6,17 M18,7 L18,17"),
+        ["Popout"] = Geometry.Parse("M14,4 L20,4 L20,10 M20,4 L12,12 M10,5 L4,5 L4,20 L19,20 L19,14")
     };
 
     public VideoIcon()
