@@ -62,7 +62,7 @@ public partial class MainWindow : IComponentConnector
     bool powerSuspended;
     CancellationTokenSource connectivityCancellation;
     Task connectivityRecovery;
-    Dictionary<string, string> countryFilters;
+    Dictionary<string, string> countryFilters = new();
     const string SharedLiveCountryFilter = "*/Live";
     bool shareCountryFilter;
     Dictionary<string, Channel[]> countryChannels;
@@ -136,7 +136,7 @@ public partial class MainWindow : IComponentConnector
     Task logoPreloading;
     readonly Dictionary<string, MediaBookmark> mediaBookmarks = new(StringComparer.Ordinal);
     readonly Dictionary<string, TrackPreference> trackPreferences = new(StringComparer.Ordinal);
-    MediaExperience experience;
+    MediaExperience experience = new();
     int endedGeneration;
     CancellationTokenSource nextEpisodeCancellation;
     double miniRight;
@@ -196,10 +196,10 @@ public partial class MainWindow : IComponentConnector
     FloatingPlayerWindow floatingPlayer;
     FloatingPlayerPlacement floatingPlacement;
     bool movingVideo;
-    ProgrammeSchedule programmeSchedule;
+    ProgrammeSchedule programmeSchedule = new();
     ProgrammePlanStore programmeStore;
     Task programmesReady;
-    Task programmesSaving;
+    Task programmesSaving = Task.CompletedTask;
     readonly SemaphoreSlim programmeGate = new(1, 1);
     bool programmesLoadFailed;
     TimeProvider programmeClock = TimeProvider.System;
