@@ -157,7 +157,7 @@ public partial class MainWindow : IComponentConnector
     readonly Dictionary<string, OnDemandProgress> vodProgress = new(StringComparer.Ordinal);
     readonly Dictionary<string, OnDemandProgress> provisionalCompletions = new(StringComparer.Ordinal);
     Task vodReady;
-    Task vodSaving;
+    Task vodSaving = Task.CompletedTask;
     OnDemandPlayback currentOnDemand;
     bool vodPlayerWide;
     bool miniPlayer;
