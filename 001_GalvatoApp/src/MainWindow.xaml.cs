@@ -65,7 +65,7 @@ public partial class MainWindow : IComponentConnector
     Dictionary<string, string> countryFilters = new();
     const string SharedLiveCountryFilter = "*/Live";
     bool shareCountryFilter;
-    Dictionary<string, Channel[]> countryChannels;
+    Dictionary<string, Channel[]> countryChannels = new();
     CountryEntry[] allCountries;
     string selectedCountry;
     bool countriesVisible;
@@ -199,7 +199,7 @@ public partial class MainWindow : IComponentConnector
     ProgrammeSchedule programmeSchedule;
     ProgrammePlanStore programmeStore;
     Task programmesReady;
-    Task programmesSaving;
+    Task programmesSaving = Task.CompletedTask;
     readonly SemaphoreSlim programmeGate = new(1, 1);
     bool programmesLoadFailed;
     TimeProvider programmeClock = TimeProvider.System;
@@ -241,7 +241,7 @@ public partial class MainWindow : IComponentConnector
     ContextMenu sleepMenu;
     TimeShiftSession timeShift;
     CancellationTokenSource startingTimeShift;
-    Task timeShiftStartup;
+    Task timeShiftStartup = Task.CompletedTask;
     readonly AppUpdater updater = new();
     readonly DispatcherTimer updateTimer = new() { Interval = TimeSpan.FromHours(6) };
     bool checkingUpdate;
