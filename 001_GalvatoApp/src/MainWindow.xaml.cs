@@ -196,7 +196,7 @@ public partial class MainWindow : IComponentConnector
     FloatingPlayerWindow floatingPlayer;
     FloatingPlayerPlacement floatingPlacement;
     bool movingVideo;
-    ProgrammeSchedule programmeSchedule;
+    ProgrammeSchedule programmeSchedule = new();
     ProgrammePlanStore programmeStore;
     Task programmesReady;
     Task programmesSaving = Task.CompletedTask;
