@@ -55,7 +55,7 @@ public partial class MainWindow : IComponentConnector
     bool cinemaKeyboardNavigation;
     int cinemaTransition;
     int cinemaSidebarTransition;
-    readonly TranslateTransform cinemaSidebarTransform;
+    readonly TranslateTransform cinemaSidebarTransform = new();
     CinemaControlsOverlay cinemaControlsOverlay;
     int cinemaControlsIndex;
     bool networkAvailable;
@@ -65,7 +65,7 @@ public partial class MainWindow : IComponentConnector
     Dictionary<string, string> countryFilters = new();
     const string SharedLiveCountryFilter = "*/Live";
     bool shareCountryFilter;
-    Dictionary<string, Channel[]> countryChannels;
+    Dictionary<string, Channel[]> countryChannels = new();
     CountryEntry[] allCountries;
     string selectedCountry;
     bool countriesVisible;
@@ -105,7 +105,7 @@ public partial class MainWindow : IComponentConnector
     Channel[] previousGuideChannels;
     GuideView guidePane;
     ContextMenu liveTvMenu;
-    WatchHistory history;
+    WatchHistory history = new();
     readonly Dictionary<string, (string Sources, EpgIndex Epg)> historyEpg = new(StringComparer.Ordinal);
     int? recordedHistoryGeneration;
     bool historyVisible;
@@ -130,7 +130,7 @@ public partial class MainWindow : IComponentConnector
     bool preparingPlaylist;
     ContextMenu playlistMenu;
     int playlistMenuRequest;
-    LivePauseDelay livePauseDelay;
+    LivePauseDelay livePauseDelay = new();
     bool returningLive;
     CancellationTokenSource logoPreloadCancellation;
     Task logoPreloading;
@@ -214,7 +214,7 @@ public partial class MainWindow : IComponentConnector
     bool bundleChannels;
     bool automaticQuality;
     ChannelQuality preferredQuality;
-    Dictionary<string, string> countryAliases;
+    Dictionary<string, string> countryAliases = new(StringComparer.OrdinalIgnoreCase);
     int wheelRemainder;
     readonly DispatcherTimer volumeNoticeTimer = new() { Interval = TimeSpan.FromMilliseconds(1500) };
     bool togglingRecording;
@@ -233,7 +233,7 @@ public partial class MainWindow : IComponentConnector
     CancellationTokenSource reconnectCancellation;
     bool reconnectExhausted;
     bool hidePlaylistSeparators;
-    double sidebarWidth;
+    double sidebarWidth = 360;
     bool sidebarResizing;
     bool sidebarHidden;
     int sleepChoiceMinutes;
@@ -241,7 +241,7 @@ public partial class MainWindow : IComponentConnector
     ContextMenu sleepMenu;
     TimeShiftSession timeShift;
     CancellationTokenSource startingTimeShift;
-    Task timeShiftStartup;
+    Task timeShiftStartup = Task.CompletedTask;
     readonly AppUpdater updater = new();
     readonly DispatcherTimer updateTimer = new() { Interval = TimeSpan.FromHours(6) };
     bool checkingUpdate;
@@ -254,7 +254,7 @@ public partial class MainWindow : IComponentConnector
     int controlsAnimation;
     bool videoKeyboardNavigation;
     VideoOverflow videoOverflow;
-    ViewPreferences viewPreferences;
+    ViewPreferences viewPreferences = new(true, "live", null, null, null, null, null, null);
     PrivateJsonStore<ViewPreferences> viewStore;
     Task viewReady;
     Task viewSaving;
@@ -267,11 +267,11 @@ public partial class MainWindow : IComponentConnector
     readonly DispatcherTimer playbackTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
     readonly DispatcherTimer saveTimer = new() { Interval = TimeSpan.FromMilliseconds(1000) };
     Playlist playlist;
-    HashSet<string> favorites;
+    HashSet<string> favorites = new(StringComparer.Ordinal);
     PlaybackController playback;
     CancellationTokenSource importCancellation;
     CancellationTokenSource searchCancellation;
-    Task saving;
+    Task saving = Task.CompletedTask;
     Task engineReady;
     Channel playing;
     bool favoritesOnly;
@@ -281,7 +281,7 @@ public partial class MainWindow : IComponentConnector
     bool fullscreen;
     bool lightTheme;
     bool libraryLoadFailed;
-    int cacheMs;
+    int cacheMs = 1500;
     readonly NativeFullscreen nativeFullscreen = new();
     double previousAudibleVolume;
     DateTime connectingSince;
