@@ -286,7 +286,7 @@ public partial class MainWindow
             e.Handled = true;
             return;
         }
-        if (e.Key == Key.F11 || (e.Key == Key.Enter && fullscreen))
+        if (e.Key == Key.F11 || (e.Key is Key.Enter or Key.Escape && fullscreen))
         {
             ToggleFullscreen();
             e.Handled = true;
