@@ -211,15 +211,11 @@ public partial class MainWindow : Window
             cancellation.Token.ThrowIfCancellationRequested();
             CurrentProgrammeSearchIndex? programmeIndex = programmeEpg == null ? null
                 : await PrepareProgrammeSearch(prepared.Channels, programmeEpg, programmeMappings).WaitAsync(cancellation.Token);
-            var (filtered, rows) = await Task.Run(() =>
-            {
-                // The prepared channels are already without separators, bundled and limited to the
-                // favourites; a channel also matches by the programme it is airing now.
-                var found = ChannelSearch.Filter(prepared.Channels, query, null, null, cancellation.Token,
-                    extraMatch: programmeIndex?.MatchAt(DateTimeOffset.Now, cancellation.Token));
-                return (found, ChannelCategories.Build(found, expanded, exceptions, cancellation.Token,
-                    customGroups is null ? null : c => FavoriteGroups.Name(c, customGroups), pinnedCategories, pinnedChannels));
-            }, cancellation.Token);
+            // The prepared channels are already without separators, bundled and limited to the
+            // favourites; a channel also matches by its category's own name or the programme it is
+            // airing now.
+            var (filtered, rows) = await Task.Run(() => SearchBrowserIndex(prepared, programmeIndex, cancellation, query,
+                customGroups, categoryNames, expanded, exceptions, selectedFavorites, pinnedCategories, pinnedChannels), cancellation.Token);
             // A newer search or a window close discards this result rather than overwriting the
             // list.
             if (closing || cancellation.IsCancellationRequested) return;

@@ -158,6 +158,14 @@ public partial class MainWindow
             () => SetChannelFavoritesAsync(selected, false), selected.Any(channel => favorites.Contains(channel.Url)));
     }
 
+    /// <summary>A click on a category row without modifier keys opens or closes it, as Space and Enter do.</summary>
+    async void ChannelList_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.None && e.OriginalSource is DependencyObject source
+            && ItemsControl.ContainerFromElement(ChannelList, source) is ListBoxItem { DataContext: ChannelCategory category })
+            await ToggleCategoryAsync(category);
+    }
+
     /// <summary>Fills the channel list's menu for the row under the pointer: a category, or the selected channels.</summary>
     void ChannelList_ContextMenuOpening(object sender, ContextMenuEventArgs e)
     {

@@ -65,8 +65,8 @@ public partial class MainWindow : IComponentConnector
     Dictionary<string, string> countryFilters = new();
     const string SharedLiveCountryFilter = "*/Live";
     bool shareCountryFilter;
-    Dictionary<string, Channel[]> countryChannels;
-    CountryEntry[] allCountries;
+    Dictionary<string, Channel[]> countryChannels = [];
+    CountryEntry[] allCountries = [];
     string selectedCountry;
     bool countriesVisible;
     bool updatingCountries;
@@ -196,7 +196,7 @@ public partial class MainWindow : IComponentConnector
     FloatingPlayerWindow floatingPlayer;
     FloatingPlayerPlacement floatingPlacement;
     bool movingVideo;
-    ProgrammeSchedule programmeSchedule;
+    ProgrammeSchedule programmeSchedule = new();
     ProgrammePlanStore programmeStore;
     Task programmesReady;
     Task programmesSaving;
