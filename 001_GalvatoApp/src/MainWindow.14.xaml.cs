@@ -251,7 +251,7 @@ public partial class MainWindow
             }
             && e.Key is Key.Enter or Key.Space or Key.Down)
             return;
-        if (e.Key == Key.Enter
+        if (e.Key is Key.Enter or Key.Escape
             && Keyboard.FocusedElement is TextBox { Tag: "VolumeInput" })
         {
             return;
