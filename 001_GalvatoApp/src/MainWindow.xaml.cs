@@ -65,8 +65,8 @@ public partial class MainWindow : IComponentConnector
     Dictionary<string, string> countryFilters = new();
     const string SharedLiveCountryFilter = "*/Live";
     bool shareCountryFilter;
-    Dictionary<string, Channel[]> countryChannels = new();
-    CountryEntry[] allCountries;
+    Dictionary<string, Channel[]> countryChannels = [];
+    CountryEntry[] allCountries = [];
     string selectedCountry;
     bool countriesVisible;
     bool updatingCountries;
@@ -228,7 +228,7 @@ public partial class MainWindow : IComponentConnector
     readonly PlaybackDiagnostics diagnostics = new();
     long? loggedFirstFrame;
     string sourceProblem;
-    Task diagnosticWrite;
+    Task diagnosticWrite = Task.CompletedTask;
     Task reconnecting = Task.CompletedTask;
     CancellationTokenSource reconnectCancellation;
     bool reconnectExhausted;
