@@ -211,9 +211,9 @@ public partial class MainWindow : IComponentConnector
     Task<CurrentProgrammeSearchIndex> programmeSearchIndex;
     bool programmeInfoCollapsed;
     ProgrammeOverview programmeOverview;
-    bool bundleChannels;
+    bool bundleChannels = true;
     bool automaticQuality;
-    ChannelQuality preferredQuality;
+    ChannelQuality preferredQuality = ChannelQuality.UHD;
     Dictionary<string, string> countryAliases = new(StringComparer.OrdinalIgnoreCase);
     int wheelRemainder;
     readonly DispatcherTimer volumeNoticeTimer = new() { Interval = TimeSpan.FromMilliseconds(1500) };
@@ -232,7 +232,7 @@ public partial class MainWindow : IComponentConnector
     Task reconnecting = Task.CompletedTask;
     CancellationTokenSource reconnectCancellation;
     bool reconnectExhausted;
-    bool hidePlaylistSeparators;
+    bool hidePlaylistSeparators = true;
     double sidebarWidth = 360;
     bool sidebarResizing;
     bool sidebarHidden;
@@ -283,7 +283,7 @@ public partial class MainWindow : IComponentConnector
     bool libraryLoadFailed;
     int cacheMs = 1500;
     readonly NativeFullscreen nativeFullscreen = new();
-    double previousAudibleVolume;
+    double previousAudibleVolume = 80;
     DateTime connectingSince;
     bool expectingPlayback;
     int transportOperations;
