@@ -385,7 +385,7 @@ public partial class MainWindow : Window
 		ShowChannels();
 		ChannelList.Focus();
 		ChannelList.ApplyTemplate();
-		var scrollViewer = FindScrollViewer(ChannelList);
+		var scrollViewer = SidebarScrollbarTransition.FindScrollViewer(ChannelList);
 		scrollViewer?.ApplyTemplate();
 		// If the scroll viewer template has no SidebarFrame with a Grid child, there is nothing to
 		// pulse and the method returns.

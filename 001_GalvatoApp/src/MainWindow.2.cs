@@ -182,7 +182,7 @@ public partial class MainWindow
         // Scrolls to the top only when the playlist is still active after the await, because a
         // newly pinned category appears at the top.
         if (pinned && activeId == entry.Id)
-            FindScrollViewer(ChannelList)?.ScrollToTop();
+            SidebarScrollbarTransition.FindScrollViewer(ChannelList)?.ScrollToTop();
     }
 
     private async Task SavePinnedCategoriesAsync(string playlistId, IEnumerable<string> names)

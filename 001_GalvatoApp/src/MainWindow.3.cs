@@ -260,7 +260,7 @@ public partial class MainWindow : Window
                         displayedBrowserPlaylistId = null;
                     }
                     if (historyVisible) ShowHistory(); else ShowChannels();
-                    FindScrollViewer(ChannelList)?.ScrollToTop();
+                    SidebarScrollbarTransition.FindScrollViewer(ChannelList)?.ScrollToTop();
                     StartLogoPreloading();
                     QueueSave();
                     _ = LoadEpgAsync(false);

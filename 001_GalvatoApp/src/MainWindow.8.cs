@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         var listBounds = new Rect(0, 0, ChannelList.ActualWidth, ChannelList.ActualHeight);
         var currentSnapshot = listBounds.Width > 1 && listBounds.Height > 1 ? CategoryTransition.Capture(BrowseArea, listBounds, surface) : null;
         int request = ++categoryTransitionRequest;
-        var scroll = FindScrollViewer(ChannelList);
+        var scroll = SidebarScrollbarTransition.FindScrollViewer(ChannelList);
         double scrollOffset = scroll?.VerticalOffset ?? 0;
 
         var previousContainer = FindCategoryContainer(category.Name);

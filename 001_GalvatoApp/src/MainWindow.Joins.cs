@@ -33,8 +33,6 @@ public partial class MainWindow
         CategoryAnimation.Stop();
     }
 
-    static ScrollViewer? FindScrollViewer(DependencyObject parent) => SidebarScrollbarTransition.FindScrollViewer(parent);
-
     FrameworkElement? FindCategoryContainer(string name)
         => ChannelListBox.CategoryContainers(ChannelList).FirstOrDefault(row => row.DataContext is ChannelCategory category && category.Name == name);
 
