@@ -222,8 +222,7 @@ public sealed partial class PlaybackController : IAsyncDisposable
         if (!headless || systemAudio)
         {
             this.audioContinuityId = NativeAudioContinuity.AllocateId();
-            options.AddRange(["--aout=directsound", "--no-volume-save",
-                $"--simpletv-audio-id={this.audioContinuityId}"]);
+            options.AddRange(["--aout=directsound", "--no-volume-save"]);
             this.audioContinuity = new(this.audioContinuityId);
         }
         if (!directWindowsVolume && audioVolume is null) options.Add("--directx-volume=0");
@@ -405,8 +404,6 @@ public sealed partial class PlaybackController : IAsyncDisposable
                     };
                     using var media = new Media(this.engine, new Uri(playbackChannel.Url), []);
                     this.cachedAudioTracks = experience is not null;
-                    if (this.cachedAudioTracks)
-                        media.AddOption(":demux=simpletvcache");
                     media.AddOption(":network-caching=" + cacheMs);
                     // Timeline-prerolled files must not import live reconnect semantics. A genuine HLS
                     // network resource still needs them.
