@@ -6,12 +6,6 @@ namespace Galvato.App;
 public sealed record ApplicationBackup(int Format, DateTimeOffset CreatedAtUtc, bool IncludesSources,
     LibraryState Settings, OnDemandPreferences Media, PlaylistPreference[] Personal);
 
-/// <summary>One channel's remembered user state.</summary>
-public sealed record ChannelPreference(string Name, string Group, string EpgId, bool Favorite, string FavoriteGroup, string[]? TopCategories = null);
-
-/// <summary>One remembered playlist.</summary>
-public sealed record PlaylistPreference(string Id, string Name, ChannelPreference[] Channels, string[]? PinnedCategories = null, Dictionary<string, string>? CategoryNames = null);
-
 /// <summary>Positions an overlay can take.</summary>
 public static class OverlayPlacements
 {

@@ -56,20 +56,6 @@ public partial class MainWindow : Window
         return Task.CompletedTask;
     }
 
-    private async Task RenameCategoryAsync(string id, ChannelCategory category)
-    {
-        if (ActiveEntry is not { } entry || entry.Id != id || closing || preparingPlaylist) return;
-        CategoryNameWindow dialog = new(category.Name, CategoryNames.Find(entry.CategoryNames, category.Name)) { Owner = this };
-        // The dialog is modal, so the name is stored only if the same playlist is still active.
-        if (dialog.ShowDialog() != true || activeId != id || closing || preparingPlaylist) return;
-        StoreActiveEntry();
-        entry = ActiveEntry!;
-        libraries[libraries.IndexOf(entry)] = entry with { CategoryNames = CategoryNames.Set(entry.CategoryNames, category.Name, dialog.CategoryName) };
-        playlistViewVersion++;
-        QueueSave();
-        await FilterAsync(false, false);
-    }
-
     private async Task ChooseFavoriteGroupAsync(Channel[] selected)
     {
         PlaylistEntry? entry = ActiveEntry;

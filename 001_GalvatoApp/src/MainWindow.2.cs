@@ -84,10 +84,7 @@ public partial class MainWindow
         MenuItem(MenuIcons.Kind.GroupAssign, "Eigener Favoritengruppe zuordnen …", () => ChooseFavoriteGroupAsync(selected));
         MenuItem(MenuIcons.Kind.Restore, "Ursprüngliche Gruppe verwenden",
             () => AssignFavoriteGroupAsync(selected, null),
-            selected.SelectMany(ChannelBundles.Expand).Any(c => ActiveEntry?.FavoriteGroups?.ContainsKey(c.Url) == true));
-        MenuItem(MenuIcons.Kind.Guide, "EPG-Sender zuordnen …",
-            () => { new EpgWindow(this, selected[0]) { Owner = this }.ShowDialog(); return Task.CompletedTask; },
-            selected.Length == 1);
+            selected.SelectMany(ChannelBundles.Expand).Any(HasFavoriteGroup));
 
         menu.Items.Add(new Separator { Style = (Style)FindResource("ChannelMenuSeparator") });
         MenuItem(MenuIcons.Kind.Remove, "Auswahl aufheben", () => { ChannelList.SelectedItems.Clear(); return Task.CompletedTask; });

@@ -110,8 +110,7 @@ public partial class MainWindow
         SetImportStatus("Playlist wird im Hintergrund geladen …");
         try
         {
-            var started = DateTime.UtcNow;
-            var progress = new Progress<ImportProgress>(p => { ProgressBar.IsIndeterminate = p.Total is not > 0; ProgressBar.Value = p.Total is > 0 ? p.Bytes * 100d / p.Total.Value : 0; SetImportStatus($"{p.Channels:N0} Sender gelesen · {DateTime.UtcNow - started:m\\:ss}"); });
+            var progress = new Progress<ImportProgress>(p => { ProgressBar.IsIndeterminate = p.Total is not > 0; ProgressBar.Value = p.Total is > 0 ? p.Bytes * 100d / p.Total.Value : 0; ReportImportProgress(cancellation, p); });
             var imported = await Task.Run(() => read(progress, cancellation.Token), cancellation.Token);
             // Checked again after the read, because a read that ignores the token can still
             // complete after the user cancelled.

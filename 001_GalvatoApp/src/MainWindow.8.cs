@@ -160,3 +160,9 @@ public partial class MainWindow : Window
         else CategoryAnimation.Stop();
     }
 }
+
+/// <summary>One channel's remembered user state.</summary>
+public sealed record ChannelPreference(string Name, string Group, string EpgId, bool Favorite, string FavoriteGroup, string[]? TopCategories = null);
+
+/// <summary>One remembered playlist.</summary>
+public sealed record PlaylistPreference(string Id, string Name, ChannelPreference[] Channels, string[]? PinnedCategories = null, Dictionary<string, string>? CategoryNames = null);

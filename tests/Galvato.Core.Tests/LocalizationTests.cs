@@ -4,10 +4,7 @@ namespace Galvato.Core.Tests;
 
 // Loc.SetLanguage switches one static language for the whole process, so these tests do not run
 // alongside others.
-[CollectionDefinition(nameof(LocalizationTests), DisableParallelization = true)]
-public class LocalizationCollection;
-
-[Collection(nameof(LocalizationTests))]
+[Collection("Global state")]
 public class LocalizationTests
 {
     [Fact]

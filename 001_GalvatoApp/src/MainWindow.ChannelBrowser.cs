@@ -1,12 +1,17 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using Galvato.Core;
 
 namespace Galvato.App;
 
-/// <summary>Members the other MainWindow pieces call that no piece held.</summary>
+/// <summary>
+/// The channel browser: the category rows of the tab on show (their state, opening and closing,
+/// reveal and menu), the channel list's click and context menu, and the import, catch-up and
+/// pane-preparation helpers that the browser's tabs and panes call.
+/// </summary>
 public partial class MainWindow
 {
     /// <summary>The collapse state of the tab on show: all channels or favourites.</summary>
@@ -136,7 +141,7 @@ public partial class MainWindow
     Channel[] GetCategoryChannels(ChannelCategory category)
         => [.. (playlist?.Channels ?? []).Where(channel => (!favoritesOnly || favorites.Contains(channel.Url)) && ChannelPinCategory(channel) == category.Name)];
 
-    /// <summary>The context menu of a category row: guide, pins, name and favourites of its channels.</summary>
+    /// <summary>The context menu of a category row: its channels in the guide, and its pin.</summary>
     void PopulateCategoryMenu(ContextMenu menu, Channel[] selected, ChannelCategory category)
     {
         if (activeId is not { } id || ActiveEntry is not { } entry) return;
@@ -148,18 +153,12 @@ public partial class MainWindow
             pinned ? "Kategorie nicht mehr oben anpinnen" : "Kategorie oben anpinnen", () => SetCategoryPinnedAsync(category.Name, !pinned));
         AddChannelMenuItem(menu, itemStyle, id, menu.Items, MenuIcons.Kind.Reorder, "Angepinnte Kategorien ordnen …",
             () => EditPinnedCategoriesAsync(category.Name), entry.PinnedCategories is { Length: > 0 });
-        AddChannelMenuItem(menu, itemStyle, id, menu.Items, MenuIcons.Kind.Rename, "Umbenennen …", () => RenameCategoryAsync(id, category));
-        AddChannelMenuSeparator(menu);
-        AddChannelMenuItem(menu, itemStyle, id, menu.Items, MenuIcons.Kind.Favorite, "Alle als Favoriten markieren",
-            () => SetChannelFavoritesAsync(selected, true), selected.Any(channel => !favorites.Contains(channel.Url)));
-        AddChannelMenuItem(menu, itemStyle, id, menu.Items, MenuIcons.Kind.FavoriteRemove, "Alle aus Favoriten entfernen",
-            () => SetChannelFavoritesAsync(selected, false), selected.Any(channel => favorites.Contains(channel.Url)));
     }
 
     /// <summary>A click on a category row without modifier keys opens or closes it, as Space and Enter do.</summary>
-    async void ChannelList_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    async void ChannelList_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        if (System.Windows.Input.Keyboard.Modifiers == System.Windows.Input.ModifierKeys.None && e.OriginalSource is DependencyObject source
+        if (Keyboard.Modifiers == ModifierKeys.None && e.OriginalSource is DependencyObject source
             && ItemsControl.ContainerFromElement(ChannelList, source) is ListBoxItem { DataContext: ChannelCategory category })
             await ToggleCategoryAsync(category);
     }
