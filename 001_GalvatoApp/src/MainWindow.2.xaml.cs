@@ -276,9 +276,10 @@ public partial class MainWindow : Window
             return existing;
         index.Pins = pins.ToArray();
         index.ChannelPins = channelPins;
-        // Every category starts collapsed; favourites are grouped by their favourite group, other
-        // channels by their playlist group, the name categories are keyed by everywhere.
-        return index.CollapsedRows = Task.Run(() => ChannelCategories.Build(index.Channels, false, new HashSet<string>(),
+        // Categories start collapsed and favourite categories expanded, as a playlist switch sets them;
+        // favourites are grouped by their favourite group, other channels by their playlist group,
+        // the name categories are keyed by everywhere.
+        return index.CollapsedRows = Task.Run(() => ChannelCategories.Build(index.Channels, favorites, new HashSet<string>(),
             browserIndexCancellation.Token, favorites ? f => FavoriteGroups.Name(f, groups) : null, pinned ?? [], channelPins),
             browserIndexCancellation.Token);
     }
