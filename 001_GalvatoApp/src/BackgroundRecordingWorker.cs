@@ -79,7 +79,9 @@ public sealed class BackgroundRecordingWorker(string directory)
                         && !(p.UiProcessId is int pid && p.UiProcessStartedUtcTicks is long startedUtcTicks ? UiAlive(pid, startedUtcTicks) : uiAlive)
                         ? p with { State = ProgrammeState.Failed, Error = "Aufnahme unterbrochen, weil Simple TV beendet wurde" } : p)
                         .ToDictionary(p => p.Id);
-                    var active = result.Values.Count(p => p.State == ProgrammeState.Active);
+                    // Starting: claimed by this worker, neither recording nor exporting yet.
+                    bool Starting(ScheduledProgramme p) => p.State == ProgrammeState.Active && p.ExecutionOwner == owner && !running.ContainsKey(p.Id) && !exports.ContainsKey(p.Id);
+                    var active = result.Values.Count(Starting);
                     foreach (var item in current
                         .Where(p => !BackgroundRecorderClient.IsPaused(directory) && !p.Manual && p.Action == ProgrammeAction.Recording && p.State == ProgrammeState.Scheduled)
                         .OrderBy(p => p.Programme.Start))
@@ -93,7 +95,7 @@ public sealed class BackgroundRecordingWorker(string directory)
                         // Counts only starts this worker has reserved and not yet recorded against
                         // the same source identity. Together with the connections the UI reports,
                         // this must stay below the source's connection limit.
-                        var planned = result.Values.Count(p => p.State == ProgrammeState.Active && p.ExecutionOwner == owner && library.FirstOrDefault(l => l.Id == p.PlaylistId) is { } source && MultiViewSources.Identity(source) == identity);
+                        var planned = result.Values.Count(p => Starting(p) && library.FirstOrDefault(l => l.Id == p.PlaylistId) is { } source && MultiViewSources.Identity(source) == identity);
                         // At most two recordings may be starting at once. If no slot is free, the
                         // programme stays Pending until its scheduled start and only then fails,
                         // so a connection freed during the early-start margin can still be used.
