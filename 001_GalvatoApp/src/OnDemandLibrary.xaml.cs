@@ -41,7 +41,11 @@ public partial class OnDemandLibrary : UserControl
             ? details
             : details with { Title = details.Title with { Plot = null } };
 
-    public Task LoadHubAsync() => Hub.OpenAsync();
+    public async Task LoadHubAsync()
+    {
+        await Hub.OpenAsync();
+        UpdateDetails();
+    }
 
     public async Task LoadAsync(OnDemandKind kind, bool refresh)
     {
