@@ -114,7 +114,7 @@ public partial class MainWindow : IComponentConnector
     Task<MediaLanguage[]> mediaLanguageScan;
     readonly List<PlaylistEntry> libraries = [];
     readonly DispatcherTimer epgTimer = new() { Interval = TimeSpan.FromSeconds(30) };
-    readonly DispatcherTimer epgRefreshTimer = new() { Interval = TimeSpan.FromHours(6) };
+    readonly DispatcherTimer epgRefreshTimer = new() { Interval = EpgService.RefreshInterval };
     string activeId;
     bool migratedLegacy;
     EpgIndex epg;

@@ -5,16 +5,20 @@ namespace Galvato.Core;
 
 public sealed partial class EpgService
 {
+    /// <summary>How often the guide is downloaded again; a younger cache stands in for the download.</summary>
+    public static readonly TimeSpan RefreshInterval = TimeSpan.FromHours(6);
+
     /// <summary>
     /// Loads one source from its cache unless <paramref name="refresh"/> is set or the cache is
-    /// missing or unreadable; otherwise downloads it, one fetch at a time through
-    /// <paramref name="downloads"/>. The selective German feeds are cut to their listed stations.
+    /// missing, unreadable or older than <see cref="RefreshInterval"/>; otherwise downloads it, one
+    /// fetch at a time through <paramref name="downloads"/>. The selective German feeds are cut to
+    /// their listed stations.
     /// </summary>
     private async Task<EpgIndex> LoadAsync(string source, bool refresh, IProgress<EpgProgress>? progress, CancellationToken token, SemaphoreSlim? downloads)
     {
         string path = CachePath(source);
         EpgIndex? index = null;
-        if (!refresh && File.Exists(path))
+        if (!refresh && File.Exists(path) && DateTime.UtcNow - File.GetLastWriteTimeUtc(path) < RefreshInterval)
         {
             try
             {

@@ -73,6 +73,25 @@ public class EpgTests
     }
 
     [Fact]
+    public async Task OnlyACacheOlderThanTheRefreshIntervalIsDownloadedAgain()
+    {
+        using var dir = new TempDir();
+        using var server = Guide();
+        string source = server.Url + "plain.xml";
+        var service = new EpgService(dir.Path);
+        await service.LoadSourcesAsync([source], false, null, CancellationToken.None);
+
+        File.SetLastWriteTimeUtc(CachePath(dir.Path, source), DateTime.UtcNow - EpgService.RefreshInterval + TimeSpan.FromMinutes(5));
+        await service.LoadSourcesAsync([source], false, null, CancellationToken.None);
+        Assert.Single(server.Requests);
+
+        File.SetLastWriteTimeUtc(CachePath(dir.Path, source), DateTime.UtcNow - EpgService.RefreshInterval - TimeSpan.FromMinutes(5));
+        var result = await service.LoadSourcesAsync([source], false, null, CancellationToken.None);
+        Assert.Equal(2, server.Requests.Count);
+        Assert.True(result.Sources[0].Available);
+    }
+
+    [Fact]
     public async Task FailedSourcesAreReportedWhileOthersLoad()
     {
         using var dir = new TempDir();
@@ -122,7 +141,7 @@ public class EpgTests
         await File.WriteAllBytesAsync(CachePath(dir.Path, plain), [0x53, 0x54, 0x56, 0x32, 1, 0, 9, 9, 9]);
         // An older cache held the gzip XMLTV document itself; it is read and rewritten as binary.
         await File.WriteAllBytesAsync(CachePath(dir.Path, other), ProtectedPayload.Protect(Gzip(Other), false));
-        var written = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        var written = DateTime.UtcNow.AddHours(-1);
         File.SetLastWriteTimeUtc(CachePath(dir.Path, other), written);
 
         var fromCorrupt = await service.LoadAsync(plain, false, null, CancellationToken.None);
