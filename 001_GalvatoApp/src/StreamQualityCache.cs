@@ -121,8 +121,8 @@ public sealed class StreamQualityCache
 }
 
 /// <summary>
-/// The shared quality cache and the measurement of a stream's picture size. The probe plays the
-/// stream in a headless VLC player, since the credentialed URL must not reach an outside program.
+/// The shared quality cache and the measurement of a stream's picture size. The probe reads the
+/// stream with the bundled ffprobe, through the same runner as the recording previews.
 /// </summary>
 public static class StreamQualityService
 {
@@ -131,38 +131,33 @@ public static class StreamQualityService
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Galvato IPTV"),
         "stream-quality.dat"));
 
-    /// <summary>Null when no picture size arrives within 15 seconds.</summary>
-    public static Task<MeasuredStreamQuality?> ProbeAsync(Galvato.Core.Channel variant, CancellationToken token) => Task.Run(async () =>
+    /// <summary>
+    /// Null when ffprobe reports no valid picture size. A missing tool throws Win32Exception, a
+    /// failing one gives an empty answer that throws JsonException, and a probe over 15 seconds
+    /// is cancelled.
+    /// </summary>
+    public static async Task<MeasuredStreamQuality?> ProbeAsync(Galvato.Core.Channel variant, CancellationToken token)
     {
-        LibVLCSharp.Shared.Core.Initialize();
-        using var engine = new LibVLCSharp.Shared.LibVLC("--no-video-title-show", "--no-osd", "--vout=dummy", "--aout=dummy");
-        using var player = new LibVLCSharp.Shared.MediaPlayer(engine) { Mute = true };
-        using var media = new LibVLCSharp.Shared.Media(engine, new Uri(variant.Url));
-        media.AddOption(":network-caching=1500");
-        if (!string.IsNullOrWhiteSpace(variant.UserAgent)) media.AddOption(":http-user-agent=" + variant.UserAgent);
-        if (!string.IsNullOrWhiteSpace(variant.Referrer)) media.AddOption(":http-referrer=" + variant.Referrer);
-        if (!player.Play(media)) return null;
-        try
-        {
-            for (var attempt = 0; attempt < 60; attempt++)
-            {
-                await Task.Delay(250, token);
-                if (player.State is LibVLCSharp.Shared.VLCState.Error or LibVLCSharp.Shared.VLCState.Ended) return null;
-                // The decoded picture size comes first, as for the player; the track's announced
-                // size is the fallback.
-                var video = media.Tracks.FirstOrDefault(track => track.TrackType == LibVLCSharp.Shared.TrackType.Video);
-                uint width = 0, height = 0;
-                if (!player.Size(0, ref width, ref height) || width == 0 || height == 0)
-                    (width, height) = (video.Data.Video.Width, video.Data.Video.Height);
-                if (video.TrackType != LibVLCSharp.Shared.TrackType.Video || width == 0 || height == 0) continue;
-                var frameRate = video.Data.Video.FrameRateDen > 0 ? (double)video.Data.Video.FrameRateNum / video.Data.Video.FrameRateDen : 0;
-                var measured = new MeasuredStreamQuality((int)width, (int)height, frameRate, DateTimeOffset.UtcNow);
-                return measured.Valid ? measured : null;
-            }
-            return null;
-        }
-        finally { player.Stop(); }
-    }, token);
+        List<string> arguments = ["-v", "error"];
+        if (!string.IsNullOrWhiteSpace(variant.UserAgent)) arguments.AddRange(["-user_agent", variant.UserAgent]);
+        if (!string.IsNullOrWhiteSpace(variant.Referrer)) arguments.AddRange(["-referer", variant.Referrer]);
+        arguments.AddRange(["-select_streams", "v:0", "-show_entries", "stream=width,height,avg_frame_rate", "-of", "json", variant.Url]);
+        var json = await RecordingPreview.RunAsync("ffprobe", [.. arguments], token, TimeSpan.FromSeconds(15));
+        using var document = System.Text.Json.JsonDocument.Parse(json);
+        if (!document.RootElement.TryGetProperty("streams", out var streams) || streams.GetArrayLength() == 0) return null;
+        var stream = streams[0];
+        int width = 0, height = 0;
+        if (stream.TryGetProperty("width", out var widthElement)) widthElement.TryGetInt32(out width);
+        if (stream.TryGetProperty("height", out var heightElement)) heightElement.TryGetInt32(out height);
+        // The frame rate comes as a fraction such as "25/1"; "0/0" (unknown) gives zero.
+        var rate = stream.TryGetProperty("avg_frame_rate", out var rateElement) ? rateElement.GetString()?.Split('/') : null;
+        var frameRate = rate is [var numerator, var denominator]
+            && double.TryParse(numerator, System.Globalization.CultureInfo.InvariantCulture, out var frames)
+            && double.TryParse(denominator, System.Globalization.CultureInfo.InvariantCulture, out var seconds) && seconds > 0
+            ? frames / seconds : 0;
+        var measured = new MeasuredStreamQuality(width, height, frameRate, DateTimeOffset.UtcNow);
+        return measured.Valid ? measured : null;
+    }
 
     /// <summary>Remembers the size of the stream that is playing; repeats are coalesced by the cache.</summary>
     public static void Observe(string? playlistId, Galvato.Core.Channel? channel, VideoInformation video)
