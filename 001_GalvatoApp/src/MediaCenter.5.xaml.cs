@@ -177,7 +177,7 @@ public partial class MediaCenter : UserControl
                     var candidates = all;
                     var watchNext = await Task.Run(() => personal.Select(candidates, MediaShelf.Continue, MediaSort.Provider), token);
                     if (watchNext.Length > 0)
-                        shelves.Add(new HubShelf("Fortsetzen", OnDemandKind.Movie, false, watchNext, true));
+                        shelves.Add(new HubShelf(Loc.T("Fortsetzen"), OnDemandKind.Movie, false, watchNext, true));
                 }
                 var tasks = (currentPage == "search" ? [false] : new[] { false, true })
                     .SelectMany(recentRow => ShelvesFor(recentRow, currentPage, selectedCountry, selectedGenre, personal, token))
