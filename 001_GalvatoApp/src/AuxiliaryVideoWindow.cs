@@ -49,7 +49,7 @@ public static class AuxiliaryVideoWindow
         const int WmWindowPosChanged = 0x0047, WmWindowPosChanging = 0x0046, WmMouseActivate = 0x21, Noactivate = 0x0010, Hidewindow = 0x0080;
         // A click is passed on to an enabled, visible owner so the auxiliary window never gains
         // focus.
-        if (message == WmMouseActivate && owner is { IsEnabled: true, IsVisible: true }) owner.Activate();
+        if (message == WmMouseActivate && owner is { IsEnabled: true, IsVisible: true }) { owner.Activate(); handled = true; return 3; }
         if (message == WmWindowPosChanging)
         {
             var position = Marshal.PtrToStructure<WindowPosition>(lParam);
