@@ -19,7 +19,7 @@ public sealed class CatalogRow : UniformGrid
         // Unsubscribing on unload stops the row from keeping a removed panel alive through its
         // event.
         Unloaded += (_, _) => Observe(null);
-        Loaded += (_, _) => Observe(DataContext as CoverRow);
+        Loaded += (_, _) => { Observe(DataContext as CoverRow); displayed = null; InvalidateMeasure(); };
     }
     void Observe(CoverRow? row)
     {
