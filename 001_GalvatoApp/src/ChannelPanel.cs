@@ -87,6 +87,10 @@ public sealed class ChannelPanel : VirtualizingPanel, IScrollInfo
         // A real item change resets the reading position to the top; only presentation refreshes
         // keep it.
         preserveHistoryPosition = false;
+        VerticalOffset = 0;
+        if (args.Action is System.Collections.Specialized.NotifyCollectionChangedAction.Remove
+            or System.Collections.Specialized.NotifyCollectionChangedAction.Replace && args.ItemUICount > 0)
+            RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
         if (args.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
         {
             // After a Reset the generator's positions are no longer valid, so every realised child
