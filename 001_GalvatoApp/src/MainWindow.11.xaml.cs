@@ -79,6 +79,9 @@ public partial class MainWindow
             catch (OperationCanceledException) { }
             catch
             {
+                // A session already published is handed back to the local so the finally block
+                // disposes it.
+                if (timeShift != null) (session, timeShift) = (timeShift, null);
                 // Falls back to live only while this attempt is still current; otherwise the newer
                 // switch owns the player.
                 if (generation == switchGeneration && !closing)
