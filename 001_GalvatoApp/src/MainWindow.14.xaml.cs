@@ -186,7 +186,9 @@ public partial class MainWindow
         saving = Task.Run(async () =>
         {
             await backupRecovery.ConfigureAwait(false);
-            await prior.ConfigureAwait(false);
+            // A failed earlier save must not keep this newer snapshot from being written.
+            try { await prior.ConfigureAwait(false); }
+            catch { }
             await store.SaveAsync(snapshot);
         });
         try
