@@ -51,7 +51,7 @@ public partial class MediaCenter : UserControl
         /// Chains every position of a key in Source without allocating lists: First maps a key to
         /// its lowest index and Next[i] gives the next index with the same key, or -1.
         /// </summary>
-        sealed record TitleKeyIndex(OnDemandTitle[] Source, Dictionary<string, int> First, int[] Next)
+        sealed partial record TitleKeyIndex(OnDemandTitle[] Source, Dictionary<string, int> First, int[] Next)
         {
             public IEnumerable<int> Indexes(string key)
             {

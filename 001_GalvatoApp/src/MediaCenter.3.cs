@@ -8,5 +8,5 @@ public partial class MediaCenter : UserControl
     /// <summary>
     /// Next[i] holds the index of the next title sharing Source[i]'s id.
     /// </summary>
-    private sealed record TitleKeyIndex(OnDemandTitle[] Source, Dictionary<string, int> First, int[] Next);
+    private sealed partial record TitleKeyIndex;
 }
