@@ -68,9 +68,17 @@ public sealed class MultiViewCapture
     {
         Stop();
         foreach (var capture in captures)
-        {
             await capture.DisposeAsync();
-            if (capture.Error != null) throw new InvalidDataException(capture.Error);
+        var failed = captures.FirstOrDefault(c => c.Error != null);
+        if (failed != null)
+        {
+            // A failed stream keeps its files, as its error message says; the others are removed.
+            foreach (var capture in captures.Where(c => c.Error == null))
+            {
+                capture.DiscardIntermediate();
+                File.Delete(capture.OutputPath);
+            }
+            throw new InvalidDataException(failed.Error);
         }
         // Duration in seconds comes from the monotonic clock, e.g. 95,500 ms gives 95.5.
         await ComposeAsync(
