@@ -57,7 +57,10 @@ public static class RecordingWakeTask {
                     Marshal.FinalReleaseComObject(logonTrigger);
                     dynamic action = definition.Actions.Create(0);
                     action.Path = executable;
-                    action.Arguments = "--background-recorder --recorder-data \"" + Path.GetFullPath(directory) + "\"";
+                    var dataPath = Path.GetFullPath(directory);
+                    // Trailing backslashes are doubled so they do not escape the closing quote.
+                    dataPath += new string('\\', dataPath.Length - dataPath.TrimEnd('\\').Length);
+                    action.Arguments = "--background-recorder --recorder-data \"" + dataPath + "\"";
                     action.WorkingDirectory = Path.GetDirectoryName(executable)!;
                     Marshal.FinalReleaseComObject(action);
                     // Flag 6 creates or updates the task, so repeated calls replace the existing
