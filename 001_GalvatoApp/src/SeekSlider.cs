@@ -247,9 +247,9 @@ public class SeekSlider : Slider {
         // The thumb centre travels from half the thumb width to track width minus half; e.g. track
         // 200, thumb 20 gives travel 180, and a pointer at x 110 maps to ratio 0.5.
         var ratio = Math.Clamp((TranslatePoint(position, track).X - track.Thumb.ActualWidth / 2) / travel, 0, 1);
-        // Reversal and right-to-left flow cancel each other when both are set, so the ratio is
-        // flipped only when exactly one applies.
-        if (IsDirectionReversed != (FlowDirection == FlowDirection.RightToLeft)) ratio = 1 - ratio;
+        // Right-to-left flow already mirrors the coordinate space, so the ratio is flipped only
+        // for reversal.
+        if (IsDirectionReversed) ratio = 1 - ratio;
         var value = Minimum + ratio * (Maximum - Minimum);
         var x = Math.Round(Math.Clamp(position.X, 0, ActualWidth));
         var text = PreviewFormatter?.Invoke(value) ?? FormatTime(value);
