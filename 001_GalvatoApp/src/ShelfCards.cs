@@ -201,7 +201,7 @@ public sealed class ShelfCards : Panel
                 card = Create(title);
             }
             else if (!Equals(card.Content, title))
-                card.Content = UiText.O(title);
+                card.Content = title;
             // Reapplied to reused and kept cards so a changed template reaches every card.
             card.ContentTemplate = CardTemplate;
 
