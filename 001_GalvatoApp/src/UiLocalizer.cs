@@ -112,13 +112,15 @@ public static class UiLocalizer
             if (text.Inlines.Count > 1 || text.Inlines.FirstInline is not null and not Run) foreach (Run run in Runs(text.Inlines).ToArray()) Translate(run, Run.TextProperty);
             else if (!(text.Inlines.Count == 1 && text.Inlines.FirstInline is Run single && BindingOperations.IsDataBound(single, Run.TextProperty))) Translate(text, TextBlock.TextProperty);
         }
-        else if (item is Run run) { if (run.Parent is not TextBlock { Inlines.Count: 1 }) Translate(run, Run.TextProperty); }
+        else if (item is Run run) { if (!InTextBlock(run)) Translate(run, Run.TextProperty); }
         else if (item is HeaderedItemsControl headerItems) Translate(headerItems, HeaderedItemsControl.HeaderProperty);
         else if (item is HeaderedContentControl headered) { Translate(headered, HeaderedContentControl.HeaderProperty); Translate(headered, ContentControl.ContentProperty); }
         else if (item is ContentControl content) Translate(content, ContentControl.ContentProperty);
         if (item is Window window) Translate(window, Window.TitleProperty);
         if (item is FrameworkElement element) { Translate(element, FrameworkElement.ToolTipProperty); Translate(element, AutomationProperties.NameProperty); }
     }
+
+    private static bool InTextBlock(Inline inline) => inline.Parent is TextBlock || inline.Parent is Span span && InTextBlock(span);
 
     private static IEnumerable<Run> Runs(InlineCollection inlines)
     {
