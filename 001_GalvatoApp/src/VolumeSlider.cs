@@ -13,7 +13,7 @@ public class VolumeSlider : Slider
     /// end of the track while Value keeps the real level.
     /// </summary>
     public static readonly DependencyProperty TrackMaximumProperty = DependencyProperty.Register(nameof(TrackMaximum), typeof(double),
-        typeof(VolumeSlider), new PropertyMetadata((double)100));
+        typeof(VolumeSlider), new PropertyMetadata((double)100, (d, _) => ((VolumeSlider)d).UpdateTrackRange()));
     public static readonly DependencyProperty TrackValueProperty = DependencyProperty.Register(nameof(TrackValue), typeof(double),
         typeof(VolumeSlider), new PropertyMetadata((double)0));
 
@@ -30,6 +30,21 @@ public class VolumeSlider : Slider
         // it, so a value of 400 with TrackMaximum 100 draws a full track.
         SetValue(TrackValueProperty, Math.Clamp(newValue, Minimum, Math.Min(TrackMaximum, Maximum)));
         base.OnValueChanged(oldValue, newValue);
+    }
+
+    protected override void OnMaximumChanged(double oldMaximum, double newMaximum)
+    {
+        base.OnMaximumChanged(oldMaximum, newMaximum);
+        UpdateTrackRange();
+    }
+
+    private void UpdateTrackRange()
+    {
+        SetValue(TrackValueProperty, Math.Clamp(Value, Minimum, Math.Min(TrackMaximum, Maximum)));
+        if (Template?.FindName("PART_Track", this) is Track track)
+        {
+            track.Maximum = Math.Min(TrackMaximum, Maximum);
+        }
     }
 
     public override void OnApplyTemplate()
@@ -127,9 +142,9 @@ public class VolumeSlider : Slider
         // - 10) / 180 ≈ 0.56.
         double center = (TranslatePoint(point, track).X - track.Thumb.ActualWidth / 2) / available;
         center = Math.Clamp(center, 0, 1);
-        // Reversal and right-to-left cancel each other out, so the fraction is mirrored only when
-        // exactly one of them applies.
-        if (IsDirectionReversed != (FlowDirection == FlowDirection.RightToLeft))
+        // Right-to-left is already mirrored in the track's coordinates, so the fraction is mirrored
+        // only for reversal.
+        if (IsDirectionReversed)
         {
             center = 1 - center;
         }
