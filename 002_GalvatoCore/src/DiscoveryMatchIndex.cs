@@ -56,7 +56,7 @@ public sealed partial class DiscoveryMatchIndex
             if(exact!=null)result.Add(Merge(exact,meta));
         }
         // A series and a film may share an IMDb id, hence kind is part of the duplicate key.
-        return result.DistinctBy(t=>(t.Kind,t.ImdbId)).ToArray();
+        return result.DistinctBy(t=>(t.Kind,t.ImdbId,t.ImdbId==null?t.Id:null)).ToArray();
     }
     public OnDemandTitle[] Versions(OnDemandTitle title)
     {
@@ -194,7 +194,7 @@ public sealed partial class DiscoveryMatchIndex
     /// the same name is never matched.
     /// </summary>
     private IEnumerable<OnDemandTitle> Candidates(OnDemandTitle meta)
-        => (ids.GetValueOrDefault((meta.Kind,meta.ImdbId)) as IEnumerable<OnDemandTitle>)??(names.GetValueOrDefault((meta.Kind,Name(meta.Name)))??[])
+        => (ids.GetValueOrDefault((meta.Kind,TitleMetadataReader.ImdbId(meta.ImdbId))) as IEnumerable<OnDemandTitle>)??(names.GetValueOrDefault((meta.Kind,Name(meta.Name)))??[])
             .Where(t=>Year(t) is {} year&&year==meta.Year&&TitleMetadataReader.ImdbId(t.ImdbId)==null);
 
 

@@ -72,6 +72,8 @@ public class DiscoveryTests
         Assert.Equal((7.4, true, "2002"), (matched[0].Rating, matched[0].IsImdbRating, matched[0].Year));
         Assert.Equal("tt0113277", matched[1].ImdbId);
         Assert.Equal(["2"], index.Match(ranked, "GB").Select(t => t.Id));
+        // Every title matched by name and year stays, though none of them has an IMDb id.
+        Assert.Equal(["5", "6"], index.Match([new OnDemandTitle("a", OnDemandKind.Movie, "Alien", "", Year: "1979"), new OnDemandTitle("d", OnDemandKind.Movie, "Dune", "", Year: "1984")]).Select(t => t.Id));
         Assert.Equal(["3", "4"], index.Versions(offers[2]).Select(t => t.Id).Order());
         Assert.Equal("HEAT", DiscoveryMatchIndex.Name("Heat"));
     }
