@@ -123,12 +123,13 @@ public static partial class Loc
                 continue;
             }
 
-            // Each {n} in the template takes capture n+1, because group 0 is the whole match; a
+            // Each {n} in the template takes the group named after placeholder {n} in the source; a
             // missing group becomes empty, and captured text is translated in turn.
             return Placeholder().Replace(pattern.Template, placeholder =>
             {
                 var index = int.Parse(placeholder.Groups[1].Value, CultureInfo.InvariantCulture);
-                var value = index + 1 < match.Groups.Count ? match.Groups[index + 1].Value : "";
+                var group = match.Groups["p" + index.ToString(CultureInfo.InvariantCulture)];
+                var value = group.Success ? group.Value : "";
                 return depth < 3 ? Translate(value, catalog, depth + 1) : value;
             });
         }
@@ -261,7 +262,9 @@ public static partial class Loc
             {
                 // Lazy groups together with the anchors at both ends make each placeholder take as
                 // little text as the full match allows.
-                pattern.Append("(.*?)");
+                pattern.Append("(?<p")
+                    .Append(int.Parse(part, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture))
+                    .Append(">.*?)");
             }
 
             literal = !literal;
