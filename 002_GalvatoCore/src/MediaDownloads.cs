@@ -404,7 +404,9 @@ public sealed class MediaDownloads : IAsyncDisposable
                 }
             }
             finally { lock (sync) { currentId = null; current = null; currentFinished?.SetResult(); currentFinished = null; } }
-            await SaveAsync().ConfigureAwait(false);
+            // A failed save keeps the in-memory state, and the next save persists it.
+            try { await SaveAsync().ConfigureAwait(false); }
+            catch (Exception) { }
             Changed?.Invoke();
         }
     }

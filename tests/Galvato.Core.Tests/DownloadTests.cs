@@ -148,8 +148,15 @@ public class DownloadTests
     public async Task ProviderPagesInsteadOfVideosFailTheDownload()
     {
         using var dir = new TempDir();
-        using var server = LocalServer.Replying(_ => (200, "<html>login</html>"u8.ToArray(), "text/html"));
-        await using var downloads = new MediaDownloads(dir.File("downloads.dat"));
+        var state = dir.File("downloads.dat");
+        var answers = 0;
+        // The first answer also makes the next write of the state file fail.
+        using var server = LocalServer.Replying(_ =>
+        {
+            if (Interlocked.Increment(ref answers) == 1) Directory.CreateDirectory(state + ".tmp");
+            return (200, "<html>login</html>"u8.ToArray(), "text/html");
+        });
+        await using var downloads = new MediaDownloads(state);
         var episode = new OnDemandEpisode("9", 1, 2, "Pilot", "mkv");
         var show = new OnDemandTitle("5", OnDemandKind.Series, "Dark (2017)", "Serien");
 
@@ -160,5 +167,10 @@ public class DownloadTests
         Assert.Equal("Dark - S01E02: Pilot", failed.Name);
         Assert.EndsWith(MediaDownloads.Key("p", show, episode) + ".mkv", failed.Path);
         Assert.NotEqual(MediaDownloads.Key("p", show, episode), MediaDownloads.Key("q", show, episode));
+        // The state file could not be saved after that failure; the queue still takes the next download.
+        await Task.Delay(300);
+        Directory.Delete(state + ".tmp");
+        await downloads.QueueAsync(dir.Path, "p", Heat, null, new Channel("Heat", "x", server.Url + "h.mp4"));
+        await WaitFor(downloads, d => d.Id == MediaDownloads.Key("p", Heat, null) && d.State == DownloadState.Failed);
     }
 }
