@@ -31,9 +31,10 @@ public sealed class OnDemandTitleJsonConverter : JsonConverter<OnDemandTitle>
 		while (reader.Read() && reader.TokenType == JsonTokenType.PropertyName)
 		{
 			scoped ReadOnlySpan<byte> property = reader.ValueSpan;
-			if (reader.ValueIsEscaped)
+			if (reader.ValueIsEscaped || reader.HasValueSequence)
 			{
-				Span<byte> unescaped = reader.ValueSpan.Length <= propertyStorage.Length
+				var nameLength = reader.HasValueSequence ? reader.ValueSequence.Length : reader.ValueSpan.Length;
+				Span<byte> unescaped = nameLength <= propertyStorage.Length
 					? propertyStorage[..reader.CopyString(propertyStorage)]
 					: Span<byte>.Empty;
 				property = unescaped;
