@@ -38,7 +38,7 @@ public partial class MainWindow
         UpdateOverlayHeading();
         MultiViewButton.Visibility = VodControls.IsOnDemand ? Visibility.Collapsed : Visibility.Visible;
         RecordVideoButton.Visibility = !VodControls.IsOnDemand || TimeShiftActive ? Visibility.Visible : Visibility.Collapsed; RecordingBadge.Margin = new Thickness(16, 0, 16, VodControls.IsOnDemand ? 130 : 90);
-        var available1 = VideoOverflow.Volume | VideoOverflow.Tracks | VideoOverflow.Sleep;
+        var availableActions = VideoOverflow.Volume | VideoOverflow.Tracks | VideoOverflow.Sleep;
         double Required(VideoOverflow actions)
             => PlayButton.Width + MuteButton.Width + FullscreenButton.Width
                 + (MultiViewButton.Visibility == Visibility.Visible ? MultiViewButton.Width : 0) + 24
@@ -53,10 +53,10 @@ public partial class MainWindow
                 + (actions.HasFlag(VideoOverflow.Sleep) ? SleepButton.Width : 0)
                 + (actions.HasFlag(VideoOverflow.Episodes)
                     ? PreviousEpisodeButton.Width + NextEpisodeButton.Width + buttonSize : 0)
-                + (actions != available1 ? MoreVideoButton.Width : 0);
-        if (EpisodeNavigationAvailable) available1 |= VideoOverflow.Episodes;
+                + (actions != availableActions ? MoreVideoButton.Width : 0);
+        if (EpisodeNavigationAvailable) availableActions |= VideoOverflow.Episodes;
         if (!VodControls.IsOnDemand)
-            available1 |= VideoOverflow.Stop;
+            availableActions |= VideoOverflow.Stop;
         CloseVodPlayer.Visibility = VodControls.IsOnDemand && !miniPlayer
             && multiView == null ? FullscreenControls.Visibility : Visibility.Collapsed;
         CloseVodPlayer.Margin = new Thickness(12, floatingPlayer == null ? 12 : 72, 0, 0);
@@ -64,10 +64,10 @@ public partial class MainWindow
             ? "Player schließen" : "Stopp");
         AutomationProperties.SetName(StopButton, Loc.T(StopButton.ToolTip as string));
         ((VideoIcon)StopButton.Content).Kind = VodControls.IsOnDemand ? "Close" : "Stop";
-        if (VodControls.IsOnDemand) available1 |= VideoOverflow.Rate;
-        if (floatingPlayer == null) available1 |= VideoOverflow.Popout;
-        if (floatingPlayer == null && !VodControls.IsOnDemand) available1 |= VideoOverflow.Cinema;
-        var visible = available1;
+        if (VodControls.IsOnDemand) availableActions |= VideoOverflow.Rate;
+        if (floatingPlayer == null) availableActions |= VideoOverflow.Popout;
+        if (floatingPlayer == null && !VodControls.IsOnDemand) availableActions |= VideoOverflow.Cinema;
+        var visible = availableActions;
         foreach (var action in new[] { VideoOverflow.Cinema, VideoOverflow.Sleep, VideoOverflow.Stop,
             VideoOverflow.Rate, VideoOverflow.Volume, VideoOverflow.Popout, VideoOverflow.Tracks,
             VideoOverflow.Episodes })
