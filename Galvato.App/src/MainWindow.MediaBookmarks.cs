@@ -126,8 +126,8 @@ public partial class MainWindow : Window
         long delay = livePauseDelay.Observe(Environment.TickCount64, state == VLCState.Paused);
         // With a time-shift buffer, the delay is the distance from the buffer end. For example, a
         // length of 600000 ms at position 540000 gives 60000 ms.
-        if (timeShift is { } buffer && playback?.Snapshot is { Length: > 0, Seekable: true } position)
-            delay = Math.Max(0, position.Length - position.Position);
+        if (timeShift is { } buffer && playback?.Snapshot is { Length: > 0, Seekable: true } snapshot)
+            delay = Math.Max(0, snapshot.Length - snapshot.Position);
         LiveDelayControls.Visibility = livePauseDelay.HasPaused || timeShift is not null ? Visibility.Visible : Visibility.Collapsed;
         FullscreenControls.Padding = new Thickness(16, LiveDelayControls.Visibility == Visibility.Visible ? 8 : 44, 16, 12);
         SizePlaybackFeedback(VideoOverlay.ActualHeight);
@@ -271,8 +271,8 @@ public partial class MainWindow : Window
     public async Task SetEpisodeWatchedAsync(string playlistId, OnDemandTitle title, OnDemandEpisode episode, bool watched)
     {
         await vodReady;
-        // A series-level watched flag is first expanded into per-episode records. Line 246 then
-        // clears the series flag, so per-episode state alone decides from here on.
+        // A series-level watched flag is first expanded into per-episode records. The bookmark
+        // update below then clears the series flag, so per-episode state alone decides from here on.
         PreserveSeriesWatchState(playlistId, title);
         string id = $"{OnDemandKind.Series}/{episode.Id}", key = playlistId + "/" + id;
         var current = vodProgress.GetValueOrDefault(playlistId + "/" + id);
@@ -367,9 +367,9 @@ public partial class MainWindow : Window
         if (!miniPlayer || !preview.IsVisible) return;
         Root.UpdateLayout();
         var location = preview.TranslatePoint(new Point(), Root);
-        var preferred = new Rect(location, preview.RenderSize);
+        var previewArea = new Rect(location, preview.RenderSize);
         var player = new Rect(ContentGrid.TranslatePoint(new Point(), Root), ContentGrid.RenderSize);
-        if (!preferred.IntersectsWith(player)) return;
+        if (!previewArea.IntersectsWith(player)) return;
         // A large right margin pushes the player to the left side. For example, a root 1200 wide
         // with a grid 400 wide gives 786; MoveMiniPlayer then clamps it.
         miniRight = Math.Max(0, Root.ActualWidth - ContentGrid.Width - 14);
