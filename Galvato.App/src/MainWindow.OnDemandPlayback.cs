@@ -204,11 +204,11 @@ public partial class MainWindow : Window
 
     void RecordMediaStart(OnDemandPlayback media)
     {
-        var movieKey = media.PlaylistId + "/" + MediaLibrary.Key(media.Title);
+        var titleKey = media.PlaylistId + "/" + MediaLibrary.Key(media.Title);
         // Starting a title again brings it back into the continue list even if it was hidden
         // there.
-        if (mediaBookmarks.TryGetValue(movieKey, out var titleMemory))
-            mediaBookmarks[movieKey] = titleMemory with { ContinueHidden = false };
+        if (mediaBookmarks.TryGetValue(titleKey, out var bookmark))
+            mediaBookmarks[titleKey] = bookmark with { ContinueHidden = false };
 
         var key = media.PlaylistId + "/" + media.MediaId;
         var current = vodProgress.GetValueOrDefault(key);
@@ -256,11 +256,11 @@ public partial class MainWindow : Window
         // an existing resume point.
         if (value.Position <= 0 && value.State != VLCState.Ended) return;
         PreserveSeriesWatchState(media.PlaylistId, media.Title);
-        var movieKey = media.PlaylistId + "/" + MediaLibrary.Key(media.Title);
+        var titleKey = media.PlaylistId + "/" + MediaLibrary.Key(media.Title);
         // Any new progress clears a manual watched override on the title bookmark so the stored
         // progress decides again.
-        if (mediaBookmarks.TryGetValue(movieKey, out var titleMemory))
-            mediaBookmarks[movieKey] = titleMemory with { Watched = null };
+        if (mediaBookmarks.TryGetValue(titleKey, out var bookmark))
+            mediaBookmarks[titleKey] = bookmark with { Watched = null };
 
         var key = media.PlaylistId + "/" + media.MediaId;
         var previous = vodProgress.GetValueOrDefault(key);
@@ -275,14 +275,14 @@ public partial class MainWindow : Window
         bool confirmed = previous?.Completed == true && !ReferenceEquals(previous, provisionalCompletions.GetValueOrDefault(key));
         // Once the title counts as watched the resume point resets to zero, so the next play
         // starts from the beginning.
-        long Resume = threshold ? 0 : value.Position;
+        long resume = threshold ? 0 : value.Position;
         var now = DateTimeOffset.UtcNow;
         vodProgress[key] = new OnDemandProgress(
             media.PlaylistId,
             media.MediaId,
             media.Title.Kind,
             channel?.Name ?? media.Title.Name,
-            Resume,
+            resume,
             value.Length,
             now,
             media.Title.Id,
