@@ -56,8 +56,8 @@ public partial class MainWindow : Window
             // ms.
             cacheMs = state.CacheMs is 500 or 1500 or 3000 or 6000 or 10000 ? state.CacheMs : 1500;
             var initialEpg = Path.Combine(AppContext.BaseDirectory, "initial-epg.txt");
-            string? handshakeEpg = File.Exists(initialEpg) ? (await File.ReadAllTextAsync(initialEpg)).Trim() : null;
-            libraries.AddRange(state.GetPlaylists(handshakeEpg));
+            string? initialEpgUrl = File.Exists(initialEpg) ? (await File.ReadAllTextAsync(initialEpg)).Trim() : null;
+            libraries.AddRange(state.GetPlaylists(initialEpgUrl));
             WarmPlaylistAccounts();
             // A missing or stale active id falls back to the first list.
             var activeEntry = libraries.FirstOrDefault(item => item.Id == state.ActiveId) ?? libraries.FirstOrDefault();
