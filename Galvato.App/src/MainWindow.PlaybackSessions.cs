@@ -285,12 +285,11 @@ public partial class MainWindow : Window
             p => p.Id == (media?.PlaylistId ?? activeId));
         if (entry == null)
             return true;
-        // True when the request targets the same kind as the foreground session, whose connections
-        // must then be replaced; otherwise the parked session of that kind is the one that would
-        // be displaced. Despite the name, the comparison is inverted, so keep the operands as they
-        // are.
-        bool sameKind = (currentOnDemand != null || activePlaybackIsVod) != (media != null);
-        PlaylistEntry[] current = [.. (sameKind ? CurrentPlaybackConnections : ParkedPlaybackConnections)];
+        // True when the request is of the other kind than the foreground session, which would then
+        // be parked with its connections, so those are checked and, if confirmed, closed; otherwise
+        // the request replaces the foreground and the parked session is the one displaced.
+        bool otherKind = (currentOnDemand != null || activePlaybackIsVod) != (media != null);
+        PlaylistEntry[] current = [.. (otherKind ? CurrentPlaybackConnections : ParkedPlaybackConnections)];
         string? shareError = MultiViewSources.Validate(entry, current.Concat(RecordingConnections), MultiViewSettings);
         if (shareError == null)
             return true;
@@ -309,7 +308,7 @@ public partial class MainWindow : Window
         // playback is torn down in that case.
         if (dialog.ShowDialog() != true || closing)
             return false;
-        if (sameKind)
+        if (otherKind)
         {
             if (multiView != null)
                 await CloseMultiViewAsync(true);
