@@ -83,9 +83,7 @@ public partial class MainWindow : Window
         // The guide is suspended rather than only hidden, unless it is the pane being kept.
         if (guidePane != null && keep != guidePane)
             guidePane.Suspend();
-        // Opening a TV tile dismantles the entire Border/StackPanel tree.
-        // Ordinary button clicks should close immediately, so do not leave
-        // ThemedContextMenu's fade-out visual reaper on the UI thread.
+        // An open Live TV menu is closed as well, so it does not stay over the new pane.
         if (liveTvMenu != null)
             liveTvMenu.IsOpen = false;
         foreach (FrameworkElement? pane in new FrameworkElement?[]
@@ -473,9 +471,8 @@ public partial class MainWindow : Window
     private void UpdateFooterVisibility()
     {
         // The footer duplicated spinner state, disk space and generic status
-        // text, which made normal landscape Live-TV view look cluttered.
-        // Keep the member/event wiring so reintroducing a bounded legacy
-        // footer later does not require another application-status audit.
+        // text, which made normal landscape Live-TV view look cluttered, so it
+        // stays hidden; its members and event wiring are kept.
         footerAllowed = false;
         Footer.Visibility = footerAllowed
             ? Visibility.Visible
