@@ -21,7 +21,7 @@ namespace Galvato.App
         EpgIndex Index,
         IReadOnlyDictionary<string, string> Mappings,
         DateTimeOffset Created,
-        Task<(int FileId, int TvgId, int FallbackId)> Task);
+        Task<(int Matches, int Programmed, int Total)> Task);
         private sealed class MultiViewRecordingSession(MultiViewTile tile, LiveRecordingBuffer.BufferedRecording buffer)
         {
             public MultiViewTile Tile { get; } = tile;
