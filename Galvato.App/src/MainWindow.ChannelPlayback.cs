@@ -152,10 +152,10 @@ public partial class MainWindow : Window
 		UpdateStreamTooltip(snapshot.Video);
 		if (snapshot.State is VLCState.Playing or VLCState.Paused) _ = ApplyPreferredTracksAsync();
 		UpdateOnDemandPlayback(snapshot);
-		var streamEnded = snapshot.SourceProblem;
+		var reportedProblem = snapshot.SourceProblem;
 		// A reported source problem sticks until decoded frames show up, and only while playback
 		// is expected.
-		if (streamEnded is not null && expectingPlayback) sourceProblem = streamEnded;
+		if (reportedProblem is not null && expectingPlayback) sourceProblem = reportedProblem;
 		else if (snapshot.DecodedFrames > 0) sourceProblem = null;
 		if (UpdateCatchup(snapshot)) return;
 		StreamInfo.Text = Loc.T(snapshot.Video?.Label is { } label
