@@ -171,11 +171,11 @@ public partial class MainWindow
             PlayerNav.Visibility = HasVodPlayback ? Visibility.Visible : Visibility.Collapsed;
             RefreshHeader();
             PlayerNav.IsEnabled = HasVodPlayback;
-            var cnt = currentOnDemand is null ? ChannelCountries.Display(playing?.Name ?? "", playing?.Group)
+            var display = currentOnDemand is null ? ChannelCountries.Display(playing?.Name ?? "", playing?.Group)
                 : OnDemandCountries.Display(playing?.Name ?? "", playing?.Group);
-            NowPlaying.Text = Loc.T(playing is null ? "Kein Sender ausgewählt" : cnt.Item2.TrimStart('|', ' '));
+            NowPlaying.Text = Loc.T(playing is null ? "Kein Sender ausgewählt" : display.Item2.TrimStart('|', ' '));
             NowPlaying.ToolTip = UiText.O(playing is null ? null : $"{playing.Name}\n{playing.Group}");
-            NowPlayingFlag.Source = playing is null ? null : CountryFlags.Get(cnt.Item1);
+            NowPlayingFlag.Source = playing is null ? null : CountryFlags.Get(display.Item1);
             NowPlayingFlag.Visibility = NowPlayingFlag.Source is null ? Visibility.Collapsed : Visibility.Visible;
             StreamInfo.Text = "";
             Welcome.Visibility = playing is null ? Visibility.Visible : Visibility.Collapsed;
@@ -217,19 +217,19 @@ public partial class MainWindow
             var now = programmeClock.GetUtcNow();
             var stopGrace = RecordingSettings.StopLate;
             var releasedCaptures = new List<RecordingCapture>();
-            foreach (var capture in programmeSchedule.Snapshot().Where(p => p.State == ProgrammeState.Active))
+            foreach (var running in programmeSchedule.Snapshot().Where(p => p.State == ProgrammeState.Active))
             {
-                if (!recordings.TryGetValue(capture.Id, out var active)) continue;
+                if (!recordings.TryGetValue(running.Id, out var capture)) continue;
                 // A running capture continues while it is manual, or still before its stop plus
                 // grace, and has not ended on its own.
-                if ((capture.Manual || capture.Programme.Stop + stopGrace > now) && !active.Ended) continue;
+                if ((running.Manual || running.Programme.Stop + stopGrace > now) && !capture.Ended) continue;
                 // A scheduled recording whose source ended more than 5 seconds before the planned
                 // stop is marked with an error.
-                var error = active.Error ??
-                    (!capture.Manual && capture.Programme.Stop > now.AddSeconds(5)
+                var error = capture.Error ??
+                    (!running.Manual && running.Programme.Stop > now.AddSeconds(5)
                         ? "Quelle vor dem geplanten Aufnahmeende beendet" : null);
-                BeginRecordingExport(capture, active, ProgrammeState.Completed, error);
-                releasedCaptures.Add(active);
+                BeginRecordingExport(running, capture, ProgrammeState.Completed, error);
+                releasedCaptures.Add(capture);
             }
 
             // Connections are released only after every finished capture has been handed to
