@@ -250,7 +250,7 @@ public partial class MainWindow
                     if (IsVisible) ShowProgrammeReminder(item);
                     continue;
                 }
-                // A held start that has not yet begun goes back to Planned, with its start time
+                // A held start that has not yet begun goes back to Scheduled, with its start time
                 // cleared.
                 if (item.Programme.Start > now && RecordingStartHeld(item))
                 {
