@@ -86,12 +86,12 @@ public partial class MainWindow : Window
             var groups = new Dictionary<string, string>(entry.FavoriteGroups ?? []);
             var pins = (entry.PinnedChannels ?? []).GroupBy(p => p.Category)
                 .ToDictionary(g => g.Key, g => g.SelectMany(p => p.Urls).ToHashSet(StringComparer.Ordinal), StringComparer.Ordinal);
-            var by = entry.Playlist.Channels.ToLookup(c => (c.Name, c.Group, c.EpgId));
+            var channelsByIdentity = entry.Playlist.Channels.ToLookup(c => (c.Name, c.Group, c.EpgId));
             foreach (ChannelPreference pref in saved.Channels)
             {
                 // Take(2) is enough to tell a unique channel from an ambiguous one. A missing
                 // channel also counts as ambiguous.
-                Channel[] hits = by[(pref.Name, pref.Group, pref.EpgId)].Take(2).ToArray();
+                Channel[] hits = channelsByIdentity[(pref.Name, pref.Group, pref.EpgId)].Take(2).ToArray();
                 if (hits.Length != 1) { ambiguous++; continue; }
                 if (pref.Favorite) favorites.Add(hits[0].Url);
                 if (pref.FavoriteGroup is { } preferenceGroup) groups[hits[0].Url] = preferenceGroup;
@@ -199,14 +199,14 @@ public partial class MainWindow : Window
             Watched = watched ?? bookmark.Watched
         };
         if (watched.HasValue)
-            foreach (var (itemKey, position) in vodProgress.ToArray()
+            foreach (var (itemKey, progress) in vodProgress.ToArray()
                 .Where(p => p.Value.PlaylistId == playlistId && MediaLibrary.Key(title) ==
                     $"{p.Value.Kind}/{p.Value.TitleId ?? (p.Value.Kind == OnDemandKind.Movie ? p.Value.MediaId.Split('/').Last() : "")}"))
-                vodProgress[itemKey] = position with
+                vodProgress[itemKey] = progress with
                 {
                     Completed = watched.Value,
                     PositionMs = 0,
-                    CompletedAtUtc = watched.Value ? position.WatchedSinceUtc : null
+                    CompletedAtUtc = watched.Value ? progress.WatchedSinceUtc : null
                 };
         PreserveSeriesWatchState(playlistId, title);
         // The revision is bumped before saving, so observers see the change even if the save is
