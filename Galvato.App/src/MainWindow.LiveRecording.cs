@@ -260,8 +260,8 @@ public partial class MainWindow
             Directory.CreateDirectory(next.Directory);
             // Writing and deleting a temporary file proves the folder is writable before the
             // setting is accepted; DeleteOnClose removes it.
-            using var _ = new FileStream(Path.Combine(next.Directory, ".simple-tv-" + Guid.NewGuid().ToString("N") + ".tmp"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
-            _.WriteByte(0);
+            using var probe = new FileStream(Path.Combine(next.Directory, ".simple-tv-" + Guid.NewGuid().ToString("N") + ".tmp"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
+            probe.WriteByte(0);
         });
         var previous = RecordingSettings;
         RecordingSettings = next;
