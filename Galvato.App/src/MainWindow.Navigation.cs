@@ -205,7 +205,7 @@ public partial class MainWindow : Window
         FrameworkElement[] labels = [.. MediaNavigation.Children.OfType<FrameworkElement>().Where(child => child.Visibility != Visibility.Collapsed)];
         Button[] buttons = [.. labels.Append(LiveTvNav).Append(SettingsButton).OfType<Button>().Where(button => HeaderIcon(button) is not null)];
         double scale = VisualTreeHelper.GetDpi(Header).DpiScaleX;
-        (bool icon, double width, bool animating)[] measures = [.. buttons.Select(button =>
+        (bool visible, double width, bool measured)[] measures = [.. buttons.Select(button =>
         {
             FrameworkElement iconElement = HeaderIcon(button)!;
             bool selected = iconElement.Visibility == Visibility.Visible;
@@ -228,10 +228,10 @@ public partial class MainWindow : Window
             // used instead.
             return (selected, selected ? iconElement.DesiredSize.Width : iconElement.Width + iconElement.Margin.Right, false);
         })];
-        double iconWidths = measures.Where(icon => icon.icon).Sum(icon => icon.width);
+        double iconWidths = measures.Where(measure => measure.visible).Sum(measure => measure.width);
         // Adds 8 of slack when any width comes from the fallback estimate and not from a measured
         // difference.
-        double labelWidths = measures.Where(icon => !icon.icon).Sum(icon => icon.width) + (measures.Any(icon => !icon.icon && !icon.animating) ? 8 : 0);
+        double hiddenIconWidths = measures.Where(measure => !measure.visible).Sum(measure => measure.width) + (measures.Any(measure => !measure.visible && !measure.measured) ? 8 : 0);
         double accountWidth = SettingsButton.DesiredSize.Width + AddPlaylistButton.DesiredSize.Width +
             (UpdateBadge.Visibility == Visibility.Visible ? (double)UpdateBadge.GetAnimationBaseValue(WidthProperty) : 0);
         double horizontalWidth = HeaderLogo.DesiredSize.Width + 24 + labels.Sum(child => child.DesiredSize.Width) + accountWidth;
@@ -240,9 +240,9 @@ public partial class MainWindow : Window
         bool compact = horizontalWidth - iconWidths > width + 0.01;
         // Icons are shown when the layout is compact or when the full header with icons still
         // fits. In between, they are collapsed to save room.
-        bool hideLabels = compact || horizontalWidth + labelWidths <= width + 0.01;
-        foreach (FrameworkElement bar in MediaNavigation.Children.OfType<UIElement>().Append(LiveTvNav).Append(SettingsButton).Select(HeaderIcon).OfType<FrameworkElement>())
-            bar.Visibility = hideLabels ? Visibility.Visible : Visibility.Collapsed;
+        bool showIcons = compact || horizontalWidth + hiddenIconWidths <= width + 0.01;
+        foreach (FrameworkElement icon in MediaNavigation.Children.OfType<UIElement>().Append(LiveTvNav).Append(SettingsButton).Select(HeaderIcon).OfType<FrameworkElement>())
+            icon.Visibility = showIcons ? Visibility.Visible : Visibility.Collapsed;
         // In compact mode the navigation moves to its own second row, spanning all three columns.
         Grid.SetRow(MediaNavigation, compact ? 1 : 0);
         Grid.SetColumn(MediaNavigation, compact ? 0 : 1);
