@@ -231,7 +231,7 @@ public partial class MainWindow : Window
         double iconWidths = measures.Where(measure => measure.visible).Sum(measure => measure.width);
         // Adds 8 of slack when any width comes from the fallback estimate and not from a measured
         // difference.
-        double hiddenIconWidths = measures.Where(measure => !measure.visible).Sum(measure => measure.width) + (measures.Any(measure => !measure.visible && !measure.measured) ? 8 : 0);
+        double hiddenIconWidths = measures.Where(measure => !measure.visible).Sum(measure => measure.width) + (measures.Any(measure => !measure.visible && !measure.measured) ? HeaderIconReserve : 0);
         double accountWidth = SettingsButton.DesiredSize.Width + AddPlaylistButton.DesiredSize.Width +
             (UpdateBadge.Visibility == Visibility.Visible ? (double)UpdateBadge.GetAnimationBaseValue(WidthProperty) : 0);
         double horizontalWidth = HeaderLogo.DesiredSize.Width + 24 + labels.Sum(child => child.DesiredSize.Width) + accountWidth;
