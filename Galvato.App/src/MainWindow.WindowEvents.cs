@@ -35,8 +35,8 @@ public partial class MainWindow
             || FavoritePlaylist is not { } entry)
             return;
 
-        // FavoritePlaylist only resolves to the active entry, so this is true whenever an entry
-        // was found; the copy-and-replace path handles entries that are not active.
+        // FavoritePlaylist is the playlist the playing channel was started from, which need not
+        // be the active one; the copy-and-replace path handles entries that are not active.
         bool activePlaylist = entry.Id == activeId;
         var targetFavorites = activePlaylist
             ? favorites
