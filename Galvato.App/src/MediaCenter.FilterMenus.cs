@@ -304,7 +304,7 @@ public partial class MediaCenter : UserControl
             Task save = Task.CompletedTask;
             if (page != "personal" && country != null && value is OnDemandKind kind)
             {
-                OnDemandKind key = kind; var counts = countryCounts.GetValueOrDefault(key); int? found = counts?.GetValueOrDefault(country);
+                var counts = countryCounts.GetValueOrDefault(kind); int? found = counts?.GetValueOrDefault(country);
                 // A country with no titles of the new kind is cleared so the result is not empty.
                 // Saving starts now but is awaited only after filtering, so filtering does not
                 // wait on it.
