@@ -17,7 +17,7 @@ namespace Galvato.App;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Re-reads the persisted programme plan and hands the current plan, connection pins and
+    /// Re-reads the persisted programme plan and hands the current plan, used connections and
     /// process identity to the background recorder, then updates the hint shown with programmes.
     /// </summary>
     async Task RefreshBackgroundRecorderAsync()
@@ -47,14 +47,14 @@ public partial class MainWindow : Window
         // Counts per source identity how many provider connections are in use: current and parked
         // playback plus playlists of scheduled recordings that use a provider connection, so the
         // recorder can respect connection limits.
-        var channelPins = CurrentPlaybackConnections.Concat(ParkedPlaybackConnections)
+        var usedConnections = CurrentPlaybackConnections.Concat(ParkedPlaybackConnections)
             .Concat(programmeSchedule.Snapshot().Where(p => recordings.TryGetValue(p.Id, out var x) && x.UsesProviderConnection)
                 .Select(p => libraries.FirstOrDefault(l => l.Id == p.PlaylistId)).OfType<PlaylistEntry>())
             .GroupBy(MultiViewSources.Identity).ToDictionary(g => g.Key, g => g.Count());
         using var current = Process.GetCurrentProcess();
         // Passes the process id together with its start time in UTC ticks, which together identify
         // this process even if the id is later reused.
-        await backgroundRecorder.EnsureAsync(new(RecordDirectory, RecordingSettings, MultiViewSettings, channelPins,
+        await backgroundRecorder.EnsureAsync(new(RecordDirectory, RecordingSettings, MultiViewSettings, usedConnections,
             Environment.ProcessId, current.StartTime.ToUniversalTime().Ticks), programmeSchedule.Snapshot());
         var status = await backgroundRecorder.ReadStatusAsync();
         // A recorder error wins; a status error only counts if the status was written within the
