@@ -88,7 +88,7 @@ public partial class MediaCenter : UserControl
     private static OnDemandTitle[] OrderByRating(OnDemandTitle[] titles, int rating) => DiscoveryMatchIndex.ByRating(titles, rating > 0);
 
     /// <summary>Carries the personal watch state (progress, watched, watchlist) into the shown titles.</summary>
-    private static OnDemandTitle[] WithoutHidden(OnDemandTitle[] visible, MediaLibrary? personal) =>
+    private static OnDemandTitle[] WithPersonalState(OnDemandTitle[] visible, MediaLibrary? personal) =>
         personal?.Select(visible, MediaShelf.All, MediaSort.Provider) ?? visible;
 
     /// <summary>How many titles of the ranking the playlist offers for the country and genre.</summary>
@@ -111,7 +111,7 @@ public partial class MediaCenter : UserControl
             string name = target == "search"
                 ? kind == OnDemandKind.Movie ? "Filme" : "Serien"
                 : kind == OnDemandKind.Movie ? recentRow ? "Neue Filme" : "Beliebte Filme" : recentRow ? "Neue Serien" : "Beliebte Serien";
-            return new HubShelf(Loc.T(name), kind, recentRow, WithoutHidden(titles, personal));
+            return new HubShelf(Loc.T(name), kind, recentRow, WithPersonalState(titles, personal));
         });
     }
 
@@ -283,7 +283,7 @@ public partial class MediaCenter : UserControl
                 if (currentPage != "personal")
                 {
                     var visible = values;
-                    values = await Task.Run(() => WithoutHidden(visible, personal), token);
+                    values = await Task.Run(() => WithPersonalState(visible, personal), token);
                 }
                 token.ThrowIfCancellationRequested();
                 var list = ListFor(currentPage);
