@@ -151,7 +151,7 @@ public partial class MainWindow
             favoriteIndicatorSet = favorites;
             favoriteIndicatorMode = favoritesOnly;
             var names = new HashSet<string>(StringComparer.Ordinal);
-            var onlyNames = new HashSet<string>(StringComparer.Ordinal);
+            var nonFavoriteGroups = new HashSet<string>(StringComparer.Ordinal);
             foreach (var listed in playlist.Channels)
             {
                 if (PlaylistSeparators.IsSeparator(listed)) continue;
@@ -159,12 +159,12 @@ public partial class MainWindow
                     ? FavoriteGroups.Name(listed, groups)
                     : listed.Group;
                 if (favorites.Contains(listed.Url)) names.Add(group);
-                else onlyNames.Add(group);
+                else nonFavoriteGroups.Add(group);
             }
             // A category counts as favourite only when every non-separator channel in it is a
             // favourite. For example, a group with two favourites and one other channel is
             // excluded.
-            names.ExceptWith(onlyNames);
+            names.ExceptWith(nonFavoriteGroups);
             favoriteCategoryNames = names;
         }
         return favoriteCategoryNames.Contains(category.Name);
