@@ -81,7 +81,7 @@ internal static class ChannelQualityMenu
         ChoiceMenu.Style(menu);
         ChoiceMenu.Below(menu, target, true);
         var header = new StackPanel();
-        var name = new TextBlock { Text = ChannelCountries.Display(channel.Name, channel.Group).Item2.TrimStart('|', ' '), FontSize = 14, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
+        var name = new TextBlock { Text = ChannelCountries.Display(channel.Name, channel.Group).Display.TrimStart('|', ' '), FontSize = 14, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
         UiLocalizer.SetIgnore(name, true);
         name.SetResourceReference(TextBlock.ForegroundProperty, "Text");
         header.Children.Add(name);
@@ -101,7 +101,7 @@ internal static class ChannelQualityMenu
             var quality = new TextBlock { Text = Loc.T(ChannelBundles.QualityLabel(variant.Name)), FontSize = resultFontSize, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
             row.Children.Add(quality);
             rows.Add((variant, quality));
-            var detail = new TextBlock { Text = ChannelCountries.Display(variant.Name, variant.Group).Item2.TrimStart('|', ' '), FontSize = detailFontSize, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, detailPaddingAfter, 0, 0) };
+            var detail = new TextBlock { Text = ChannelCountries.Display(variant.Name, variant.Group).Display.TrimStart('|', ' '), FontSize = detailFontSize, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, detailPaddingAfter, 0, 0) };
             UiLocalizer.SetIgnore(detail, true);
             detail.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
             row.Children.Add(detail);

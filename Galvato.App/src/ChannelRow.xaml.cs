@@ -58,7 +58,7 @@ public partial class ChannelRow : UserControl
     {
         if (DataContext is not Channel channel) return;
         ChannelQualityMenu.Attach(this, BundleBadge, BundleCount, channel);
-        ChannelName.Text = Loc.T(ChannelCountries.Display(channel.Name, channel.Group).Item2.TrimStart('|', ' '));
+        ChannelName.Text = Loc.T(ChannelCountries.Display(channel.Name, channel.Group).Display.TrimStart('|', ' '));
         ChannelName.VerticalAlignment = System.Windows.VerticalAlignment.Center;
         CountryFlag.VerticalAlignment = System.Windows.VerticalAlignment.Center;
         FavoriteMark.VerticalAlignment = System.Windows.VerticalAlignment.Center;
@@ -68,7 +68,7 @@ public partial class ChannelRow : UserControl
         var station = ChannelPresentation.Epg?.Match(channel, ChannelPresentation.Mappings);
         var now = DateTimeOffset.UtcNow;
         var programme = station is null ? null : ChannelPresentation.Epg?.Current(station.Id, now);
-        Programme.Text = Loc.T(programme?.Title ?? ChannelCountries.Display(channel.Group, null).Item2.TrimStart('|', ' '));
+        Programme.Text = Loc.T(programme?.Title ?? ChannelCountries.Display(channel.Group, null).Display.TrimStart('|', ' '));
         ProgrammeProgress.Visibility = programme is null ? Visibility.Collapsed : Visibility.Visible;
         ProgrammeProgressMotion.Track(Progress, programme, now);
         if (programme is not null) Times.Text = Loc.T($"{programme.Start.ToLocalTime():HH:mm}–{programme.Stop.ToLocalTime():HH:mm}");

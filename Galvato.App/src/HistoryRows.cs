@@ -28,7 +28,7 @@ public sealed record HistoryChannelRow(
     /// Leading pipes and spaces are stripped for display only; DisplayName keeps them.
     /// </summary>
     public string VisibleDisplayName => DisplayName.TrimStart('|', ' ');
-    public string GroupDisplayName => ChannelCountries.Display(Entry.Channel.Group).Item2;
+    public string GroupDisplayName => ChannelCountries.Display(Entry.Channel.Group).Display;
     public string VisibleGroupDisplayName => GroupDisplayName.TrimStart('|', ' ');
-    public string GroupCountryCode => ChannelCountries.Display(Entry.Channel.Group).Item1;
+    public string GroupCountryCode => ChannelCountries.Display(Entry.Channel.Group).Code;
 }
