@@ -39,7 +39,7 @@ public sealed class BackgroundRecordingWorker(string directory)
         {
             if (BackgroundRecorderClient.IsPaused(directory)) return;
             // Runs once per process. Plans still owned by some earlier worker cannot be running
-            // any more, so Starting and Recording become Failed and Finishing only loses its
+            // any more, so Active becomes Failed and Finalizing only loses its
             // owner. The existing file is kept in every case.
             await plans.UpdateAsync(items => items.Select(p => p.ExecutionOwner != null && (p.State is ProgrammeState.Active or ProgrammeState.Finalizing)
                 ? p with { State = p.State == ProgrammeState.Finalizing ? ProgrammeState.Finalizing : ProgrammeState.Failed, ExecutionOwner = null, Error = "Hintergrundaufnahme wurde unterbrochen. Vorhandene Datei bleibt erhalten." } : p).ToArray(), token);
@@ -53,13 +53,13 @@ public sealed class BackgroundRecordingWorker(string directory)
                 var now = DateTimeOffset.UtcNow;
                 foreach (var pair in running.ToArray())
                 {
-                    var p = items.FirstOrDefault(p => p.Id == pair.Key);
-                    if (p is null || BackgroundRecorderClient.IsDisabled(directory) || p.State == ProgrammeState.Finalizing || now >= p.Programme.Stop + configuration.Recording.StopLate || pair.Value.Ended)
+                    var plan = items.FirstOrDefault(p => p.Id == pair.Key);
+                    if (plan is null || BackgroundRecorderClient.IsDisabled(directory) || plan.State == ProgrammeState.Finalizing || now >= plan.Programme.Stop + configuration.Recording.StopLate || pair.Value.Ended)
                     {
                         // Finishing in the background lets the poll loop keep claiming other
-                        // plans. Disabling or a user finish ends in Finishing, and a normal stop
+                        // plans. Disabling or a user finish ends in Finalizing, and a normal stop
                         // ends in Completed.
-                        if (p is not null) exports[pair.Key] = FinishAsync(p, pair.Value, p.State == ProgrammeState.Finalizing || BackgroundRecorderClient.IsDisabled(directory) ? ProgrammeState.Finalizing : ProgrammeState.Completed);
+                        if (plan is not null) exports[pair.Key] = FinishAsync(plan, pair.Value, plan.State == ProgrammeState.Finalizing || BackgroundRecorderClient.IsDisabled(directory) ? ProgrammeState.Finalizing : ProgrammeState.Completed);
                         else await pair.Value.DisposeAsync();
                         running.Remove(pair.Key);
                     }
@@ -97,7 +97,7 @@ public sealed class BackgroundRecordingWorker(string directory)
                         // this must stay below the source's connection limit.
                         var planned = result.Values.Count(p => Starting(p) && library.FirstOrDefault(l => l.Id == p.PlaylistId) is { } source && MultiViewSources.Identity(source) == identity);
                         // At most two recordings may be starting at once. If no slot is free, the
-                        // programme stays Pending until its scheduled start and only then fails,
+                        // programme stays Scheduled until its scheduled start and only then fails,
                         // so a connection freed during the early-start margin can still be used.
                         if (active >= 2 || used + planned >= configuration.Connections.Limit(playlist))
                         { if (now >= item.Programme.Start) result[item.Id] = item with { State = ProgrammeState.Failed, Error = "Keine freie Aufnahmeverbindung verfügbar." }; continue; }
@@ -142,7 +142,7 @@ public sealed class BackgroundRecordingWorker(string directory)
                     {
                         if (running.Remove(current.Id, out var capture)) await capture.DisposeAsync();
                         // Rolls back only plans this worker still owns. A pause returns the plan
-                        // to Pending so it can be claimed again later, and a finish request just
+                        // to Scheduled so it can be claimed again later, and a finish request just
                         // drops ownership.
                         await plans.UpdateAsync(items => items.Select(p => p.Id != current.Id || p.ExecutionOwner != owner ? p : p.State == ProgrammeState.Finalizing ? p with { ExecutionOwner = null }
                             : p.State == ProgrammeState.Active ? BackgroundRecorderClient.IsPaused(directory) ? p with { State = ProgrammeState.Scheduled, ExecutionOwner = null, StartedAtUtc = null } : p with { State = ProgrammeState.Failed, ExecutionOwner = null, Error = "Hintergrundaufnahme konnte nicht gestartet werden. Quelle und Aufnahmeordner prüfen." } : p).ToArray(), token);
@@ -213,7 +213,7 @@ public sealed class BackgroundRecordingWorker(string directory)
 
     async Task FinishAsync(ScheduledProgramme item, RecordingCapture capture, ProgrammeState state, string? failure = null)
     {
-        // The plan is set to Recording with a stop time before the slow dispose and export. The
+        // The plan is set to Active with a stop time before the slow dispose and export. The
         // final state is written only after the capture has been disposed.
         capture.Stop();
         if (state != ProgrammeState.Finalizing && failure is null)
