@@ -43,9 +43,9 @@ public sealed class ArtworkImage : Image
     /// Shared by all four properties: cancels the running load and shows any unexpired cached image
     /// right away, so a change does not flash empty.
     /// </summary>
-    private static void Changed(DependencyObject value, DependencyPropertyChangedEventArgs e)
+    private static void Changed(DependencyObject owner, DependencyPropertyChangedEventArgs e)
     {
-        var image = (ArtworkImage)value;
+        var image = (ArtworkImage)owner;
         image.loading?.Cancel();
         image.Source = ArtworkCache.GetCached(image.Url, image.Backdrop, image.Logo)
             ?? ArtworkCache.GetCached(image.FallbackUrl, image.Backdrop, image.Logo);
@@ -63,16 +63,16 @@ public sealed class ArtworkImage : Image
         var request = loading = new CancellationTokenSource();
         try
         {
-            var poster = await Request(Url, request);
+            var image = await Request(Url, request);
             // The fallback is tried only when the main URL gave nothing, the load is still current
             // and the fallback differs.
-            if (poster == null && !request.IsCancellationRequested
+            if (image == null && !request.IsCancellationRequested
                 && FallbackUrl is { Length: > 0 } fallback && fallback != Url)
-                poster = await Request(fallback, request);
+                image = await Request(fallback, request);
             if (request.IsCancellationRequested) return;
-            Source = poster;
+            Source = image;
             // Missing bubbles up only after both URLs fail, never after a cancellation.
-            if (poster == null) RaiseEvent(new RoutedEventArgs(MissingEvent, this));
+            if (image == null) RaiseEvent(new RoutedEventArgs(MissingEvent, this));
         }
         catch (OperationCanceledException) { }
     }
@@ -212,9 +212,9 @@ internal static class ArtworkCache
         try
         {
             token.ThrowIfCancellationRequested();
-            var values = new[] { "image/webp", "image/jpeg", "image/png;q=0.9", "image/svg+xml;q=0.8" };
+            var acceptedTypes = new[] { "image/webp", "image/jpeg", "image/png;q=0.9", "image/svg+xml;q=0.8" };
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
-            if (kind == ImageKind.Logo) foreach (var value in values)
+            if (kind == ImageKind.Logo) foreach (var value in acceptedTypes)
                     request.Headers.Accept.ParseAdd(value);
             using var response = await Http.SendAsync(request,
                 HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
