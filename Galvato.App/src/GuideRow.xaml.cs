@@ -125,7 +125,7 @@ public partial class GuideRow : UserControl
             FrameworkElement content = minimal
                 ? new TextBlock { Text = "•", FontSize = 16, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
                 : panel;
-            var epg = new Button
+            var card = new Button
             {
                 Content = UiText.O(content),
                 Width = cardWidth,
@@ -137,15 +137,15 @@ public partial class GuideRow : UserControl
                 Tag = programme,
                 ClipToBounds = true
             };
-            ToolTipService.SetInitialShowDelay(epg, 200);
-            epg.SetResourceReference(Button.BackgroundProperty, GuidePalette.Programme(programme));
-            epg.BorderBrush = Context.SelectedRow == row && Context.Selected == programme ? (Brush)FindResource("GuideLive") : System.Windows.Media.Brushes.Transparent;
-            AutomationProperties.SetName(epg, Loc.T(programme.Label));
-            epg.Click += (_, _) => Context.Select(row, programme);
-            epg.MouseDoubleClick += Channel_DoubleClick;
-            Canvas.SetLeft(epg, left);
-            Canvas.SetTop(epg, 0);
-            Programmes.Children.Add(epg);
+            ToolTipService.SetInitialShowDelay(card, 200);
+            card.SetResourceReference(Button.BackgroundProperty, GuidePalette.Programme(programme));
+            card.BorderBrush = Context.SelectedRow == row && Context.Selected == programme ? (Brush)FindResource("GuideLive") : System.Windows.Media.Brushes.Transparent;
+            AutomationProperties.SetName(card, Loc.T(programme.Label));
+            card.Click += (_, _) => Context.Select(row, programme);
+            card.MouseDoubleClick += Channel_DoubleClick;
+            Canvas.SetLeft(card, left);
+            Canvas.SetTop(card, 0);
+            Programmes.Children.Add(card);
         }
         // Recorded after building so the next call can tell whether the layout is still valid.
         renderedRow = row;
@@ -157,15 +157,15 @@ public partial class GuideRow : UserControl
         // EpgProgramme in its Tag, set when it was built.
         foreach (var card in Programmes.Children.OfType<Button>())
         {
-            var card2 = (EpgProgramme)card.Tag!;
-            card.SetResourceReference(Button.BackgroundProperty, GuidePalette.Programme(card2));
-            card.BorderBrush = Context.SelectedRow == row && Context.Selected == card2 ? (Brush)FindResource("GuideLive") : System.Windows.Media.Brushes.Transparent;
+            var programme = (EpgProgramme)card.Tag!;
+            card.SetResourceReference(Button.BackgroundProperty, GuidePalette.Programme(programme));
+            card.BorderBrush = Context.SelectedRow == row && Context.Selected == programme ? (Brush)FindResource("GuideLive") : System.Windows.Media.Brushes.Transparent;
         }
         // Fraction of the period that has elapsed; the line shows only while now falls inside the
         // half-open range [0, 1).
-        var minutes = (Context.Now - Context.Start).TotalMinutes / Context.DurationMinutes;
-        NowLine.Visibility = minutes >= 0 && minutes < 1 ? Visibility.Visible : Visibility.Collapsed;
-        NowLine.Margin = new Thickness(Math.Max(0, minutes * width), 0, 0, 0);
+        var elapsed = (Context.Now - Context.Start).TotalMinutes / Context.DurationMinutes;
+        NowLine.Visibility = elapsed >= 0 && elapsed < 1 ? Visibility.Visible : Visibility.Collapsed;
+        NowLine.Margin = new Thickness(Math.Max(0, elapsed * width), 0, 0, 0);
     }
 
     async void LoadLogo()
