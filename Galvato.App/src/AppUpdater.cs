@@ -56,9 +56,9 @@ public sealed class AppUpdater
             // CurrentVersion is non-null when the app is installed, which the guard above ensures.
             var current = manager.CurrentVersion?.ToString() ?? throw new InvalidOperationException();
             var version = release.Version.ToString();
-            var n = await notes.LoadAsync(current, version, release.NotesMarkdown, cancellation.Token);
+            var loaded = await notes.LoadAsync(current, version, release.NotesMarkdown, cancellation.Token);
             available = update;
-            Offer = new AppUpdateOffer(current, version, release.Size, n.Releases, n.Warning);
+            Offer = new AppUpdateOffer(current, version, release.Size, loaded.Releases, loaded.Warning);
             return $"Update v{version} verfügbar.";
         }
         catch (OperationCanceledException) { return "Update-Prüfung abgebrochen."; }
