@@ -131,10 +131,10 @@ public sealed class CategoryTransition : FrameworkElement
         if (progress == 0) { drawing.DrawImage(before, full); return; }
         if (progress == 1) { drawing.DrawImage(after, full); return; }
 
-        var dip = VisualTreeHelper.GetDpi(this).DpiScaleY;
+        var scale = VisualTreeHelper.GetDpi(this).DpiScaleY;
         // Boundary is snapped to whole device pixels, e.g. reveal 200, progress 0.5 at 1.5 scale
         // gives 150 px, back to 100 DIPs.
-        var boundary = Math.Round(reveal * (expanding ? progress : 1 - progress) * dip) / dip;
+        var boundary = Math.Round(reveal * (expanding ? progress : 1 - progress) * scale) / scale;
         drawing.PushClip(new RectangleGeometry(full));
         // While expanding, the old frame slides down below the boundary, and while collapsing the
         // new frame does.
