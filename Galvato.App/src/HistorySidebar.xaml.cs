@@ -294,8 +294,8 @@ public partial class HistorySidebar
 		var allottedTop = Math.Round(Math.Clamp((previousHeaderTop ?? Rows.ActualHeight) + (header?.ActualHeight ?? 0) + 2, 0, Rows.ActualHeight) * dpi.DpiScaleY) / dpi.DpiScaleY;
 		var usableBottom = Math.Round((Rows.ActualHeight - 8) * dpi.DpiScaleY) / dpi.DpiScaleY;
 		// Leave the scrollbar outside the capture.
-		var scrollbar = Math.Round(Math.Max(0, Rows.ActualWidth - 20) * dpi.DpiScaleX) / dpi.DpiScaleX;
-		var fullList = new Rect(0, allottedTop, scrollbar, Math.Max(0, usableBottom - allottedTop));
+		var captureWidth = Math.Round(Math.Max(0, Rows.ActualWidth - 20) * dpi.DpiScaleX) / dpi.DpiScaleX;
+		var fullList = new Rect(0, allottedTop, captureWidth, Math.Max(0, usableBottom - allottedTop));
 		// When collapsing, the rows are still on screen, so their height is measured now. When
 		// expanding, it is measured only after the rebuild has laid them out.
 		var changedHeight = collapse && header != null ? MeasureDayReveal(header, fullList.Height) : fullList.Height;
