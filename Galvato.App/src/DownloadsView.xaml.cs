@@ -715,8 +715,8 @@ public partial class DownloadsView : UserControl
         foreach (string key in titles.Keys.Where(k => !keys.Contains(k)).ToArray()) titles.Remove(key);
         foreach (var group in groups)
         {
-            var child = group.ToArray();
-            var first = child[0];
+            var titleDownloads = group.ToArray();
+            var first = titleDownloads[0];
             if (!titles.TryGetValue(group.Key, out var title))
             {
                 // The selected title object is reused so that its already loaded details and the
@@ -725,7 +725,7 @@ public partial class DownloadsView : UserControl
                     Host.Playlists.FirstOrDefault(p => p.Id == first.PlaylistId)?.Name ?? Loc.T("Playlist nicht mehr vorhanden"));
                 titles[group.Key] = title;
             }
-            title.Update(title.Details, child, CanDownload(title));
+            title.Update(title.Details, titleDownloads, CanDownload(title));
         }
         // A selected title whose downloads are all gone stays shown, with an empty download list,
         // instead of keeping stale items.
