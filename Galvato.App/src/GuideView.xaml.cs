@@ -260,11 +260,11 @@ public partial class GuideView : UserControl, IDisposable
         // A message about an earlier selection is cleared once another one is shown.
         if (row != shownRow || programme != shownProgramme) DetailsStatus.Text = "";
         (shownRow, shownProgramme) = (row, programme);
-        var channel = row.DisplayName.TrimStart('|', ' ');
+        var channelName = row.DisplayName.TrimStart('|', ' ');
         Details.Visibility = Visibility.Visible;
-        DetailsTitle.Text = Loc.T(programme?.Title ?? channel);
-        DetailsTime.Text = Loc.T(programme is null ? channel
-            : $"{channel} · {programme.Start.ToLocalTime():ddd HH:mm}–{programme.Stop.ToLocalTime():HH:mm}");
+        DetailsTitle.Text = Loc.T(programme?.Title ?? channelName);
+        DetailsTime.Text = Loc.T(programme is null ? channelName
+            : $"{channelName} · {programme.Start.ToLocalTime():ddd HH:mm}–{programme.Stop.ToLocalTime():HH:mm}");
         DetailsDescription.Text = Loc.T(programme?.Description ?? "");
         // Only a programme that has not ended can be recorded or remembered; an ended one may be
         // in the channel's archive.
