@@ -103,8 +103,7 @@ public sealed class ChannelListBox : ListBox
                 {
                     // If one channel appears in several rows, only the first realized row's
                     // position is used.
-                    ListBoxItem row = group.First();
-                    return row.TranslatePoint(default, this).Y;
+                    return group.First().TranslatePoint(default, this).Y;
                 })
             : null;
     }
