@@ -50,7 +50,7 @@ public sealed class HistoryProgrammeDisplay : UserControl
         // One timestamp serves both the lookup and the progress so they cannot disagree.
         var now = DateTimeOffset.UtcNow;
         var programme = DataContext is HistoryChannelRow r
-            ? r.Host?.GetHistoryProgramme(r.Entry, now) is { } p ? p : null
+            ? r.Host?.GetHistoryProgramme(r.Entry, now)
             : null;
         title.Text = Loc.T(programme?.Title ?? "");
         times.Text = Loc.T(programme is null ? "" :
