@@ -43,15 +43,15 @@ public static class OverlayPlacements
     };
 
     /// <summary>Another corner while volume and notice share one - the notice keeps its place.</summary>
-    public static OverlayPlacement Volume(int requested, int sender)
+    public static OverlayPlacement Volume(int requested, int notice)
     {
         // An out-of-range requested value falls back to TopLeft before the clash check, so it can
         // still collide with the notice.
         var placement = From(requested);
         // A clash moves the volume to TopRight, or to TopLeft when the notice already sits at
         // TopRight, so the two never share a corner.
-        return placement == From(sender)
-            ? From(sender) == OverlayPlacement.TopRight ? OverlayPlacement.TopLeft : OverlayPlacement.TopRight
+        return placement == From(notice)
+            ? From(notice) == OverlayPlacement.TopRight ? OverlayPlacement.TopLeft : OverlayPlacement.TopRight
             : placement;
     }
 
