@@ -12,7 +12,7 @@ public static class AudioOutputSelection
     public static string? DeviceId => Volatile.Read(ref deviceId);
     /// <summary>
     /// Blank or whitespace ids are stored as null, the default endpoint; Changed fires only when
-    /// the stored reference differs.
+    /// the stored id differs in value.
     /// </summary>
     public static void Select(string? id)
     {
