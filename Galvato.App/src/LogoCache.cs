@@ -19,7 +19,7 @@ public sealed class LogoCache
 	public static Brush BackgroundFor(BitmapSource image) => Backdrops.GetValue(image, CreateBackground);
 	private const int Capacity = 2048;
 	private readonly HttpClient http;
-	private readonly SemaphoreSlim[] keys = Enumerable.Range(0, 64).Select(_ => new SemaphoreSlim(1, 1)).ToArray();
+	private readonly SemaphoreSlim[] urlGates = Enumerable.Range(0, 64).Select(_ => new SemaphoreSlim(1, 1)).ToArray();
 	private readonly SemaphoreSlim downloads = new(4, 4);
 	private readonly Dictionary<string, (BitmapImage? Image, DateTime Expires)> cache = new(StringComparer.Ordinal);
 	private readonly LinkedList<string> order = new();
@@ -68,8 +68,8 @@ public sealed class LogoCache
 		// The URL's hash picks one of 64 gates, so two loads of the same URL never run together,
 		// while different URLs rarely wait on each other; the uint casts keep a negative hash from
 		// giving a negative index.
-		var key = keys[(int)((uint)StringComparer.Ordinal.GetHashCode(uri.AbsoluteUri) % (uint)keys.Length)];
-		await key.WaitAsync(token).ConfigureAwait(false);
+		var gate = urlGates[(int)((uint)StringComparer.Ordinal.GetHashCode(uri.AbsoluteUri) % (uint)urlGates.Length)];
+		await gate.WaitAsync(token).ConfigureAwait(false);
 		try
 		{
 			// A request that was waiting while this logo arrived can use it
@@ -128,7 +128,7 @@ public sealed class LogoCache
 			// durable: provider logo URLs can become valid after a bad transfer.
 			return Remember(uri.AbsoluteUri, image ?? cachedData?.Item1, image is null ? 5 : 60);
 		}
-		finally { key.Release(); }
+		finally { gate.Release(); }
 	}
 
 	private BitmapImage? Remember(string key, BitmapImage? image, int minutes)
