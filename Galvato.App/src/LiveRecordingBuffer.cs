@@ -191,7 +191,7 @@ public sealed class LiveRecordingBuffer : IAsyncDisposable
         Stream? source = transport?.Stream;
         try
         {
-            using var factory = new HttpClient(new SocketsHttpHandler { UseProxy = false });
+            using var client = new HttpClient(new SocketsHttpHandler { UseProxy = false });
             using (transport)
             {
                 if (transport is not null) Push(transport.Prefix);
@@ -199,7 +199,7 @@ public sealed class LiveRecordingBuffer : IAsyncDisposable
                 // otherwise it waits for VLC's output.
                 while (source is null)
                 {
-                    try { source = await factory.GetStreamAsync(sourceUrl, lifetime.Token); }
+                    try { source = await client.GetStreamAsync(sourceUrl, lifetime.Token); }
                     catch (HttpRequestException) { }
                     if (source is null) await Task.Delay(1000, lifetime.Token);
                 }
@@ -278,7 +278,7 @@ public sealed class LiveRecordingBuffer : IAsyncDisposable
             var initialClip = history.Snapshot()
                 ?? throw new IOException("Wiedergabepuffer ist noch nicht bereit.");
             var viewer = new LivePlaybackRelay.Subscription(RemoveViewer);
-            foreach (var packet in initialClip.Chunks) viewer.Append(packet);
+            foreach (var chunk in initialClip.Chunks) viewer.Append(chunk);
             viewers.Add(viewer);
             return viewer;
         }
