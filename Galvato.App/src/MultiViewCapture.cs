@@ -117,13 +117,13 @@ public sealed class MultiViewCapture
             var r = rects[i];
             // Sizes are rounded to even numbers, at least 2, because yuv420p needs even
             // dimensions.
-            var width = Math.Max(2, Bal(r.Width));
-            var height = Math.Max(2, Bal(r.Height));
+            var width = Math.Max(2, NearestEven(r.Width));
+            var height = Math.Max(2, NearestEven(r.Height));
             filters.Add($"[{i}:v:0]setpts=PTS-STARTPTS,scale={width}:{height}:force_original_aspect_ratio=decrease,pad={width}:{height}:(ow-iw)/2:(oh-ih)/2:color=black,setsar=1,fps=30[v{i}]");
             // Each tile is overlaid onto the previous result, starting from the background, so the
             // last label holds the full frame; eof_action=pass keeps the rest going when one
             // stream ends early.
-            filters.Add($"[{(i == 0 ? "background" : $"out{i - 1}")}][v{i}]overlay=x={Bal(r.X)}:y={Bal(r.Y)}:eof_action=pass[out{i}]");
+            filters.Add($"[{(i == 0 ? "background" : $"out{i - 1}")}][v{i}]overlay=x={NearestEven(r.X)}:y={NearestEven(r.Y)}:eof_action=pass[out{i}]");
         }
         // One composition must not spawn a rendering thread per logical CPU.
         args.AddRange([
@@ -155,5 +155,5 @@ public sealed class MultiViewCapture
     /// <summary>
     /// Rounds to the nearest even integer, e.g. 641.2 becomes 642 and 639 becomes 640.
     /// </summary>
-    internal static int Bal(double value) => (int)Math.Round(value / 2) * 2;
+    internal static int NearestEven(double value) => (int)Math.Round(value / 2) * 2;
 }
