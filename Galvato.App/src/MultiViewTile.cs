@@ -486,9 +486,9 @@ public sealed class MultiViewTile : Border
         // Snaps to the 5-point grid in the direction of travel before stepping: at 37, one step up
         // floors to 7 and gives 40, one step down ceils to 8 and gives 35, so an odd value never
         // skips a mark.
-        var fraction = steps > 0 ? Math.Floor(Volume / 5.0) : Math.Ceiling(Volume / 5.0);
+        var mark = steps > 0 ? Math.Floor(Volume / 5.0) : Math.Ceiling(Volume / 5.0);
         // SetVolume clamps to 0..Maximum, so stepping past either end stays at the bound.
-        SetVolume((int)(fraction + steps) * 5);
+        SetVolume((int)(mark + steps) * 5);
         UpdateVolumeFeedback();
     }
 
