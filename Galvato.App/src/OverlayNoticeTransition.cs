@@ -28,9 +28,9 @@ public static class OverlayNoticeTransition
         element.BeginAnimation(UIElement.OpacityProperty, null);
         // With animations turned off in the system, or the element not on screen, it shows at full
         // opacity at once.
-        var animation = SystemParameters.ClientAreaAnimation && element.IsVisible;
-        element.Opacity = animation ? from : 1;
-        if (!animation)
+        var animate = SystemParameters.ClientAreaAnimation && element.IsVisible;
+        element.Opacity = animate ? from : 1;
+        if (!animate)
             return;
         var opacity = new DoubleAnimation(from, 1, TimeSpan.FromMilliseconds(140))
             { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
