@@ -189,8 +189,7 @@ public partial class MediaCenter : UserControl
                 // Waiters are removed even when no better poster turns up, so a failed lookup
                 // leaves no references behind.
                 waitingCovers.Remove(key, out var waiting);
-                var imdb = ratings.Apply(item);
-                var fallback = imdb.PosterFallback;
+                var fallback = ratings.Apply(item).PosterFallback;
                 // A fallback equal to the title's own poster fallback would fail the same way, so
                 // it is neither cached nor applied.
                 if (fallback is null || fallback == item.PosterFallback) continue;
