@@ -277,13 +277,13 @@ public partial class MediaCenter : UserControl
 
     private void CancelPreview()
     {
-        var token = previewCancellation;
+        var cancellation = previewCancellation;
         // The interrupted flag is set only when a load was actually cancelled, so a finished
         // preview is not marked for reloading.
-        if (token is not null && !token.IsCancellationRequested)
+        if (cancellation is not null && !cancellation.IsCancellationRequested)
         {
             previewInterrupted = true;
-            token.Cancel();
+            cancellation.Cancel();
         }
         PreviewState.Text = "";
     }
