@@ -25,7 +25,7 @@ public partial class MediaCenter : UserControl {
         C("Bevorzugte Sprache", host.Experience.SubtitleLanguage, spoken.Prepend(("Anbieterauswahl", "")), (v, language) => v with { SubtitleLanguage = language });
         C("Untertitelgröße", host.Experience.SubtitleScale,
             new[] { 50, 75, 100, 125, 150, 200 }.Select(s => ($"{s} %", s)), (v, scale) => v with { SubtitleScale = scale });
-        (string Name, int Color)[] colors = [("Weiß", unchecked((int)0xFFFFFF)), ("Gelb", unchecked((int)0xFFFF00)), ("Schwarz", 0), ("Grau", unchecked((int)0x808080)), ("Rot", unchecked((int)0xFF0000)), ("Grün", unchecked((int)0x00FF00)), ("Blau", unchecked((int)0x0080FF))];
+        (string Name, int Color)[] colors = [("Weiß", 0xFFFFFF), ("Gelb", 0xFFFF00), ("Schwarz", 0), ("Grau", 0x808080), ("Rot", 0xFF0000), ("Grün", 0x00FF00), ("Blau", 0x0080FF)];
         C("Textfarbe", host.Experience.SubtitleColor, colors, (v, color) => v with { SubtitleColor = color });
         // -1 stands for a transparent background. It is offered only here, not for text or
         // outline.
