@@ -104,21 +104,21 @@ public partial class MediaCenter : UserControl {
     void UpdateShelves(List<HubShelf> rows, string target) {
         CloseMediaMenu();
         bool search = target == "search";
-        ItemsControl Shelves = search ? SearchShelves : this.Shelves;
-        ScrollViewer Board = search ? SearchBoard : this.Board;
+        ItemsControl shelves = search ? SearchShelves : this.Shelves;
+        ScrollViewer board = search ? SearchBoard : this.Board;
         (string Identity, int Version, string View, string Country, string? Search) context = (entry?.Id, catalogVersion, target, country, search ? submittedQuery : null);
         // Containers are reused only when the profile, catalogue version, view, country and
         // submitted search all match the last binding. Otherwise a new collection replaces the old
         // one and there is no animation.
-        if (!shelfContexts.TryGetValue(Shelves, out var oldContext) || !Equals(oldContext, context) || Shelves.ItemsSource is not ObservableCollection<HubShelf> itemCollection) {
-            shelfContexts[Shelves] = context;
-            Shelves.ItemsSource = new ObservableCollection<HubShelf>(rows);
+        if (!shelfContexts.TryGetValue(shelves, out var oldContext) || !Equals(oldContext, context) || shelves.ItemsSource is not ObservableCollection<HubShelf> itemCollection) {
+            shelfContexts[shelves] = context;
+            shelves.ItemsSource = new ObservableCollection<HubShelf>(rows);
             return;
         }
         // Screen positions are recorded before the collection changes, so each surviving row can
         // later slide from its old place to its new one.
-        var tops = itemCollection.Where(row => Shelves.ItemContainerGenerator.ContainerFromItem(row) is FrameworkElement)
-            .ToDictionary(row => row, row => ((FrameworkElement)Shelves.ItemContainerGenerator.ContainerFromItem(row)).TranslatePoint(new(), Board).Y);
+        var tops = itemCollection.Where(row => shelves.ItemContainerGenerator.ContainerFromItem(row) is FrameworkElement)
+            .ToDictionary(row => row, row => ((FrameworkElement)shelves.ItemContainerGenerator.ContainerFromItem(row)).TranslatePoint(new(), board).Y);
         bool structure = false;
         foreach (var previous in itemCollection.ToArray()) {
             // Rows are matched by Name. A row that still exists keeps its instance and only
@@ -138,11 +138,11 @@ public partial class MediaCenter : UserControl {
         // Transforms left from an earlier slide are reset, so the new measurement shows the true
         // layout position.
         foreach (var row in itemCollection)
-            if (Shelves.ItemContainerGenerator.ContainerFromItem(row) is FrameworkElement leaving) leaving.RenderTransform = new TranslateTransform();
-        Board.UpdateLayout();
+            if (shelves.ItemContainerGenerator.ContainerFromItem(row) is FrameworkElement leaving) leaving.RenderTransform = new TranslateTransform();
+        board.UpdateLayout();
         foreach (var row in itemCollection)
-            if (tops.TryGetValue(row, out var before) && Shelves.ItemContainerGenerator.ContainerFromItem(row) is FrameworkElement element) {
-                double offset = before - element.TranslatePoint(new(), Board).Y;
+            if (tops.TryGetValue(row, out var before) && shelves.ItemContainerGenerator.ContainerFromItem(row) is FrameworkElement element) {
+                double offset = before - element.TranslatePoint(new(), board).Y;
                 // Shifts under half a pixel are not animated.
                 if (Math.Abs(offset) >= .5) {
                     var slide = new TranslateTransform();
