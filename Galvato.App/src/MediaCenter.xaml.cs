@@ -20,43 +20,43 @@ public partial class MediaCenter : UserControl {
         (string Name, string Code)[] spoken = [.. CultureInfo.GetCultures(CultureTypes.NeutralCultures)
             .Where(c => c.Name.Length > 0).GroupBy(c => c.TwoLetterISOLanguageName)
             .Select(g => g.First()).OrderBy(c => c.DisplayName).Select(c => (c.DisplayName, c.TwoLetterISOLanguageName))];
-        T("Untertitel");
-        B("Untertitel automatisch aktivieren", host.Experience.SubtitlesEnabled, (v, enabled) => v with { SubtitlesEnabled = enabled });
-        C("Bevorzugte Sprache", host.Experience.SubtitleLanguage, spoken.Prepend(("Anbieterauswahl", "")), (v, language) => v with { SubtitleLanguage = language });
-        C("Untertitelgröße", host.Experience.SubtitleScale,
+        AddHeading("Untertitel");
+        AddToggle("Untertitel automatisch aktivieren", host.Experience.SubtitlesEnabled, (v, enabled) => v with { SubtitlesEnabled = enabled });
+        AddChoice("Bevorzugte Sprache", host.Experience.SubtitleLanguage, spoken.Prepend(("Anbieterauswahl", "")), (v, language) => v with { SubtitleLanguage = language });
+        AddChoice("Untertitelgröße", host.Experience.SubtitleScale,
             new[] { 50, 75, 100, 125, 150, 200 }.Select(s => ($"{s} %", s)), (v, scale) => v with { SubtitleScale = scale });
         (string Name, int Color)[] colors = [("Weiß", 0xFFFFFF), ("Gelb", 0xFFFF00), ("Schwarz", 0), ("Grau", 0x808080), ("Rot", 0xFF0000), ("Grün", 0x00FF00), ("Blau", 0x0080FF)];
-        C("Textfarbe", host.Experience.SubtitleColor, colors, (v, color) => v with { SubtitleColor = color });
+        AddChoice("Textfarbe", host.Experience.SubtitleColor, colors, (v, color) => v with { SubtitleColor = color });
         // -1 stands for a transparent background. It is offered only here, not for text or
         // outline.
-        C("Hintergrundfarbe", host.Experience.SubtitleBackground, colors.Prepend(("Transparent", -1)),
+        AddChoice("Hintergrundfarbe", host.Experience.SubtitleBackground, colors.Prepend(("Transparent", -1)),
             (v, color) => v with { SubtitleBackground = color });
-        C("Konturfarbe", host.Experience.SubtitleOutline, colors, (v, color) => v with { SubtitleOutline = color });
-        T("Audio");
-        C("Bevorzugte Tonspur", host.Experience.AudioLanguage, spoken.Prepend(("Anbieterauswahl", "")), (v, language) => v with { AudioLanguage = language });
-        T("Bedienung");
-        C("Sprungweite mit Pfeiltasten", host.Experience.SeekSeconds,
+        AddChoice("Konturfarbe", host.Experience.SubtitleOutline, colors, (v, color) => v with { SubtitleOutline = color });
+        AddHeading("Audio");
+        AddChoice("Bevorzugte Tonspur", host.Experience.AudioLanguage, spoken.Prepend(("Anbieterauswahl", "")), (v, language) => v with { AudioLanguage = language });
+        AddHeading("Bedienung");
+        AddChoice("Sprungweite mit Pfeiltasten", host.Experience.SeekSeconds,
             new[] { 5, 10, 15, 30, 60 }.Select(s => ($"{s} Sekunden", s)), (v, seconds) => v with { SeekSeconds = seconds });
-        C("Sprungweite mit Umschalttaste", host.Experience.ShiftSeekSeconds,
+        AddChoice("Sprungweite mit Umschalttaste", host.Experience.ShiftSeekSeconds,
             new[] { 1, 3, 5, 10, 30 }.Select(s => ($"{s} Sekunden", s)), (v, seconds) => v with { ShiftSeekSeconds = seconds });
-        B("Beim Durchsuchen der Mediathek weiterspielen", host.Experience.PlayInBackground, (v, enabled) => v with { PlayInBackground = enabled });
-        B("Beim Minimieren pausieren", host.Experience.PauseWhenMinimized, (v, enabled) => v with { PauseWhenMinimized = enabled });
-        B("Mediathek beim Start vorbereiten", host.Experience.PreloadLibrary, (v, enabled) => v with { PreloadLibrary = enabled });
-        T("Automatische Wiedergabe");
-        B("Nächste Folge automatisch abspielen", host.Experience.AutoNext, (v, enabled) => v with { AutoNext = enabled });
-        C("Wartezeit bis zur nächsten Folge", host.Experience.NextEpisodeDelaySeconds,
+        AddToggle("Beim Durchsuchen der Mediathek weiterspielen", host.Experience.PlayInBackground, (v, enabled) => v with { PlayInBackground = enabled });
+        AddToggle("Beim Minimieren pausieren", host.Experience.PauseWhenMinimized, (v, enabled) => v with { PauseWhenMinimized = enabled });
+        AddToggle("Mediathek beim Start vorbereiten", host.Experience.PreloadLibrary, (v, enabled) => v with { PreloadLibrary = enabled });
+        AddHeading("Automatische Wiedergabe");
+        AddToggle("Nächste Folge automatisch abspielen", host.Experience.AutoNext, (v, enabled) => v with { AutoNext = enabled });
+        AddChoice("Wartezeit bis zur nächsten Folge", host.Experience.NextEpisodeDelaySeconds,
             new[] { 0, 5, 10, 15, 30, 35, 60 }.Select(s => (s == 0 ? "Sofort" : $"{s} Sekunden", s)),
             (v, seconds) => v with { NextEpisodeDelaySeconds = seconds });
-        T("Darstellung und Wiedergabe");
-        C("Postergröße", host.Experience.CoverWidth, [
+        AddHeading("Darstellung und Wiedergabe");
+        AddChoice("Postergröße", host.Experience.CoverWidth, [
             ("Klein", 150), ("Standard", 185), ("Groß", 240), ("Sehr groß", 300)
         ], (v, width) => v with { CoverWidth = width });
-        B("Hardwarebeschleunigte Dekodierung", host.Experience.HardwareDecoding, (v, enabled) => v with { HardwareDecoding = enabled });
+        AddToggle("Hardwarebeschleunigte Dekodierung", host.Experience.HardwareDecoding, (v, enabled) => v with { HardwareDecoding = enabled });
         SettingsContent.Children.Add(new TextBlock { Text = Loc.T("Sprachen, Untertitelgestaltung und Dekodierung gelten beim nächsten Film- oder Folgenstart. Manuell gewählte Ton- und Untertitelspuren bleiben pro Titel gespeichert."), TextWrapping = TextWrapping.Wrap, FontSize = 13, Margin = new(0, 16, 0, 0) });
         SettingsContent.Children.Add(status);
 
-        void T(string s) => SettingsContent.Children.Add(Section(s, 0));
-        void B(string label, bool value, Func<MediaExperience, bool, MediaExperience> update) {
+        void AddHeading(string s) => SettingsContent.Children.Add(Section(s, 0));
+        void AddToggle(string label, bool value, Func<MediaExperience, bool, MediaExperience> update) {
             var check = new CheckBox { Content = Loc.T(label), IsChecked = value, FontSize = 13, Margin = new(0, 8, 0, 0), VerticalContentAlignment = VerticalAlignment.Center };
             // Toggles are saved first and then applied with a reload. Combo choices are only
             // saved.
@@ -64,7 +64,7 @@ public partial class MediaCenter : UserControl {
             check.Unchecked += async (_, _) => { await host.SetExperienceAsync(update(host.Experience, false)); _ = ApplyAndReloadAsync(); };
             SettingsContent.Children.Add(check);
         }
-        void C<T>(string label, T value, IEnumerable<(string Name, T Value)> choices, Func<MediaExperience, T, MediaExperience> update) {
+        void AddChoice<T>(string label, T value, IEnumerable<(string Name, T Value)> choices, Func<MediaExperience, T, MediaExperience> update) {
             var inner = new Grid();
             inner.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star), MinWidth = 190, MaxWidth = 420 });
             inner.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
