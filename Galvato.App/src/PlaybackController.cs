@@ -624,8 +624,8 @@ public sealed partial class PlaybackController : IAsyncDisposable
             {
                 if (this.disposed || request != Volatile.Read(in this.generation))
                     return new([], [], -1, -1);
-                using var session = this.Player.Media;
-                var metadata = session?.Tracks ?? [];
+                using var media = this.Player.Media;
+                var metadata = media?.Tracks ?? [];
                 return new(
                     Player.AudioTrackDescription.Where(t => t.Id >= 0)
                         .Select(t => new MediaTrackChoice(t.Id, t.Name,
