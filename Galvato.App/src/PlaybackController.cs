@@ -405,8 +405,8 @@ public sealed partial class PlaybackController : IAsyncDisposable
                     using var media = new Media(this.engine, new Uri(playbackChannel.Url), []);
                     this.cachedAudioTracks = experience is not null;
                     media.AddOption(":network-caching=" + cacheMs);
-                    // Timeline-prerolled files must not import live reconnect semantics. A genuine HLS
-                    // network resource still needs them.
+                    // The local buffer URL gets no reconnect option; a stream played straight from
+                    // the network still needs it.
                     if (!prepareRecording || Volatile.Read(in this.liveBuffer) is null)
                         media.AddOption(":http-reconnect");
                     if (!string.IsNullOrWhiteSpace(playbackChannel.UserAgent))
