@@ -189,8 +189,7 @@ public partial class MediaCenter : UserControl
                 // Waiters are removed even when no better poster turns up, so a failed lookup
                 // leaves no references behind.
                 waitingCovers.Remove(key, out var waiting);
-                var imdb = ratings.Apply(item);
-                var fallback = imdb.PosterFallback;
+                var fallback = ratings.Apply(item).PosterFallback;
                 // A fallback equal to the title's own poster fallback would fail the same way, so
                 // it is neither cached nor applied.
                 if (fallback is null || fallback == item.PosterFallback) continue;
@@ -278,13 +277,13 @@ public partial class MediaCenter : UserControl
 
     private void CancelPreview()
     {
-        var token = previewCancellation;
+        var cancellation = previewCancellation;
         // The interrupted flag is set only when a load was actually cancelled, so a finished
         // preview is not marked for reloading.
-        if (token is not null && !token.IsCancellationRequested)
+        if (cancellation is not null && !cancellation.IsCancellationRequested)
         {
             previewInterrupted = true;
-            token.Cancel();
+            cancellation.Cancel();
         }
         PreviewState.Text = "";
     }

@@ -405,8 +405,8 @@ public sealed partial class PlaybackController : IAsyncDisposable
                     using var media = new Media(this.engine, new Uri(playbackChannel.Url), []);
                     this.cachedAudioTracks = experience is not null;
                     media.AddOption(":network-caching=" + cacheMs);
-                    // Timeline-prerolled files must not import live reconnect semantics. A genuine HLS
-                    // network resource still needs them.
+                    // The local buffer URL gets no reconnect option; a stream played straight from
+                    // the network still needs it.
                     if (!prepareRecording || Volatile.Read(in this.liveBuffer) is null)
                         media.AddOption(":http-reconnect");
                     if (!string.IsNullOrWhiteSpace(playbackChannel.UserAgent))
@@ -624,8 +624,8 @@ public sealed partial class PlaybackController : IAsyncDisposable
             {
                 if (this.disposed || request != Volatile.Read(in this.generation))
                     return new([], [], -1, -1);
-                using var session = this.Player.Media;
-                var metadata = session?.Tracks ?? [];
+                using var media = this.Player.Media;
+                var metadata = media?.Tracks ?? [];
                 return new(
                     Player.AudioTrackDescription.Where(t => t.Id >= 0)
                         .Select(t => new MediaTrackChoice(t.Id, t.Name,
