@@ -251,9 +251,8 @@ public sealed class ShelfCards : Panel
             if (Math.Abs(distance) < 0.5)
                 continue;
 
-            var day = (TranslateTransform)box.RenderTransform;
-            var dpi = TranslateTransform.XProperty;
-            day.BeginAnimation(dpi, new DoubleAnimation(distance, 0,
+            var slide = (TranslateTransform)box.RenderTransform;
+            slide.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(distance, 0,
                 TimeSpan.FromMilliseconds(240))
             {
                 EasingFunction = new SineEase { EasingMode = EasingMode.EaseOut },
