@@ -64,7 +64,7 @@ internal sealed class PlayerEmptyLayout
 
     public void Update(bool hasPlaylist, double width, double height)
     {
-        ((Controls.TextBlock)((Controls.Panel)hint).Children[0]).Text = Galvato.Core.Loc.T("Doppelklick oder");
+        ((Controls.TextBlock)hint.Children[0]).Text = Galvato.Core.Loc.T("Doppelklick oder");
         // Without a playlist only the add button is shown and the hint is hidden.
         hint.Visibility = hasPlaylist ? Visibility.Visible : Visibility.Collapsed;
         button.Content = Galvato.Core.Loc.T(hasPlaylist ? "Sender auswählen" : "Playlist hinzufügen");

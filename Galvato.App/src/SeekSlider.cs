@@ -44,7 +44,7 @@ public class SeekSlider : Slider {
             FontFamily = new FontFamily("Segoe UI"),
             FontSize = 14,
             FontWeight = FontWeights.Medium,
-            Foreground = (Brush)Brushes.White,
+            Foreground = Brushes.White,
             TextAlignment = TextAlignment.Center,
             LineHeight = 21,
             LineStackingStrategy = LineStackingStrategy.BlockLineHeight
