@@ -177,7 +177,7 @@ public partial class SettingsView : UserControl
         // The transition captures the old page before visibility changes and reveals it after the
         // new layout is set; animation only runs when the page really changes and client-area
         // animation is on.
-        int utility = PageTransition.Begin(current != page && SystemParameters.ClientAreaAnimation, (Brush)FindResource("Background"));
+        int transition = PageTransition.Begin(current != page && SystemParameters.ClientAreaAnimation, (Brush)FindResource("Background"));
         current = page;
         foreach (StackPanel candidate in pages) candidate.Visibility = candidate == page ? Visibility.Visible : Visibility.Collapsed;
         foreach (Button item in Navigation.Children.OfType<Button>()) item.Tag = item.CommandParameter == page;
@@ -188,7 +188,7 @@ public partial class SettingsView : UserControl
         // Languages load lazily on first visit to the library page; the task is not awaited, and a
         // failure leaves an empty array.
         if (page == PageLibrary) _ = LoadLanguagesAsync();
-        PageTransition.Reveal(utility);
+        PageTransition.Reveal(transition);
     }
 
     private void MoveIndicator(bool animate)
@@ -434,7 +434,7 @@ public partial class SettingsView : UserControl
         searchHasText = filled;
         int version = ++searchAnimation;
         double from = SearchShift.X;
-        double reset = ClearSearch.Opacity;
+        double fadeFrom = ClearSearch.Opacity;
         // The current animated value is read, the animation is dropped and the value is set back,
         // so a new animation starts where the old one was.
         SearchShift.BeginAnimation(TranslateTransform.XProperty, null);
@@ -442,8 +442,8 @@ public partial class SettingsView : UserControl
         ClearSearch.BeginAnimation(OpacityProperty, null);
         // The clear button appears from zero opacity unless the search button is already almost
         // fully shifted.
-        if (filled && from > -20) reset = 0;
-        ClearSearch.Opacity = reset;
+        if (filled && from > -20) fadeFrom = 0;
+        ClearSearch.Opacity = fadeFrom;
         ClearSearch.Visibility = Visibility.Visible;
         ClearSearch.IsHitTestVisible = filled;
         if (!SystemParameters.ClientAreaAnimation)
@@ -455,12 +455,12 @@ public partial class SettingsView : UserControl
         }
         DoubleAnimation shift = new(from, filled ? -30 : 0, TimeSpan.FromMilliseconds(filled ? 160 : 200))
         {
-            BeginTime = TimeSpan.FromMilliseconds(!filled && reset > .01 ? 40 : 0),
+            BeginTime = TimeSpan.FromMilliseconds(!filled && fadeFrom > .01 ? 40 : 0),
             EasingFunction = filled ? new CubicEase { EasingMode = EasingMode.EaseOut }
                 : new SineEase { EasingMode = EasingMode.EaseInOut }
         };
         SearchShift.BeginAnimation(TranslateTransform.XProperty, shift);
-        DoubleAnimation fade = new(reset, filled ? 1 : 0, TimeSpan.FromMilliseconds(filled ? 100 : 40))
+        DoubleAnimation fade = new(fadeFrom, filled ? 1 : 0, TimeSpan.FromMilliseconds(filled ? 100 : 40))
         {
             BeginTime = TimeSpan.FromMilliseconds(filled && from > -20 ? 60 : 0)
         };
@@ -535,17 +535,17 @@ public partial class SettingsView : UserControl
         bool motion = SystemParameters.ClientAreaAnimation;
         TimeSpan rise = TimeSpan.FromMilliseconds(motion ? 200 : 1);
         TimeSpan hold = TimeSpan.FromMilliseconds(1_400);
-        TimeSpan stay = TimeSpan.FromMilliseconds(motion ? 220 : 1);
+        TimeSpan fall = TimeSpan.FromMilliseconds(motion ? 220 : 1);
         DoubleAnimationUsingKeyFrames opacity = new();
         opacity.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(rise)));
         opacity.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(rise + hold)));
-        opacity.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(rise + hold + stay)));
+        opacity.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(rise + hold + fall)));
         DoubleAnimationUsingKeyFrames slide = new();
         slide.KeyFrames.Add(new DiscreteDoubleKeyFrame(18, KeyTime.FromTimeSpan(TimeSpan.Zero)));
         slide.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(rise),
             new CubicEase { EasingMode = EasingMode.EaseOut }));
         slide.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(rise + hold)));
-        slide.KeyFrames.Add(new EasingDoubleKeyFrame(-18, KeyTime.FromTimeSpan(rise + hold + stay),
+        slide.KeyFrames.Add(new EasingDoubleKeyFrame(-18, KeyTime.FromTimeSpan(rise + hold + fall),
             new CubicEase { EasingMode = EasingMode.EaseIn }));
         SavedToast.BeginAnimation(OpacityProperty, opacity);
         SavedToastOffset.BeginAnimation(TranslateTransform.YProperty, slide);
@@ -913,7 +913,7 @@ public partial class SettingsView : UserControl
         // Playlists sharing one identity are listed once, the first of each group kept, since
         // connection limits apply per account.
         PlaylistEntry[] playlists = identities.Zip(host.Playlists, (identity, playlist) => (identity, playlist))
-            .GroupBy(pair => pair.identity).Select(pair => pair.First().playlist).ToArray();
+            .GroupBy(pair => pair.identity).Select(group => group.First().playlist).ToArray();
         if (playlists.Length == 0)
             page.Children.Add(new TextBlock { Text = Loc.T("Noch keine Playlist vorhanden."), Style = (Style)FindResource("Value") });
         for (int index = 0; index < playlists.Length; index++)
