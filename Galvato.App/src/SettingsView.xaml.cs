@@ -1365,7 +1365,7 @@ public partial class SettingsView : UserControl
         // before the range check; 13 hours gives 780 and is rejected, 12 hours gives 720 and is
         // accepted. Negative or non-integer text gives null.
         if (!int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.CurrentCulture, out int value)
-            || value < 0 || (hours ? (long)value * 60 : value) > 720) return null;
+            || value < 0 || (hours ? (long)value * 60 : value) > RecordingPreferences.MaximumPaddingMinutes) return null;
         return hours ? value * 60 : value;
     }
 
