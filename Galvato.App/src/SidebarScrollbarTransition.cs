@@ -23,8 +23,8 @@ internal static class SidebarScrollbarTransition
     {
         if (list is null) return null;
         var viewer = FindScrollViewer(list);
-        var scroll_bar = viewer?.Template.FindName("PART_VerticalScrollBar", viewer) as ScrollBar;
-        return (scroll_bar?.Template.FindName("PART_Track", scroll_bar!) as Track)?.Thumb;
+        var scrollBar = viewer?.Template.FindName("PART_VerticalScrollBar", viewer) as ScrollBar;
+        return (scrollBar?.Template.FindName("PART_Track", scrollBar!) as Track)?.Thumb;
     }
 
     public static void Reset(ListBox? list)
@@ -66,20 +66,20 @@ internal static class SidebarScrollbarTransition
         // check finds the Canvas and skips this.
         if (thumb.Template.FindName("Grip", thumb) is Border { Parent: not Canvas })
         {
-            var grip_host = new FrameworkElementFactory(typeof(Canvas));
-            var grip_factory = new FrameworkElementFactory(typeof(Border), "Grip");
-            grip_factory.SetValue(Canvas.LeftProperty, 4.0);
+            var gripHost = new FrameworkElementFactory(typeof(Canvas));
+            var gripFactory = new FrameworkElementFactory(typeof(Border), "Grip");
+            gripFactory.SetValue(Canvas.LeftProperty, 4.0);
             // Width leaves a 4-pixel gap on each side to match Canvas.Left; clamped at zero for
             // very narrow thumbs.
-            grip_factory.SetValue(FrameworkElement.WidthProperty, Math.Max(0, thumb.ActualWidth - 8));
-            grip_factory.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
-            grip_factory.SetResourceReference(Border.BackgroundProperty, "Muted");
+            gripFactory.SetValue(FrameworkElement.WidthProperty, Math.Max(0, thumb.ActualWidth - 8));
+            gripFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
+            gripFactory.SetResourceReference(Border.BackgroundProperty, "Muted");
             // Bound to the thumb's height so that, with no local value, the grip follows the
             // track-computed size.
-            grip_factory.SetBinding(FrameworkElement.HeightProperty,
+            gripFactory.SetBinding(FrameworkElement.HeightProperty,
                 new Binding("ActualHeight") { RelativeSource = new(RelativeSourceMode.TemplatedParent) });
-            grip_host.AppendChild(grip_factory);
-            var template = new ControlTemplate(typeof(Thumb)) { VisualTree = grip_host };
+            gripHost.AppendChild(gripFactory);
+            var template = new ControlTemplate(typeof(Thumb)) { VisualTree = gripHost };
             var dragging = new Trigger
             {
                 Property = System.Windows.Controls.Primitives.Thumb.IsDraggingProperty, Value = true

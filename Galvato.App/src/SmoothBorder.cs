@@ -30,8 +30,8 @@ public sealed class SmoothBorder : Border
         if (rect.Width <= 0 || rect.Height <= 0) return;
         // The radius is capped at half the shorter side, e.g. radius 12 on a 40×16 box gives 8, so
         // the corners cannot overlap.
-        var fill_radius = Math.Min(radius.TopLeft, Math.Min(rect.Width, rect.Height) / 2);
-        drawing.DrawRoundedRectangle(Background, null, rect, fill_radius, fill_radius);
+        var corner = Math.Min(radius.TopLeft, Math.Min(rect.Width, rect.Height) / 2);
+        drawing.DrawRoundedRectangle(Background, null, rect, corner, corner);
 
         var stroke = Math.Min(thickness.Left, Math.Min(rect.Width, rect.Height));
         if (stroke <= 0 || BorderBrush is null) return;
@@ -39,8 +39,8 @@ public sealed class SmoothBorder : Border
         // outline inside RenderSize, and the radius shrinks by the same amount so the outline
         // follows the fill's curve.
         rect.Inflate(-stroke / 2, -stroke / 2);
-        fill_radius = Math.Max(0, fill_radius - stroke / 2);
+        corner = Math.Max(0, corner - stroke / 2);
         drawing.DrawRoundedRectangle(null, new Pen(BorderBrush, stroke), rect,
-            fill_radius, fill_radius);
+            corner, corner);
     }
 }
