@@ -57,17 +57,15 @@ public sealed class PlayerRateSelector : UserControl
             // A fixed track makes an oversized selected marker extend both above and below
             // the narrow line instead of changing the transport's visual center.
             var track = new Grid { Height = 28 };
-            var divider = new Ellipse { Width = 11, Height = 11, Fill = PlayerMenuVisuals.Muted, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            track.Children.Add(divider);
+            var marker = new Ellipse { Width = 11, Height = 11, Fill = PlayerMenuVisuals.Muted, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            track.Children.Add(marker);
             item.Children.Add(track);
             var label = PlayerMenuVisuals.Text(RateLabel(rate), 12, FontWeights.Normal, new Thickness(0, 6, 0, 0));
             label.TextAlignment = System.Windows.TextAlignment.Center;
             item.Children.Add(label);
             button.Content = item;
-            // A separate copy captured for the click handler, holding this iteration's rate.
-            var selected = rate;
-            button.Click += (_, _) => SelectRate(selected);
-            choices.Add((button, divider, label, rate));
+            button.Click += (_, _) => SelectRate(rate);
+            choices.Add((button, marker, label, rate));
             markers.Children.Add(button);
         }
         spectrum.Children.Add(markers);
