@@ -291,12 +291,12 @@ internal sealed class ProgrammeOverview
             cover.View.Height = 40; cover.View.Width = 56; cover.View.HorizontalAlignment = HorizontalAlignment.Left; cover.View.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(cover.View, 1);
             View.Children.Add(cover.View);
-            var text0 = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new(8, 0, 6, 0) };
+            var textStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new(8, 0, 6, 0) };
             Configure(title, 14); title.FontWeight = FontWeights.SemiBold; title.TextWrapping = TextWrapping.NoWrap;
             Configure(starts, 13); starts.Margin = new(0, 3, 0, 0);
-            text0.Children.Add(title); text0.Children.Add(starts);
-            Grid.SetColumn(text0, 2);
-            View.Children.Add(text0);
+            textStack.Children.Add(title); textStack.Children.Add(starts);
+            Grid.SetColumn(textStack, 2);
+            View.Children.Add(textStack);
             Detach(details);
             ConfigureButton(details); details.Content = "›"; details.FontSize = 20; details.MinWidth = 28; details.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetRow(details, 0); Grid.SetColumn(details, 3); View.Children.Add(details);

@@ -140,16 +140,16 @@ public class VolumeSlider : Slider
 
         // Fraction of the travel under the pointer: track 200, thumb 20, pointer at 110 gives (110
         // - 10) / 180 ≈ 0.56.
-        double center = (TranslatePoint(point, track).X - track.Thumb.ActualWidth / 2) / available;
-        center = Math.Clamp(center, 0, 1);
+        double fraction = (TranslatePoint(point, track).X - track.Thumb.ActualWidth / 2) / available;
+        fraction = Math.Clamp(fraction, 0, 1);
         // Right-to-left is already mirrored in the track's coordinates, so the fraction is mirrored
         // only for reversal.
         if (IsDirectionReversed)
         {
-            center = 1 - center;
+            fraction = 1 - fraction;
         }
 
-        double value = Minimum + center * (Math.Min(TrackMaximum, Maximum) - Minimum);
+        double value = Minimum + fraction * (Math.Min(TrackMaximum, Maximum) - Minimum);
         // SetCurrentValue keeps any binding on Value intact, which SetValue would replace.
         SetCurrentValue(RangeBase.ValueProperty, RoundPointerValue ? Math.Round(value) : value);
     }

@@ -35,8 +35,8 @@ public sealed class WindowsAudioVolume : IPlaybackAudioVolume, IAsyncDisposable,
     /// </summary>
     public static float SessionLevel(int percent)
     {
-        float player = Math.Clamp(percent, 0, 600) / 100f;
-        return (player <= 1 ? player * player * player : player) / AmplificationHeadroom;
+        float factor = Math.Clamp(percent, 0, 600) / 100f;
+        return (factor <= 1 ? factor * factor * factor : factor) / AmplificationHeadroom;
     }
     private readonly Task worker;
     private readonly AutoResetEvent changed = new(false);
