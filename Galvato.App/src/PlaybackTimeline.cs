@@ -13,7 +13,7 @@ public sealed class PlaybackTimeline
     bool running;
     double rate = 1;
 
-    public long? Position { get { lock (gate) { var value = position; return value.HasValue ? Current(Stopwatch.GetTimestamp()) : null; } } }
+    public long? Position { get { lock (gate) { return position.HasValue ? Current(Stopwatch.GetTimestamp()) : null; } } }
     /// <summary>
     /// While running, adds elapsed ticks scaled by rate; for example 0.5 s at rate 2 adds 90000
     /// ticks.

@@ -46,14 +46,14 @@ public sealed class RecordingRow : System.ComponentModel.INotifyPropertyChanged
     {
         get
         {
-            // Preview starts at 0 so the Math.Max below clamps a negative span, such as a stop
-            // time before the start, to zero.
-            double preview = 0, actual = (((Item.State == ProgrammeState.Active
+            // The Math.Max below clamps a negative span, such as a stop time before the start, to
+            // zero.
+            double actual = (((Item.State == ProgrammeState.Active
                 ? DateTimeOffset.UtcNow : Item.StoppedAtUtc ?? Item.Programme.Stop)
                 - (Item.StartedAtUtc ?? Item.Programme.Start)).TotalSeconds);
             // A probed preview length wins over the scheduled or measured span; while recording,
             // the span grows with the current time on each notification.
-            return TimeSpan.FromSeconds(Math.Max(preview,
+            return TimeSpan.FromSeconds(Math.Max(0,
                 Preview?.Seconds > 0 ? Preview.Seconds : actual));
         }
     }
