@@ -304,8 +304,8 @@ public partial class RecordingsView : UserControl
             // If the file path changed during the load, the result was thrown away, so the row is
             // loaded again for its new path.
             if (row.Item.FilePath != item.FilePath && IsVisible && !previews.IsCancellationRequested) _ = LoadPreviewAsync(row, previews.Token);
-            // A fast scroll or expand/collapse cancels a generation early. Resume the currently visible rows
-            // without waiting for another layout pass.
+            // A row that became selected during a cover-only load is loaded again for its
+            // full-size image.
             if (!needImage && Rows.SelectedItem == row && !token.IsCancellationRequested) _ = LoadPreviewAsync(row, token);
             // When a whole generation was cancelled and the view has since made a new token, this
             // row restarts under the current generation.

@@ -245,7 +245,7 @@ public class SeekSlider : Slider {
         var travel = track.ActualWidth - track.Thumb.ActualWidth;
         if (travel <= 0) return;
         // The thumb centre travels from half the thumb width to track width minus half; e.g. track
-        // 200, thumb 20 gives travel 180, and a pointer at x 110 maps to ratio 0.5.
+        // 200, thumb 20 gives travel 180, and a pointer at x 110 maps to ratio about 0.56.
         var ratio = Math.Clamp((TranslatePoint(position, track).X - track.Thumb.ActualWidth / 2) / travel, 0, 1);
         // Right-to-left flow already mirrors the coordinate space, so the ratio is flipped only
         // for reversal.

@@ -788,7 +788,7 @@ public partial class SettingsView : UserControl
             };
             AutomationProperties.SetName(slot, Loc.T("Senderinfo " + OverlayPlacements.Label(placement)));
             // Slot 4 is the centre cell of the 3x3 grid and stays empty; placements fill the other
-            // eight cells, so the sixth placement lands at row 1, column 2.
+            // eight cells, so the fifth placement lands at row 1, column 2.
             if (index == 4) index++;
             Grid.SetRow(slot, index / 3);
             Grid.SetColumn(slot, index % 3);

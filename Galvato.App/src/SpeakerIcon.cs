@@ -4,9 +4,9 @@ using System.Windows.Media;
 namespace Galvato.App;
 
 /// <summary>
-/// Draw the fixed speaker and its state through an empty state-change
-/// transform. The icon's own stroke and width remain constant while the
-/// button above it switches widths.
+/// Draws the fixed speaker and, by IsMuted, sound waves or a cross, scaled
+/// from a 24×24 design box. The icon's own stroke and width remain constant
+/// while the button above it switches widths.
 /// </summary>
 public sealed class SpeakerIcon : FrameworkElement
 {
