@@ -88,7 +88,7 @@ internal sealed class PlayerMenuHover
     }
     void CancelPending()
     {
-        var token = pending; pending = null; token?.Cancel(); token?.Dispose();
+        var request = pending; pending = null; request?.Cancel(); request?.Dispose();
     }
     async Task OpenAsync(Controls.Button button, Func<CancellationToken, Task<Controls.ContextMenu>> factory)
     {
