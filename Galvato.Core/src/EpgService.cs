@@ -121,11 +121,11 @@ public sealed partial class EpgService(string directory)
             {
                 // Supplement sources are not in the caller's list, so their failures get position
                 // -1.
-                int p = Array.IndexOf(configured, sources[i]);
+                int position = Array.IndexOf(configured, sources[i]);
                 // Cached and UpdatedUtc tell the caller an older cache file exists for this failed
                 // source, even though nothing from it was loaded.
-                DateTimeOffset? w = File.Exists(CachePath(sources[i])) ? File.GetLastWriteTimeUtc(CachePath(sources[i])) : null;
-                return (default(EpgIndex), new EpgSourceStatus(p, false, w != null, w, exception.Message, sources[i], 0, 0));
+                DateTimeOffset? updated = File.Exists(CachePath(sources[i])) ? File.GetLastWriteTimeUtc(CachePath(sources[i])) : null;
+                return (default(EpgIndex), new EpgSourceStatus(position, false, updated != null, updated, exception.Message, sources[i], 0, 0));
             }
         }));
 
