@@ -91,7 +91,7 @@ public static class EpgBinary
             if (descriptions != null && description != null) { if (descriptions.TryGetValue(description, out var existing)) description = existing; else descriptions[description] = description; }
             // Only programmes from 14 days back to 7 days ahead are kept; total still reports the
             // count stored in the file.
-            if (stop >= now.AddDays(-14) && start <= now.AddDays(7))
+            if (stop >= now.AddDays(-EpgReader.CachedPreviewDays) && start <= now.AddDays(EpgReader.PreviewDays))
                 programmes.Add(new EpgProgramme(channel, start, stop, title, description) { IconUrl = icon });
         }
         return new EpgData(stations, [.. programmes], total, latest);
@@ -99,7 +99,7 @@ public static class EpgBinary
 
     public static EpgData Preview(EpgData data, DateTimeOffset now)
     {
-        var newest = now.AddDays(7);
+        var newest = now.AddDays(EpgReader.PreviewDays);
         // The on-disk file remains authoritative; only this deserialized object
         // drops days the UI will never show. `Any` usually proves the common
         // already-bounded cache without a second array.

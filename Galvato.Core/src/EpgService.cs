@@ -168,7 +168,7 @@ public sealed partial class EpgService(string directory)
             using var cached = new MemoryStream(bytes);
             DateTimeOffset now = DateTimeOffset.UtcNow;
             // The bytes 0x1f 0x8b at the start mark gzip content.
-            EpgData legacy = await EpgReader.ReadAsync(cached, bytes.Length > 2 && bytes[0] == 0x1f && bytes[1] == 0x8b, now, progress, token, 14);
+            EpgData legacy = await EpgReader.ReadAsync(cached, bytes.Length > 2 && bytes[0] == 0x1f && bytes[1] == 0x8b, now, progress, token, EpgReader.CachedPreviewDays);
             try
             {
                 // The write time is saved before the rewrite and restored afterwards, so
@@ -270,7 +270,7 @@ public sealed partial class EpgService(string directory)
             bool gzip = buffer.Length > 2 && content[0] == 0x1f && content[1] == 0x8b;
             buffer.Position = 0;
             DateTimeOffset now = DateTimeOffset.UtcNow;
-            EpgData data = await EpgReader.ReadAsync(buffer, gzip, now, progress, timeout.Token, 14);
+            EpgData data = await EpgReader.ReadAsync(buffer, gzip, now, progress, timeout.Token, EpgReader.CachedPreviewDays);
             await WriteCacheAsync(cachePath, data, timeout.Token);
             return new EpgIndex(EpgBinary.Preview(data, now));
         }
