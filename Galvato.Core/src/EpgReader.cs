@@ -12,11 +12,11 @@ public sealed record EpgProgress(long Bytes, int Stations, int Programmes, strin
 public static class EpgReader
 {
     // Broadcaster providers distribute several weeks of program data including reruns and later time shifts.
-    // Loading that entire history adds a second large, permanent copy of the Favourites snapshot to memory.
+    // The guide in memory keeps only this many days ahead of now.
     public const int PreviewDays = 7;
 
-    // The persisted snapshot keeps a modest pivot-forward window so the Favourites calendar has realistic months to
-    // browse while memory still scales with actual broadcasts rather than with an entire year of XMLTV history.
+    // The cache on disk keeps this many days ahead of now and drops programmes that ended more than this many
+    // days ago, so memory scales with actual broadcasts rather than with an entire year of XMLTV history.
     public const int CachedPreviewDays = 14;
 
     public static Task<EpgData> ReadAsync(
