@@ -474,8 +474,8 @@ public sealed class MediaDownloads : IAsyncDisposable
             if (resumeFrom < offset)
             {
                 var overlap = checked((int)(offset - resumeFrom));
-                var provider = new byte[overlap];
                 var local = new byte[overlap];
+                var provider = new byte[overlap];
                 Exception? overlapException = null;
                 // The staging stream is closed before any failure is rethrown, so no read handle
                 // is held open on the .part file.
@@ -485,16 +485,16 @@ public sealed class MediaDownloads : IAsyncDisposable
                     try
                     {
                         staged.Position = resumeFrom;
-                        await staged.ReadExactlyAsync(provider, token).ConfigureAwait(false);
+                        await staged.ReadExactlyAsync(local, token).ConfigureAwait(false);
                         using var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
                         readTimeout.CancelAfter(TimeSpan.FromSeconds(30));
-                        try { await input.ReadExactlyAsync(local, readTimeout.Token).ConfigureAwait(false); }
+                        try { await input.ReadExactlyAsync(provider, readTimeout.Token).ConfigureAwait(false); }
                         catch (EndOfStreamException)
                         {
                             throw new InvalidDataException(
                                 "Der Anbieter liefert keinen vollständigen Dateibereich. Der bisherige Download bleibt erhalten.");
                         }
-                        if (!provider.SequenceEqual(local))
+                        if (!local.SequenceEqual(provider))
                             throw new InvalidDataException(
                                 "Die Anbieterdatei stimmt nicht mit der vorhandenen Teildatei überein. " +
                                 "Der bisherige Download bleibt erhalten.");
