@@ -271,8 +271,7 @@ public sealed class MediaDownloads : IAsyncDisposable
             lock (sync)
             {
                 var targetIds = targets.Select(item => item.Id).ToHashSet(StringComparer.Ordinal);
-                var current = entries;
-                removed = current.Select((item, position) => (Item: item, Position: position))
+                removed = entries.Select((item, position) => (Item: item, Position: position))
                     .Where(item => targetIds.Contains(item.Item.Id)).ToArray();
                 entries.RemoveAll(item => targetIds.Contains(item.Id));
             }
@@ -280,13 +279,13 @@ public sealed class MediaDownloads : IAsyncDisposable
             catch { RestoreRemoved(removed, removed.Select(item => item.Item.Id)); throw; }
             var failed = await Task.Run(() =>
             {
-                var files = new List<string>();
+                var failedIds = new List<string>();
                 if (deleteFiles)
                     foreach (var item in targets)
                         try { File.Delete(item.Path + ".part"); File.Delete(item.Path); }
                         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                        { files.Add(item.Id); }
-                return files.ToArray();
+                        { failedIds.Add(item.Id); }
+                return failedIds.ToArray();
             }).ConfigureAwait(false);
             if (failed.Length > 0)
             {
@@ -311,9 +310,9 @@ public sealed class MediaDownloads : IAsyncDisposable
             {
                 // Each entry goes back at its original index, shifted down by the earlier removed
                 // entries that are still missing, so relative order survives partial restores.
-                var restoredBefore = removed.Count(other => other.Position < item.Position &&
+                var missingBefore = removed.Count(other => other.Position < item.Position &&
                     !present.Contains(other.Item.Id));
-                entries.Insert(Math.Min(item.Position - restoredBefore, entries.Count), item.Item);
+                entries.Insert(Math.Min(item.Position - missingBefore, entries.Count), item.Item);
                 present.Add(item.Item.Id);
             }
         }
