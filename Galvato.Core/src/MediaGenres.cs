@@ -97,13 +97,13 @@ public static class MediaGenres
     {
         // Normalizes first so the whole-field lookup and every later split see the same lowercase,
         // single-spaced text; an empty result yields no genres.
-        var split = Key(value);
-        if (split.Length == 0) return [];
+        var key = Key(value);
+        if (key.Length == 0) return [];
         // A whole-field match wins before splitting, so aliases containing separators or spaces
         // such as "sci-fi" or "soap opera" stay one genre.
-        if (Lookup(split) is { } whole) return [whole];
+        if (Lookup(key) is { } whole) return [whole];
         var found = new List<string>();
-        foreach (var part in split.Split(Separators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in key.Split(Separators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             if (Lookup(part) is { } canonical) found.Add(canonical);
             else
