@@ -59,7 +59,7 @@ public static class MediaGenres
     /// bekannte englische Begriffe und lokale Labels werden angeglichen.
     public static string Canonical(string value) => Canonicals(value) is { Length: >= 1 } all ? all[0] : "";
     /// Alle kanonischen Genres eines vollständigen Feldes. Wiederholtes Suchen,
-    /// Filtern und Sortieren großer X-Tream-Quellen bleibt eine kleine Lookup-Arbeit.
+    /// Filtern und Sortieren großer Xtream-Quellen bleibt eine kleine Lookup-Arbeit.
     public static string[] Canonicals(string value)
         => Resolved.TryGetValue(value, out var found) ? found
         : Resolved.Count >= 20_000 ? Resolve(value) : Resolved.GetOrAdd(value, Resolve);
