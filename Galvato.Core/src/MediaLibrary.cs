@@ -116,8 +116,8 @@ public sealed class MediaLibrary
     }
 
     /// <summary>
-    /// The playable cursor is derived from provider episode order, one level above the
-    /// polymorphic MPV stream document. Movies are a single-title shelf, not an episode cursor.
+    /// The playable cursor is derived from provider episode order. Movies are a single-title
+    /// shelf, not an episode cursor.
     /// </summary>
     public OnDemandEpisode? Next(OnDemandTitle title) => Next(title, EpisodeEntries(title));
 
