@@ -23,14 +23,14 @@ public static class MultiViewLayout {
         if (arrangement == MultiViewArrangement.Focus && count > 2) {
             // The rail takes 30% of the width after the 8px gap. Side tiles share the height minus
             // gaps between count-1 slots.
-            var rail = (width - 8) * .30; var main = Fit(0, 0, width - 8 - rail, height); var rows = new List<MultiViewRect>{main}; var side = (height - 8 * (count - 2)) / (count - 1);
-            for (var i = 1; i < count; i++) rows.Add(Fit(width - rail, (i - 1) * (side + 8), rail, side));
-            return rows.ToArray();
+            var rail = (width - 8) * .30; var main = Fit(0, 0, width - 8 - rail, height); var tiles = new List<MultiViewRect>{main}; var side = (height - 8 * (count - 2)) / (count - 1);
+            for (var i = 1; i < count; i++) tiles.Add(Fit(width - rail, (i - 1) * (side + 8), rail, side));
+            return tiles.ToArray();
         }
         var columns = arrangement == MultiViewArrangement.Rows ? 1 : arrangement == MultiViewArrangement.Columns ? count : 2;
-        var rows2 = (int)System.Math.Ceiling(count / (double)columns);
+        var rows = (int)System.Math.Ceiling(count / (double)columns);
         var cellWidth = System.Math.Max(1, (width - 8 * (columns - 1)) / columns);
-        var cellHeight = System.Math.Max(1, (height - 8 * (rows2 - 1)) / rows2);
+        var cellHeight = System.Math.Max(1, (height - 8 * (rows - 1)) / rows);
         // Tiles fill left to right, then top to bottom, so with three streams in two columns the
         // third starts the second row.
         return Enumerable.Range(0, count).Select(i => Fit(i % columns * (cellWidth + 8), i / columns * (cellHeight + 8), cellWidth, cellHeight)).ToArray();
