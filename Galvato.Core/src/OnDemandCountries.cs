@@ -41,12 +41,12 @@ public static partial class OnDemandCountries
         if (category != null && hit.Code.Length > 0 && WeakPrefix().IsMatch(stripped))
         {
             // A leading word that only MIGHT be a country code is decided by the category
-            string same = Display(category).Code;
+            string categoryCode = Display(category).Code;
             // A region code from the category never overrides; only a different, concrete country
             // code wins.
-            if (same is { Length: > 0 } && same != hit.Code && !ChannelCountries.IsRegion(same))
+            if (categoryCode is { Length: > 0 } && categoryCode != hit.Code && !ChannelCountries.IsRegion(categoryCode))
             {
-                return (same, "| " + stripped);
+                return (categoryCode, "| " + stripped);
             }
         }
         // A bare year is not a title — show the whole entry instead
