@@ -66,8 +66,7 @@ public sealed class OnDemandIndex
 		// The combined total is the sum of category counts, so it always matches the rows below
 		// it.
 		var everything = new OnDemandCategory(null, groups.Sum(item => item.Count));
-		OnDemandCategory[] result = [everything, .. groups];
-		return result;
+		return [everything, .. groups];
 	}
 
 	public OnDemandTitle[] Filter(string query, string? country, string? category, CancellationToken token)
