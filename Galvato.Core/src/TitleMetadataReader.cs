@@ -321,7 +321,7 @@ public sealed class TitleMetadataReader
     static OnDemandTitle Apply(OnDemandTitle title, Metadata? value)
     {
         if (value is null) return title;
-        var updated = title with
+        return title with
         {
             ImdbId = value.Id,
             Logo = Fill(title.Logo, value.Logo),
@@ -337,7 +337,6 @@ public sealed class TitleMetadataReader
             Rating = value.Rating ?? title.Rating,
             IsImdbRating = value.Rating is not null || title.IsImdbRating
         };
-        return updated;
     }
 
     async Task<JsonDocument> ReadAsync(string path, CancellationToken token)
