@@ -74,7 +74,7 @@ public sealed record OnDemandTitle(
     // ("de", "us", ...). Null for titles without a known origin.
     public string? SourceCountry { get; init; }
 
-    // When the upstream catalog says this title entered the library.
+    // When the upstream catalog says this title was released.
     public DateTimeOffset? ReleasedAtUtc { get; init; }
 
     [JsonIgnore]
