@@ -34,10 +34,9 @@ public sealed class OnDemandTitleJsonConverter : JsonConverter<OnDemandTitle>
 			if (reader.ValueIsEscaped || reader.HasValueSequence)
 			{
 				var nameLength = reader.HasValueSequence ? reader.ValueSequence.Length : reader.ValueSpan.Length;
-				Span<byte> unescaped = nameLength <= propertyStorage.Length
+				property = nameLength <= propertyStorage.Length
 					? propertyStorage[..reader.CopyString(propertyStorage)]
 					: Span<byte>.Empty;
-				property = unescaped;
 			}
 			// Moves to the value. Every case must consume it, or Skip it, before the next name is
 			// read.
