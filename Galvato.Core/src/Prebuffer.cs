@@ -8,9 +8,9 @@ public sealed class TransportStreamOrigin
     {
         // Only the first clock reference is wanted; once found, further input is ignored.
         if (Timestamp is not null) return;
-        for (var i = 0; i + 188 <= bytes.Length; i += 188)
+        for (var i = 0; i + TransportStreamPrebuffer.PacketBytes <= bytes.Length; i += TransportStreamPrebuffer.PacketBytes)
         {
-            var packet = bytes.Slice(i, 188);
+            var packet = bytes.Slice(i, TransportStreamPrebuffer.PacketBytes);
             if (packet[0] != 0x47) continue;
             var pid = ((packet[1] & 0x1F) << 8) | packet[2];
             var mode = (packet[3] >> 4) & 0b11;
@@ -25,10 +25,10 @@ public sealed class TransportStreamOrigin
                 return;
             }
             var offset = 4 + ((mode & 0b10) != 0 ? 1 + packet[4] : 0);
-            if ((mode & 0b01) == 0 || offset >= 188 || (packet[1] & 0x40) == 0) continue;
+            if ((mode & 0b01) == 0 || offset >= TransportStreamPrebuffer.PacketBytes || (packet[1] & 0x40) == 0) continue;
             if (pid != 0 && pid != pmt) continue;
             var start = offset + 1 + packet[offset];
-            if (start + 12 > 188) continue;
+            if (start + 12 > TransportStreamPrebuffer.PacketBytes) continue;
             var section = packet[start..];
             var visible = Math.Min(section.Length, 3 + (((section[1] & 0x0F) << 8) | section[2]));
             if (pid == 0 && section[0] == 0)
@@ -63,9 +63,9 @@ public sealed class TransportStreamPrebuffer
     public void Append(byte[] bytes, long at, long? playbackTimestamp = null)
     {
         var unstored = 0;
-        for (var i = 0; i + 188 <= bytes.Length; i += 188)
+        for (var i = 0; i + PacketBytes <= bytes.Length; i += PacketBytes)
         {
-            var packet = bytes.AsSpan(i, 188);
+            var packet = bytes.AsSpan(i, PacketBytes);
             if (packet[0] != 0x47) continue;
             var pid = ((packet[1] & 0x1F) << 8) | packet[2];
             var unit = (packet[1] & 0x40) != 0;
@@ -80,11 +80,11 @@ public sealed class TransportStreamPrebuffer
                 // With no video, every segment counts as a start point.
                 segments.AddLast(new Segment(at) { Keyframe = audioOnly });
             }
-            if ((mode & 0b01) == 0 || offset >= 188) continue;
+            if ((mode & 0b01) == 0 || offset >= PacketBytes) continue;
             if ((pid == 0 || pid == pmt) && unit)
             {
                 var start = offset + 1 + packet[offset];
-                if (start + 12 > 188) continue;
+                if (start + 12 > PacketBytes) continue;
                 var section = packet[start..];
                 var visible = Math.Min(section.Length, 3 + (((section[1] & 0x0F) << 8) | section[2]));
                 if (pid == 0 && section[0] == 0)
@@ -109,7 +109,7 @@ public sealed class TransportStreamPrebuffer
                 }
                 continue;
             }
-            if (segments.Last is { } current && (videoTypes.ContainsKey(pid) || audioOnly) && unit && offset + 14 <= 188 &&
+            if (segments.Last is { } current && (videoTypes.ContainsKey(pid) || audioOnly) && unit && offset + 14 <= PacketBytes &&
                 packet[offset] == 0 && packet[offset + 1] == 0 && packet[offset + 2] == 1 && (packet[offset + 7] & 0x80) != 0)
             {
                 var bits = packet[(offset + 9)..];
@@ -129,7 +129,7 @@ public sealed class TransportStreamPrebuffer
                 LatestTimestamp = Math.Max(LatestTimestamp ?? pts, pts);
             }
             if (!videoTypes.TryGetValue(pid, out var type) || segments.Last is null) continue;
-            if (unit && offset + 9 <= 188 && packet[offset] == 0 && packet[offset + 1] == 0 && packet[offset + 2] == 1)
+            if (unit && offset + 9 <= PacketBytes && packet[offset] == 0 && packet[offset + 1] == 0 && packet[offset + 2] == 1)
             {
                 offset += 9 + packet[offset + 8];
                 prefixes[pid] = uint.MaxValue;
@@ -137,7 +137,7 @@ public sealed class TransportStreamPrebuffer
             // The last bytes seen per PID carry across packets so start codes split between
             // packets are still found; a new PES resets it.
             var window = prefixes.GetValueOrDefault(pid, uint.MaxValue);
-            for (var x = offset; x < 188; x++)
+            for (var x = offset; x < PacketBytes; x++)
             {
                 var value = packet[x];
                 // A 0x000001 start code followed by an H.264 IDR, an HEVC IRAP (types 16 to 21) or
