@@ -105,7 +105,7 @@ public sealed class TransportStreamPrebuffer
                     audioOnly = videoTypes.Count == 0 && audio;
                     // The PMT follows the PAT, so the segment just opened by that PAT is marked
                     // once the stream turns out to be audio only.
-                    if (audioOnly && segments.Last is { } first) first.Value.Keyframe = true;
+                    if (audioOnly && segments.Last is { } opened) opened.Value.Keyframe = true;
                 }
                 continue;
             }
