@@ -74,7 +74,7 @@ public sealed class XtreamReader
                 if (!seen.Add(id)) continue;
                 // The limit applies to unique channels. The 1,000,001st unique id aborts the whole
                 // import.
-                if (channels.Count >= 1_000_000) throw new InvalidDataException("Der Katalog enthält mehr als 1.000.000 Sender.");
+                if (channels.Count >= PlaylistReader.MaxChannels) throw new InvalidDataException("Der Katalog enthält mehr als 1.000.000 Sender.");
                 var name = Value(item, "name"); var group = groups.GetValueOrDefault(Value(item, "category_id"), "Ohne Gruppe");
                 var url = new Uri(root, $"live/{user}/{pass}/{id}.{format}");
                 channels.Add(new Channel(name.Length > 0 ? name : "Sender " + id, group, url.AbsoluteUri, null, null,
