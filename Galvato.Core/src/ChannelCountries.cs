@@ -137,18 +137,18 @@ public static partial class ChannelCountries
 		var text = name.Trim();
 		// An aliased prefix is taken as is, skipping the station-name refinement below.
 		if (!TryReadPrefix(text, out var letters, out var length) || aliases.ContainsKey(StringPool.Get(text[letters]))) return ReadCode(name);
-		var propagated = text[letters].ToUpperInvariant();
+		var prefix = text[letters].ToUpperInvariant();
 		if (ReadCode(name) is not { } pairCode) return null;
 		var station = text[length..].TrimStart(StationSeparators);
 		// These two-letter prefixes are ambiguous, so a full country name at the start of the
 		// station text takes precedence; e.g. "AR | Egypt Sport" yields the name matched from
 		// CountryNames.
-		if (IsRegion(pairCode) || propagated is "AR" or "CG" or "LA" or "SL" or "NA")
+		if (IsRegion(pairCode) || prefix is "AR" or "CG" or "LA" or "SL" or "NA")
 		{
 			foreach (var country in CountryNames)
 				if (station.StartsWith(country.Code, StringComparison.OrdinalIgnoreCase) && (station.Length == country.Code.Length || !char.IsLetter(station[country.Code.Length]))) return country.Name;
 		}
-		return propagated switch
+		return prefix switch
 		{
 			"AR" when station.StartsWith("BEIN", StringComparison.OrdinalIgnoreCase) || station.StartsWith("SHAHID", StringComparison.OrdinalIgnoreCase)
 				|| station.StartsWith("MBC", StringComparison.OrdinalIgnoreCase) || station.StartsWith("OSN", StringComparison.OrdinalIgnoreCase) => "ARAB",
