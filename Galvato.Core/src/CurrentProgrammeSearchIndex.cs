@@ -20,7 +20,7 @@ public sealed class CurrentProgrammeSearchIndex
         CancellationToken token = default)
     {
         token.ThrowIfCancellationRequested();
-        var timelines = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var timelineIndices = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var timelineItems = new List<Timeline>();
         for (int index = 0; index < channels.Length; index++)
         {
@@ -39,10 +39,10 @@ public sealed class CurrentProgrammeSearchIndex
                 int timeline;
                 // Variants that map to the same guide id share one timeline, so each schedule is
                 // looked up once.
-                if (!timelines.TryGetValue(match.Id, out timeline))
+                if (!timelineIndices.TryGetValue(match.Id, out timeline))
                 {
                     timeline = timelineItems.Count;
-                    timelines.Add(match.Id, timeline);
+                    timelineIndices.Add(match.Id, timeline);
                     timelineItems.Add(new(epg.Schedule(match.Id)));
                 }
                 guide.Add(timeline);
