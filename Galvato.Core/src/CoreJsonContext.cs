@@ -1,12 +1,15 @@
-using Galvato.Core;
-using Galvato.Core.Domain;
-using Galvato.Core.Services;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Galvato.Core;
 
-[JsonSourceGenerationOptions(Converters = new[] { typeof(PooledStringConverter) })]
+/// <summary>
+/// Source-generated JSON context for the Core data model, so serialization works without the
+/// reflection-based path. Its shared options read and write strings through
+/// <see cref="PooledStringConverter"/>.
+/// </summary>
+[JsonSourceGenerationOptions(Converters = [typeof(PooledStringConverter)])]
 [JsonSerializable(typeof(OnDemandCatalog))]
 [JsonSerializable(typeof(LibraryState))]
 public sealed partial class CoreJsonContext : JsonSerializerContext

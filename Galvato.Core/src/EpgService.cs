@@ -121,11 +121,11 @@ public sealed partial class EpgService(string directory)
             {
                 // Supplement sources are not in the caller's list, so their failures get position
                 // -1.
-                int p = Array.IndexOf(configured, sources[i]);
+                int position = Array.IndexOf(configured, sources[i]);
                 // Cached and UpdatedUtc tell the caller an older cache file exists for this failed
                 // source, even though nothing from it was loaded.
-                DateTimeOffset? w = File.Exists(CachePath(sources[i])) ? File.GetLastWriteTimeUtc(CachePath(sources[i])) : null;
-                return (default(EpgIndex), new EpgSourceStatus(p, false, w != null, w, exception.Message, sources[i], 0, 0));
+                DateTimeOffset? updated = File.Exists(CachePath(sources[i])) ? File.GetLastWriteTimeUtc(CachePath(sources[i])) : null;
+                return (default(EpgIndex), new EpgSourceStatus(position, false, updated != null, updated, exception.Message, sources[i], 0, 0));
             }
         }));
 
@@ -168,7 +168,7 @@ public sealed partial class EpgService(string directory)
             using var cached = new MemoryStream(bytes);
             DateTimeOffset now = DateTimeOffset.UtcNow;
             // The bytes 0x1f 0x8b at the start mark gzip content.
-            EpgData legacy = await EpgReader.ReadAsync(cached, bytes.Length > 2 && bytes[0] == 0x1f && bytes[1] == 0x8b, now, progress, token, 14);
+            EpgData legacy = await EpgReader.ReadAsync(cached, bytes.Length > 2 && bytes[0] == 0x1f && bytes[1] == 0x8b, now, progress, token, EpgReader.CachedPreviewDays);
             try
             {
                 // The write time is saved before the rewrite and restored afterwards, so
@@ -270,7 +270,7 @@ public sealed partial class EpgService(string directory)
             bool gzip = buffer.Length > 2 && content[0] == 0x1f && content[1] == 0x8b;
             buffer.Position = 0;
             DateTimeOffset now = DateTimeOffset.UtcNow;
-            EpgData data = await EpgReader.ReadAsync(buffer, gzip, now, progress, timeout.Token, 14);
+            EpgData data = await EpgReader.ReadAsync(buffer, gzip, now, progress, timeout.Token, EpgReader.CachedPreviewDays);
             await WriteCacheAsync(cachePath, data, timeout.Token);
             return new EpgIndex(EpgBinary.Preview(data, now));
         }

@@ -271,8 +271,7 @@ public sealed class MediaDownloads : IAsyncDisposable
             lock (sync)
             {
                 var targetIds = targets.Select(item => item.Id).ToHashSet(StringComparer.Ordinal);
-                var current = entries;
-                removed = current.Select((item, position) => (Item: item, Position: position))
+                removed = entries.Select((item, position) => (Item: item, Position: position))
                     .Where(item => targetIds.Contains(item.Item.Id)).ToArray();
                 entries.RemoveAll(item => targetIds.Contains(item.Id));
             }
@@ -280,13 +279,13 @@ public sealed class MediaDownloads : IAsyncDisposable
             catch { RestoreRemoved(removed, removed.Select(item => item.Item.Id)); throw; }
             var failed = await Task.Run(() =>
             {
-                var files = new List<string>();
+                var failedIds = new List<string>();
                 if (deleteFiles)
                     foreach (var item in targets)
                         try { File.Delete(item.Path + ".part"); File.Delete(item.Path); }
                         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                        { files.Add(item.Id); }
-                return files.ToArray();
+                        { failedIds.Add(item.Id); }
+                return failedIds.ToArray();
             }).ConfigureAwait(false);
             if (failed.Length > 0)
             {
@@ -311,9 +310,9 @@ public sealed class MediaDownloads : IAsyncDisposable
             {
                 // Each entry goes back at its original index, shifted down by the earlier removed
                 // entries that are still missing, so relative order survives partial restores.
-                var restoredBefore = removed.Count(other => other.Position < item.Position &&
+                var missingBefore = removed.Count(other => other.Position < item.Position &&
                     !present.Contains(other.Item.Id));
-                entries.Insert(Math.Min(item.Position - restoredBefore, entries.Count), item.Item);
+                entries.Insert(Math.Min(item.Position - missingBefore, entries.Count), item.Item);
                 present.Add(item.Item.Id);
             }
         }
@@ -474,8 +473,8 @@ public sealed class MediaDownloads : IAsyncDisposable
             if (resumeFrom < offset)
             {
                 var overlap = checked((int)(offset - resumeFrom));
-                var provider = new byte[overlap];
                 var local = new byte[overlap];
+                var provider = new byte[overlap];
                 Exception? overlapException = null;
                 // The staging stream is closed before any failure is rethrown, so no read handle
                 // is held open on the .part file.
@@ -485,16 +484,16 @@ public sealed class MediaDownloads : IAsyncDisposable
                     try
                     {
                         staged.Position = resumeFrom;
-                        await staged.ReadExactlyAsync(provider, token).ConfigureAwait(false);
+                        await staged.ReadExactlyAsync(local, token).ConfigureAwait(false);
                         using var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(token);
                         readTimeout.CancelAfter(TimeSpan.FromSeconds(30));
-                        try { await input.ReadExactlyAsync(local, readTimeout.Token).ConfigureAwait(false); }
+                        try { await input.ReadExactlyAsync(provider, readTimeout.Token).ConfigureAwait(false); }
                         catch (EndOfStreamException)
                         {
                             throw new InvalidDataException(
                                 "Der Anbieter liefert keinen vollständigen Dateibereich. Der bisherige Download bleibt erhalten.");
                         }
-                        if (!provider.SequenceEqual(local))
+                        if (!local.SequenceEqual(provider))
                             throw new InvalidDataException(
                                 "Die Anbieterdatei stimmt nicht mit der vorhandenen Teildatei überein. " +
                                 "Der bisherige Download bleibt erhalten.");
