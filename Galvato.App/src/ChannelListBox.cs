@@ -97,7 +97,7 @@ public sealed class ChannelListBox : ListBox
         // No positions are taken when system animations are off or the list is not loaded, and
         // ReplaceRows then skips the animation.
         reorderPositions = SystemParameters.ClientAreaAnimation && IsLoaded
-            ? CategoryContainers(this).Where(row => row.DataContext is Channel)
+            ? RealizedContainers(this).Where(row => row.DataContext is Channel)
                 .GroupBy(row => (Channel)row.DataContext!)
                 .ToDictionary(group => group.Key, group =>
                 {
@@ -117,7 +117,7 @@ public sealed class ChannelListBox : ListBox
 
         // Category containers are captured by name before the swap so GetContainerForItemOverride
         // can hand each one back to the new item with the same name.
-        retainedCategories = CategoryContainers(this)
+        retainedCategories = RealizedContainers(this)
             .Where(row => row.DataContext is ChannelCategory)
             .ToDictionary(row => ((ChannelCategory)row.DataContext!).Name, StringComparer.Ordinal);
 
@@ -129,7 +129,7 @@ public sealed class ChannelListBox : ListBox
             UpdateLayout();
 
             if (positions is null) return;
-            foreach (ListBoxItem row in CategoryContainers(this))
+            foreach (ListBoxItem row in RealizedContainers(this))
             {
                 if (row.DataContext is not Channel channel || !positions.TryGetValue(channel, out double from))
                     continue;
@@ -175,13 +175,13 @@ public sealed class ChannelListBox : ListBox
     /// Depth-first walk of the visual tree that stops at each ListBoxItem; only realized containers
     /// are found, so virtualized rows are skipped.
     /// </summary>
-    internal static IEnumerable<ListBoxItem> CategoryContainers(DependencyObject parent)
+    internal static IEnumerable<ListBoxItem> RealizedContainers(DependencyObject parent)
     {
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
         {
             DependencyObject child = VisualTreeHelper.GetChild(parent, i);
             if (child is ListBoxItem row) yield return row;
-            else foreach (ListBoxItem descendant in CategoryContainers(child)) yield return descendant;
+            else foreach (ListBoxItem descendant in RealizedContainers(child)) yield return descendant;
         }
     }
 

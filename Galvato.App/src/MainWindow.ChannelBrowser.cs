@@ -39,7 +39,7 @@ public partial class MainWindow
     }
 
     FrameworkElement? FindCategoryContainer(string name)
-        => ChannelListBox.CategoryContainers(ChannelList).FirstOrDefault(row => row.DataContext is ChannelCategory category && category.Name == name);
+        => ChannelListBox.RealizedContainers(ChannelList).FirstOrDefault(row => row.DataContext is ChannelCategory category && category.Name == name);
 
     /// <summary>The chevron of a category row: the first element that turns with a RotateTransform.</summary>
     static FrameworkElement? FindCategoryArrow(DependencyObject parent)
