@@ -94,7 +94,7 @@ public partial class MainWindow
         string[]? epgUrls = null, bool? autoRefresh = null, bool germanEpgSupplement = true, bool activate = true, string? replaceId = null)
         => ImportReplacementAsync(load, replaceId, name ?? "", epgUrls, autoRefresh ?? true, germanEpgSupplement);
 
-    PlaybackController Create() => new(false);
+    PlaybackController CreatePlaybackController() => new(false);
 
     /// <summary>
     /// Moves catch-up playback to <paramref name="at"/>: the last three seconds count as live and

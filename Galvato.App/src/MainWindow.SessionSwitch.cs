@@ -49,7 +49,7 @@ public partial class MainWindow
                     await playback.EnableIndependentAudioAsync((int)Volume.Value).ConfigureAwait(true);
                 // The engine is created off the UI thread. ConfigureAwait(true) brings the
                 // continuation back, because the following steps touch WPF elements.
-                var next = await Task.Run(() => Create()).ConfigureAwait(true);
+                var next = await Task.Run(() => CreatePlaybackController()).ConfigureAwait(true);
                 next.SetAudioMode(audioMode);
                 next.SetVolume((int)previousAudibleVolume);
                 // If the window started closing during creation, the new engine is disposed here
