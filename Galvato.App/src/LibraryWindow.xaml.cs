@@ -168,7 +168,7 @@ public partial class LibraryWindow : Window
         try
         {
             // The host refuses while an import runs, so an import cannot bring the entry back.
-            if (!await host.ReplacePlaylistAsync(entry.Id))
+            if (!await host.RemovePlaylistAsync(entry.Id))
                 Info.Text = Loc.T("Die Playlist kann während eines Imports nicht entfernt werden.");
         }
         finally { SetBusy(false); }

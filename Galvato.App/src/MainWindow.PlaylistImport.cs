@@ -20,7 +20,7 @@ namespace Galvato.App;
 
 public partial class MainWindow
 {
-    internal async Task<bool> ReplacePlaylistAsync(string id)
+    internal async Task<bool> RemovePlaylistAsync(string id)
     {
         // Refuses while the window is restoring, closing or an import is running, so removal never
         // races an import that would re-add or reactivate the same entry.
