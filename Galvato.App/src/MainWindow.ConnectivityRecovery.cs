@@ -126,7 +126,8 @@ partial class MainWindow
             // Without force, a stream that is still decoding new frames is left alone.
             if (!force && engine.Snapshot.State == VLCState.Playing
                 && engine.Snapshot.DecodedFrames > frames) return;
-            // The semaphore keeps this from running at the same time as any other reconnect.
+            // Waiting for the running reconnect task keeps this from running at the same time as
+            // any other reconnect.
             await reconnecting.WaitAsync(cancellation.Token);
             if (closing || PlaybackEnvironmentBlocked || engine != playback || generation != switchGeneration
                 || request != playbackSessionRequest || pendingPause == true

@@ -8,8 +8,8 @@ namespace Galvato.App;
 public static class RecordingWakeTask {
     /// <summary>
     /// Hashing the normalized full path gives each data directory its own stable task name, so two
-    /// recorder directories never overwrite each other's task. Trailing separators and letter case
-    /// are stripped first so "C:\TV\" and "c:\tv" map to the same name.
+    /// recorder directories never overwrite each other's task. Trailing separators are stripped and
+    /// letters upper-cased first so "C:\TV\" and "c:\tv" map to the same name.
     /// </summary>
     public static string Name(string directory) => "Simple TV Recorder " + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant()))).Substring(0, 16);
 
