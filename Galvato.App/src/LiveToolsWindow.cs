@@ -157,7 +157,7 @@ public partial class LiveToolsWindow : Window
         RecordButton.IsEnabled = !busy && (host.CanRecordPlayback || host.ManualRecording is not null) && host.ManualRecording?.State is not ProgrammeState.Completed;
         RecordButton.Content = UiText.O(host.ManualRecording is null ? "Live-TV aufnehmen" : "Aufnahme stoppen");
         PlayRecording.IsEnabled = !busy && Plans.SelectedItem is ScheduledProgramme { FilePath: not null } item
-            && item.State is not (ProgrammeState.Active or ProgrammeState.Completed);
+            && item.State is not (ProgrammeState.Active or ProgrammeState.Finalizing);
         CancelPlan.Content = UiText.O(Plans.SelectedItem is ScheduledProgramme { Manual: true, State: ProgrammeState.Active } ? "Aufnahme stoppen" : "Plan / Aufnahme abbrechen");
         CancelPlan.IsEnabled = !busy && Plans.SelectedItem is
             ScheduledProgramme { State: ProgrammeState.Scheduled or ProgrammeState.Active };
