@@ -91,9 +91,9 @@ public sealed partial class EpgService(string directory)
     /// <param name="sources">XMLTV or gzip-compressed XMLTV sources, one HTTP or HTTPS address each.</param>
     public async Task<EpgLoadResult> LoadSourcesAsync(string[] sources, bool refresh, IProgress<EpgProgress>? progress, CancellationToken token, bool germanSupplement = false)
     {
-        // The caller's list is kept so a failed source can be reported by its position there
-        // rather than in the resolved list.
-        string[] configured = sources;
+        // The caller's list is kept, each line normalized as Resolve normalizes it, so a source
+        // can be reported by its position there rather than in the resolved list.
+        string[] configured = [.. sources.Select(source => Uri.TryCreate(source.Trim(), UriKind.Absolute, out Uri? uri) ? uri.AbsoluteUri : source)];
         sources = EpgSources.Resolve(sources, germanSupplement);
         if (sources.Length == 0)
         {

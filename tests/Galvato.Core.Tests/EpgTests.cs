@@ -96,14 +96,15 @@ public class EpgTests
     {
         using var dir = new TempDir();
         using var server = Guide();
-        string[] sources = [server.Url + "missing.xml", server.Url + "missing.xml", server.Url + "plain.xml", server.Url + "broken.xml"];
+        string[] sources = [server.Url + "missing.xml", server.Url + "missing.xml", server.Url + "plain.xml", " " + server.Url + "broken.xml "];
 
         var result = await new EpgService(dir.Path).LoadSourcesAsync(sources, true, null, CancellationToken.None);
 
         Assert.Equal([false, true, false], result.Sources.Select(status => status.Available));
         Assert.Contains("HTTP 404", result.Sources[0].Error);
         Assert.Contains("kein gültiges XMLTV", result.Sources[2].Error);
-        // Positions point into the caller's list, for loaded and failed sources alike.
+        // Positions point into the caller's list, for loaded and failed sources alike, also for a
+        // line with surrounding spaces.
         Assert.Equal([0, 2, 3], result.Sources.Select(status => status.Position));
         Assert.Single(result.Index.Data.Stations);
 
