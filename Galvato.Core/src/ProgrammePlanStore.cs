@@ -49,6 +49,16 @@ public sealed class ProgrammePlanStore
     }
 
     /// <summary>
+    /// The file's plans for a save or update. An unreadable file counts as empty, so the write
+    /// replaces it; the store keeps a copy of it first.
+    /// </summary>
+    private async Task<ScheduledProgramme[]> LoadCurrentAsync(CancellationToken token)
+    {
+        try { return await store.LoadAsync(token).ConfigureAwait(false) ?? []; }
+        catch (Exception exception) when (exception is not OperationCanceledException) { return []; }
+    }
+
+    /// <summary>
     /// Compares serialised JSON so that nested content counts, not reference or record equality.
     /// null equals only null.
     /// </summary>
@@ -65,7 +75,7 @@ public sealed class ProgrammePlanStore
         try
         {
             using var _ = await LockAsync(token).ConfigureAwait(false);
-            var current = (await store.LoadAsync(token).ConfigureAwait(false) ?? [])
+            var current = (await LoadCurrentAsync(token).ConfigureAwait(false))
                 .ToDictionary(p => p.Id);
             var before = baseline.ToDictionary(p => p.Id);
             var after = next.ToDictionary(p => p.Id);
@@ -103,7 +113,7 @@ public sealed class ProgrammePlanStore
         try
         {
             using var _ = await LockAsync(token).ConfigureAwait(false);
-            var current = await store.LoadAsync(token).ConfigureAwait(false) ?? [];
+            var current = await LoadCurrentAsync(token).ConfigureAwait(false);
             var next = update(current);
             // Skips the write when the update changed nothing.
             if (JsonSerializer.Serialize(current) != JsonSerializer.Serialize(next)) await store.SaveAsync(next, token).ConfigureAwait(false);

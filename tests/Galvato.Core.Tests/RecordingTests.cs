@@ -84,6 +84,16 @@ public class RecordingTests
         var reloaded = await ui.LoadAsync();
         await ui.SaveAsync([.. reloaded.Where(item => item.Id != "a")]);
         Assert.Equal(["b"], (await ui.LoadAsync()).Select(item => item.Id));
+        // An unreadable plan file is kept aside, and the next save or update replaces it.
+        var file = Path.Combine(dir.Path, "programme-plans.dat");
+        await File.WriteAllBytesAsync(file, [1, 2, 3]);
+        await Assert.ThrowsAnyAsync<Exception>(() => ui.LoadAsync());
+        await ui.SaveAsync([first]);
+        Assert.Equal(["a"], (await ui.LoadAsync()).Select(item => item.Id));
+        File.Delete(Assert.Single(Directory.GetFiles(dir.Path, "programme-plans.dat.corrupt-*")));
+        await File.WriteAllBytesAsync(file, [1, 2, 3]);
+        Assert.Equal(["b"], (await recorder.UpdateAsync(items => [.. items, second])).Select(item => item.Id));
+        Assert.Single(Directory.GetFiles(dir.Path, "programme-plans.dat.corrupt-*"));
     }
 
     [Fact]
